@@ -146,7 +146,7 @@ namespace GalnoNia
         private static string GetAddInId()
         {
             var attr = (System.Runtime.InteropServices.GuidAttribute)
-                Attribute.GetCustomAttribute(typeof(StandardAddInServer),
+                System.Attribute.GetCustomAttribute(typeof(StandardAddInServer),
                     typeof(System.Runtime.InteropServices.GuidAttribute));
             // Braces are added because the attribute value holds the bare GUID.
             return "{" + attr.Value + "}";

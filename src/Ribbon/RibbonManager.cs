@@ -127,9 +127,14 @@ namespace GalnoNia.Ribbon
         }
 
         /// <summary>Wraps a command's Execute in the license gate: the license is checked and usage
-        /// reported each time the button is executed.</summary>
+        /// reported each time the button is executed. An IUngatedCommand runs as it is.</summary>
         private static ButtonDefinitionSink_OnExecuteEventHandler Gated(IInventorCommand command)
         {
+            if (command is IUngatedCommand)
+            {
+                return command.Execute;
+            }
+
             return context =>
             {
                 // A failed licence check ends the click silently here; usage is reported only

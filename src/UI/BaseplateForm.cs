@@ -69,11 +69,11 @@ public sealed class BaseplateForm : ConnectionDialogBase
         _plate.Changed += (_, _) => RefreshPreview();
         AddGroup(_plate.Group);
 
-        _holes = ConnectionGroups.BuildHolesGroup(includeGridSpacing: true, includeOffsets: true);
+        _holes = ConnectionGroups.BuildHolesGroup(true, true);
         _holes.Changed += (_, _) => RefreshPreview();
         AddGroup(_holes.Group);
 
-        _bolts = ConnectionGroups.BuildBoltsGroup(OnBoltsAssemble, assembleForHolesOnly: false);
+        _bolts = ConnectionGroups.BuildBoltsGroup(OnBoltsAssemble, false);
         _bolts.Changed += (_, _) => RefreshPreview();
         AddGroup(_bolts.Group);
 

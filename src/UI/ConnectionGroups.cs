@@ -40,9 +40,12 @@ public static partial class ConnectionGroups
         return new HoleFields(withPropagate, withEdgeDistance);
     }
 
-    public static BoltFields BuildBoltsGroup(EventHandler onAssemble, bool withHolesOnlyDiameter = false)
+    /// <summary><paramref name="checkedByDefault"/> false starts the group on holes only.</summary>
+    public static BoltFields BuildBoltsGroup(EventHandler onAssemble, bool withHolesOnlyDiameter = false, bool checkedByDefault = true)
     {
-        return new BoltFields(onAssemble, withHolesOnlyDiameter);
+        var fields = new BoltFields(onAssemble, withHolesOnlyDiameter);
+        fields.HolesOnly.Checked = !checkedByDefault;
+        return fields;
     }
 
     public static FinishFields BuildFinishGroup(IEnumerable<string>? materials = null)
@@ -185,7 +188,7 @@ public static partial class ConnectionGroups
 
             // Filter is tracked but the name box is not, so typing or picking a preset raises no
             // Changed.
-            Filter = DialogControls.AddCheckRow(Group, "Filter by profile", 1, initial: true);
+            Filter = DialogControls.AddCheckRow(Group, "Filter by profile", 1, @checked: true);
             Track(Filter);
             Note = DialogControls.AddNote(Group, string.Empty, DialogControls.RowTop(2) - 2, 16);
         }

@@ -115,7 +115,7 @@ public static class DialogControls
     // Exposed so callers can size a collapsible group's expanded height when its rows are
     // built after construction (rather than at construction time, via CreateGroup's
     // explicit height).
-    public static int GroupHeight(int rowCount) => RowTop(rowCount) + 4;
+    public static int GroupHeight(int rows) => RowTop(rows) + 4;
 
     /// <summary>
     /// The caption gets three leading spaces, and they stay part of Text, so code reading the
@@ -222,13 +222,13 @@ public static class DialogControls
     /// <summary>Placed against the shared right edge of the field column, so a standalone
     /// checkbox question and a single numeric value in the same section read as one
     /// uniform right-aligned column, not two mismatched ones.</summary>
-    public static System.Windows.Forms.CheckBox AddCheckRow(System.Windows.Forms.Control parent, string caption, int rowIndex, bool checkedByDefault = false)
+    public static System.Windows.Forms.CheckBox AddCheckRow(System.Windows.Forms.Control parent, string caption, int rowIndex, bool @checked = false)
     {
         var label = AddRowLabel(parent, caption, rowIndex);
         var check = new System.Windows.Forms.CheckBox
         {
             AutoSize = true,
-            Checked = checkedByDefault,
+            Checked = @checked,
             Location = new System.Drawing.Point(FieldColumnRight - 18, RowTop(rowIndex) + 2)
         };
         label.Tag = check;

@@ -609,7 +609,7 @@ namespace GalnoNia.UI
 
             if (!string.IsNullOrEmpty(message))
             {
-                _selectionStatus.ForeColor = Color.Firebrick;
+                _selectionStatus.ForeColor = System.Drawing.Color.Firebrick;
                 _selectionStatus.Text = message;
                 return;
             }
@@ -617,7 +617,7 @@ namespace GalnoNia.UI
             var source = _sourceSession.HasSelection ? "source face" : "no source face";
             var target = _targetSession.HasSelection ? "target face" : "no target face";
 
-            _selectionStatus.ForeColor = Color.DimGray;
+            _selectionStatus.ForeColor = System.Drawing.Color.DimGray;
             _selectionStatus.Text = $"Selected: {source}, {target}.";
         }
 

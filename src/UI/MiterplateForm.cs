@@ -70,7 +70,7 @@ namespace GalnoNia.UI
             _plate.Changed += (_, __) => RefreshPreview();
             AddGroup(_plate.Group);
 
-            _holes = ConnectionGroups.BuildHolesGroup(showOffsets: true, allowZeroNumbers: true);
+            _holes = ConnectionGroups.BuildHolesGroup(true, true);
             _holes.Changed += (_, __) => OnHolesChanged();
             AddGroup(_holes.Group);
 

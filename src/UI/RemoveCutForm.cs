@@ -88,7 +88,7 @@ public sealed class RemoveCutForm : ConnectionDialogBase
 
         _list = new ListView
         {
-            View = View.Details,
+            View = System.Windows.Forms.View.Details,
             FullRowSelect = true,
             HideSelection = false,
             Location = new System.Drawing.Point(8, 20),

@@ -108,6 +108,22 @@ public sealed class SelectionBinding
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
+    /// <summary>
+    /// Refreshes a shared readout from the current selection, or this binding's own status line when
+    /// none is given. Generic, so that a bare UpdateStatus(null) still means the message overload.
+    /// </summary>
+    public void UpdateStatus<TReadout>(TReadout readout) where TReadout : ToolStripItem
+    {
+        if (readout == null)
+        {
+            UpdateStatus();
+            return;
+        }
+
+        readout.Text = _describe?.Invoke() ?? string.Empty;
+        Changed?.Invoke(this, EventArgs.Empty);
+    }
+
     /// <summary>The selection ended on its own (a click in another window); untick without stopping again.</summary>
     private void Release()
     {

@@ -250,8 +250,8 @@ public static class UpdateService
             // installer in memory.
             using var response = await http.GetAsync(info.DownloadUrl, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
-            await using (var src = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
-            await using (var dst = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (var src = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+            using (var dst = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None))
                 await src.CopyToAsync(dst).ConfigureAwait(false);
 
             // The hash is computed after both streams have been disposed, so every byte has been
@@ -272,7 +272,8 @@ public static class UpdateService
     public static string ComputeSha256(string path)
     {
         using var fs = File.OpenRead(path);
-        return Convert.ToHexString(SHA256.HashData(fs)).ToLowerInvariant();
+        using var sha = SHA256.Create();
+        return BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
     }
 
     public static string WriteUpdaterScript(string msiPath, int inventorPid, string inventorExe)
@@ -327,9 +328,6 @@ public static class UpdateService
     {
         try
         {
-            // Code-page encodings such as the OEM pages are not available on .NET until this
-            // provider is registered.
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             return Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
         }
         catch { return new UTF8Encoding(false, false); }

@@ -4,11 +4,6 @@ using GalnoNia.Core;
 
 namespace GalnoNia.Models.Steel;
 
-/// <summary>
-/// Corner names which corner of the beam end a cope removes material from.
-/// </summary>
-public enum CopeCorner { TopLeft, TopRight, BottomLeft, BottomRight }
-
 public sealed class FaceCutOptions
 {
     /// <summary>
@@ -55,17 +50,10 @@ public sealed class CopeSide
     public double CornerRadiusMm { get; set; } = 10;
 }
 
-/// <summary>
-/// The values are -1 and 1, so a direction can be cast to int and used as a sign when multiplied
-/// with a distance.
-/// </summary>
-public enum ContourDirection { Down = -1, Up = 1 }
-public enum ContourExtent { EntirePart, CurrentDrawing }
-
 public sealed class ContourCutOptions
 {
     public ContourDirection Direction { get; set; }
-    public ContourExtent Extent { get; set; } = ContourExtent.EntirePart;
+    public ContourExtent Extent { get; set; } = ContourExtent.ThroughAll;
     public double DistanceMm { get; set; } = 50;
     public bool Invert { get; set; }
     public double GapMm { get; set; }

@@ -2,8 +2,6 @@ using Inventor;
 
 namespace GalnoNia.Models.Steel;
 
-public enum GussetShape { Standard, HangingVertex, FreeVertex, LeftRightFixed, Polygon, NDecks }
-
 public sealed class GussetOptions
 {
     /// <summary>

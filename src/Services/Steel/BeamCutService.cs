@@ -32,8 +32,8 @@ namespace GalnoNia.Services.Steel
         /// Zero cuts exactly through the point; a non-zero value moves the cut,
         /// which is how a gap is left instead of a dead-fit.
         /// </param>
-        /// <param name="invert">Which side of the plane is removed.</param>
-        /// <param name="cutType">
+        /// <param name="removeFarSide">Which side of the plane is removed.</param>
+        /// <param name="operation">
         /// What this cut is, recorded on the feature so a later edit knows how to redo it.
         /// </param>
         /// <param name="relatedBeam">
@@ -45,9 +45,9 @@ namespace GalnoNia.Services.Steel
             V3 pointInAssembly,
             V3 normalInAssembly,
             double gapCm,
-            bool invert,
-            string cutType,
-            string relatedBeam)
+            bool removeFarSide,
+            string operation,
+            string relatedBeam = "")
         {
             if (beam == null)
             {
@@ -68,7 +68,7 @@ namespace GalnoNia.Services.Steel
                 throw new InvalidOperationException("The beam part could not be opened to cut it.");
 
             // The gap is applied along the plane normal so a square cut stays square.
-            V3 setback = pointInAssembly + normal * (invert ? -gapCm : gapCm);
+            V3 setback = pointInAssembly + normal * (removeFarSide ? -gapCm : gapCm);
 
             // The point and normal are converted together so the plane lands on the same spot of
             // the beam however the occurrence is placed. The normal comes back unit length.
@@ -97,13 +97,13 @@ namespace GalnoNia.Services.Steel
 
             try
             {
-                // The side removed follows the sense of "invert".
-                PartFeature feature = (PartFeature)definition.Features.SplitFeatures.SplitPart(plane, !invert);
+                // The side removed follows the sense of "removeFarSide".
+                PartFeature feature = (PartFeature)definition.Features.SplitFeatures.SplitPart(plane, !removeFarSide);
 
                 // Recorded on the feature, which is what makes this a record that
                 // survives the part being copied into another assembly unopened.
-                Tag(feature, cutType, relatedBeam);
-                Rename(feature, cutType);
+                Tag(feature, operation, relatedBeam);
+                Rename(feature, operation);
 
                 // The part is updated before the save so the saved file holds the cut solid, not a
                 // pending feature.
@@ -350,15 +350,15 @@ namespace GalnoNia.Services.Steel
         /// <param name="contour">
         /// The closed loops to cut round, in assembly centimetres and on one plane.
         /// </param>
-        /// <param name="reverseExtent">Which side of the plane the pocket is taken from.</param>
+        /// <param name="removeFarSide">Which side of the plane the pocket is taken from.</param>
         public PartFeature CutWithContour(
             PlacedBeam beam,
             ContourProfile contour,
             ContourExtent extent,
             double distanceCm,
-            bool reverseExtent,
-            string cutType,
-            string relatedBeam)
+            bool removeFarSide,
+            string operation,
+            string relatedBeam = "")
         {
             if (beam == null)
             {
@@ -430,7 +430,7 @@ namespace GalnoNia.Services.Steel
                     PartFeatureOperationEnum.kCutOperation);
 
                 // Reversing swaps which way from the plane the pocket is cut.
-                PartFeatureExtentDirectionEnum direction = reverseExtent
+                PartFeatureExtentDirectionEnum direction = removeFarSide
                     ? PartFeatureExtentDirectionEnum.kNegativeExtentDirection
                     : PartFeatureExtentDirectionEnum.kPositiveExtentDirection;
 
@@ -454,8 +454,8 @@ namespace GalnoNia.Services.Steel
                 }
 
                 PartFeature feature = (PartFeature)extrudes.Add(definitionOfCut);
-                Tag(feature, cutType, relatedBeam);
-                Rename(feature, cutType);
+                Tag(feature, operation, relatedBeam);
+                Rename(feature, operation);
 
                 part.Update2(true);
                 TrySave(part);

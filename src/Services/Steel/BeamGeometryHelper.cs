@@ -189,7 +189,7 @@ namespace GalnoNia.Services.Steel
                 ux /= ulen; uy /= ulen;
                 vx /= vlen; vy /= vlen;
 
-                double cosHalf = Math.Clamp(ux * vx + uy * vy, -1.0, 1.0);
+                double cosHalf = Math.Max(-1.0, Math.Min(1.0, ux * vx + uy * vy));
                 double halfAngle = Math.Acos(cosHalf);
             }
 

@@ -16,6 +16,9 @@ namespace GalnoNia.Services.Steel
         protected override string StatusBarText =>
             "Select beams created with GalnoNia - the member, or any face or edge of it. Press Esc to finish.";
 
+        protected override IEnumerable<Inventor.SelectionFilterEnum> Filters { get; } =
+            [Inventor.SelectionFilterEnum.kPartFilter, Inventor.SelectionFilterEnum.kPartFaceFilter, Inventor.SelectionFilterEnum.kPartEdgeFilter];
+
         public override void ClearSelection()
         {
             _selectedMembers.Clear();

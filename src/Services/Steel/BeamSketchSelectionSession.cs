@@ -17,6 +17,9 @@ namespace GalnoNia.Services.Steel
 
         protected override string StatusBarText => "Select 2D or 3D sketch lines for the beam. Press Esc to finish.";
 
+        protected override IEnumerable<Inventor.SelectionFilterEnum> Filters { get; } =
+            [Inventor.SelectionFilterEnum.kSketchCurveLinearFilter, Inventor.SelectionFilterEnum.kSketch3DCurveLinearFilter];
+
         public override void ClearSelection()
         {
             _selectedLines.Clear();

@@ -35,7 +35,7 @@ namespace GalnoNia.Services.Steel
             Matrix frame = placement.SecondaryTransform ?? placement.PrimaryTransform;
             if (frame == null) return bodies;
 
-            Application app = AddInContext.App;
+            Inventor.Application app = AddInContext.App;
             TransientGeometry tg = app.TransientGeometry;
             TransientBRep tb = app.TransientBRep;
 

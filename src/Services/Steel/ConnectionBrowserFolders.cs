@@ -131,7 +131,7 @@ public static class ConnectionBrowserFolders
     {
         // A trailing number is required, so a folder with a user's own name is never deleted.
         int space = name.LastIndexOf(' ');
-        if (space <= 0 || !int.TryParse(name.AsSpan(space + 1), out _))
+        if (space <= 0 || !int.TryParse(name.Substring(space + 1), out _))
         {
             return false;
         }

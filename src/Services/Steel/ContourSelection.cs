@@ -81,6 +81,12 @@ public sealed class ContourSelectionSession : InventorSelectionSession
 
     protected override string StatusBarText => "Select the curves of the contour. Press Esc to finish.";
 
+    protected override IEnumerable<Inventor.SelectionFilterEnum> Filters { get; } =
+    [
+        Inventor.SelectionFilterEnum.kSketchCurveFilter, Inventor.SelectionFilterEnum.kSketchCircleFilter,
+        Inventor.SelectionFilterEnum.kSketch3DCurveFilter
+    ];
+
     public override void ClearSelection()
     {
         _picked.Clear();

@@ -356,7 +356,7 @@ namespace GalnoNia.Services.Steel
         /// score; near matches stay out unless asked for.
         /// </summary>
         public IReadOnlyList<CustomConnectionMatch> Match(
-            ComponentOccurrence crossOccurrence, ComponentOccurrence endOccurrence, bool includeNearMatches)
+            ComponentOccurrence crossOccurrence, ComponentOccurrence endOccurrence, bool nearMatches)
         {
             var result = new List<CustomConnectionMatch>();
             if (!PlacedBeam.TryRead(crossOccurrence, _profileLibrary, out var cross) ||
@@ -370,7 +370,7 @@ namespace GalnoNia.Services.Steel
                 int score = Score(candidate, cross, end, angle);
                 // Only a joint with an exact profile pair and angle reaches 100, so without near
                 // matches just exact joints are returned.
-                if (includeNearMatches || score >= 100)
+                if (nearMatches || score >= 100)
                 {
                     result.Add(new CustomConnectionMatch(candidate, score));
                 }

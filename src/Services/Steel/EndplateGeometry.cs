@@ -398,7 +398,7 @@ namespace GalnoNia.Services.Steel
 
             // Max keeps the clamp range valid when the plate is shorter than two margins.
             double topEdgeCm = System.Math.Max(margin, placement.HeightCm - margin);
-            firstCm = System.Math.Clamp(firstCm, margin, topEdgeCm);
+            firstCm = System.Math.Max(margin, System.Math.Min(topEdgeCm, firstCm));
 
             if (options.RowCount <= 1)
                 return (firstCm, requestedCm);

@@ -55,10 +55,11 @@ public static class MemberLengthService
     /// <summary>
     /// Lengthens or shortens the beam so its end nearer the plane finishes at
     /// the given gap from it. Returns how far that end moved along the beam,
-    /// or zero when nothing was changed.
+    /// or zero when nothing was changed. <paramref name="fromStart"/> lets the end grow out to the
+    /// plane (lengthening), <paramref name="trim"/> lets it be cut back (shortening).
     /// </summary>
-    public static double FitToPlane(PlacedBeam beam, Plane plane, double gapCm,
-        bool allowLengthen, bool allowShorten = true)
+    public static double FitToPlane(PlacedBeam beam, Plane plane, double offsetCm,
+        bool fromStart, bool trim = true)
     {
         if (beam == null) throw new ArgumentNullException(nameof(beam));
         if (plane == null) throw new ArgumentNullException(nameof(plane));
@@ -76,10 +77,10 @@ public static class MemberLengthService
         // A positive value means the end has to retreat from the plane, which shortens the beam; a
         // negative value lengthens it. For example, a gap of 1 with the end at 4 gives -3, which
         // lengthens.
-        var adjustCm = gapCm - material;
+        var adjustCm = offsetCm - material;
         if (Math.Abs(adjustCm) < MinimumLean) return 0;
-        if (adjustCm < 0 && !allowLengthen) return 0;
-        if (adjustCm > 0 && !allowShorten) return 0;
+        if (adjustCm < 0 && !fromStart) return 0;
+        if (adjustCm > 0 && !trim) return 0;
 
         // How far along the beam corresponds to a movement straight towards
         // the face.

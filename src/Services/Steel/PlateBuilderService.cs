@@ -25,7 +25,7 @@ namespace GalnoNia.Services.Steel
 
             Directory.CreateDirectory(saveFolder);
 
-            Application app = AddInContext.App;
+            Inventor.Application app = AddInContext.App;
             // A metric template is used while every length passed to the API is in centimetres,
             // Inventor's internal unit.
             string template = app.FileManager.GetTemplateFile(

@@ -68,6 +68,9 @@ namespace GalnoNia.Services.Steel
         /// points. The step list is left empty when no corner came out curved. An empty corner list
         /// leaves both lists empty, and a null corner list throws on the first use of Count.
         /// </summary>
+        public static void Write(EndplatePlacement placement, params Corner[] corners) =>
+            Write(placement, (IReadOnlyList<Corner>)corners);
+
         public static void Write(
             EndplatePlacement placement,
             IReadOnlyList<Corner> corners)

@@ -61,7 +61,7 @@ public static class RibGeometry
 
         // A half rib keeps to one of the two flanges, reaching only part of
         // the way across the pocket.
-        if (options.Type != RibType.FullRib)
+        if (options.Type != RibType.Full)
         {
             // The value is a height across the pocket despite its name. When no manual height is
             // given it defaults to half the pocket.

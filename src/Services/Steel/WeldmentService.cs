@@ -101,7 +101,7 @@ namespace GalnoNia.Services.Steel
             string name = PartFileNaming.Reserve(folder, NamePrefix, ".iam");
             string iam = System.IO.Path.Combine(folder, name + ".iam");
 
-            Application app = AddInContext.App;
+            Inventor.Application app = AddInContext.App;
 
             string template = app.FileManager.GetTemplateFile(DocumentTypeEnum.kAssemblyDocumentObject, SystemOfMeasureEnum.kEnglishSystemOfMeasure, DraftingStandardEnum.kDefault_DraftingStandard);
             _Document previous = app.ActiveDocument;
