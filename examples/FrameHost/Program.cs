@@ -13,7 +13,7 @@ namespace FrameHost
     /// and runs the main window. Usage: FrameHost [skeleton.txt [folder]]; each skeleton row is
     /// "x1 y1 z1 x2 y2 z2" in millimetres.
     /// </summary>
-    internal static class Program
+    public static class Program
     {
         [STAThread]
         private static void Main(string[] args)

@@ -12,9 +12,9 @@ public partial class MainWindow : Form
 {
     private const string ShownRibbon = "Assembly";
     private const string ReadyText = "Ready";
-    private const int LargeWidth = 84;
+    private const int LargeWidth = 96;
     private const int LargeHeight = 66;
-    private const int SmallWidth = 150;
+    private const int SmallWidth = 136;
     private const int SmallHeight = 22;
     private const int ArrowWidth = 16;
 
@@ -35,7 +35,7 @@ public partial class MainWindow : Form
         _application = application;
 
         Text = "Autodesk Inventor (stand-in)";
-        Size = new Size(1100, 720);
+        Size = new Size(1560, 860);
         StartPosition = FormStartPosition.CenterScreen;
         KeyPreview = true;
 
@@ -47,7 +47,7 @@ public partial class MainWindow : Form
         pickPanel.Controls.Add(PickList);
         pickPanel.Controls.Add(pickLabel);
 
-        _ribbonTabs = new TabControl { Name = "Ribbon", Dock = DockStyle.Top, Height = 132 };
+        _ribbonTabs = new TabControl { Name = "Ribbon", Dock = DockStyle.Top, Height = 150 };
 
         var status = new StatusStrip { Name = "StatusStrip" };
         _statusLabel = new ToolStripStatusLabel { Name = "StatusLabel", Text = ReadyText, Spring = true,
@@ -207,7 +207,7 @@ public partial class MainWindow : Form
         Ribbon ribbon = _application.UserInterfaceManager.Ribbons[ShownRibbon];
         foreach (RibbonTab tab in ribbon.RibbonTabs.Items.Where(t => t.Visible))
         {
-            var page = new TabPage(tab.DisplayName) { Name = tab.InternalName };
+            var page = new TabPage(tab.DisplayName) { Name = tab.InternalName, AutoScroll = true };
             int x = 4;
             foreach (RibbonPanel panel in tab.RibbonPanels.Items.Where(p => p.Visible))
             {

@@ -168,11 +168,14 @@ namespace GalnoNia.Services.Steel
         }
 
         /// <summary>
-        /// Inventor ended the interaction itself, so Stop's guard is bypassed and the state is
-        /// reset directly.
+        /// Inventor ended the interaction itself, so the state is reset directly; the terminate that
+        /// Stop itself causes finds IsActive already cleared and does nothing.
         /// </summary>
         private void InteractionEvents_OnTerminate()
         {
+            if (!IsActive)
+                return;
+
             IsActive = false;
             DetachHandlers();
             Stopped?.Invoke(this, EventArgs.Empty);
