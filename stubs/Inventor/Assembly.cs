@@ -55,7 +55,7 @@ public partial class AssemblyComponentDefinition : ComponentDefinition
     public ComponentOccurrences Occurrences => _occurrences ??= new ComponentOccurrences(this);
 
     // Every pair of bodies (one from each set's occurrences) whose common volume is not empty,
-    // worked out in this assembly's space by the transient B-rep.
+    // worked out in this assembly's space (the occurrences' bodies as placed) by the transient B-rep.
     public InterferenceResults AnalyzeInterference(ObjectCollection Set1, ObjectCollection Set2)
     {
         var results = new InterferenceResults();
@@ -70,9 +70,11 @@ public partial class AssemblyComponentDefinition : ComponentDefinition
                 {
                     foreach (SurfaceBody two in second.SurfaceBodies.Items)
                     {
-                        SurfaceBody common = brep.Copy(one);
-                        brep.DoBoolean(common, brep.Copy(two), BooleanTypeEnum.kBooleanTypeIntersect);
-                        if (common.IsEmpty)
+                        SurfaceBody common = new SurfaceBody(), tool = new SurfaceBody();
+                        common.CopyFrom(one, null);
+                        tool.CopyFrom(two, null);
+                        brep.DoBoolean(common, tool, BooleanTypeEnum.kBooleanTypeIntersect);
+                        if (common.IsEmpty || common.Shape != null && common.get_Volume(0) < 1e-6)
                             continue;
                         results.Items.Add(new InterferenceResult(first, second, common));
                     }
@@ -162,6 +164,7 @@ public partial class ComponentOccurrences : IEnumerable
 public partial class ComponentOccurrence
 {
     private readonly Dictionary<ComponentOccurrence, ComponentOccurrenceProxy> _proxies = new Dictionary<ComponentOccurrence, ComponentOccurrenceProxy>();
+    private readonly Dictionary<SurfaceBody, SurfaceBodyProxy> _bodyProxies = new Dictionary<SurfaceBody, SurfaceBodyProxy>();
     private Matrix _transformation;
     private bool _grounded;
     private AttributeSets _attributeSets;
@@ -218,7 +221,9 @@ public partial class ComponentOccurrence
     }
 
     // The referenced part's bodies moved to where this occurrence places them (for a
-    // subassembly, those of every part in it), made afresh on each read.
+    // subassembly, those of every part in it, through its sub-occurrences). The same proxy comes
+    // back for a body on every read; its faces and edges stay the same objects until the part is
+    // rebuilt or the occurrence moved.
     public SurfaceBodies SurfaceBodies
     {
         get
@@ -228,7 +233,11 @@ public partial class ComponentOccurrence
             {
                 case PartComponentDefinition part:
                     foreach (SurfaceBody body in part.SurfaceBodies.Items)
-                        bodies.Add(new SurfaceBodyProxy(body, this));
+                    {
+                        if (!_bodyProxies.TryGetValue(body, out SurfaceBodyProxy proxy))
+                            _bodyProxies[body] = proxy = new SurfaceBodyProxy(body, this);
+                        bodies.Add(proxy.Refresh());
+                    }
                     break;
                 case AssemblyComponentDefinition _:
                     foreach (ComponentOccurrence sub in SubOccurrences.Items)
@@ -431,6 +440,8 @@ internal static class ModelMath
         }
     }
 
-    internal static string Format(double x, double y, double z) =>
-        string.Format(CultureInfo.InvariantCulture, "{0:R},{1:R},{2:R}", x, y, z);
+    internal static string Format(double x, double y, double z, string format = "R") =>
+        string.Format(CultureInfo.InvariantCulture, "{0:" + format + "},{1:" + format + "},{2:" + format + "}", x, y, z);
+
+    internal static Xyz ToXyz(Point p) => new Xyz(p.X, p.Y, p.Z);
 }

@@ -17,36 +17,40 @@ public partial class TransientBRep
 
     internal Application Application { get; }
 
+    // A body of an occurrence (a proxy) is copied as its part's own body, in part space: the
+    // callers move the copy into the assembly with the occurrence's transformation.
     public SurfaceBody Copy(SurfaceBody Body)
     {
         if (Body == null)
             throw new ArgumentNullException(nameof(Body));
         var copy = new SurfaceBody();
-        copy.CopyFrom(Body, null);
+        copy.CopyFrom(Body is SurfaceBodyProxy proxy ? proxy.Native : Body, null);
         copy.History.Add("Copy");
         return copy;
     }
 
+    // A box with faces and edges, as an extruded rectangle.
     public SurfaceBody CreateSolidBlock(Box Box)
     {
         if (Box == null)
             throw new ArgumentNullException(nameof(Box));
-        Point min = Box.MinPoint;
-        Point max = Box.MaxPoint;
-        var bounds = new Bounds(new Xyz(min.X, min.Y, min.Z), new Xyz(max.X, max.Y, max.Z));
-        if (!(bounds.Volume > 0))
+        Xyz min = ModelMath.ToXyz(Box.MinPoint), size = ModelMath.ToXyz(Box.MaxPoint) - min;
+        if (!(size.X > 0 && size.Y > 0 && size.Z > 0))
             throw new ArgumentException("A solid block needs a box with a size in all three directions.", nameof(Box));
 
         var body = new SurfaceBody();
-        body.Hull.AddRange(bounds.Corners());
-        body.IsBox = true;
-        body.Volume = bounds.Volume;
+        var corners = new[] { new V2(0, 0), new V2(size.X, 0), new V2(size.X, size.Y), new V2(0, size.Y) };
+        var loop = new List<Seg>();
+        for (int i = 0; i < 4; i++)
+            loop.Add(Seg.Line(corners[i], corners[(i + 1) % 4]));
+        new Prism(min, new Xyz(1, 0, 0), new Xyz(0, 1, 0), size.Z, new List<List<List<Seg>>> { new List<List<Seg>> { loop } }).Build(body);
         body.History.Add("Block");
         return body;
     }
 
     // A cylinder or cone between two centre points; the radii are the major and minor radii of
-    // the bottom and top ends (a missing top minor radius follows the bottom's proportion).
+    // the bottom and top ends (a missing top minor radius follows the bottom's proportion). A
+    // round cylinder gets faces and edges, as an extruded circle.
     public SurfaceBody CreateSolidCylinderCone(Point BottomCenterPoint, Point TopCenterPoint, double MajorRadius, double MinorRadius, double TopMajorRadius, object TopMinorRadius = null)
     {
         if (BottomCenterPoint == null)
@@ -81,6 +85,20 @@ public partial class TransientBRep
 
         Xyz axis = (top - bottom).Normalized();
         var body = new SurfaceBody();
+        if (MajorRadius > 0 && MajorRadius == MinorRadius && MajorRadius == TopMajorRadius && MajorRadius == topMinor)
+        {
+            Xyz x = Xyz.Cross(axis, Math.Abs(axis.X) < 0.9 ? new Xyz(1, 0, 0) : new Xyz(0, 1, 0)).Normalized();
+            new Prism(bottom, x, Xyz.Cross(axis, x), height, new List<List<List<Seg>>> { new List<List<Seg>> { new List<Seg> { Seg.Circle(new V2(0, 0), MajorRadius) } } }).Build(body);
+            body.History.Add("CylinderCone");
+            return body;
+        }
+        double r0 = Math.Max(MajorRadius, MinorRadius), r1 = Math.Max(TopMajorRadius, topMinor);
+        body.Shape = p =>
+        {
+            double t = Xyz.Dot(p - bottom, axis);
+            Xyz off = p - bottom - axis * t;
+            return t >= 0 && t <= height && off.Length <= r0 + (r1 - r0) * t / height;
+        };
         body.Discs.Add(new Disc(bottom, axis, Math.Max(MajorRadius, MinorRadius)));
         body.Discs.Add(new Disc(top, axis, Math.Max(TopMajorRadius, topMinor)));
         body.Volume = height / 3.0 * (bottomArea + topArea + Math.Sqrt(bottomArea * topArea));
@@ -98,6 +116,8 @@ public partial class TransientBRep
         if (ReferenceEquals(BlankBody, ToolBody))
             throw new ArgumentException("A body cannot be combined with itself.");
 
+        Func<Xyz, bool> a = BlankBody.Shape, b = ToolBody.Shape;
+        bool loose = BlankBody.Loose || ToolBody.Loose;
         switch (BooleanType)
         {
             case BooleanTypeEnum.kBooleanTypeUnion:
@@ -111,6 +131,15 @@ public partial class TransientBRep
                 break;
             default:
                 throw new ArgumentException($"Unknown boolean {BooleanType}.", nameof(BooleanType));
+        }
+        BlankBody.Changed();
+        BlankBody.Loose = double.IsNaN(BlankBody.Volume) || (loose && !BlankBody.IsBox && !BlankBody.IsEmpty);
+        if (!BlankBody.IsEmpty)
+        {
+            BlankBody.Shape = a == null || b == null ? null
+                : BooleanType == BooleanTypeEnum.kBooleanTypeUnion ? p => a(p) || b(p)
+                : BooleanType == BooleanTypeEnum.kBooleanTypeDifference ? p => a(p) && !b(p)
+                : (Func<Xyz, bool>)(p => a(p) && b(p));
         }
         BlankBody.History.Add(BooleanType.ToString());
     }
@@ -289,19 +318,212 @@ public partial class SurfaceBody
 
     public Box RangeBox => Extent.ToBox();
 
-    public Box PreciseRangeBox => Extent.ToBox();
+    public Box PreciseRangeBox => Loose && Shape != null ? Measure().ToBox() : Extent.ToBox();
 
     public double get_Volume(double Tolerance)
     {
         if (Extent.IsEmpty)
             return 0;
+        if (double.IsNaN(Volume) && Shape != null)
+            Measure();
         if (double.IsNaN(Volume))
             throw new NotSupportedException("The stand-in cannot measure the volume of this body: it was cut by a shape it does not work out exactly.");
         return Volume;
     }
 
+    private int _measured = -1;
+    private Bounds _tight;
+
+    // Samples the material on a grid over the extent: its volume (when not known) and the box
+    // round it, each side then pushed out by halving towards the material.
+    private Bounds Measure()
+    {
+        if (_measured == Version)
+            return _tight;
+        Bounds b = Extent;
+        const int n = 32;
+        double[] lo = { b.Min.X, b.Min.Y, b.Min.Z }, size = { b.Max.X - b.Min.X, b.Max.Y - b.Min.Y, b.Max.Z - b.Min.Z };
+        int[] first = { n, n, n }, last = { -1, -1, -1 };
+        double Centre(int a, int cell) => lo[a] + (cell + 0.5) * size[a] / n;
+        int count = 0;
+        for (int i = 0; i < n; i++)
+        for (int j = 0; j < n; j++)
+        for (int k = 0; k < n; k++)
+        {
+            if (!Shape(new Xyz(Centre(0, i), Centre(1, j), Centre(2, k))))
+                continue;
+            count++;
+            int[] at = { i, j, k };
+            for (int a = 0; a < 3; a++)
+            {
+                first[a] = Math.Min(first[a], at[a]);
+                last[a] = Math.Max(last[a], at[a]);
+            }
+        }
+        if (double.IsNaN(Volume))
+            Volume = count * size[0] * size[1] * size[2] / (n * n * n);
+        _tight = Bounds.Empty;
+        if (count > 0)
+        {
+            // Material anywhere on the plane x[a] = at, sampled over the occupied cells.
+            bool Plane(int a, double at)
+            {
+                int b1 = (a + 1) % 3, b2 = (a + 2) % 3;
+                var q = new double[3];
+                q[a] = at;
+                for (int i = first[b1]; i <= last[b1]; i++)
+                for (int j = first[b2]; j <= last[b2]; j++)
+                {
+                    q[b1] = Centre(b1, i);
+                    q[b2] = Centre(b2, j);
+                    if (Shape(new Xyz(q[0], q[1], q[2])))
+                        return true;
+                }
+                return false;
+            }
+            double Side(int a, double inner, double outer)
+            {
+                for (int k = 0; k < 20; k++)
+                {
+                    double mid = (inner + outer) / 2;
+                    if (Plane(a, mid))
+                        inner = mid;
+                    else
+                        outer = mid;
+                }
+                return inner;
+            }
+            var min = new double[3];
+            var max = new double[3];
+            for (int a = 0; a < 3; a++)
+            {
+                min[a] = Side(a, Centre(a, first[a]), lo[a]);
+                max[a] = Side(a, Centre(a, last[a]), lo[a] + size[a]);
+            }
+            _tight = new Bounds(new Xyz(min[0], min[1], min[2]), new Xyz(max[0], max[1], max[2]));
+        }
+        _measured = Version;
+        return _tight;
+    }
+
+    // Whether a point (in the body's space) is in its material; null when the stand-in cannot
+    // tell. Solids built by features, blocks and cylinders have one, and booleans and transforms
+    // carry it on, so what a body holds can be measured (see Measure).
+    internal Func<Xyz, bool> Shape { get; set; }
+
+    // True when Extent is only an upper bound of the material (after a boolean it did not work
+    // out exactly); PreciseRangeBox then measures the body.
+    internal bool Loose { get; set; }
+
+    // Counts every change of shape, so proxies and measurements know when to refresh.
+    internal int Version { get; private set; }
+
+    internal void Changed() => Version++;
+
+    internal Vertex AddVertex(Xyz p)
+    {
+        var vertex = new Vertex(this, p);
+        VertexList.Add(vertex);
+        return vertex;
+    }
+
+    internal Edge AddEdge(Vertex start, Vertex stop)
+    {
+        var edge = new Edge(this) { Start = start, Stop = stop };
+        EdgeList.Add(edge);
+        return edge;
+    }
+
+    // A round hole along the line c + d·t: for every stretch of t in [from, to] where the line runs
+    // through the material (the first one only when firstOnly), a cylindrical face with a circular
+    // edge at each end; each edge is also a hole loop of the planar face it lies on.
+    internal void Drill(Xyz c, Xyz d, double r, double from, double to, bool firstOnly)
+    {
+        if (Shape == null)
+            return;
+        d = d.Normalized();
+        Bounds extent = Extent;
+        double lo = double.MaxValue, hi = double.MinValue;
+        foreach (Xyz corner in extent.Corners())
+        {
+            lo = Math.Min(lo, Xyz.Dot(corner - c, d));
+            hi = Math.Max(hi, Xyz.Dot(corner - c, d));
+        }
+        from = Math.Max(from, lo - 1);
+        to = Math.Min(to, hi + 1);
+        if (!(to > from))
+            return;
+
+        int steps = (int)Math.Min(200000, Math.Max(64, Math.Ceiling((to - from) / 0.005)));
+        double previous = from, start = from;
+        bool inside = Shape(c + d * from);
+        for (int i = 1; i <= steps; i++)
+        {
+            double t = from + (to - from) * i / steps;
+            if (Shape(c + d * t) == inside)
+            {
+                previous = t;
+                continue;
+            }
+            double a = previous, b = t;
+            for (int k = 0; k < 50; k++)
+            {
+                double m = (a + b) / 2;
+                if (Shape(c + d * m) == inside)
+                    a = m;
+                else
+                    b = m;
+            }
+            inside = !inside;
+            previous = t;
+            if (inside)
+            {
+                start = (a + b) / 2;
+            }
+            else
+            {
+                AddBore(c, d, r, start, (a + b) / 2);
+                if (firstOnly)
+                    return;
+            }
+        }
+        if (inside)
+            AddBore(c, d, r, start, to);
+    }
+
+    private void AddBore(Xyz c, Xyz d, double r, double t0, double t1)
+    {
+        if (t1 - t0 < 1e-6)
+            return;
+        Xyz seam = Xyz.Cross(d, Math.Abs(d.X) < 0.9 ? new Xyz(1, 0, 0) : new Xyz(0, 1, 0)).Normalized();
+        var bore = new Face(this) { Type = SurfaceTypeEnum.kCylinderSurface, Origin = c + d * t0, Axis = d, Radius = r, Reversed = true };
+        foreach (double t in new[] { t0, t1 })
+        {
+            Xyz centre = c + d * t;
+            Vertex vertex = AddVertex(centre + seam * r);
+            Edge rim = AddEdge(vertex, vertex);
+            rim.Type = CurveTypeEnum.kCircleCurve;
+            rim.Center = centre;
+            rim.Normal = d;
+            rim.Reference = seam;
+            rim.Radius = r;
+            rim.Sweep = 2 * Math.PI;
+            bore.AddLoop(bore.Loops.Count == 0, (rim, false));
+            Face face = FaceList.Find(f => f.Type == SurfaceTypeEnum.kPlaneSurface && Math.Abs(Xyz.Dot(centre - f.Origin, f.Axis)) < 1e-6
+                && new Bounds(ModelMath.ToXyz(f.Evaluator.RangeBox.MinPoint) - new Xyz(1e-6, 1e-6, 1e-6), ModelMath.ToXyz(f.Evaluator.RangeBox.MaxPoint) + new Xyz(1e-6, 1e-6, 1e-6)).Contains(new Bounds(centre, centre)));
+            face?.AddLoop(false, (rim, true));
+            Hull.Add(centre);
+        }
+        FaceList.Add(bore);
+        Volume -= Math.PI * r * r * (t1 - t0);
+        Version++;
+    }
+
     internal void MakeEmpty()
     {
+        Version++;
+        Shape = null;
+        Loose = false;
         Hull.Clear();
         Discs.Clear();
         Clip = null;
@@ -318,6 +540,7 @@ public partial class SurfaceBody
         Hull.AddRange(bounds.Corners());
         IsBox = true;
         Volume = bounds.Volume;
+        Shape = bounds.Has;
     }
 
     internal void ClearTopology()
@@ -339,6 +562,9 @@ public partial class SurfaceBody
         Clip = source.Clip;
         IsBox = source.IsBox;
         Volume = source.Volume;
+        Shape = source.Shape;
+        Loose = source.Loose;
+        Version++;
         History.Clear();
         History.AddRange(source.History);
         ClearTopology();
@@ -370,6 +596,14 @@ public partial class SurfaceBody
 
     internal void ApplyTransform(Matrix matrix)
     {
+        Version++;
+        if (Shape != null)
+        {
+            Func<Xyz, bool> shape = Shape;
+            Matrix back = matrix.Clone();
+            back.Invert();
+            Shape = p => shape(ModelMath.Apply(back, p, true));
+        }
         for (int i = 0; i < Hull.Count; i++)
             Hull[i] = ModelMath.Apply(matrix, Hull[i], true);
         for (int i = 0; i < Discs.Count; i++)
@@ -404,15 +638,19 @@ public partial class SurfaceBody
     }
 }
 
-// A body of a part as seen through an occurrence: the part's body moved by the occurrence's placement.
+// A body of a part as seen through an occurrence: the part's body moved by the occurrence's
+// placement, with faces and edges that are proxies of the part's own. The occurrence hands out one
+// proxy per body and refreshes it when the body or the placement changes (see Refresh).
 public partial class SurfaceBodyProxy : SurfaceBody
 {
+    private int _stamp = -1;
+    private Matrix _placement;
+
     internal SurfaceBodyProxy(SurfaceBody native, ComponentOccurrence occurrence)
     {
         Native = native is SurfaceBodyProxy proxy ? proxy.Native : native;
         Occurrence = occurrence;
-        CopyFrom(native, occurrence);
-        ApplyTransform(occurrence.Transformation);
+        Refresh();
     }
 
     internal SurfaceBody Native { get; }
@@ -422,6 +660,18 @@ public partial class SurfaceBodyProxy : SurfaceBody
     public ComponentOccurrence ContainingOccurrence => Occurrence;
 
     public SurfaceBody NativeObject => Native;
+
+    internal SurfaceBodyProxy Refresh()
+    {
+        Matrix placement = Occurrence.Transformation;
+        if (_stamp == Native.Version && _placement != null && _placement.IsEqualTo(placement, 0))
+            return this;
+        CopyFrom(Native, Occurrence);
+        ApplyTransform(placement);
+        _stamp = Native.Version;
+        _placement = placement;
+        return this;
+    }
 }
 
 public partial class Faces : IEnumerable
@@ -486,6 +736,20 @@ public partial class Face
     }
 
     public EdgeLoops EdgeLoops => new EdgeLoops(Loops);
+
+    internal void AddLoop(bool outer, params (Edge edge, bool opposed)[] uses)
+    {
+        var loop = new EdgeLoop(this, outer);
+        foreach ((Edge edge, bool opposed) in uses)
+            loop.Uses.Add(new EdgeUse(loop, edge, opposed));
+        loop.Link();
+        Loops.Add(loop);
+    }
+
+    // One line for a pick list: the kind of surface and where it is.
+    internal string Describe() => Type == SurfaceTypeEnum.kCylinderSurface
+        ? $"Cylindrical face r={Radius:0.###} cm, axis {ModelMath.Format(Axis.X, Axis.Y, Axis.Z, "0.###")} through {ModelMath.Format(Origin.X, Origin.Y, Origin.Z, "0.###")}"
+        : $"Planar face, normal {ModelMath.Format(Axis.X, Axis.Y, Axis.Z, "0.###")} through {ModelMath.Format(Origin.X, Origin.Y, Origin.Z, "0.###")}";
 
     public Edges Edges
     {
@@ -643,6 +907,10 @@ public partial class Edge
     }
 
     public CurveEvaluator Evaluator => new CurveEvaluator(this);
+
+    internal string Describe() => Type == CurveTypeEnum.kLineSegmentCurve
+        ? $"Straight edge {ModelMath.Format(Start.Position.X, Start.Position.Y, Start.Position.Z, "0.###")} to {ModelMath.Format(Stop.Position.X, Stop.Position.Y, Stop.Position.Z, "0.###")}"
+        : $"{(Type == CurveTypeEnum.kCircleCurve ? "Circular" : "Arc")} edge r={Radius:0.###} cm about {ModelMath.Format(Center.X, Center.Y, Center.Z, "0.###")}";
 
     internal double ParamEnd
     {
@@ -950,6 +1218,9 @@ internal readonly struct Bounds
     // True when the two share some volume.
     internal bool Overlaps(Bounds other) => !Intersect(this, other).IsEmpty;
 
+    internal bool Has(Xyz p) =>
+        !IsEmpty && p.X >= Min.X && p.Y >= Min.Y && p.Z >= Min.Z && p.X <= Max.X && p.Y <= Max.Y && p.Z <= Max.Z;
+
     internal bool Contains(Bounds other) =>
         !IsEmpty && !other.IsEmpty
         && other.Min.X >= Min.X && other.Min.Y >= Min.Y && other.Min.Z >= Min.Z
@@ -1038,4 +1309,174 @@ internal readonly struct Disc
 
     internal Disc Transformed(Matrix matrix) =>
         new Disc(ModelMath.Apply(matrix, Center, true), ModelMath.Apply(matrix, Normal, false), Radius);
+}
+
+// A profile extruded straight: the regions (sketch-space loops, material on the left) lie in the
+// plane through O spanned by X and Y and are swept along N = X × Y from 0 to Depth.
+internal sealed class Prism
+{
+    internal Prism(Xyz origin, Xyz xAxis, Xyz yAxis, double depth, List<List<List<Seg>>> regions)
+    {
+        O = origin;
+        X = xAxis.Normalized();
+        Y = yAxis.Normalized();
+        N = Xyz.Cross(X, Y);
+        Depth = depth;
+        Regions = regions;
+    }
+
+    internal Xyz O, X, Y, N;
+    internal double Depth;
+    internal List<List<List<Seg>>> Regions;
+
+    internal Xyz At(V2 p, double w) => O + X * p.X + Y * p.Y + N * w;
+
+    internal bool Inside(Xyz p)
+    {
+        Xyz d = p - O;
+        double w = Xyz.Dot(d, N);
+        if (w < 0 || w > Depth)
+            return false;
+        var q = new V2(Xyz.Dot(d, X), Xyz.Dot(d, Y));
+        return Regions.Exists(r => Seg.Inside(r[0], q) && !r.Exists(h => !ReferenceEquals(h, r[0]) && Seg.Inside(h, q)));
+    }
+
+    // Makes the body this prism: per loop piece a side face (a plane facing out of the material for
+    // a line, a cylinder for an arc or circle), per region a bottom face (at the sketch plane,
+    // facing -N) and a top face (facing N); edges along the pieces at both ends and up each corner.
+    internal void Build(SurfaceBody body)
+    {
+        body.MakeEmpty();
+        body.Shape = Inside;
+        double area = 0;
+        foreach (List<List<Seg>> region in Regions)
+        {
+            var bottom = new Face(body) { Origin = At(region[0][0].A, 0), Axis = N * -1 };
+            var top = new Face(body) { Origin = At(region[0][0].A, Depth), Axis = N };
+            foreach (List<Seg> loop in region)
+            {
+                area += Seg.Area(loop);
+                int n = loop.Count;
+                bool lone = n == 1 && loop[0].IsCircle;
+                var vb = new Vertex[n];
+                var vt = new Vertex[n];
+                for (int i = 0; i < n; i++)
+                {
+                    vb[i] = body.AddVertex(At(loop[i].A, 0));
+                    vt[i] = body.AddVertex(At(loop[i].A, Depth));
+                }
+                var eb = new Edge[n];
+                var et = new Edge[n];
+                var ev = new Edge[n];
+                for (int i = 0; i < n; i++)
+                {
+                    eb[i] = Curve(body, loop[i], 0, vb[i], vb[(i + 1) % n]);
+                    et[i] = Curve(body, loop[i], Depth, vt[i], vt[(i + 1) % n]);
+                    if (!lone)
+                        ev[i] = body.AddEdge(vb[i], vt[i]);
+                }
+                for (int i = 0; i < n; i++)
+                {
+                    Seg s = loop[i];
+                    var side = new Face(body);
+                    if (s.IsArc)
+                    {
+                        side.Type = SurfaceTypeEnum.kCylinderSurface;
+                        side.Origin = At(s.C, 0);
+                        side.Axis = N;
+                        side.Radius = s.R;
+                        side.Reversed = s.S < 0;
+                    }
+                    else
+                    {
+                        V2 t = s.Tangent(0);
+                        side.Origin = At(s.A, 0);
+                        side.Axis = X * t.Y - Y * t.X;
+                    }
+                    if (lone)
+                    {
+                        side.AddLoop(true, (eb[0], false));
+                        side.AddLoop(false, (et[0], false));
+                    }
+                    else
+                    {
+                        side.AddLoop(true, (eb[i], false), (ev[(i + 1) % n], false), (et[i], true), (ev[i], true));
+                    }
+                    body.FaceList.Add(side);
+                }
+                var up = new List<(Edge, bool)>();
+                var down = new List<(Edge, bool)>();
+                for (int i = 0; i < n; i++)
+                {
+                    up.Add((et[i], false));
+                    down.Insert(0, (eb[i], true));
+                }
+                top.AddLoop(top.Loops.Count == 0, up.ToArray());
+                bottom.AddLoop(bottom.Loops.Count == 0, down.ToArray());
+
+                // What bounds the prism: its corners, and where its arcs reach furthest along each axis.
+                foreach (Seg s in loop)
+                {
+                    if (!s.IsArc)
+                        continue;
+                    for (int k = 0; k < 3; k++)
+                    {
+                        double angle = Math.Atan2(Xyz.Component(Y, k), Xyz.Component(X, k));
+                        foreach (double a in new[] { angle, angle + Math.PI })
+                        {
+                            if (s.OnArc(a))
+                            {
+                                body.Hull.Add(At(s.Polar(a), 0));
+                                body.Hull.Add(At(s.Polar(a), Depth));
+                            }
+                        }
+                    }
+                }
+            }
+            body.FaceList.Add(bottom);
+            body.FaceList.Add(top);
+        }
+        foreach (Vertex vertex in body.VertexList)
+            body.Hull.Add(vertex.Position);
+        body.Volume = area * Depth;
+        body.IsBox = Math.Abs(body.Extent.Volume - body.Volume) < 1e-9 * Math.Max(1, body.Volume);
+    }
+
+    private Edge Curve(SurfaceBody body, Seg s, double w, Vertex start, Vertex stop)
+    {
+        Edge edge = body.AddEdge(start, stop);
+        if (s.IsArc)
+        {
+            edge.Type = s.IsCircle ? CurveTypeEnum.kCircleCurve : CurveTypeEnum.kCircularArcCurve;
+            edge.Center = At(s.C, w);
+            edge.Normal = s.S > 0 ? N : N * -1;
+            edge.Reference = X * Math.Cos(s.A0) + Y * Math.Sin(s.A0);
+            edge.Radius = s.R;
+            edge.Sweep = Math.Abs(s.S);
+        }
+        return edge;
+    }
+}
+
+// An arc's evaluator (read late-bound by the contour picking), the same as an arc edge's.
+public partial class Arc3d
+{
+    public CurveEvaluator Evaluator
+    {
+        get
+        {
+            Xyz centre = ModelMath.ToXyz(Center), start = ModelMath.ToXyz(StartPoint), normal = new Xyz(Normal.X, Normal.Y, Normal.Z);
+            return new Edge(null)
+            {
+                Type = CurveTypeEnum.kCircularArcCurve,
+                Center = centre,
+                Normal = normal,
+                Reference = (start - centre).Normalized(),
+                Radius = Radius,
+                Sweep = SweepAngle,
+                Start = new Vertex(null, start),
+                Stop = new Vertex(null, ModelMath.ToXyz(EndPoint))
+            }.Evaluator;
+        }
+    }
 }

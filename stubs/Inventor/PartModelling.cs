@@ -25,13 +25,30 @@ public partial class PartComponentDefinition : ComponentDefinition
 
     public PlanarSketches Sketches => _sketches ??= new PlanarSketches(this);
 
-    // The part's solid bodies; empty until features build real geometry.
+    // The part's solid bodies: one per new-body extrusion, in feature order (see Rebuild).
     public SurfaceBodies SurfaceBodies => _surfaceBodies ??= new SurfaceBodies();
 
     public WorkPlanes WorkPlanes => _workPlanes ??= new WorkPlanes(this);
 
+    // Replays the features in order: each new-body extrusion (re)builds its prism in place (the
+    // body object stays the same), each extruded cut drills its circles into the bodies before it.
+    internal void Rebuild()
+    {
+        var bodies = new List<SurfaceBody>();
+        foreach (PartFeature feature in Features.Items)
+            (feature as ExtrudeFeature)?.Apply(bodies);
+        SurfaceBodies.Items.Clear();
+        SurfaceBodies.Items.AddRange(bodies);
+    }
+
     internal override void Describe(StringBuilder text)
     {
+        foreach (SurfaceBody body in SurfaceBodies.Items)
+        {
+            Bounds b = body.Extent;
+            text.Append("Body|").Append(body.Volume.ToString("R", CultureInfo.InvariantCulture)).Append('|').Append(body.FaceList.Count.ToString(CultureInfo.InvariantCulture))
+                .Append('|').Append(ModelMath.Format(b.Min.X, b.Min.Y, b.Min.Z)).Append('|').Append(ModelMath.Format(b.Max.X, b.Max.Y, b.Max.Z)).Append('\n');
+        }
         foreach (WorkPlane plane in WorkPlanes.Items)
             text.Append("WorkPlane|").Append(plane.Name).Append('|').Append(ModelMath.Format(plane.Origin.X, plane.Origin.Y, plane.Origin.Z)).Append('\n');
         foreach (PlanarSketch sketch in Sketches.Items)
@@ -329,10 +346,9 @@ public partial class Profiles
             }
         }
 
-        if (curves.Count == 0)
-            throw new ArgumentException("The sketch has no closed curves to make a profile from.");
-
         var profile = new Profile(Sketch, curves, Combine);
+        if (profile.Loops.Count == 0)
+            throw new ArgumentException("The sketch has no closed curves to make a profile from.");
         Items.Add(profile);
         return profile;
     }
@@ -342,12 +358,40 @@ public partial class Profile
 {
     internal readonly List<SketchEntity> Curves;
 
+    private List<List<List<Seg>>> _regions;
+
     internal Profile(PlanarSketch sketch, List<SketchEntity> curves, bool combine)
     {
         Sketch = sketch;
         Curves = curves;
         Combine = combine;
+        var segs = new List<Seg>();
+        foreach (SketchEntity curve in curves)
+        {
+            switch (curve)
+            {
+                case SketchLine line:
+                    segs.Add(Seg.Line(new V2(line.Start.X, line.Start.Y), new V2(line.End.X, line.End.Y), line.Start, line.End));
+                    break;
+                case SketchArc arc:
+                    segs.Add(Seg.Arc(new V2(arc.CenterX, arc.CenterY), arc.Radius, arc.StartAngle, arc.SweepAngle,
+                        new V2(arc.Start.X, arc.Start.Y), new V2(arc.End.X, arc.End.Y), arc.Start, arc.End));
+                    break;
+                case SketchCircle circle:
+                    segs.Add(Seg.Circle(new V2(circle.CenterX, circle.CenterY), circle.Radius));
+                    break;
+            }
+        }
+        Loops = Seg.Chain(segs);
     }
+
+    // The closed loops the curves make (curves that close no loop are left out).
+    internal List<List<Seg>> Loops { get; }
+
+    // The material of the profile as regions: each an outer loop (counter-clockwise) and its holes
+    // (clockwise), the material always on the left. Nested loops alternate material and hole,
+    // overlapping loops are joined.
+    internal List<List<List<Seg>>> Regions => _regions ??= Seg.Regions(Loops);
 
     internal PlanarSketch Sketch { get; }
 
@@ -742,6 +786,7 @@ public partial class PartFeature
         Owner.Items.Remove(this);
         if (!RetainConsumedSketches && ConsumedSketch != null && !Owner.Items.Exists(f => ReferenceEquals(f.ConsumedSketch, ConsumedSketch)))
             ConsumedSketch.Delete();
+        Owner.Parent.Rebuild();
     }
 
     internal virtual PlanarSketch ConsumedSketch => null;
@@ -788,7 +833,15 @@ public partial class ExtrudeFeatures
             throw new ArgumentException("The extrusion has no extent; set one on the definition first.", nameof(Definition));
         if (Definition.Profile.Sketch.IsDeleted)
             throw new ArgumentException("The profile's sketch has been deleted.", nameof(Definition));
-        return Features.Added(new ExtrudeFeature(Features, Features.NextName("Extrusion"), Definition.Copy()));
+        if (Definition.Operation == PartFeatureOperationEnum.kNewBodyOperation)
+        {
+            if (Definition.Extent != ExtrudeExtent.Distance)
+                throw new ArgumentException("A new body needs a distance extent.", nameof(Definition));
+            _ = Definition.Profile.Regions;
+        }
+        ExtrudeFeature feature = Features.Added(new ExtrudeFeature(Features, Features.NextName("Extrusion"), Definition.Copy()));
+        Features.Parent.Rebuild();
+        return feature;
     }
 }
 
@@ -870,8 +923,75 @@ public partial class ExtrudeFeature : PartFeature
 
     public Profile Profile => Definition.Profile;
 
-    public void SetDistanceExtent(double Distance, PartFeatureExtentDirectionEnum ExtentDirection) =>
+    // The new body of a new-body extrusion; the same object through every rebuild.
+    internal SurfaceBody Body { get; private set; }
+
+    public void SetDistanceExtent(double Distance, PartFeatureExtentDirectionEnum ExtentDirection)
+    {
         Definition.SetDistanceExtent(Distance, ExtentDirection);
+        Owner.Parent.Rebuild();
+    }
+
+    // Along the sketch normal (negated for a negative extent), the span [from, to] the extrusion covers.
+    internal void Span(out Xyz direction, out double from, out double to)
+    {
+        ExtrudeDefinition d = Definition;
+        direction = d.Direction == PartFeatureExtentDirectionEnum.kNegativeExtentDirection ? d.Profile.Sketch.Normal * -1 : d.Profile.Sketch.Normal;
+        bool both = d.Direction == PartFeatureExtentDirectionEnum.kSymmetricExtentDirection;
+        double reach = d.Extent == ExtrudeExtent.Distance ? d.Distance : double.PositiveInfinity;
+        from = both ? -reach / 2 : 0;
+        to = both ? reach / 2 : reach;
+    }
+
+    // Adds this feature's effect to the bodies built so far: a new body makes its prism; a cut
+    // drills each circle of its profile into the bodies it passes through (to next: the first
+    // stretch of material only). Other cut shapes are recorded and leave the bodies as they are.
+    internal void Apply(List<SurfaceBody> bodies)
+    {
+        PlanarSketch sketch = Definition.Profile.Sketch;
+        Span(out Xyz direction, out double from, out double to);
+        if (Definition.Operation == PartFeatureOperationEnum.kNewBodyOperation)
+        {
+            Body ??= new SurfaceBody();
+            new Prism(sketch.Origin + direction * from, sketch.XAxis, Xyz.Cross(direction, sketch.XAxis), to - from,
+                Definition.Direction == PartFeatureExtentDirectionEnum.kNegativeExtentDirection ? MirrorRegions(Definition.Profile.Regions) : Definition.Profile.Regions).Build(Body);
+            bodies.Add(Body);
+            return;
+        }
+        foreach (SketchEntity curve in Definition.Profile.Curves)
+        {
+            if (!(curve is SketchCircle circle))
+                continue;
+            foreach (SurfaceBody body in bodies)
+            {
+                if (Definition.TerminatingBody == null || ReferenceEquals(body, Definition.TerminatingBody) || ReferenceEquals(body, (Definition.TerminatingBody as SurfaceBodyProxy)?.Native))
+                    body.Drill(sketch.ToModel(circle.CenterX, circle.CenterY), direction, circle.Radius, from, to, Definition.Extent == ExtrudeExtent.ToNext);
+            }
+        }
+    }
+
+    // A profile seen from the other side of its sketch (v turned to -v), for an extrusion that runs against the sketch normal.
+    private static List<List<List<Seg>>> MirrorRegions(List<List<List<Seg>>> regions)
+    {
+        V2 M(V2 p) => new V2(p.X, -p.Y);
+        var mirrored = new List<List<List<Seg>>>();
+        foreach (List<List<Seg>> region in regions)
+        {
+            var loops = new List<List<Seg>>();
+            foreach (List<Seg> loop in region)
+            {
+                var copy = new List<Seg>();
+                for (int i = loop.Count - 1; i >= 0; i--)
+                {
+                    Seg s = loop[i];
+                    copy.Add(s.IsArc ? Seg.Arc(M(s.C), s.R, -(s.A0 + s.S), s.S, M(s.B), M(s.A)) : Seg.Line(M(s.B), M(s.A)));
+                }
+                loops.Add(copy);
+            }
+            mirrored.Add(loops);
+        }
+        return mirrored;
+    }
 
     internal override PlanarSketch ConsumedSketch => Definition.Profile.Sketch;
 
@@ -1124,6 +1244,294 @@ internal readonly struct Xyz
 
     internal static double Dot(Xyz a, Xyz b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
 
+    internal static double Component(Xyz v, int k) => k == 0 ? v.X : k == 1 ? v.Y : v.Z;
+
     internal static Xyz Cross(Xyz a, Xyz b) =>
         new Xyz(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
+}
+
+// A plain 2D value in sketch space (centimetres).
+internal readonly struct V2
+{
+    internal V2(double x, double y)
+    {
+        X = x;
+        Y = y;
+    }
+
+    internal double X { get; }
+
+    internal double Y { get; }
+
+    internal double Length => Math.Sqrt(X * X + Y * Y);
+
+    public static V2 operator +(V2 a, V2 b) => new V2(a.X + b.X, a.Y + b.Y);
+
+    public static V2 operator -(V2 a, V2 b) => new V2(a.X - b.X, a.Y - b.Y);
+
+    public static V2 operator *(V2 a, double s) => new V2(a.X * s, a.Y * s);
+
+    internal static double Dot(V2 a, V2 b) => a.X * b.X + a.Y * b.Y;
+
+    internal static double Cross(V2 a, V2 b) => a.X * b.Y - a.Y * b.X;
+}
+
+// One piece of a profile outline in sketch space: a line A to B, or an arc about C of radius R
+// from angle A0 turning S radians (S < 0 clockwise, |S| = 2π a full circle). KA and KB are the
+// sketch points at its ends, when it has them.
+internal sealed class Seg
+{
+    private const double Tol = 1e-6;
+    private const double TwoPi = 2 * Math.PI;
+
+    internal V2 A, B, C;
+    internal double R, A0, S;
+    internal bool IsArc;
+    internal object KA, KB;
+
+    internal bool IsCircle => IsArc && Math.Abs(S) > TwoPi - 1e-9;
+
+    internal static Seg Line(V2 a, V2 b, object ka = null, object kb = null) => new Seg { A = a, B = b, KA = ka, KB = kb };
+
+    internal static Seg Arc(V2 c, double r, double a0, double s, V2 a, V2 b, object ka = null, object kb = null) =>
+        new Seg { IsArc = true, C = c, R = r, A0 = a0, S = s, A = a, B = b, KA = ka, KB = kb };
+
+    internal static Seg Circle(V2 c, double r) => Arc(c, r, 0, TwoPi, c + new V2(r, 0), c + new V2(r, 0));
+
+    internal V2 Polar(double angle) => C + new V2(Math.Cos(angle), Math.Sin(angle)) * R;
+
+    internal V2 At(double f) => f <= 0 ? A : f >= 1 ? B : IsArc ? Polar(A0 + S * f) : A + (B - A) * f;
+
+    // The unit direction of travel at fraction f.
+    internal V2 Tangent(double f)
+    {
+        if (!IsArc)
+            return (B - A) * (1 / (B - A).Length);
+        double t = A0 + S * f;
+        return new V2(-Math.Sin(t), Math.Cos(t)) * (S < 0 ? -1 : 1);
+    }
+
+    internal Seg Reversed() => IsArc ? Arc(C, R, A0 + S, -S, B, A, KB, KA) : Line(B, A, KB, KA);
+
+    internal Seg Part(double f0, double f1) => IsArc ? Arc(C, R, A0 + S * f0, S * (f1 - f0), At(f0), At(f1)) : Line(At(f0), At(f1));
+
+    // How far round the arc (radians, 0..2π) an angle lies from its start, in its own sense.
+    internal double Turn(double angle)
+    {
+        double d = (S >= 0 ? angle - A0 : A0 - angle) % TwoPi;
+        return d < 0 ? d + TwoPi : d;
+    }
+
+    internal bool OnArc(double angle) => Turn(angle) <= Math.Abs(S) + 1e-12;
+
+    // The fraction along this piece at which p lies on it, or NaN when it is off it.
+    internal double Locate(V2 p)
+    {
+        if (!IsArc)
+        {
+            V2 d = B - A;
+            double t = V2.Dot(p - A, d) / V2.Dot(d, d);
+            return (A + d * t - p).Length < Tol ? t : double.NaN;
+        }
+        if (Math.Abs((p - C).Length - R) > Tol)
+            return double.NaN;
+        double turn = Turn(Math.Atan2(p.Y - C.Y, p.X - C.X));
+        return turn <= Math.Abs(S) + 1e-12 ? turn / Math.Abs(S) : double.NaN;
+    }
+
+    // The piece's share of the signed area of a loop it is part of (Green's theorem).
+    internal double Share => IsArc ? 0.5 * (R * R * S + C.X * (B.Y - A.Y) - C.Y * (B.X - A.X)) : 0.5 * V2.Cross(A, B);
+
+    // How often a ray from p, in a direction no drawing is likely to line up with, crosses the piece.
+    internal int Crossings(V2 p)
+    {
+        const double phi = 0.3217;
+        double c = Math.Cos(phi), s = Math.Sin(phi);
+        V2 Rot(V2 q) => new V2(c * (q.X - p.X) + s * (q.Y - p.Y), -s * (q.X - p.X) + c * (q.Y - p.Y));
+        if (!IsArc)
+        {
+            V2 a = Rot(A), b = Rot(B);
+            if (a.Y > 0 == b.Y > 0)
+                return 0;
+            return a.X - a.Y * (b.X - a.X) / (b.Y - a.Y) > 0 ? 1 : 0;
+        }
+        V2 m = Rot(C);
+        if (Math.Abs(m.Y) >= R)
+            return 0;
+        double dx = Math.Sqrt(R * R - m.Y * m.Y);
+        int n = 0;
+        foreach (double x in new[] { m.X - dx, m.X + dx })
+        {
+            if (x > 0 && OnArc(Math.Atan2(-m.Y, x - m.X) + phi))
+                n++;
+        }
+        return n;
+    }
+
+    internal static bool Inside(List<Seg> loop, V2 p)
+    {
+        int n = 0;
+        foreach (Seg seg in loop)
+            n += seg.Crossings(p);
+        return (n & 1) == 1;
+    }
+
+    internal static double Area(List<Seg> loop)
+    {
+        double area = 0;
+        foreach (Seg seg in loop)
+            area += seg.Share;
+        return area;
+    }
+
+    private static bool Meets(object key, V2 at, object otherKey, V2 other) =>
+        (key != null && ReferenceEquals(key, otherKey)) || (at - other).Length < 1e-5;
+
+    // Joins pieces end to end into closed loops: through shared sketch points first, then through
+    // coinciding ends. A full circle is a loop of its own; pieces that close no loop are dropped.
+    internal static List<List<Seg>> Chain(List<Seg> segs)
+    {
+        var left = new List<Seg>(segs);
+        var loops = new List<List<Seg>>();
+        while (left.Count > 0)
+        {
+            Seg first = left[0], last = first;
+            left.RemoveAt(0);
+            var loop = new List<Seg> { first };
+            while (!first.IsCircle && !Meets(last.KB, last.B, first.KA, first.A))
+            {
+                bool Shares(object key) => last.KB != null && ReferenceEquals(key, last.KB);
+                int i = left.FindIndex(s => Shares(s.KA) || Shares(s.KB));
+                if (i < 0)
+                    i = left.FindIndex(s => !s.IsCircle && ((s.A - last.B).Length < 1e-5 || (s.B - last.B).Length < 1e-5));
+                if (i < 0)
+                {
+                    loop = null;
+                    break;
+                }
+                Seg next = left[i];
+                left.RemoveAt(i);
+                bool forward = Shares(next.KA) || (!Shares(next.KB) && (next.A - last.B).Length < 1e-5);
+                last = forward ? next : next.Reversed();
+                loop.Add(last);
+            }
+            if (loop != null)
+                loops.Add(loop);
+        }
+        return loops;
+    }
+
+    // Joins neighbours that run on as one line or one arc, as a face of a solid would.
+    private static List<Seg> Merge(List<Seg> loop)
+    {
+        for (int i = 0; loop.Count > 1 && i < loop.Count;)
+        {
+            int j = (i + 1) % loop.Count;
+            Seg a = loop[i], b = loop[j], joined = null;
+            if (!a.IsArc && !b.IsArc && Math.Abs(V2.Cross(a.B - a.A, b.B - b.A)) < 1e-9 * (a.B - a.A).Length * (b.B - b.A).Length && V2.Dot(a.B - a.A, b.B - b.A) > 0)
+                joined = Line(a.A, b.B);
+            else if (a.IsArc && b.IsArc && (a.C - b.C).Length < 1e-7 && Math.Abs(a.R - b.R) < 1e-7 && a.S * b.S > 0)
+                joined = Arc(a.C, a.R, a.A0, Math.Abs(a.S + b.S) > TwoPi - 1e-7 ? Math.Sign(a.S) * TwoPi : a.S + b.S, a.A, b.B);
+            if (joined == null)
+            {
+                i++;
+                continue;
+            }
+            loop[i] = joined;
+            loop.RemoveAt(j);
+            if (j < i)
+                i--;
+        }
+        return loop;
+    }
+
+    // The material of closed loops as regions (see Profile.Regions): the loops are cut where they
+    // cross or touch, each piece is kept where material lies on one side of it only, turned so
+    // that the material is on its left, and the kept pieces are joined again.
+    internal static List<List<List<Seg>>> Regions(List<List<Seg>> loops)
+    {
+        var solid = new bool[loops.Count];
+        for (int i = 0; i < loops.Count; i++)
+        {
+            int depth = 0;
+            for (int j = 0; j < loops.Count; j++)
+            {
+                if (j != i && loops[i].TrueForAll(s => Inside(loops[j], s.At(0.5))))
+                    depth++;
+            }
+            solid[i] = depth % 2 == 0;
+        }
+
+        bool Material(V2 p)
+        {
+            int n = 0;
+            for (int i = 0; i < loops.Count; i++)
+            {
+                if (Inside(loops[i], p))
+                    n += solid[i] ? 1 : -1;
+            }
+            return n > 0;
+        }
+
+        var all = new List<Seg>();
+        loops.ForEach(all.AddRange);
+        var kept = new List<Seg>();
+        foreach (Seg seg in all)
+        {
+            var cuts = new List<double> { 0, 1 };
+            foreach (Seg other in all)
+            {
+                if (ReferenceEquals(other, seg))
+                    continue;
+                foreach (V2 end in new[] { other.A, other.B })
+                    cuts.Add(seg.Locate(end));
+                if (!seg.IsArc && !other.IsArc)
+                {
+                    V2 d1 = seg.B - seg.A, d2 = other.B - other.A;
+                    double den = V2.Cross(d1, d2);
+                    if (Math.Abs(den) > 1e-12)
+                    {
+                        double u = V2.Cross(other.A - seg.A, d1) / den;
+                        if (u > -1e-9 && u < 1 + 1e-9)
+                            cuts.Add(V2.Cross(other.A - seg.A, d2) / den);
+                    }
+                }
+            }
+            cuts.RemoveAll(f => double.IsNaN(f) || f < 0 || f > 1);
+            cuts.Sort();
+            for (int k = 0; k + 1 < cuts.Count; k++)
+            {
+                if (cuts[k + 1] - cuts[k] < 1e-9)
+                    continue;
+                Seg piece = seg.Part(cuts[k], cuts[k + 1]);
+                V2 m = piece.At(0.5), t = piece.Tangent(0.5), n = new V2(-t.Y, t.X) * 1e-5;
+                bool onLeft = Material(m + n);
+                if (onLeft == Material(m - n))
+                    continue;
+                if (!onLeft)
+                    piece = piece.Reversed();
+                if (!kept.Exists(o => o.IsArc == piece.IsArc && (o.A - piece.A).Length < 1e-6 && (o.B - piece.B).Length < 1e-6 && (o.At(0.5) - piece.At(0.5)).Length < 1e-6))
+                    kept.Add(piece);
+            }
+        }
+
+        var regions = new List<List<List<Seg>>>();
+        List<List<Seg>> joined = Chain(kept).ConvertAll(Merge);
+        foreach (List<Seg> loop in joined)
+        {
+            if (Area(loop) > 0)
+                regions.Add(new List<List<Seg>> { loop });
+        }
+        regions.Sort((a, b) => Area(a[0]).CompareTo(Area(b[0])));
+        foreach (List<Seg> hole in joined)
+        {
+            if (Area(hole) > 0)
+                continue;
+            List<List<Seg>> owner = regions.Find(r => Inside(r[0], hole[0].At(0.5)));
+            owner?.Add(hole);
+        }
+        if (regions.Count == 0)
+            throw new ArgumentException("The profile encloses no area.");
+        return regions;
+    }
 }
