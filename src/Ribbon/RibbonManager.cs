@@ -257,6 +257,12 @@ namespace GalnoNia.Ribbon
                 }
             }
 
+            // A definition kept from an earlier load gets this load's handler, as a new one would.
+            if (button != null)
+            {
+                button.OnExecute += onExecute;
+            }
+
             button ??= ButtonFactory.Create(
                 displayName,
                 internalName,

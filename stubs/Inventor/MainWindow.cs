@@ -1,4 +1,4 @@
-// Stand-in for Inventor's main window (Inventor cannot run here): the Assembly ribbon, a pick list and a status line; Esc stops the interaction.
+// Stand-in for Inventor's main window (Inventor cannot run here): the Assembly ribbon, a pick list of the model's entities, a model summary and a status line; Esc stops the interaction.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -17,6 +17,7 @@ public partial class MainWindow : Form
     private const int SmallWidth = 136;
     private const int SmallHeight = 22;
     private const int ArrowWidth = 16;
+    private const string PickedMark = "   [picked]";
 
     private readonly Application _application;
     private readonly TabControl _ribbonTabs;
@@ -30,6 +31,18 @@ public partial class MainWindow : Form
     private bool _dirty = true;
     private bool _rebuildPosted;
 
+    // The pick list: every entity of the active document, the rows the running interaction accepts.
+    private readonly Label _pickLabel;
+    private readonly TextBox _modelBox;
+    private readonly System.Windows.Forms.Timer _refreshTimer = new() { Interval = 1000 };
+    private List<PickRow> _allRows = new();
+    private List<PickRow> _shownRows = new();
+    private string _signature;
+    private string _modelText = string.Empty;
+    private bool _filling;
+    private object _hover;
+    private InteractionEvents _hoverOwner;
+
     internal MainWindow(Application application)
     {
         _application = application;
@@ -39,13 +52,36 @@ public partial class MainWindow : Form
         StartPosition = FormStartPosition.CenterScreen;
         KeyPreview = true;
 
-        var view = new Panel { Name = "ViewArea", Dock = DockStyle.Fill, BackColor = SystemColors.AppWorkspace };
+        var view = new Panel { Name = "ViewArea", Dock = DockStyle.Fill, BackColor = SystemColors.AppWorkspace,
+            Padding = new Padding(4) };
+        _modelBox = new TextBox { Name = "ModelText", Dock = DockStyle.Fill, Multiline = true, ReadOnly = true,
+            ScrollBars = ScrollBars.Both, WordWrap = false };
+        view.Controls.Add(_modelBox);
+        view.Controls.Add(new Label { Name = "ModelLabel", Text = "Model", Dock = DockStyle.Top, Height = 20 });
 
-        var pickPanel = new Panel { Name = "PickPanel", Dock = DockStyle.Left, Width = 320, Padding = new Padding(4) };
-        PickList = new ListBox { Name = "PickList", Dock = DockStyle.Fill, IntegralHeight = false };
-        var pickLabel = new Label { Name = "PickListLabel", Text = "Pick list", Dock = DockStyle.Top, Height = 20 };
+        var pickPanel = new Panel { Name = "PickPanel", Dock = DockStyle.Left, Width = 560, Padding = new Padding(4) };
+        PickList = new ListBox { Name = "PickList", Dock = DockStyle.Fill, IntegralHeight = false, HorizontalScrollbar = true };
+        _pickLabel = new Label { Name = "PickListLabel", Text = "Pick list", Dock = DockStyle.Top, Height = 20 };
         pickPanel.Controls.Add(PickList);
-        pickPanel.Controls.Add(pickLabel);
+        pickPanel.Controls.Add(_pickLabel);
+        PickList.MouseDoubleClick += (_, e) => PickFromList(PickList.IndexFromPoint(e.Location));
+        PickList.KeyDown += (_, e) =>
+        {
+            if (e.KeyCode == Keys.Enter)
+            {
+                PickFromList(PickList.SelectedIndex);
+                e.Handled = true;
+            }
+        };
+        PickList.SelectedIndexChanged += (_, _) =>
+        {
+            if (!_filling)
+            {
+                Hover(PickList.SelectedIndex >= 0 ? _shownRows[PickList.SelectedIndex].Entity : null);
+            }
+        };
+        PickList.Leave += (_, _) => Hover(null);
+        _refreshTimer.Tick += (_, _) => RefreshRows(false);
 
         _ribbonTabs = new TabControl { Name = "Ribbon", Dock = DockStyle.Top, Height = 150 };
 
@@ -60,8 +96,39 @@ public partial class MainWindow : Form
         Controls.Add(status);
     }
 
-    // The list the interaction's picks are offered in (filled by later work).
+    // The list the interaction's picks are offered in: one row per entity of the active document that the
+    // running interaction's filters accept (every entity when none runs). A double-click or Enter picks.
     public ListBox PickList { get; }
+
+    // The rows of the pick list as shown (without the "picked" mark), and the entity behind each.
+    public IReadOnlyList<string> PickRows => Read(() => _shownRows.Select(r => r.Text).ToList());
+
+    public IReadOnlyList<object> PickableEntities => Read(() => _shownRows.Select(r => r.Entity).ToList());
+
+    // The model panel: the active document, and each occurrence's file and attribute sets.
+    public string ModelText => Read(() => _modelText);
+
+    // Picks the entity of pick-list row (0-based, as PickRows lists them) for the running interaction,
+    // as a double-click on the row does; picking a picked row unpicks it. True when the selection changed.
+    public bool Pick(int row)
+    {
+        return Read(() =>
+        {
+            if (row < 0 || row >= _shownRows.Count)
+            {
+                throw new ArgumentOutOfRangeException(nameof(row), "The pick list has " + _shownRows.Count + " rows.");
+            }
+
+            return PickEntity(_shownRows[row].Entity);
+        });
+    }
+
+    // Picks any entity of the model (listed or not) if the running interaction's filters accept it.
+    public bool Pick(object entity) => Read(() => PickEntity(entity));
+
+    // Reads the model again and rebuilds the pick list and the model panel (a timer also does this
+    // every second while the window is shown, when the model changed).
+    public void RefreshView() => OnUi(() => RefreshRows(true));
 
     // The text on the status line.
     public string StatusText
@@ -146,12 +213,182 @@ public partial class MainWindow : Form
     {
         InteractionEvents active = _application.CommandManager.ActiveInteraction;
         StatusText = active != null && active.IsRunning ? active.StatusBarText : ReadyText;
+        OnUi(() => RefreshRows(true));
     }
 
     protected override void OnLoad(EventArgs e)
     {
         RebuildIfDirty();
+        RefreshRows(true);
         base.OnLoad(e);
+    }
+
+    protected override void OnVisibleChanged(EventArgs e)
+    {
+        _refreshTimer.Enabled = Visible;
+        base.OnVisibleChanged(e);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            _refreshTimer.Dispose();
+        }
+
+        base.Dispose(disposing);
+    }
+
+    private T Read<T>(Func<T> read)
+    {
+        T value = default;
+        OnUi(() =>
+        {
+            RefreshRows(false);
+            value = read();
+        });
+        return value;
+    }
+
+    private InteractionEvents Running
+    {
+        get
+        {
+            InteractionEvents active = _application.CommandManager.ActiveInteraction;
+            return active != null && active.IsRunning ? active : null;
+        }
+    }
+
+    // Rebuilds the rows when forced or when the model's fingerprint changed.
+    private void RefreshRows(bool force)
+    {
+        if (IsDisposed)
+        {
+            return;
+        }
+
+        // A model caught half-way through a change may not read; the rows are read again next time.
+        try
+        {
+            string signature = PickModel.Signature(_application);
+            if (!force && signature == _signature)
+            {
+                return;
+            }
+
+            _signature = signature;
+            _allRows = PickModel.Rows(_application);
+            _modelText = PickModel.ModelText(_application);
+        }
+        catch (Exception exception)
+        {
+            _signature = null;
+            _allRows = new List<PickRow>();
+            _modelText = "The model could not be read: " + exception.Message;
+        }
+
+        InteractionEvents running = Running;
+        _shownRows = running == null ? _allRows : _allRows.Where(r => PickModel.Accepts(running.Filters, r.Entity)).ToList();
+        List<object> picked = running?.SelectEvents.SelectedEntities.Items ?? new List<object>();
+
+        object selected = PickList.SelectedIndex >= 0 && PickList.SelectedIndex < PickList.Items.Count
+            ? PickList.SelectedItem
+            : null;
+        _filling = true;
+        try
+        {
+            PickList.BeginUpdate();
+            PickList.Items.Clear();
+            foreach (PickRow row in _shownRows)
+            {
+                PickList.Items.Add(picked.Any(p => PickModel.Same(p, row.Entity)) ? row.Text + PickedMark : row.Text);
+            }
+
+            int keep = _shownRows.FindIndex(r => Equals(selected, r.Text) || Equals(selected, r.Text + PickedMark));
+            PickList.SelectedIndex = keep;
+            PickList.EndUpdate();
+        }
+        finally
+        {
+            _filling = false;
+        }
+
+        _pickLabel.Text = running == null
+            ? "Pick list (" + _allRows.Count + " entities)"
+            : "Pick list: " + _shownRows.Count + " of " + _allRows.Count + " can be picked (double-click or Enter)";
+        string shown = _modelText.Replace("\r\n", "\n").Replace("\n", "\r\n");
+        if (_modelBox.Text != shown)
+        {
+            _modelBox.Text = shown;
+        }
+    }
+
+    private bool PickEntity(object entity)
+    {
+        InteractionEvents running = Running;
+        if (running == null)
+        {
+            return false;
+        }
+
+        bool changed = running.SelectEvents.Pick(entity, PickModel.Locate(entity), _application.ActiveView);
+        RefreshRows(true);
+        return changed;
+    }
+
+    // A double-click or Enter: what the session throws goes to the status line.
+    private void PickFromList(int row)
+    {
+        if (row < 0 || row >= _shownRows.Count)
+        {
+            return;
+        }
+
+        try
+        {
+            LastCommandError = null;
+            PickEntity(_shownRows[row].Entity);
+        }
+        catch (Exception exception)
+        {
+            LastCommandError = exception;
+            StatusText = "Pick failed: " + exception.Message;
+        }
+    }
+
+    // A selected (not yet picked) row is what the cursor is over: OnPreSelect and OnPreSelectMouseMove
+    // for an entity the filters accept, OnStopPreSelect when it is left.
+    private void Hover(object entity)
+    {
+        InteractionEvents running = Running;
+        try
+        {
+            if (_hover != null && running != null && ReferenceEquals(_hoverOwner, running))
+            {
+                running.SelectEvents.RaiseStopPreSelect(PickModel.Locate(_hover), new Point2d(0, 0), _application.ActiveView);
+            }
+
+            _hover = null;
+            _hoverOwner = null;
+            if (entity == null || running == null || !PickModel.Accepts(running.Filters, entity))
+            {
+                return;
+            }
+
+            object hovered = entity;
+            ObjectCollection more = null;
+            Point position = PickModel.Locate(entity);
+            running.SelectEvents.RaisePreSelect(ref hovered, ref more, SelectionDeviceEnum.kGraphicsWindowSelection, position,
+                new Point2d(0, 0), _application.ActiveView);
+            running.SelectEvents.RaisePreSelectMouseMove(hovered ?? entity, position, new Point2d(0, 0), _application.ActiveView);
+            _hover = hovered ?? entity;
+            _hoverOwner = running;
+        }
+        catch (Exception exception)
+        {
+            LastCommandError = exception;
+            StatusText = "Pre-selection failed: " + exception.Message;
+        }
     }
 
     protected override void OnKeyDown(KeyEventArgs e)

@@ -58,7 +58,10 @@ public class AddInTests
 
         Ui.Run(() => host.Server.Deactivate());
         Assert.Empty(host.Click("About"));
-        Assert.Empty(Ui.Open<AboutForm>());
+
+        // Loaded again, the definitions kept by the host run this load's commands.
+        Ui.Run(() => new StandardAddInServer().Activate(new ApplicationAddInSite(host.App), false));
+        Assert.Equal("About ValneRo Frames: ", host.Click("About").Single().Substring(0, 22));
     }
 
     [Fact]
