@@ -14,8 +14,6 @@ namespace GalnoNia.Tests;
 
 public class AddInTests
 {
-    private static readonly string[] Portal = { "0 0 0 0 0 3000", "4000 0 0 4000 0 3000", "0 0 3000 4000 0 3000" };
-
     /// <summary>The dialog commands with the form each opens.</summary>
     public static readonly (string Button, Type Form)[] DialogCommands =
     {
@@ -67,7 +65,7 @@ public class AddInTests
     [Fact]
     public void GatedCommandsAskForAKeyAndLicenseStoresIt()
     {
-        using var host = new Host(Portal);
+        using var host = new Host(Frames.Portal);
         ResetLicence();
 
         // A gated command asks for a key first; cancelled, the command does not run.
@@ -133,7 +131,7 @@ public class AddInTests
             }
         }
 
-        using var host = new Host(Portal);
+        using var host = new Host(Frames.Portal);
         host.Activate();
         foreach (var (button, formType) in DialogCommands)
         {
