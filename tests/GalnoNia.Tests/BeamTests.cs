@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using GalnoNia.Models.Steel;
 using GalnoNia.Services.Steel;
 using GalnoNia.UI;
 using Inventor;
@@ -111,5 +112,107 @@ public class BeamTests
         Assert.Equal("Delete beam: 2 beams were deleted.", shown[1]);
         Assert.Equal(new[] { beams[2] }, host.Occurrences());
         Assert.False(File.Exists(file));
+    }
+}
+
+public class BeamRuleTests
+{
+    private static BeamLine Line(double x1, double y1, double z1, double x2, double y2, double z2) =>
+        new() { StartX = x1, StartY = y1, StartZ = z1, EndX = x2, EndY = y2, EndZ = z2 };
+
+    [Fact]
+    public void CatalogueJoinsItsSourcesAndNamesWhatIsMissing()
+    {
+        using var host = new Host();
+        string custom = Path.Combine(host.Folder, "custom.json");
+        Directory.CreateDirectory(host.Folder);
+        File.WriteAllText(custom, "{\"families\":[{\"id\":\"IPE\",\"name\":\"Other\",\"sectionType\":\"flat\",\"sizes\":[]}," +
+            "{\"id\":\"MY\",\"name\":\"Mine\",\"sectionType\":\"flat\",\"sizes\":[{\"designation\":\"FL 7x3\",\"b\":7,\"t\":3}]}]}");
+        var library = new ProfileLibraryService();
+        try
+        {
+            Ui.Run(() => library.SetCustomLibraryPath(custom));
+            var families = Ui.Run(() => library.GetFamilies());
+            // Embedded first, the host's Content Center next, the custom file last; the first id wins.
+            Assert.Equal("IPE", families[0].Id);
+            Assert.Equal(SteelProfileSectionType.I, library.GetFamily("ipe").SectionType);
+            Assert.Contains(families, f => f.Standard.StartsWith("DIN"));
+            Assert.Equal(3, library.GetSize("MY", "fl 7X3").T);
+            Assert.Equal("Profile family not found: NONE", Assert.Throws<System.InvalidOperationException>(() => library.GetFamily("NONE")).Message);
+            Assert.Equal("Designation \"IPE 999\" was not found in family IPE.",
+                Assert.Throws<System.InvalidOperationException>(() => library.GetSize("IPE", "IPE 999")).Message);
+
+            File.WriteAllText(custom, "{ not json");
+            Ui.Run(() => library.Reload());
+            Assert.DoesNotContain(library.GetFamilies(), f => f.Id == "MY");
+        }
+        finally
+        {
+            Ui.Run(() => library.SetCustomLibraryPath(""));
+        }
+    }
+
+    [Fact]
+    public void PlacementOffsetsFlipAndOrientTheSection()
+    {
+        using var host = new Host();
+        var options = new BeamPlacementOptions { Flipped = true, StartOffsetLengthMm = 100, EndOffsetLengthMm = 50, OffsetHeightMm = 20 };
+        BeamLine placed = Ui.Run(() => BeamPlacementMath.ApplyPlacementOffsets(Line(0, 0, 0, 100, 0, 0), options));
+        // Flipped, the line runs from 100 to 0; the start grows back 10 cm, the end 5 cm; height moves along +Z.
+        Assert.Equal(new double[] { 110, 0, 2, -5, 0, 2 }, new[] { placed.StartX, placed.StartY, placed.StartZ, placed.EndX, placed.EndY, placed.EndZ }.Select(v => System.Math.Round(v, 6)));
+
+        var (along, depth, width) = Ui.Run(() => BeamPlacementMath.GetBasis(Line(0, 0, 0, 100, 0, 0), 90));
+        Assert.Equal(new double[] { 1, 0, 0, 0, 0, 1, 0, -1, 0 },
+            new[] { along.X, along.Y, along.Z, depth.X, depth.Y, depth.Z, width.X, width.Y, width.Z }.Select(v => System.Math.Round(v, 9)));
+
+        // A vertical line takes its width from the plane normal it carries, else from global X.
+        var vertical = Line(0, 0, 0, 0, 0, 100);
+        vertical.HasPlaneNormal = true;
+        vertical.NormalY = 1;
+        Assert.Equal(-1, Ui.Run(() => BeamPlacementMath.GetBasis(vertical, 0)).width.X, 9);
+        Assert.Equal(1, Ui.Run(() => BeamPlacementMath.GetBasis(Line(0, 0, 0, 0, 0, 100), 0)).width.X, 9);
+        Assert.Equal(ParallelOffset.Top, BeamPlacementMath.DescribeParallelOffset(
+            BeamPlacementMath.ParallelOffsetMm(ParallelOffset.Top, 200), 200, ParallelOffset.Top, ParallelOffset.Bottom));
+    }
+
+    [Fact]
+    public void OrientationFillsOnlyACommonPlaneNormal()
+    {
+        var coplanar = BeamOrientationResolver.Resolve(new[] { Line(0, 0, 0, 0, 0, 300), Line(0, 0, 300, 400, 0, 300) });
+        Assert.All(coplanar, l => Assert.Equal(1, System.Math.Abs(l.NormalY), 9));
+        var skew = BeamOrientationResolver.Resolve(new[] { Line(0, 0, 0, 0, 0, 300), Line(0, 0, 300, 400, 0, 300), Line(0, 0, 0, 0, 500, 0) });
+        Assert.All(skew, l => Assert.False(l.HasPlaneNormal));
+        var kept = Line(0, 0, 0, 100, 0, 0);
+        kept.HasPlaneNormal = true;
+        kept.NormalZ = 1;
+        Assert.Equal(1, BeamOrientationResolver.Resolve(new[] { kept, Line(0, 0, 0, 0, 100, 0) })[0].NormalZ);
+    }
+
+    [Fact]
+    public void PartNamesTakeTheFirstFreeNumber()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "galnonia-names-" + System.Guid.NewGuid().ToString("N"));
+        Assert.Equal("HEA-200-001", PartFileNaming.Reserve(folder, "HEA 200"));
+        File.WriteAllText(Path.Combine(folder, "HEA-200-001.ipt"), "");
+        Assert.Equal("HEA-200-002", PartFileNaming.Reserve(folder, "HEA 200"));
+        Assert.Equal("L-80x8-001", PartFileNaming.Reserve(folder, "L/80x8"));
+        Assert.Equal("Part-001", PartFileNaming.Reserve(folder, null));
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void MembersReadBackTheirSourceLineAndOptions()
+    {
+        using var host = new Host(Frames.Portal);
+        host.Activate();
+        var beam = host.CreateBeams("EN 10365 IPE", "IPE 200", "(0, 0, 3000) –").Single();
+        Assert.True(Ui.Run(() => FrameStructureService.TryReadMember(beam, out var member) ? member : null) is { } read
+            && read.SourceLine.EndX == 400 && read.Options.Designation == "IPE 200" && read.Standard == "EN 10365");
+
+        // A placed part without the GalnoNia set is no member and reads as no beam.
+        string file = beam.ReferencedDocumentDescriptor.FullDocumentName;
+        var plain = Ui.Run(() => host.Assembly().ComponentDefinition.Occurrences.Add(file, host.App.TransientGeometry.CreateMatrix()));
+        Assert.False(FrameStructureService.IsMember(plain));
+        Assert.False(Ui.Run(() => PlacedBeam.TryRead(plain, new ProfileLibraryService(), out _)));
     }
 }
