@@ -180,9 +180,11 @@ namespace GalnoNia.Services.Steel
             // changes where it meets the reference.
             if (options.LengthenBeam)
             {
-                // A plane across the beam through the meeting point, so lengthening brings the
-                // beam's end up to the reference axis.
-                Plane cross = PlaneAt(MeetingPoint(beam, reference), beam.Along);
+                // A plane across the beam through the meeting point, its normal towards the beam's
+                // middle, so lengthening brings the end nearer the reference up to its axis.
+                V3 meeting = MeetingPoint(beam, reference);
+                V3 middle = (beam.MaterialStart + beam.MaterialEnd) * 0.5;
+                Plane cross = PlaneAt(meeting, V3.Dot(middle - meeting, beam.Along) < 0 ? -beam.Along : beam.Along);
                 MemberLengthService.FitToPlane(beam, cross, offsetCm: 0, fromStart: true, trim: false);
                 if (!PlacedBeam.TryRead(beamOccurrence, _profileLibrary, out beam))
                     throw new InvalidOperationException("The beam could not be read after lengthening.");
