@@ -56,11 +56,11 @@ public sealed class BaseplateForm : ConnectionDialogBase
     public BaseplateForm() : base("Baseplate", 700)
     {
         _beamSession.SelectionChanged += (_, _) => OnSelectionChanged();
-        _beamSession.Stopped += (_, _) => ReleaseToggle(_beamToggle);
+        _beamSession.Stopped += (_, _) => ReleaseToggle(_beamToggle, _beamSession);
         _faceSession.SelectionChanged += (_, _) => OnSelectionChanged();
         // Each session's Stopped event unchecks its toggle, so the toggles follow sessions that
         // Inventor ends on its own.
-        _faceSession.Stopped += (_, _) => ReleaseToggle(_faceToggle);
+        _faceSession.Stopped += (_, _) => ReleaseToggle(_faceToggle, _faceSession);
 
         AddGroup(BuildSelectionGroup());
         AddGroup(BuildPlacementGroup());
@@ -471,7 +471,7 @@ public sealed class BaseplateForm : ConnectionDialogBase
     /// Releases a toggle when Inventor ends its session. Marshalled onto the form
     /// thread because the session's Stopped event is raised from an Inventor event.
     /// </summary>
-    private void ReleaseToggle(CheckBox toggle)
+    private void ReleaseToggle(CheckBox toggle, InventorSelectionSession session)
     {
         // BeginInvoke throws once the handle is gone, so a session that stops during or after
         // closing must not queue anything.
@@ -480,8 +480,10 @@ public sealed class BaseplateForm : ConnectionDialogBase
         // Inventor event has returned.
         BeginInvoke(new Action(() =>
         {
-            // Unchecking raises CheckedChanged, which reaches ToggleSession and calls Stop on a
-            // session that has already stopped.
+            // A session started again meanwhile (a run with "+") keeps its toggle on. Unchecking
+            // raises CheckedChanged, which reaches ToggleSession and calls Stop on a session that
+            // has already stopped.
+            if (session.IsActive) return;
             toggle.Checked = false;
             UpdateSelectionStatus();
         }));

@@ -55,10 +55,10 @@ public sealed class CreateBeamForm : Form
         _lineSession.SelectionChanged += (_, _) => OnLineSelectionChanged();
         _lineSession.HoverChanged += (_, _) => RefreshPreview();
         _lineSession.Stopped += (_, _) =>
-            SyncToggle(UpdateLineStatus, _lineSelectionToggle);
+            SyncToggle(UpdateLineStatus, _lineSession, _lineSelectionToggle);
         _memberSession.SelectionChanged += (_, _) => OnMemberSelectionChanged();
         _memberSession.Stopped += (_, _) =>
-            SyncToggle(UpdateMemberStatus, _changeSelectionToggle, _deleteSelectionToggle);
+            SyncToggle(UpdateMemberStatus, _memberSession, _changeSelectionToggle, _deleteSelectionToggle);
 
         InitializeUi();
         // The preview is attached before the saved options are loaded into the Create panel and
@@ -301,7 +301,7 @@ public sealed class CreateBeamForm : Form
     }
 
     // Selection can end for reasons no dialog control owns; flip the toggles back off so they never show a stale "on" state.
-    private void SyncToggle(Action updateStatus, params CheckBox[] toggles)
+    private void SyncToggle(Action updateStatus, InventorSelectionSession session, params CheckBox[] toggles)
     {
         // BeginInvoke needs a live window handle, so a Stopped event that arrives before the
         // handle exists or after the form is torn down is dropped.
@@ -315,6 +315,12 @@ public sealed class CreateBeamForm : Form
         // Stop on a session that has already stopped.
         BeginInvoke(new Action(() =>
         {
+            // A session started again meanwhile (a run with "+") keeps its toggle on.
+            if (session.IsActive)
+            {
+                return;
+            }
+
             foreach (var toggle in toggles)
             {
                 if (toggle is not null)

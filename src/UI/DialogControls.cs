@@ -340,6 +340,15 @@ public static class DialogControls
             parent.Controls.Add(buttons[index]);
         }
 
+        // Each row is a choice of its own: rows can share a group box, so the tiles clear one
+        // another rather than every radio button of the container.
+        foreach (var button in buttons)
+        {
+            button.AutoCheck = false;
+            button.Click += (_, _) => button.Checked = true;
+            button.CheckedChanged += (_, _) => { if (button.Checked) foreach (var other in buttons) if (other != button) other.Checked = false; };
+        }
+
         // The label is tied to the first tile only. Passing buttons[0] to SetRowEnabled dims the
         // label, but the other tiles must be enabled or disabled separately.
         label.Tag = buttons[0];

@@ -49,9 +49,9 @@ public sealed class EndplateForm : ConnectionDialogBase
     public EndplateForm() : base("End plate", 700)
     {
         _beamSession.SelectionChanged += (_, _) => OnSelectionChanged();
-        _beamSession.Stopped += (_, _) => ReleaseToggle(_beamToggle);
+        _beamSession.Stopped += (_, _) => ReleaseToggle(_beamToggle, _beamSession);
         _faceSession.SelectionChanged += (_, _) => OnSelectionChanged();
-        _faceSession.Stopped += (_, _) => ReleaseToggle(_faceToggle);
+        _faceSession.Stopped += (_, _) => ReleaseToggle(_faceToggle, _faceSession);
 
         _presets = ConnectionGroups.BuildPresetGroup();
         _presets.Save.Click += (_, _) => SavePreset();
@@ -544,12 +544,13 @@ public sealed class EndplateForm : ConnectionDialogBase
         }
     }
 
-    private void ReleaseToggle(CheckBox toggle)
+    private void ReleaseToggle(CheckBox toggle, InventorSelectionSession session)
     {
         // The session can stop while the form is closing; BeginInvoke would throw without a live
         // handle.
         if (IsDisposed || Disposing || !IsHandleCreated) return;
-        BeginInvoke(new Action(() => { toggle.Checked = false; UpdateSelectionStatus(); }));
+        // A session started again meanwhile (a run with "+") keeps its toggle on.
+        BeginInvoke(new Action(() => { if (session.IsActive) return; toggle.Checked = false; UpdateSelectionStatus(); }));
     }
 
     private void UpdateSelectionStatus(string message = null)

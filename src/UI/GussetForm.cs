@@ -76,9 +76,9 @@ namespace GalnoNia.UI
             // rebuilds the whole preview.
             _sourceSession.SelectionChanged += (_, _) => OnSelectionChanged();
             // A session can stop by itself, so its toggle is released to match.
-            _sourceSession.Stopped += (_, _) => ReleaseToggle(_sourceToggle);
+            _sourceSession.Stopped += (_, _) => ReleaseToggle(_sourceToggle, _sourceSession);
             _targetSession.SelectionChanged += (_, _) => OnSelectionChanged();
-            _targetSession.Stopped += (_, _) => ReleaseToggle(_targetToggle);
+            _targetSession.Stopped += (_, _) => ReleaseToggle(_targetToggle, _targetSession);
 
             AddGroup(BuildSelectionGroup());
             AddGroup(BuildSettingsGroup());
@@ -588,15 +588,17 @@ namespace GalnoNia.UI
             }
         }
 
-        private void ReleaseToggle(CheckBox toggle)
+        private void ReleaseToggle(CheckBox toggle, InventorSelectionSession session)
         {
             // Stopped can fire while the form is closing or before it has a handle, and
             // BeginInvoke would throw then.
             if (IsDisposed || Disposing || !IsHandleCreated) return;
 
             // The toggle change is posted, so it runs outside the session's own Stopped callback.
+            // A session started again meanwhile (a run with "+") keeps its toggle on.
             BeginInvoke(new Action(() =>
             {
+                if (session.IsActive) return;
                 toggle.Checked = false;
                 UpdateSelectionStatus();
             }));

@@ -615,8 +615,10 @@ namespace GalnoNia.UI
             // Deferred to the form's message loop so the toggle changes after Stop has returned.
             // Unchecking the toggle runs ToggleSession, which calls Stop again on a session that
             // has already stopped.
+            // A session started again meanwhile (a run with "+") keeps its toggle on.
             BeginInvoke((Action)(() =>
             {
+                if (_beamSession.IsActive) return;
                 _beamToggle.Checked = false;
                 UpdateSelectionStatus();
             }));

@@ -83,9 +83,9 @@ namespace GalnoNia.UI
             : base("Rib", 640)
         {
             _beamSession.SelectionChanged += (_, _) => OnSelectionChanged();
-            _beamSession.Stopped += (_, _) => ReleaseToggle(_beamToggle);
+            _beamSession.Stopped += (_, _) => ReleaseToggle(_beamToggle, _beamSession);
             _edgeSession.SelectionChanged += (_, _) => OnSelectionChanged();
-            _edgeSession.Stopped += (_, _) => ReleaseToggle(_edgeToggle);
+            _edgeSession.Stopped += (_, _) => ReleaseToggle(_edgeToggle, _edgeSession);
 
             _presets = ConnectionGroups.BuildSettingsPresetGroup(MemoryKey);
             _presets.Save.Click += (_, _) => SavePreset();
@@ -592,7 +592,7 @@ namespace GalnoNia.UI
             }
         }
 
-        private void ReleaseToggle(CheckBox toggle)
+        private void ReleaseToggle(CheckBox toggle, InventorSelectionSession session)
         {
             if (IsDisposed || Disposing || !IsHandleCreated)
             {
@@ -601,7 +601,8 @@ namespace GalnoNia.UI
             // Stopped can be raised from outside the UI message flow, so the checkbox change is
             // posted back through BeginInvoke. The guard above skips the call once the handle is
             // gone or the form is being disposed, because BeginInvoke needs a live handle.
-            BeginInvoke((Action)(() => { toggle.Checked = false; UpdateSelectionStatus(); }));
+            // A session started again meanwhile (a run with "+") keeps its toggle on.
+            BeginInvoke((Action)(() => { if (session.IsActive) return; toggle.Checked = false; UpdateSelectionStatus(); }));
         }
 
         private void UpdateSelectionStatus(string? message = null)

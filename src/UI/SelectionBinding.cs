@@ -134,6 +134,9 @@ public sealed class SelectionBinding
 
         _owner.BeginInvoke(new Action(() =>
         {
+            // A session started again meanwhile (a run with "+") keeps its toggle on.
+            if (_session.IsActive)
+                return;
             _toggle.Checked = false;
             UpdateStatus();
         }));

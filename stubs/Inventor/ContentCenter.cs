@@ -1,4 +1,4 @@
-// Stand-in for Inventor's Content Center API (Inventor cannot run here): a small in-memory catalogue of steel shapes and fasteners.
+// Stand-in for Inventor's Content Center API (Inventor cannot run here): a small in-memory catalogue of steel shapes and fasteners; members are built and saved as parts.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,23 +12,26 @@ public partial class Application
 {
     private ContentCenter _contentCenter;
 
-    public ContentCenter ContentCenter => _contentCenter ??= new ContentCenter();
+    public ContentCenter ContentCenter => _contentCenter ??= new ContentCenter(this);
 }
 
 public partial class ContentCenter
 {
-    internal ContentCenter()
+    internal ContentCenter(Application application)
     {
+        Application = application;
         TreeViewTopNode = new ContentTreeViewNode(this, "Content Center", null);
         ContentCatalogue.Fill(TreeViewTopNode);
     }
 
     public ContentTreeViewNode TreeViewTopNode { get; }
 
+    internal Application Application { get; }
+
     // Members created so far: full file name -> the row it was made from.
     internal Dictionary<string, ContentTableRow> CreatedMembers { get; } = new Dictionary<string, ContentTableRow>(StringComparer.OrdinalIgnoreCase);
 
-    // The folder member files are named under (nothing is written there yet).
+    // The folder member files are saved under.
     internal string MemberFolder => Path.Combine(Path.GetTempPath(), "Inventor Stand-in", "Content Center Files");
 
     // The node at a category path below the top node, or null.
@@ -168,7 +171,9 @@ public partial class ContentFamily
 
     // The file name a member of this row gets: <temp>/Inventor Stand-in/Content Center Files/<categories>/<family>/<designation>.ipt
     // (or FileName when given).
-    // Nothing is written to disk; the name is recorded in ContentCenter.CreatedMembers.
+    // A fastener row is built as a part (bolt: hex head and shank along +X, the head behind X = 0; washer: ring;
+    // nut: hex with its bore) and saved there, unless this session already made it; the name is recorded in
+    // ContentCenter.CreatedMembers.
     public string CreateMember(ContentTableRow Row, out object FailureReason, out object FailureMessage, ContentMemberRefreshEnum Refresh, bool CustomInput, string FileName, object Options, object CustomMemberInputs)
     {
         FailureReason = null;
@@ -190,8 +195,54 @@ public partial class ContentFamily
             fileName = System.IO.Path.Combine(parts.ToArray());
         }
 
+        if (!_center.CreatedMembers.ContainsKey(fileName) || !File.Exists(fileName))
+            BuildMember(Row, fileName);
         _center.CreatedMembers[fileName] = Row;
         return fileName;
+    }
+
+    private void BuildMember(ContentTableRow row, string fileName)
+    {
+        double Mm(string heading) => double.TryParse(row.Cell(heading), NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v / 10 : 0;
+        var part = (PartDocument)_center.Application.Documents.Add(DocumentTypeEnum.kPartDocumentObject, string.Empty, false);
+        double d = Mm("Nominal Diameter");
+        if (row.Cell("Nominal Length") != null)
+        {
+            Extrude(part, Mm("Head Height"), false, Mm("Width Across Flats"), 0);
+            Extrude(part, Mm("Nominal Length"), true, 0, d / 2);
+        }
+        else if (row.Cell("Outside Diameter") != null)
+            Extrude(part, Mm("Height"), true, 0, Mm("Outside Diameter") / 2, Mm("Inside Diameter") / 2);
+        else if (row.Cell("Width Across Flats") != null)
+            Extrude(part, Mm("Head Height"), true, Mm("Width Across Flats"), 0, d / 2);
+        else
+            throw new InvalidOperationException("The stand-in builds fasteners only, not " + DisplayName + ".");
+        part.PropertySets["Design Tracking Properties"]["Description"].Value = DisplayName + " " + row.Designation;
+        part.SaveAs(fileName, false);
+        part.Close(true);
+    }
+
+    // One new body on the YZ plane: a hexagon (across flats) or a circle, with an optional bore.
+    private static void Extrude(PartDocument part, double length, bool positive, double acrossFlats, double radius, double bore = 0)
+    {
+        var definition = part.ComponentDefinition;
+        var sketch = definition.Sketches.Add(definition.WorkPlanes[1]);
+        if (acrossFlats > 0)
+        {
+            var corners = Enumerable.Range(0, 6).Select(i => new Point2d(acrossFlats / Math.Sqrt(3) * Math.Cos(i * Math.PI / 3), acrossFlats / Math.Sqrt(3) * Math.Sin(i * Math.PI / 3))).ToList();
+            var first = sketch.SketchLines.AddByTwoPoints(corners[0], corners[1]);
+            var last = first;
+            for (int i = 2; i < 6; i++)
+                last = sketch.SketchLines.AddByTwoPoints(last.EndSketchPoint, corners[i]);
+            sketch.SketchLines.AddByTwoPoints(last.EndSketchPoint, first.StartSketchPoint);
+        }
+        else
+            sketch.SketchCircles.AddByCenterRadius(new Point2d(0, 0), radius);
+        if (bore > 0)
+            sketch.SketchCircles.AddByCenterRadius(new Point2d(0, 0), bore);
+        var extrude = definition.Features.ExtrudeFeatures.CreateExtrudeDefinition(sketch.Profiles.AddForSolid(true), PartFeatureOperationEnum.kNewBodyOperation);
+        extrude.SetDistanceExtent(length, positive ? PartFeatureExtentDirectionEnum.kPositiveExtentDirection : PartFeatureExtentDirectionEnum.kNegativeExtentDirection);
+        definition.Features.ExtrudeFeatures.Add(extrude);
     }
 
     private static string SafeName(string text)

@@ -29,7 +29,7 @@ public class BeamTests
         host.PickRows("3D sketch line", "(0, 0, 0)", "(4000, 0, 0)");
         Assert.Empty(Frames.Press(form, "+"));
         Assert.True(Ui.Run(() => form.Visible));
-        Assert.Contains("3D sketch line", host.Window.PickRows.First());
+        Assert.True(Ui.Run(() => host.App.CommandManager.ActiveInteraction.IsRunning));
 
         var beams = host.Occurrences();
         Assert.Equal(2, beams.Count);

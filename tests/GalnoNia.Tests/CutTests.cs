@@ -58,12 +58,7 @@ public class CutTests
 
     private static void Set(Control root, string caption, decimal value) => Ui.Run(() => Field<NumericUpDown>(root, caption).Value = value);
 
-    // After a run the dialog lets go of picking once its queued messages are handled; the toggle is pressed again.
-    private static void Tick(Control root, string caption, bool on = true) => Ui.Run(() =>
-    {
-        System.Windows.Forms.Application.DoEvents();
-        Field<CheckBox>(root, caption).Checked = on;
-    });
+    private static void Tick(Control root, string caption, bool on = true) => Ui.Run(() => Field<CheckBox>(root, caption).Checked = on);
 
     private static Control Group(Form form, string text) => Ui.Run(() => Ui.Controls(form).OfType<GroupBox>().First(g => g.Text.Trim() == text));
 

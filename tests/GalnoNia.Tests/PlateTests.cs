@@ -1,0 +1,366 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using GalnoNia.Models.Steel;
+using GalnoNia.Services;
+using GalnoNia.Services.Steel;
+using GalnoNia.UI;
+using Inventor;
+using Xunit;
+
+namespace GalnoNia.Tests;
+
+public class PlateTests
+{
+    private static readonly string[] YUpPortal = { "0 0 0 0 3000 0", "4000 0 0 4000 3000 0", "0 3000 0 4000 3000 0" };
+
+    // The parts placed whose names start so: top-level ones and those inside weldments.
+    private static List<ComponentOccurrence> Named(Host host, string prefix) => Ui.Run(() => host.Occurrences()
+        .SelectMany(o => o.SubOccurrences.Count > 0 ? o.SubOccurrences.Cast<ComponentOccurrence>() : new[] { o })
+        .Where(o => o.Name.StartsWith(prefix)).ToList());
+
+    private static ComponentOccurrence Make(Host host, string category, string series, string size, string line)
+    {
+        var before = host.Occurrences();
+        var form = host.Open<CreateBeamForm>("Create Beam");
+        foreach (var item in new[] { category, series, size }) Frames.Choose(form, item);
+        host.PickRows("3D sketch line", line);
+        Assert.Empty(Frames.Press(form, "Execute"));
+        Forget("CreateBeam"); // the next Create Beam starts on I-beams again, as Frames.CreateBeams expects
+        return host.Occurrences().Except(before).Single();
+    }
+
+    private static PlacedBeam Beam(ComponentOccurrence o) => Ui.Run(() => PlacedBeam.TryRead(o, new ProfileLibraryService(), out var b) ? b : null);
+
+    private static double LengthMm(Host host, string name) => Beam(Named(host, name).Single()).LengthCm * 10;
+
+    // The n-th face of the member (numbered as the pick rows are), in assembly space.
+    private static Face FaceOf(ComponentOccurrence o, int n) => Ui.Run(() => o.SurfaceBodies[1].Faces[n]);
+
+    private static string Error(Action action) => Ui.Run(() => Assert.Throws<InvalidOperationException>(action).Message);
+
+    // Diameters (mm) of the cylindrical faces of the part.
+    private static List<double> Holes(ComponentOccurrence o) => Ui.Run(() => o.SurfaceBodies.Cast<SurfaceBody>().SelectMany(b => b.Faces.Cast<Face>())
+        .Where(f => f.SurfaceType == SurfaceTypeEnum.kCylinderSurface).Select(f => Math.Round(((Cylinder)f.Geometry).Radius * 20, 3)).ToList());
+
+    private static string Description(ComponentOccurrence o) => Ui.Run(() => (string)((PartDocument)o.ReferencedDocumentDescriptor.ReferencedDocument)
+        .PropertySets["Design Tracking Properties"]["Description"].Value);
+
+    // The spin boxes of a row label, or under a grid header ("Rows", "Columns").
+    private static List<NumericUpDown> Fields(Control form, string label) => Ui.Run(() =>
+    {
+        var caption = Ui.Controls(form).OfType<Label>().First(l => l.Text == label);
+        return caption.Parent.Controls.OfType<NumericUpDown>().Where(n => n.Bottom > caption.Top && (n.Top < caption.Bottom || Math.Abs(n.Left - caption.Left) < 30))
+            .OrderBy(n => n.Top).ToList();
+    });
+
+    private static decimal Value(Control form, string label) => Ui.Run(() => Fields(form, label)[0].Value);
+
+    private static void Set(Control form, string label, params decimal[] values) =>
+        Ui.Run(() => { for (int i = 0; i < values.Length; i++) Fields(form, label)[i].Value = values[i]; });
+
+    private static void Tick(Control form, string text) => Ui.Run(() =>
+    {
+        var box = Ui.Controls(form).OfType<Label>().FirstOrDefault(l => l.Text == text)?.Tag as ButtonBase
+            ?? Ui.Controls(form).OfType<ButtonBase>().First(c => c.Text == text || Equals(c.Tag, text));
+        if (box is CheckBox check) check.Checked = true; else ((RadioButton)box).Checked = true;
+    });
+
+    private static string Note(Control form, string start) => Ui.Run(() => Ui.Controls(form).OfType<Label>().Select(l => l.Text).First(t => t.StartsWith(start)));
+
+    private static void Forget(string key) => System.IO.File.Delete(Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GalnoNia", "LastUsed." + key + ".json"));
+
+    [Fact]
+    public void EndplateFillsDefaultsLoadsAStandardAndPlacesPlateBoltsAndHoles()
+    {
+        Forget("Endplate");
+        using var host = new Host(Frames.Portal);
+        host.Activate();
+        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(4000, 0, 0)", "(0, 0, 3000) –");
+        var form = host.Open<EndplateForm>("Endplate");
+        host.PickRows("Occurrence", beams[2].Name);
+        host.PickRows("Face 1 of", beams[0].Name);
+        Assert.Equal("Selected: HEA 200, face.", Note(form, "Selected"));
+        // Defaults for the beam: a plate as thick as the flange, no holes - so bolts are refused.
+        Assert.Equal(10m, Value(form, "Thickness [mm]"));
+        Assert.StartsWith("End plate: Bolts need holes to go through.", Frames.Press(form, "+").Single());
+
+        Frames.Choose(form, "HEA 200 - flush - 4 x M20");
+        Assert.Empty(Frames.Press(form, "Load"));
+        Assert.Equal("HEA 200 - flush - 4 x M20 on HEA 200: rows 45 / 120 from the top edge, columns 55 either side of the axis [mm].",
+            Note(form, "HEA 200 - flush"));
+        Tick(form, "Propagate holes");
+        Assert.Empty(Frames.Press(form, "Execute"));
+
+        var plate = Named(host, "EP-").Single();
+        Assert.Equal(new[] { 22.0, 22, 22, 22 }, Holes(plate));
+        // 4 bolts, each a screw, two washers and a nut, from the Content Center.
+        Assert.Equal(4, Named(host, "M20 x").Count);
+        Assert.Equal((8, 4), (Named(host, "20:").Count, Named(host, "M20:").Count));
+        // The beam is in a weldment with the plate and trimmed back to the column flange and plate.
+        Assert.StartsWith("Weldment", Ui.Run(() => Named(host, beams[2].Name).Single().ParentOccurrence.Name));
+        Assert.Equal(4000 - 95 - 15, LengthMm(host, beams[2].Name), 3);
+        Assert.Contains("Type = Endplate", host.Window.ModelText);
+        // The holes are carried into the column behind the face: the lower row (the upper one passes over its top).
+        Assert.Equal(new[] { 22.0, 22 }, Holes(host.Occurrences().Single(o => o.Name == beams[0].Name)));
+    }
+
+    [Fact]
+    public void EndplatePresetsAreSavedLoadedAndImported()
+    {
+        using var host = new Host(Frames.Portal);
+        host.Activate();
+        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 3000) –");
+        var form = host.Open<EndplateForm>("Endplate");
+        host.PickRows("Occurrence", beams[0].Name);
+        string name = "Mine " + Guid.NewGuid().ToString("N").Substring(0, 6);
+        Set(form, "Thickness [mm]", 25);
+        Ui.Run(() => Ui.Controls(form).OfType<ComboBox>().First().Text = name);
+        Assert.Empty(Frames.Press(form, "Save"));
+        Set(form, "Thickness [mm]", 8);
+        Frames.Choose(form, name);
+        Assert.Empty(Frames.Press(form, "Load"));
+        Assert.Equal(25m, Value(form, "Thickness [mm]"));
+
+        string csv = Path.Combine(host.Folder, "plates.csv");
+        System.IO.File.WriteAllLines(csv, new[] { "Profile,Name,Thickness,Rows", "HEA 200," + name + " csv,30,2" });
+        var shown = Frames.Press(form, "...", dialog =>
+        {
+            if (!Ui.Controls(dialog).Any(c => c.Text == "File name:")) return false;
+            Ui.Controls(dialog).OfType<ComboBox>().First(c => !c.Text.Contains("*.")).Text = csv;
+            Ui.Controls(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
+            return true;
+        }, _ => true);
+        Assert.Equal("End plate: 1 plate(s) imported.", shown.Last());
+        Frames.Choose(form, name + " csv");
+        Assert.Empty(Frames.Press(form, "Load"));
+        Assert.Equal(30m, Value(form, "Thickness [mm]"));
+    }
+
+    [Fact]
+    public void MiterplatePutsAPlateOnEachBeamTrimsBothAndBolts()
+    {
+        Forget("Miterplate");
+        using var host = new Host(Frames.Portal);
+        host.Activate();
+        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(0, 0, 3000) –");
+        var form = host.Open<MiterplateForm>("Miterplate");
+        Assert.Equal(new[] { "Miter plate: Pick the two beams that meet at the joint." }, Frames.Press(form, "+"));
+        host.PickRows("Occurrence", beams[0].Name, beams[1].Name);
+        Tick(form, "Doubleplate");
+        Tick(form, "Place bolts");
+        Set(form, "Rows", 2);
+        Set(form, "Columns", 2, 110);
+        Assert.Empty(Frames.Press(form, "Execute"));
+
+        var plates = Named(host, "MP-");
+        Assert.Equal(2, plates.Count);
+        Assert.All(plates, p => Assert.Equal(4, Holes(p).Count));
+        Assert.Equal(2, host.Occurrences().Count(o => o.Name.StartsWith("Weldment")));
+        Assert.Equal(4, Named(host, "M16 x").Count);
+        // On the 45 degree mitre the column ends at its plate's outer face, 10 mm from the joint.
+        Assert.Equal(3000 - 10 * Math.Sqrt(2), LengthMm(host, beams[0].Name), 3);
+        Assert.True(LengthMm(host, beams[1].Name) < 4000 - 10 * Math.Sqrt(2));
+    }
+
+    [Fact]
+    public void BaseplateSitsUnderTheColumnWithAShearStub()
+    {
+        Forget("Baseplate");
+        using var host = new Host(YUpPortal);
+        host.Activate();
+        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)");
+        var form = host.Open<BaseplateForm>("Baseplate");
+        host.PickRows("Occurrence", beams[0].Name);
+        Tick(form, "Create holes only");
+        Set(form, "Thickness [mm]", 20);
+        Set(form, "Offset [mm]", 50);
+        Tick(form, "Place shear stub");
+        Frames.Choose(form, "HEA");
+        Frames.Choose(form, "HEA 100");
+        Set(form, "Length [mm]", 100);
+        Assert.Empty(Frames.Press(form, "Execute"));
+
+        Assert.StartsWith("Base plate 200x190x20 mm", Description(Named(host, "BP-").Single()));
+        // The offset lengthens the column at its lower end; the plate moves down with it.
+        Assert.Equal(3000 + 50, LengthMm(host, beams[0].Name), 3);
+        Assert.Single(Named(host, "").Where(o => Description(o).Contains("HEA 100")));
+    }
+
+    [Fact]
+    public void RibsGoInsideTheProfileWithTheChosenTypeAndCorner()
+    {
+        Forget("Rib");
+        using var host = new Host(Frames.Portal);
+        host.Activate();
+        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 3000) –");
+        var form = host.Open<RibForm>("Rib");
+        host.PickRows("Occurrence", beams[0].Name);
+        Tick(form, "Half rib");
+        Tick(form, "Radius");
+        Assert.Empty(Frames.Press(form, "+"));
+        // The beam now sits in a weldment: picked through it, the next ribs join the same weldment.
+        Assert.True(Ui.Run(() => host.App.CommandManager.ActiveInteraction.IsRunning)); // picking goes on after "+"
+        host.PickRows("Face 3 of", beams[0].Name);
+        Assert.Empty(Frames.Press(form, "Execute"));
+        var ribs = Named(host, "RB-");
+        Assert.Equal(4, ribs.Count);
+        Assert.Single(host.Occurrences().Where(o => o.Name.StartsWith("Weldment")));
+        // Half the pocket between the flanges (less 2 mm gaps), from the web to the flange tip.
+        Assert.All(ribs, r => Assert.StartsWith("Rib 96.8x83x", Description(r)));
+        // The radius corners follow the root radius (18 mm) where web meets flange.
+        Assert.All(ribs, r => Assert.Equal(new double[] { 36, 36 }, Holes(r)));
+    }
+
+    [Fact]
+    public void GussetIsWeldedToTheTargetAndBoltedToTheCutBackSource()
+    {
+        Forget("Gusset");
+        using var host = new Host(Frames.Portal);
+        host.Activate();
+        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(0, 0, 3000) –");
+        var form = host.Open<GussetForm>("Gusset");
+        host.PickRows("Face 1 of", beams[1].Name);
+        host.PickRows("Face 1 of", beams[0].Name);
+        Tick(form, "Cut beam back");
+        Assert.Empty(Frames.Press(form, "Execute"));
+        var plate = Named(host, "GP-").Single();
+        Assert.Equal(Ui.Run(() => plate.ParentOccurrence), Ui.Run(() => Named(host, beams[0].Name).Single().ParentOccurrence));
+        Assert.NotEmpty(Holes(plate));
+        Assert.Equal(Holes(plate).Count, Named(host, "M16 x").Count);
+        Assert.True(LengthMm(host, beams[1].Name) < 4000);
+    }
+
+    [Fact]
+    public void EachDialogSaysWhyAPickDoesNotFit()
+    {
+        using var host = new Host(Frames.Portal);
+        host.Activate();
+        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(0, 0, 3000) –");
+        var tube = Make(host, "Rectangular Tubes", "EN 10219 RHS", "RHS 100x50x4", "(4000, 0, 0)");
+        var endplate = host.Open<EndplateForm>("Endplate");
+        host.PickRows("Occurrence", beams[1].Name);
+        host.PickRows("Face 2 of", beams[0].Name);
+        Tick(endplate, "Create holes only");
+        Assert.Equal(new[] { "End plate: The selected face does not face the end of the beam. Pick the face the beam runs into." },
+            Frames.Press(endplate, "Execute"));
+        Frames.Press(endplate, "Close");
+        var baseplate = host.Open<BaseplateForm>("Baseplate");
+        host.PickRows("Occurrence", beams[1].Name);
+        Tick(baseplate, "Create holes only");
+        Assert.StartsWith("Baseplate: This member is horizontal, so it has no lower end.", Frames.Press(baseplate, "Execute").Single());
+        Frames.Press(baseplate, "Close");
+        var rib = host.Open<RibForm>("Rib");
+        host.PickRows("Occurrence", tube.Name);
+        Assert.Equal(new[] { "Rib: Ribs go inside open profiles. This member is a Rhs, which has no pocket to stiffen." }, Frames.Press(rib, "Execute"));
+    }
+
+    [Fact]
+    public void EndplateHolesFollowTheTableOrTheSpacingWithinTheEdgeDistance()
+    {
+        using var host = new Host(Frames.Portal);
+        host.Activate();
+        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(0, 0, 3000) –");
+        var beam = Beam(beams[1]);
+        var face = FaceOf(beams[0], 1);
+        var standard = ConnectionStandards.LoadEndplate("HEA 200 - flush - 4 x M20");
+        var p = Ui.Run(() => EndplateGeometry.Compute(beam, face, standard));
+        // 200 wide, 190 + 10 + 10 high, 15 thick; the beam ends at the plate.
+        Assert.Equal((-10, 10, -10.5, 10.5), (p.MinXCm, p.MaxXCm, p.MinYCm, p.MaxYCm));
+        Assert.Equal(400 - 9.5 - 1.5, p.NewBeamLengthCm, 6);
+        Assert.Equal(new[] { (-5.5, 6.0), (5.5, 6.0), (-5.5, -6.0), (5.5, -6.0) }, p.HoleCentres.Select(c => (Math.Round(c.X, 6), Math.Round(c.Y, 6))));
+
+        // Even spacing: 3 columns 120 apart close up to keep 27.5 mm edge distance on a 260 wide plate.
+        var spaced = new EndplateOptions { ThicknessMm = 10, HoleDiameterMm = 22, RowCount = 1, FirstRowOffsetMm = 50, ColumnCount = 3, ColumnSpacingMm = 120 };
+        p = Ui.Run(() => EndplateGeometry.Compute(beam, face, spaced));
+        Assert.True(p.SpacingWasReduced);
+        Assert.Equal(new[] { (-10.25, 7.5), (0, 7.5), (10.25, 7.5) }, p.HoleCentres.Select(c => (Math.Round(c.X, 6), Math.Round(c.Y, 6))));
+    }
+
+    [Fact]
+    public void PresetsAreReadByHeadingFromCsvAndFromTheStandards()
+    {
+        string csv = Path.GetTempFileName();
+        System.IO.File.WriteAllLines(csv, new[] { "Rows\tName\tHoleDiameter\tProfile", "2,6\tA\t22,5\tIPE 200", "3\t\t18", "1\tB" });
+        var read = EndplatePresetCsv.Read(csv);
+        Assert.Equal(new[] { "A", "B" }, read.Select(r => r.Name));
+        Assert.Equal((3, 22.5, "IPE 200"), (read[0].Options.RowCount, read[0].Options.HoleDiameterMm, read[0].ProfileDesignation));
+        Assert.Equal(new EndplateOptions().HoleDiameterMm, read[1].Options.HoleDiameterMm);
+
+        var standard = ConnectionStandards.EndplatePresets().Single(s => s.Name == "IPE 300 - extended - 8 x M20");
+        Assert.Equal("IPE 300", standard.ProfileDesignation);
+        Assert.Equal((4, 2, 20.0), (standard.Options.RowCount, standard.Options.ColumnCount, standard.Options.ThicknessMm));
+        Assert.True(EndplateGeometry.HasHoleTable(standard.Options));
+    }
+
+    [Fact]
+    public void PlateOutlineCutsChamfersRoundsAndNotchesCorners()
+    {
+        using var host = new Host();
+        host.Activate();
+        var p = new EndplatePlacement();
+        PlateOutline.Corner C(double x, double y, double size = 0, PlateOutline.CornerShape shape = PlateOutline.CornerShape.Chamfer) => new(x, y, size, shape);
+        Ui.Run(() => PlateOutline.Write(p, C(0, 0, 2), C(10, 0), C(10, 10), C(0, 10, 8)));
+        // A chamfer is two points on the edges; a leg longer than half an edge is cut to the middle.
+        Assert.Equal(new[] { (0.0, 2.0), (2.0, 0.0), (10.0, 0.0), (10.0, 10.0), (5.0, 10.0), (0.0, 5.0) }, p.Outline.Select(q => (q.X, q.Y)));
+
+        Ui.Run(() => PlateOutline.Write(p, C(0, 0, 3, PlateOutline.CornerShape.Radius), C(10, 0), C(10, 10, 2, PlateOutline.CornerShape.ReliefHole), C(0, 10)));
+        // The fillet is centred 3 in from both edges, the relief arc on the corner itself; they turn opposite ways.
+        var arcs = p.OutlineSteps.Where(s => s.IsArc).Select(a => (Math.Round(a.Centre.X, 9), Math.Round(a.Centre.Y, 9), a.CounterClockwise));
+        Assert.Equal(new[] { (3.0, 3.0, true), (10.0, 10.0, false) }, arcs);
+    }
+
+    [Fact]
+    public void MiterPlatesSitOnTheBisectorAndBasePlatesUnderTheLowerEnd()
+    {
+        using var host = new Host(YUpPortal);
+        host.Activate();
+        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(4000, 0, 0)", "(0, 3000, 0) –");
+        var miter = new MiterplateOptions { Plate = new EndplateOptions { ThicknessMm = 10 } };
+        var r = Ui.Run(() => MiterplateGeometry.Compute(Beam(beams[0]), Beam(beams[2]), miter));
+        Assert.Null(r.Second);
+        // The plate faces back down the column on the plane bisecting the corner.
+        var n = Ui.Run(() => { r.First.PrimaryTransform.GetCoordinateSystem(out _, out _, out _, out var z); return (z.X, z.Y, z.Z); });
+        Assert.Equal((-0.707107, -0.707107, 0.0), (Math.Round(n.X, 6), Math.Round(n.Y, 6), Math.Round(n.Z, 6)));
+        Assert.Equal(300 - Math.Sqrt(2), r.First.NewBeamLengthCm, 6);
+
+        var baseplate = new BaseplateOptions { Plate = new EndplateOptions { ThicknessMm = 20 }, OffsetMm = 30, SwitchOffsetDirection = true };
+        var b = Ui.Run(() => BaseplateGeometry.Compute(Beam(beams[1]), null, baseplate));
+        var at = Ui.Run(() => { b.PrimaryTransform.GetCoordinateSystem(out var o, out _, out _, out var z); return (o.Y, z.Y); });
+        Assert.Equal((3.0, 1.0), (Math.Round(at.Item1, 9), Math.Round(at.Item2, 9)));
+        Assert.Equal(297, b.NewBeamLengthCm, 6);
+        Assert.StartsWith("This member is horizontal", Error(() => BaseplateGeometry.Compute(Beam(beams[2]), null, baseplate)));
+    }
+
+    [Fact]
+    public void RibsSitEitherSideOfTheWebAtTheChosenPlace()
+    {
+        using var host = new Host(Frames.Portal);
+        host.Activate();
+        var i = Beam(host.CreateBeams("EN 10365 IPE", "IPE 200", "(0, 0, 3000) –").Single());
+        var both = Ui.Run(() => RibGeometry.Compute(i, null, new RibOptions()));
+        Assert.Equal(new[] { (0.28, 5.0), (-5.0, -0.28) }, both.Select(p => (Math.Round(p.MinXCm, 9), Math.Round(p.MaxXCm, 9))));
+        Assert.All(both, p => Assert.Equal((-8.95, 8.95), (Math.Round(p.MinYCm, 9), Math.Round(p.MaxYCm, 9))));
+        var other = Ui.Run(() => RibGeometry.Compute(i, 100, new RibOptions { SingleRib = true, UseOtherSide = true, AdditionalOffsetMm = 50, Offset = RibOffset.FlushAfter }));
+        Assert.True(other.Single().MaxXCm < 0);
+        Assert.Equal(105, Ui.Run(() => { other[0].PrimaryTransform.GetCoordinateSystem(out var o, out _, out _, out _); return Math.Round(o.X, 9); }));
+        Assert.StartsWith("That offset puts the rib 4100 mm along", Error(() => RibGeometry.Compute(i, 400, new RibOptions { AdditionalOffsetMm = 100 })));
+    }
+
+    [Fact]
+    public void GussetRunsFromTheWeldAcrossTheBoltedFace()
+    {
+        using var host = new Host(Frames.Portal);
+        host.Activate();
+        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(0, 0, 3000) –");
+        var options = new GussetOptions { ColumnCount = 3 };
+        var p = Ui.Run(() => GussetGeometry.Compute(FaceOf(beams[1], 1), FaceOf(beams[0], 1), options, Beam(beams[1])));
+        // Cut edge 60 + 2 x 70 + plate edge 40 mm past the weld, the beam's 200 mm plus 20 mm each side across.
+        Assert.Equal((24.0, 24.0), (Math.Round(p.WidthCm, 6), Math.Round(p.HeightCm, 6)));
+        Assert.Equal(3, p.HoleCentres.Count);
+        Assert.StartsWith("These two faces are parallel", Error(() => GussetGeometry.Compute(FaceOf(beams[1], 1), FaceOf(beams[1], 3), options, null)));
+    }
+}
