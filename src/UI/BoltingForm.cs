@@ -338,8 +338,10 @@ namespace GalnoNia.UI
             // invoked on.
             if (IsDisposed || Disposing || !IsHandleCreated) return;
 
+            // A session started again meanwhile (a run with "+") keeps its toggle on.
             BeginInvoke(new Action(() =>
             {
+                if (_holeSession.IsActive) return;
                 _holeToggle.Checked = false;
                 UpdateSelectionStatus();
             }));

@@ -315,8 +315,10 @@ namespace GalnoNia.UI
         {
             if (IsDisposed || Disposing || !IsHandleCreated) return;
 
+            // A session started again meanwhile (a run with "+") keeps its toggle on.
             BeginInvoke(new Action(() =>
             {
+                if (_session.IsActive) return;
                 _selectionToggle.Checked = false;
                 UpdateStatus();
             }));
