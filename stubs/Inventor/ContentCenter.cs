@@ -229,7 +229,9 @@ public partial class ContentFamily
         var sketch = definition.Sketches.Add(definition.WorkPlanes[1]);
         if (acrossFlats > 0)
         {
-            var corners = Enumerable.Range(0, 6).Select(i => new Point2d(acrossFlats / Math.Sqrt(3) * Math.Cos(i * Math.PI / 3), acrossFlats / Math.Sqrt(3) * Math.Sin(i * Math.PI / 3))).ToList();
+            // Corners at 30° + k·60°, so no flat of the hexagon faces straight up or down.
+            var corners = Enumerable.Range(0, 6).Select(i => i * Math.PI / 3 + Math.PI / 6)
+                .Select(a => new Point2d(acrossFlats / Math.Sqrt(3) * Math.Cos(a), acrossFlats / Math.Sqrt(3) * Math.Sin(a))).ToList();
             var first = sketch.SketchLines.AddByTwoPoints(corners[0], corners[1]);
             var last = first;
             for (int i = 2; i < 6; i++)
