@@ -5,14 +5,12 @@ using GalnoNia.Services.Steel;
 using GalnoNia.UI;
 using Inventor;
 using Xunit;
+using static GalnoNia.Tests.Frames;
 
 namespace GalnoNia.Tests;
 
 public class BeamTests
 {
-    private static PlacedBeam Read(ComponentOccurrence occurrence) =>
-        Ui.Run(() => PlacedBeam.TryRead(occurrence, new ProfileLibraryService(), out var beam) ? beam : null);
-
     [Fact]
     public void CreateBeamPlacesAPartAlongEachPickedLine()
     {

@@ -7,6 +7,7 @@ using GalnoNia.Services.Steel;
 using GalnoNia.UI;
 using Inventor;
 using Xunit;
+using static GalnoNia.Tests.Frames;
 
 namespace GalnoNia.Tests;
 
@@ -19,9 +20,6 @@ public class CutTests
         "0 0 1500 3500 0 1500", "2000 -2000 3000 2000 0 3000",
         "1900 0 2950 2100 0 2950", "2100 0 3050 2100 0 2950", "2100 0 3050 1900 0 3050", "1900 0 2950 1900 0 3050"
     }).ToArray();
-
-    private static PlacedBeam Read(ComponentOccurrence occurrence) =>
-        Ui.Run(() => PlacedBeam.TryRead(occurrence, new ProfileLibraryService(), out var beam) ? beam : null);
 
     private static List<BeamCutService.CutRecord> Cuts(ComponentOccurrence occurrence) =>
         Ui.Run(() => new BeamCutService().ListCuts(Read(occurrence)).ToList());

@@ -15,6 +15,10 @@ internal static class Frames
 
     public static AssemblyDocument Assembly(this Host host) => (AssemblyDocument)host.App.ActiveDocument;
 
+    /// <summary>The beam as the add-in reads it back, or null.</summary>
+    public static GalnoNia.Services.Steel.PlacedBeam Read(ComponentOccurrence occurrence) =>
+        Ui.Run(() => GalnoNia.Services.Steel.PlacedBeam.TryRead(occurrence, new GalnoNia.Services.Steel.ProfileLibraryService(), out var beam) ? beam : null);
+
     public static List<ComponentOccurrence> Occurrences(this Host host) =>
         Ui.Run(() => host.Assembly().ComponentDefinition.Occurrences.Cast<ComponentOccurrence>().ToList());
 

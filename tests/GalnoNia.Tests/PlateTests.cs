@@ -9,6 +9,7 @@ using GalnoNia.Services.Steel;
 using GalnoNia.UI;
 using Inventor;
 using Xunit;
+using static GalnoNia.Tests.Frames;
 
 namespace GalnoNia.Tests;
 
@@ -32,9 +33,8 @@ public class PlateTests
         return host.Occurrences().Except(before).Single();
     }
 
-    private static PlacedBeam Beam(ComponentOccurrence o) => Ui.Run(() => PlacedBeam.TryRead(o, new ProfileLibraryService(), out var b) ? b : null);
 
-    private static double LengthMm(Host host, string name) => Beam(Named(host, name).Single()).LengthCm * 10;
+    private static double LengthMm(Host host, string name) => Read(Named(host, name).Single()).LengthCm * 10;
 
     // The n-th face of the member (numbered as the pick rows are), in assembly space.
     private static Face FaceOf(ComponentOccurrence o, int n) => Ui.Run(() => o.SurfaceBodies[1].Faces[n]);
@@ -264,7 +264,7 @@ public class PlateTests
         using var host = new Host(Frames.Portal);
         host.Activate();
         var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(0, 0, 3000) –");
-        var beam = Beam(beams[1]);
+        var beam = Read(beams[1]);
         var face = FaceOf(beams[0], 1);
         var standard = ConnectionStandards.LoadEndplate("HEA 200 - flush - 4 x M20");
         var p = Ui.Run(() => EndplateGeometry.Compute(beam, face, standard));
@@ -320,7 +320,7 @@ public class PlateTests
         host.Activate();
         var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(4000, 0, 0)", "(0, 3000, 0) –");
         var miter = new MiterplateOptions { Plate = new EndplateOptions { ThicknessMm = 10 } };
-        var r = Ui.Run(() => MiterplateGeometry.Compute(Beam(beams[0]), Beam(beams[2]), miter));
+        var r = Ui.Run(() => MiterplateGeometry.Compute(Read(beams[0]), Read(beams[2]), miter));
         Assert.Null(r.Second);
         // The plate faces back down the column on the plane bisecting the corner.
         var n = Ui.Run(() => { r.First.PrimaryTransform.GetCoordinateSystem(out _, out _, out _, out var z); return (z.X, z.Y, z.Z); });
@@ -328,11 +328,11 @@ public class PlateTests
         Assert.Equal(300 - Math.Sqrt(2), r.First.NewBeamLengthCm, 6);
 
         var baseplate = new BaseplateOptions { Plate = new EndplateOptions { ThicknessMm = 20 }, OffsetMm = 30, SwitchOffsetDirection = true };
-        var b = Ui.Run(() => BaseplateGeometry.Compute(Beam(beams[1]), null, baseplate));
+        var b = Ui.Run(() => BaseplateGeometry.Compute(Read(beams[1]), null, baseplate));
         var at = Ui.Run(() => { b.PrimaryTransform.GetCoordinateSystem(out var o, out _, out _, out var z); return (o.Y, z.Y); });
         Assert.Equal((3.0, 1.0), (Math.Round(at.Item1, 9), Math.Round(at.Item2, 9)));
         Assert.Equal(297, b.NewBeamLengthCm, 6);
-        Assert.StartsWith("This member is horizontal", Error(() => BaseplateGeometry.Compute(Beam(beams[2]), null, baseplate)));
+        Assert.StartsWith("This member is horizontal", Error(() => BaseplateGeometry.Compute(Read(beams[2]), null, baseplate)));
     }
 
     [Fact]
@@ -340,7 +340,7 @@ public class PlateTests
     {
         using var host = new Host(Frames.Portal);
         host.Activate();
-        var i = Beam(host.CreateBeams("EN 10365 IPE", "IPE 200", "(0, 0, 3000) –").Single());
+        var i = Read(host.CreateBeams("EN 10365 IPE", "IPE 200", "(0, 0, 3000) –").Single());
         var both = Ui.Run(() => RibGeometry.Compute(i, null, new RibOptions()));
         Assert.Equal(new[] { (0.28, 5.0), (-5.0, -0.28) }, both.Select(p => (Math.Round(p.MinXCm, 9), Math.Round(p.MaxXCm, 9))));
         Assert.All(both, p => Assert.Equal((-8.95, 8.95), (Math.Round(p.MinYCm, 9), Math.Round(p.MaxYCm, 9))));
@@ -357,7 +357,7 @@ public class PlateTests
         host.Activate();
         var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(0, 0, 3000) –");
         var options = new GussetOptions { ColumnCount = 3 };
-        var p = Ui.Run(() => GussetGeometry.Compute(FaceOf(beams[1], 1), FaceOf(beams[0], 1), options, Beam(beams[1])));
+        var p = Ui.Run(() => GussetGeometry.Compute(FaceOf(beams[1], 1), FaceOf(beams[0], 1), options, Read(beams[1])));
         // Cut edge 60 + 2 x 70 + plate edge 40 mm past the weld, the beam's 200 mm plus 20 mm each side across.
         Assert.Equal((24.0, 24.0), (Math.Round(p.WidthCm, 6), Math.Round(p.HeightCm, 6)));
         Assert.Equal(3, p.HoleCentres.Count);
