@@ -207,6 +207,8 @@ public partial class TransientBRep
         }
         else
         {
+            blank.Clip = a;
+            blank.Hull.AddRange(tool.Hull);
             blank.Volume = double.NaN;
         }
         blank.IsBox = false;
@@ -236,6 +238,7 @@ public partial class TransientBRep
         }
 
         blank.Clip = Bounds.Intersect(a, b);
+        blank.Hull.AddRange(tool.Hull);
         blank.Volume = double.NaN;
         blank.IsBox = false;
         blank.ClearTopology();
@@ -272,7 +275,8 @@ public partial class SurfaceBodies : IEnumerable
 
 public partial class SurfaceBody
 {
-    // What bounds the body: points it reaches (block corners) and discs (cylinder and cone ends).
+    // What bounds the body: points it reaches (block corners) and discs (cylinder and cone ends);
+    // after a cut or an intersection, also the tool's points, within Clip.
     internal readonly List<Xyz> Hull = new List<Xyz>();
     internal readonly List<Disc> Discs = new List<Disc>();
 
@@ -332,10 +336,15 @@ public partial class SurfaceBody
     }
 
     private int _measured = -1;
+    // Walls of the grid closer than this (cm) are one: a sliver left over by rounding holds no material.
+    private const double Fine = 1e-3;
     private Bounds _tight;
 
     // Samples the material on a grid over the extent: its volume (when not known) and the box
-    // round it, each side then pushed out by halving towards the material.
+    // round it, each side then pushed out by halving towards the material. The grid's planes pass
+    // through the hull's points (the corners of the body and of what cut or clipped it), so faces
+    // square to the axes fall on cell walls however thin the steel between them; between those
+    // planes no cell is wider than a 32nd of the extent.
     private Bounds Measure()
     {
         if (_measured == Version)
@@ -343,16 +352,40 @@ public partial class SurfaceBody
         Bounds b = Extent;
         const int n = 32;
         double[] lo = { b.Min.X, b.Min.Y, b.Min.Z }, size = { b.Max.X - b.Min.X, b.Max.Y - b.Min.Y, b.Max.Z - b.Min.Z };
-        int[] first = { n, n, n }, last = { -1, -1, -1 };
-        double Centre(int a, int cell) => lo[a] + (cell + 0.5) * size[a] / n;
+        var walls = new List<double>[3];
+        for (int a = 0; a < 3; a++)
+        {
+            var marks = new SortedSet<double> { lo[a] + size[a] };
+            foreach (Xyz p in Hull)
+            {
+                double at = Xyz.Component(p, a);
+                if (at > lo[a] + Fine && at < lo[a] + size[a] - Fine)
+                    marks.Add(at);
+            }
+            walls[a] = new List<double> { lo[a] };
+            foreach (double mark in marks)
+            {
+                double from = walls[a][walls[a].Count - 1];
+                if (mark - from < Fine)
+                    continue;
+                int pieces = (int)Math.Ceiling((mark - from) / size[a] * n - 1e-9);
+                for (int k = 1; k <= pieces; k++)
+                    walls[a].Add(from + (mark - from) * k / pieces);
+            }
+        }
+        int[] first = { int.MaxValue, int.MaxValue, int.MaxValue }, last = { -1, -1, -1 };
+        double Centre(int a, int cell) => (walls[a][cell] + walls[a][cell + 1]) / 2;
+        double Width(int a, int cell) => walls[a][cell + 1] - walls[a][cell];
+        double filled = 0;
         int count = 0;
-        for (int i = 0; i < n; i++)
-        for (int j = 0; j < n; j++)
-        for (int k = 0; k < n; k++)
+        for (int i = 0; i < walls[0].Count - 1; i++)
+        for (int j = 0; j < walls[1].Count - 1; j++)
+        for (int k = 0; k < walls[2].Count - 1; k++)
         {
             if (!Shape(new Xyz(Centre(0, i), Centre(1, j), Centre(2, k))))
                 continue;
             count++;
+            filled += Width(0, i) * Width(1, j) * Width(2, k);
             int[] at = { i, j, k };
             for (int a = 0; a < 3; a++)
             {
@@ -361,7 +394,7 @@ public partial class SurfaceBody
             }
         }
         if (double.IsNaN(Volume))
-            Volume = count * size[0] * size[1] * size[2] / (n * n * n);
+            Volume = filled;
         _tight = Bounds.Empty;
         if (count > 0)
         {
@@ -517,6 +550,26 @@ public partial class SurfaceBody
         FaceList.Add(bore);
         Volume -= Math.PI * r * r * (t1 - t0);
         Version++;
+    }
+
+    // Takes a prism's material away, as a cut feature does: the faces and edges stay (they can
+    // still be picked), the body stays within its extent, and its volume is measured again, the
+    // prism's corners marking where the new faces lie.
+    internal void Cut(Prism tool)
+    {
+        var cutter = new SurfaceBody();
+        tool.Build(cutter);
+        if (Shape == null || !Extent.Overlaps(cutter.Extent))
+            return;
+        Func<Xyz, bool> shape = Shape;
+        Shape = p => shape(p) && !tool.Inside(p);
+        Clip = Extent;
+        Hull.AddRange(cutter.Hull);
+        IsBox = false;
+        Loose = true;
+        Volume = double.NaN;
+        Version++;
+        Measure();
     }
 
     internal void MakeEmpty()

@@ -31,7 +31,8 @@ public partial class PartComponentDefinition : ComponentDefinition
     public WorkPlanes WorkPlanes => _workPlanes ??= new WorkPlanes(this);
 
     // Replays the features in order: each new-body extrusion (re)builds its prism in place (the
-    // body object stays the same), each extruded cut drills its circles into the bodies before it.
+    // body object stays the same), each extruded cut drills its circles into the bodies before it
+    // and takes its other regions away from them.
     internal void Rebuild()
     {
         var bodies = new List<SurfaceBody>();
@@ -945,28 +946,40 @@ public partial class ExtrudeFeature : PartFeature
 
     // Adds this feature's effect to the bodies built so far: a new body makes its prism; a cut
     // drills each circle of its profile into the bodies it passes through (to next: the first
-    // stretch of material only). Other cut shapes are recorded and leave the bodies as they are.
+    // stretch of material only) and takes the prism of its other regions away from them (through
+    // the whole body when it runs to next or through all).
     internal void Apply(List<SurfaceBody> bodies)
     {
         PlanarSketch sketch = Definition.Profile.Sketch;
         Span(out Xyz direction, out double from, out double to);
+        Prism Along(double start, double stop, List<List<List<Seg>>> regions) =>
+            new Prism(sketch.Origin + direction * start, sketch.XAxis, Xyz.Cross(direction, sketch.XAxis), stop - start,
+                Definition.Direction == PartFeatureExtentDirectionEnum.kNegativeExtentDirection ? MirrorRegions(regions) : regions);
         if (Definition.Operation == PartFeatureOperationEnum.kNewBodyOperation)
         {
             Body ??= new SurfaceBody();
-            new Prism(sketch.Origin + direction * from, sketch.XAxis, Xyz.Cross(direction, sketch.XAxis), to - from,
-                Definition.Direction == PartFeatureExtentDirectionEnum.kNegativeExtentDirection ? MirrorRegions(Definition.Profile.Regions) : Definition.Profile.Regions).Build(Body);
+            Along(from, to, Definition.Profile.Regions).Build(Body);
             bodies.Add(Body);
             return;
         }
-        foreach (SketchEntity curve in Definition.Profile.Curves)
+        List<List<List<Seg>>> pockets = Definition.Profile.Regions.FindAll(r => !(r[0].Count == 1 && r[0][0].IsCircle));
+        foreach (SurfaceBody body in bodies)
         {
-            if (!(curve is SketchCircle circle))
+            if (Definition.TerminatingBody != null && !ReferenceEquals(body, Definition.TerminatingBody) && !ReferenceEquals(body, (Definition.TerminatingBody as SurfaceBodyProxy)?.Native))
                 continue;
-            foreach (SurfaceBody body in bodies)
+            foreach (SketchEntity curve in Definition.Profile.Curves)
             {
-                if (Definition.TerminatingBody == null || ReferenceEquals(body, Definition.TerminatingBody) || ReferenceEquals(body, (Definition.TerminatingBody as SurfaceBodyProxy)?.Native))
+                if (curve is SketchCircle circle)
                     body.Drill(sketch.ToModel(circle.CenterX, circle.CenterY), direction, circle.Radius, from, to, Definition.Extent == ExtrudeExtent.ToNext);
             }
+            double near = double.MaxValue, far = double.MinValue;
+            foreach (Xyz corner in body.Extent.Corners())
+            {
+                near = Math.Min(near, Xyz.Dot(corner - sketch.Origin, direction) - 1);
+                far = Math.Max(far, Xyz.Dot(corner - sketch.Origin, direction) + 1);
+            }
+            if (pockets.Count > 0 && Math.Min(to, far) > Math.Max(from, near))
+                body.Cut(Along(Math.Max(from, near), Math.Min(to, far), pockets));
         }
     }
 

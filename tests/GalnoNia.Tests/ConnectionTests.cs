@@ -177,7 +177,7 @@ public class ConnectionTests : IDisposable
         var cope = host.Open<CopeCutForm>("Cope cut");
         host.PickRows("Occurrence", beams[1].Name, beams[0].Name);
         Assert.Empty(Frames.Press(cope, "Calculate default values"));
-        Assert.Single(Frames.Press(cope, "Execute"));
+        Assert.Empty(Frames.Press(cope, "Execute"));
         Angles(host, beams);
 
         var shown = Learn(host, beams, "Test joint A");
