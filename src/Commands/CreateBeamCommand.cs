@@ -13,8 +13,6 @@ namespace GalnoNia.Commands
             new GalnoNia.Services.Steel.ProfileLibraryService();
         private readonly GalnoNia.Services.MaterialService _materialService =
             new GalnoNia.Services.MaterialService();
-        private readonly GalnoNia.Services.Steel.FrameStructureService _frameStructureService =
-            new GalnoNia.Services.Steel.FrameStructureService();
 
         public string DisplayName => "Create Beam";
 
@@ -44,7 +42,8 @@ namespace GalnoNia.Commands
                     return;
                 }
 
-                _activeForm = new GalnoNia.UI.CreateBeamForm(_profileLibrary, _materialService, _frameStructureService);
+                _activeForm = new GalnoNia.UI.CreateBeamForm(_profileLibrary, _materialService,
+                    new GalnoNia.Services.Steel.FrameStructureService(_profileLibrary));
                 _activeForm.FormClosed += (_, _) => _activeForm = null;
                 _activeForm.Show(new GalnoNia.Utils.InventorWindowWrapper(GalnoNia.Core.AddInContext.App.MainFrameHWND));
             }

@@ -1,5 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using GalnoNia.Models.Steel;
 using GalnoNia.Services.Steel;
 using GalnoNia.UI;
@@ -46,6 +50,51 @@ public class BeamTests
             Assert.Contains("Designation = HEA 200", host.Window.ModelText);
         }
         Assert.Equal(0, Read(beams[1]).MaterialStart.X - 400, 3);
+
+        // A family from a custom library chosen in the dialog builds at once, and again after "Refresh catalogue".
+        string library = Path.Combine(host.Folder, "mine.json");
+        File.WriteAllText(library, "{\"families\":[{\"id\":\"MYBOX\",\"name\":\"My box\",\"standard\":\"Own\",\"sectionType\":\"rhs\"," +
+            "\"sizes\":[{\"designation\":\"MYBOX 90x50\",\"h\":90,\"b\":50,\"t\":4}]}]}");
+        List<string> Follow(Control page, string link, params Func<Form, bool>[] answers) => Ui.Answering(() =>
+            typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(Ui.Find<LinkLabel>(page, link), new object[] { null }), answers);
+        try
+        {
+            // The file dialog: its file name box, then Open.
+            Follow(form, "Custom library...", d =>
+            {
+                Ui.Controls(d).OfType<ComboBox>().ElementAt(1).Text = library;
+                Ui.Find<Button>(d, "Open").PerformClick();
+                return true;
+            });
+            foreach (string run in new[] { "chosen", "refreshed" })
+            {
+                Frames.Choose(form, "Rectangular Tubes");
+                Frames.Choose(form, "Own My box");
+                host.PickRows("3D sketch line", "(0, 0, 0)");
+                Assert.Empty(Frames.Press(form, "+"));
+                var box = host.Occurrences().Last();
+                var range = Ui.Run(() => ((PartDocument)box.ReferencedDocumentDescriptor.ReferencedDocument).ComponentDefinition.SurfaceBodies[1].RangeBox);
+                Assert.Equal((run, "MYBOX 90x50", 5.0, 9.0, 300.0), (run, Read(box).Size.Designation, range.MaxPoint.X - range.MinPoint.X,
+                    range.MaxPoint.Y - range.MinPoint.Y, range.MaxPoint.Z - range.MinPoint.Z));
+                Follow(form, "Refresh catalogue");
+            }
+
+            // A library file that lacks the chosen family: the builder's own message.
+            Frames.Choose(form, "Rectangular Tubes");
+            Frames.Choose(form, "Own My box");
+            File.WriteAllText(library, "{\"families\":[]}");
+            var tabs = Ui.Run(() => Ui.Controls(form).OfType<TabControl>().First());
+            Ui.Run(() => tabs.SelectedIndex = 1);
+            Follow(tabs.TabPages[1], "Refresh catalogue");
+            Ui.Run(() => tabs.SelectedIndex = 0);
+            host.PickRows("3D sketch line", "(0, 0, 0)");
+            Assert.Equal(new[] { "Beam: Profile family not found: MYBOX" }, Frames.Press(form, "+"));
+        }
+        finally
+        {
+            Ui.Run(() => new ProfileLibraryService().SetCustomLibraryPath(""));
+        }
     }
 
     [Fact]

@@ -8,8 +8,13 @@ namespace GalnoNia.Services.Steel
 {
     public sealed class BeamBuilderService
     {
-        private readonly ProfileLibraryService _profileLibrary = new ProfileLibraryService();
+        private readonly ProfileLibraryService _profileLibrary;
         private readonly MaterialService _materialService = new MaterialService();
+
+        public BeamBuilderService(ProfileLibraryService profileLibrary = null)
+        {
+            _profileLibrary = profileLibrary ?? new ProfileLibraryService();
+        }
 
         public PartDocument CreateBeamPart(
             SteelProfileFamily family,

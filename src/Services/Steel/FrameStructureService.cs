@@ -14,7 +14,10 @@ namespace GalnoNia.Services.Steel;
 public sealed class FrameStructureService
 {
     public const string AttributeSetName = "GalnoNia";
-    private readonly BeamBuilderService _beamBuilder = new();
+    private readonly BeamBuilderService _beamBuilder;
+
+    // The builder reads the catalogue the caller's dialog offers, so a custom library chosen there builds at once.
+    public FrameStructureService(ProfileLibraryService profileLibrary) => _beamBuilder = new(profileLibrary);
 
     public int CreateBeamsOnLines(IReadOnlyList<BeamLine> lines, BeamPlacementOptions options)
     {
