@@ -36,6 +36,9 @@ public class PlateTests
 
     private static double LengthMm(Host host, string name) => Read(Named(host, name).Single()).LengthCm * 10;
 
+    // Where the part's origin is placed, in assembly space (mm).
+    private static V3 At(ComponentOccurrence o) => Ui.Run(() => V3.From(o.Transformation.Translation) * 10);
+
     // The n-th face of the member (numbered as the pick rows are), in assembly space.
     private static Face FaceOf(ComponentOccurrence o, int n) => Ui.Run(() => o.SurfaceBodies[1].Faces[n]);
 
@@ -146,24 +149,39 @@ public class PlateTests
         Forget("Miterplate");
         using var host = new Host(Frames.Portal);
         host.Activate();
-        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(0, 0, 3000) –");
+        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(0, 0, 3000) –", "(4000, 0, 0)");
+        // One plate, on the right column: on the 45 degree mitre the column ends at the plate's
+        // outer face, 10 mm from the joint; the beam keeps its own length, up to the joint.
         var form = host.Open<MiterplateForm>("Miterplate");
+        host.PickRows("Occurrence", beams[2].Name, beams[1].Name);
+        Assert.Empty(Frames.Press(form, "Execute"));
+        Assert.Equal(3000 - 10 * Math.Sqrt(2), LengthMm(host, beams[2].Name), 3);
+        Assert.Equal(4000, LengthMm(host, beams[1].Name), 3);
+
+        form = host.Open<MiterplateForm>("Miterplate");
         Assert.Equal(new[] { "Miter plate: Pick the two beams that meet at the joint." }, Frames.Press(form, "+"));
         host.PickRows("Occurrence", beams[0].Name, beams[1].Name);
         Tick(form, "Doubleplate");
+        Set(form, "Gap [mm]", 2);
         Tick(form, "Place bolts");
         Set(form, "Rows", 2);
         Set(form, "Columns", 2, 110);
         Assert.Empty(Frames.Press(form, "Execute"));
 
-        var plates = Named(host, "MP-");
+        var plates = Named(host, "MP-").Where(p => At(p).X < 2000).ToList();
         Assert.Equal(2, plates.Count);
         Assert.All(plates, p => Assert.Equal(4, Holes(p).Count));
-        Assert.Equal(2, host.Occurrences().Count(o => o.Name.StartsWith("Weldment")));
+        Assert.Equal(2, plates.Select(p => Ui.Run(() => p.ParentOccurrence.Name)).Distinct().Count()); // each in its beam's weldment
         Assert.Equal(4, Named(host, "M16 x").Count);
-        // On the 45 degree mitre the column ends at its plate's outer face, 10 mm from the joint.
-        Assert.Equal(3000 - 10 * Math.Sqrt(2), LengthMm(host, beams[0].Name), 3);
-        Assert.True(LengthMm(host, beams[1].Name) < 4000 - 10 * Math.Sqrt(2));
+        // The plates meet at the joint with just the gap between them: the column ends 2 + 10 mm
+        // from the joint, the beam 10 mm.
+        Assert.Equal(2, (At(plates[0]) - At(plates[1])).Length, 3);
+        Assert.Equal(3000 - 12 * Math.Sqrt(2), LengthMm(host, beams[0].Name), 3);
+        Assert.Equal(4000 - 10 * Math.Sqrt(2), LengthMm(host, beams[1].Name), 3);
+        // The bolts clamp both plates and the gap (2 x 10 + 2 mm): their 4 mm washers lie on the
+        // second plate's outer face and the first's, measured from the joint across the mitre.
+        var washers = Named(host, "16:").Select(w => Math.Round((At(w).X + At(w).Z - 3000) / Math.Sqrt(2), 3));
+        Assert.Equal(new[] { -12.0, 14.0 }, washers.Distinct().OrderBy(d => d));
     }
 
     [Fact]

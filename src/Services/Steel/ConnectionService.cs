@@ -383,8 +383,7 @@ public sealed class ConnectionService
             // Each plate goes into its own beam's weldment; the bolts go into the first one.
             instances += PlaceOneSide(geometry.First, first, firstScope, folder, connectionId, plate, "MP-");
 
-            // When there is no second placement, only the first plate is created, and both beams
-            // are trimmed by the first placement's figures.
+            // When there is no second placement, only the first plate is created.
             if (geometry.Second != null)
             {
                 instances += PlaceOneSide(
@@ -419,12 +418,10 @@ public sealed class ConnectionService
             {
                 SetBeamLength(firstPlaced, geometry.First.NewBeamLengthCm, geometry.First.ShortenAtStart);
             }
-            // Without a second placement, the second beam is trimmed using the first placement's
-            // length and end.
-            EndplatePlacement secondPlacement = geometry.Second ?? geometry.First;
-            if (PlacedBeam.TryRead(secondScope.Beam, _profileLibrary, out PlacedBeam secondPlaced))
+            // Without a second placement, the second beam keeps its own length, up to the joint.
+            if (geometry.Second != null && PlacedBeam.TryRead(secondScope.Beam, _profileLibrary, out PlacedBeam secondPlaced))
             {
-                SetBeamLength(secondPlaced, secondPlacement.NewBeamLengthCm, secondPlacement.ShortenAtStart);
+                SetBeamLength(secondPlaced, geometry.Second.NewBeamLengthCm, geometry.Second.ShortenAtStart);
             }
         }
         finally

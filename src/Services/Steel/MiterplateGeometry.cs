@@ -67,9 +67,12 @@ public static class MiterplateGeometry
         EndplatePlacement secondPlacement = null;
         if (endplate.DoublePlate)
         {
-            // The second plate sits on the opposite side, set off by the
-            // first plate's thickness.
-            secondPlacement = BuildSide(second, secondArriving, secondAtStart, joint, -normal, options, gapCm, thicknessCm);
+            // The second plate sits on the opposite side against the joint, so just the gap lies
+            // between the two plates.
+            secondPlacement = BuildSide(second, secondArriving, secondAtStart, joint, -normal, options, gapCm, -gapCm);
+            // The bolts clamp both plates and the gap, their heads on the second plate's outer face.
+            firstPlacement.ExtraGripCm = thicknessCm + gapCm;
+            firstPlacement.BoltHeadAtCm = -(thicknessCm + gapCm);
         }
 
         // Identical plates share the first plate's bounds; only the transform
@@ -120,8 +123,8 @@ public static class MiterplateGeometry
             beam, arriving, plateNormal, planeX, planeY,
             out var halfXCm, out var halfYCm);
 
-        // The plate's inner face starts at the joint, pushed out along the plate normal by the gap
-        // and, for the second plate, by the first plate's thickness.
+        // The plate's inner face starts at the joint, pushed out along the plate normal by the gap;
+        // the second plate takes the gap back and lies against the joint.
         var spineFoot = joint + plateNormal * (gapCm + acrossCm);
 
         var placement = new EndplatePlacement
