@@ -39,6 +39,10 @@ public class PlateTests
     // Where the part's origin is placed, in assembly space (mm).
     private static V3 At(ComponentOccurrence o) => Ui.Run(() => V3.From(o.Transformation.Translation) * 10);
 
+    // From how low to how high (Y, mm) the part reaches.
+    private static (double, double) SpanY(ComponentOccurrence o) =>
+        Ui.Run(() => { var b = o.SurfaceBodies[1].RangeBox; return (Math.Round(b.MinPoint.Y * 10, 3), Math.Round(b.MaxPoint.Y * 10, 3)); });
+
     // The n-th face of the member (numbered as the pick rows are), in assembly space.
     private static Face FaceOf(ComponentOccurrence o, int n) => Ui.Run(() => o.SurfaceBodies[1].Faces[n]);
 
@@ -196,16 +200,21 @@ public class PlateTests
         Tick(form, "Create holes only");
         Set(form, "Thickness [mm]", 20);
         Set(form, "Offset [mm]", 50);
+        Tick(form, "Doubleplate");
         Tick(form, "Place shear stub");
         Frames.Choose(form, "HEA");
         Frames.Choose(form, "HEA 100");
         Set(form, "Length [mm]", 100);
         Assert.Empty(Frames.Press(form, "Execute"));
 
-        Assert.StartsWith("Base plate 200x190x20 mm", Description(Named(host, "BP-").Single()));
-        // The offset lengthens the column at its lower end; the plate moves down with it.
+        var plates = Named(host, "BP-");
+        Assert.All(plates, p => Assert.StartsWith("Base plate 200x190x20 mm", Description(p)));
+        // The offset lengthens the column at its lower end; the plates move down with it, outside
+        // the column: the first against its end, the second below, the stub from the underside.
         Assert.Equal(3000 + 50, LengthMm(host, beams[0].Name), 3);
-        Assert.Single(Named(host, "").Where(o => Description(o).Contains("HEA 100")));
+        Assert.Equal((-50.0, 3000.0), SpanY(Named(host, beams[0].Name).Single()));
+        Assert.Equal(new[] { (-90.0, -70.0), (-70.0, -50.0) }, plates.Select(SpanY).OrderBy(y => y));
+        Assert.Equal((-190.0, -90.0), SpanY(Named(host, "").Single(o => Description(o).Contains("HEA 100"))));
     }
 
     [Fact]
@@ -348,7 +357,8 @@ public class PlateTests
         var baseplate = new BaseplateOptions { Plate = new EndplateOptions { ThicknessMm = 20 }, OffsetMm = 30, SwitchOffsetDirection = true };
         var b = Ui.Run(() => BaseplateGeometry.Compute(Read(beams[1]), null, baseplate));
         var at = Ui.Run(() => { b.PrimaryTransform.GetCoordinateSystem(out var o, out _, out _, out var z); return (o.Y, z.Y); });
-        Assert.Equal((3.0, 1.0), (Math.Round(at.Item1, 9), Math.Round(at.Item2, 9)));
+        // The plate is drawn on its underside, 2 cm below the column's end, and extruded up to it.
+        Assert.Equal((1.0, 1.0), (Math.Round(at.Item1, 9), Math.Round(at.Item2, 9)));
         Assert.Equal(297, b.NewBeamLengthCm, 6);
         Assert.StartsWith("This member is horizontal", Error(() => BaseplateGeometry.Compute(Read(beams[2]), null, baseplate)));
     }

@@ -106,8 +106,8 @@ public static class BaseplateGeometry
 
         var gapCm = plate.GapMm / 10d;
         // The offset extends the member, and a negative offset shortens it; the gap is added
-        // beyond that.
-        var planeOrigin = end + outward * (offsetCm + gapCm);
+        // beyond that, and the thickness, so the plate extruded back along Z lies outside the member.
+        var planeOrigin = end + outward * (offsetCm + gapCm + thicknessCm);
 
         var scope = new EndplatePlacement
         {

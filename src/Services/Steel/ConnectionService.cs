@@ -288,8 +288,9 @@ public sealed class ConnectionService
             folder);
         try
         {
-            // The stub hangs off the underside of the plate, pointing away from the member.
-            placement.PrimaryTransform.GetCoordinateSystem(
+            // The stub hangs off the underside of the plate (the second one, if there are two),
+            // pointing away from the member.
+            (placement.SecondaryTransform ?? placement.PrimaryTransform).GetCoordinateSystem(
                 out Point origin, out Vector along, out Vector across, out Vector through);
 
             TransientGeometry geometry = AddInContext.App.TransientGeometry;
