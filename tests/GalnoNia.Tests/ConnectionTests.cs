@@ -84,7 +84,7 @@ public class ConnectionTests : IDisposable
     [Fact]
     public void AngularConnectionBoltsAPairOfCleatsToBothWebs()
     {
-        using var host = new Host(Floor);
+        using var host = new Host(Floor.Append("0 0 2500 4000 0 2500").ToArray());
         host.Activate();
         var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 3000) –", "(2000, -2000, 3000)");
         // The standard: L 100x10, both sides bolted with three M20 in 22 mm holes - three bolts through the pair and the
@@ -99,6 +99,17 @@ public class ConnectionTests : IDisposable
         var folders = Ui.Run(() => host.Assembly().BrowserPanes.Cast<BrowserPaneObject>()
             .SelectMany(p => p.TopNode.BrowserFolders.Cast<BrowserFolder>()).Select(f => f.Name).ToList());
         Assert.Contains(folders, f => f.StartsWith("Angle connection"));
+
+        // The defaults (a pair of L 80x8, two M16 through the pair and a beam's web) with the second side bolted to a
+        // column's flange: two M16 through each cleat, gripping its leg and the flange only, 8 + 10.7 mm.
+        File.Delete(UserFiles().First());
+        var column = host.CreateBeams("EN 10365 IPE", "IPE 300", "(4000, 0, 0)");
+        var beam = host.CreateBeams("EN 10365 IPE", "IPE 200", "(0, 0, 2500)");
+        var form = host.Open<AngularConnectionForm>("Angular connection");
+        Check(form, "Welded to this side", false);
+        host.PickRows("Face", "of " + beam[0].Name + ": planar, normal (0, 1, 0), centre (2000, 2.8,", "of " + column[0].Name + ": planar, normal (-1, 0, 0), centre (3850,");
+        Assert.Equal(new[] { "Angle connection: 26 parts were placed." }, Frames.Press(form, "Execute"));
+        Assert.Equal(new[] { "M16 x 45", "M16 x 45", "M16 x 45", "M16 x 45", "M16 x 50", "M16 x 50" }, Parts(host).Where(o => o.Name.StartsWith("M16 x")).Select(o => o.Name.Split(':')[0]).OrderBy(n => n));
     }
 
     [Fact]

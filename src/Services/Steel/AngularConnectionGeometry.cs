@@ -98,6 +98,10 @@ public static class AngularConnectionGeometry
 
         double throughFirst = ThicknessThrough(firstFace, firstRoot, firstNormal, firstMember);
         double throughSecond = ThicknessThrough(secondFace, secondRoot, secondNormal, secondMember);
+        // The bolts grip only the wall behind each face: for a flange face that is the flange, not
+        // the whole section.
+        double wallFirst = GussetGeometry.ThicknessBehind(firstFace, firstNormal, firstRoot);
+        double wallSecond = GussetGeometry.ThicknessBehind(secondFace, secondNormal, secondRoot);
 
         // The offsets are in mm along the cleat's own axes, so SidesFlipped also swaps what X and
         // Y mean.
@@ -111,7 +115,7 @@ public static class AngularConnectionGeometry
                 axisX: alongFirst, axisY: standingOff, axisZ: outOfTheCorner,
                 offset: offset,
                 halfACm: halfACm, halfBCm: halfBCm, legCm: legCm, lengthCm: lengthCm, options: options,
-                family: family, size: size, throughFirst: throughFirst, throughSecond: throughSecond,
+                family: family, size: size, wallFirst: wallFirst, wallSecond: wallSecond,
                 firstAlongX: flipped, doubled: !options.SingleAngle)
         };
 
@@ -135,7 +139,7 @@ public static class AngularConnectionGeometry
                 offset: offset,
                 halfACm: halfACm, halfBCm: halfBCm, legCm: legCm, lengthCm: lengthCm, options: options,
                 family: family, size: size,
-                throughFirst: throughFirst, throughSecond: throughSecond,
+                wallFirst: wallFirst, wallSecond: wallSecond,
                 firstAlongX: flipped, doubled: true));
         }
 
@@ -179,7 +183,7 @@ public static class AngularConnectionGeometry
     private static AnglePlacement BuildCleat(V3 corner, V3 axisX, V3 axisY, V3 axisZ,
         V3 offset, double halfACm, double halfBCm, double legCm, double lengthCm,
         AngularConnectionOptions options, SteelProfileFamily family, SteelProfileSize size,
-        double throughFirst, double throughSecond, bool firstAlongX, bool doubled)
+        double wallFirst, double wallSecond, bool firstAlongX, bool doubled)
     {
         // The extrusion is centred on the corner along its length.
         V3 origin = corner
@@ -206,9 +210,9 @@ public static class AngularConnectionGeometry
 
         if (!options.First.Welded)
         {
-            // The first side's bolts pass through this leg and the first member, and through the
-            // mirrored leg too when the cleat is a pair.
-            double grip = legCm + throughFirst + (doubled ? legCm : 0);
+            // The first side's bolts pass through this leg and the first member's wall, and through
+            // the mirrored leg too when the cleat is a pair.
+            double grip = legCm + wallFirst + (doubled ? legCm : 0);
             placement.FirstSide = Pattern(options.First,
                 origin + firstLeg * (-firstHalf + legCm),
                 patternX: firstAlongX ? axisZ : secondLeg,
@@ -229,7 +233,7 @@ public static class AngularConnectionGeometry
                 boltAxis: -secondLeg,
                 acrossHalfCm: firstHalf,
                 acrossInnerCm: -firstHalf + legCm,
-                lengthCm: lengthCm, gripCm: legCm + throughSecond, rowsAcrossFirst: firstAlongX,
+                lengthCm: lengthCm, gripCm: legCm + wallSecond, rowsAcrossFirst: firstAlongX,
                 sideName: "second");
             placement.SecondDrill = DrillFrame(!firstAlongX, secondHalf, legCm);
         }

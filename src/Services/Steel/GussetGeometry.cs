@@ -551,7 +551,7 @@ public static class GussetGeometry
         }
     }
 
-    private static double ThicknessBehind(Face sourceFace, V3 outward, V3 root)
+    internal static double ThicknessBehind(Face sourceFace, V3 outward, V3 root)
     {
         // The nearest face behind this one that faces the opposite way: the wall the plate grips through.
         try
