@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Inventor;
 using GalnoNia.Core;
 using GalnoNia.Models.Steel;
@@ -472,6 +473,7 @@ namespace GalnoNia.Services.Steel
             double pendingTrim = trimmedMm;
             WeldmentScope endScope = null;
             WeldmentScope crossScope = null;
+            var sections = new List<ComponentOccurrence>();
             try
             {
                 foreach (CustomConnectionPart part in definition.Parts)
@@ -502,7 +504,7 @@ namespace GalnoNia.Services.Steel
                     {
                         owner = assembly.ComponentDefinition;
                     }
-                    itemsMade += Rebuild(part, end, cross, owner, folder, connectionId, endFile, definition, options, pendingTrim, definition.TrimAtStart);
+                    itemsMade += Rebuild(part, end, cross, owner, folder, connectionId, endFile, definition, options, pendingTrim, definition.TrimAtStart, sections);
                     pendingTrim = 0;
                 }
             }
@@ -537,7 +539,8 @@ namespace GalnoNia.Services.Steel
             CustomConnectionDefinition definition,
             CustomConnectionOptions options,
             double trimMm,
-            bool trimAtStart)
+            bool trimAtStart,
+            List<ComponentOccurrence> sections)
         {
             Matrix transform = RebuildTransform(part, end);
             bool isPlate = string.Equals(part.Kind, "Plate", StringComparison.Ordinal);
@@ -556,7 +559,8 @@ namespace GalnoNia.Services.Steel
                 // A part welded to the end beam bolts to the cross beam; any other part bolts to
                 // the end beam.
                 PlacedBeam boltedBeam = string.Equals(part.WeldedTo, "End", StringComparison.Ordinal) ? cross : end;
-                return 1 + DrillAndBolt(part, transform, boltedBeam, owner, connectionId, endFile, definition, options);
+                if (!isPlate) sections.Add(added);
+                return 1 + DrillAndBolt(part, transform, boltedBeam, owner, connectionId, endFile, definition, options, sections);
             }
             finally
             {
@@ -643,15 +647,49 @@ namespace GalnoNia.Services.Steel
             string connectionId,
             string endFile,
             CustomConnectionDefinition definition,
-            CustomConnectionOptions options)
+            CustomConnectionOptions options,
+            List<ComponentOccurrence> sections)
         {
+            var tg = AddInContext.App.TransientGeometry;
+            // A section keeps its holes as bores in its own part's space: each is drilled into the
+            // bolted beam, and the joint's last section bolts them all, each bolt through the beam
+            // and every section on its bore.
+            if (part.Bores.Count > 0 && bolted != null)
+            {
+                PartDocument beamDocument = bolted.TryGetPartDocument();
+                List<BoltHole> inBeam = HolesIn(new[] { bolted.Occurrence });
+                foreach (double[] bore in part.Bores)
+                {
+                    Point origin = tg.CreatePoint(bore[0] / 10, bore[1] / 10, bore[2] / 10);
+                    Vector along = tg.CreateVector(bore[3], bore[4], bore[5]);
+                    origin.TransformBy(transform);
+                    along.TransformBy(transform);
+                    V3 at = V3.From(origin), z = V3.From(along).Normalized(), u = V3.AnyPerpendicular(z);
+                    // A bore the beam already has, such as the one a pair's first cleat drilled, is
+                    // not drilled again.
+                    if (inBeam.Exists(h => Math.Abs(V3.Dot(h.Axis, z)) > 0.999 &&
+                        (h.Entry - at - z * V3.Dot(h.Entry - at, z)).Length <= CoaxialToleranceCm)) continue;
+                    _holePropagation.Drill(beamDocument?.ComponentDefinition, IntoPartSpace(bolted.Occurrence,
+                        Frame(at, u, V3.Cross(z, u).Normalized(), z)), new[] { tg.CreatePoint2d(0, 0) }, bore[6] * 2);
+                }
+                beamDocument?.Update2(true);
+                if (!definition.HasBolts || !options.PlaceBolts || part != definition.Parts.FindLast(p => p.Bores.Count > 0))
+                {
+                    return 0;
+                }
+                List<BoltHole> inSections = HolesIn(sections);
+                inBeam = HolesIn(new[] { bolted.Occurrence });
+                var through = BoltHole.Merge(inBeam.FindAll(h => inSections.Exists(h.IsCoaxialWith))
+                    .Concat(inSections.FindAll(h => inBeam.Exists(h.IsCoaxialWith))));
+                return through.Count == 0 ? 0 : _boltService.PlaceBoltsInHoles(owner, through, part.Bores[0][6] * 2 - HoleClearanceMm,
+                    through.Max(h => h.DepthCm) * 10, false, bolt => Tag(bolt, connectionId, endFile, 0, false));
+            }
             // Without holes, a size, or a beam to bolt to, nothing is drilled or bolted and the
             // part counts alone.
             if (part.Holes.Count == 0 || part.HoleDiameterMm <= 0 || bolted == null)
             {
                 return 0;
             }
-            var tg = AddInContext.App.TransientGeometry;
             var centres = new EndplatePlacement
             {
                 PrimaryTransform = transform,
@@ -696,6 +734,19 @@ namespace GalnoNia.Services.Steel
             return _boltService.PlaceBoltsInHoles(
                 owner, bores, part.HoleDiameterMm - HoleClearanceMm, depth, false,
                 bolt => Tag(bolt, connectionId, endFile, 0, false));
+        }
+
+        /// <summary>Every round hole of these occurrences, in assembly space.</summary>
+        private static List<BoltHole> HolesIn(IEnumerable<ComponentOccurrence> occurrences)
+        {
+            var holes = new List<BoltHole>();
+            foreach (ComponentOccurrence occurrence in occurrences)
+            foreach (SurfaceBody body in occurrence.SurfaceBodies)
+            foreach (Face face in body.Faces)
+            {
+                if (BoltHole.TryRead(face, out BoltHole hole)) holes.Add(hole);
+            }
+            return holes;
         }
 
         /// <summary>
