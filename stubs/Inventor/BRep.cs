@@ -475,16 +475,7 @@ public partial class SurfaceBody
         if (Shape == null)
             return;
         d = d.Normalized();
-        Bounds extent = Extent;
-        double lo = double.MaxValue, hi = double.MinValue;
-        foreach (Xyz corner in extent.Corners())
-        {
-            lo = Math.Min(lo, Xyz.Dot(corner - c, d));
-            hi = Math.Max(hi, Xyz.Dot(corner - c, d));
-        }
-        from = Math.Max(from, lo - 1);
-        to = Math.Min(to, hi + 1);
-        if (!(to > from))
+        if (!Clamp(c, d, ref from, ref to))
             return;
 
         int steps = (int)Math.Min(200000, Math.Max(64, Math.Ceiling((to - from) / 0.005)));
@@ -522,6 +513,21 @@ public partial class SurfaceBody
         }
         if (inside)
             AddBore(c, d, r, start, to);
+    }
+
+    // Narrows [from, to] along the line c + d·t (d of unit length) to where it passes the body's
+    // extent, with 1 cm to spare; false when nothing is left.
+    internal bool Clamp(Xyz c, Xyz d, ref double from, ref double to)
+    {
+        double lo = double.MaxValue, hi = double.MinValue;
+        foreach (Xyz corner in Extent.Corners())
+        {
+            lo = Math.Min(lo, Xyz.Dot(corner - c, d));
+            hi = Math.Max(hi, Xyz.Dot(corner - c, d));
+        }
+        from = Math.Max(from, lo - 1);
+        to = Math.Min(to, hi + 1);
+        return to > from;
     }
 
     private void AddBore(Xyz c, Xyz d, double r, double t0, double t1)

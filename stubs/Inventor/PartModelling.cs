@@ -962,24 +962,23 @@ public partial class ExtrudeFeature : PartFeature
             bodies.Add(Body);
             return;
         }
+        bool Reaches(SurfaceBody body) => Definition.TerminatingBody == null || ReferenceEquals(body, Definition.TerminatingBody) || ReferenceEquals(body, (Definition.TerminatingBody as SurfaceBodyProxy)?.Native);
+        foreach (SketchEntity curve in Definition.Profile.Curves)
+        {
+            if (!(curve is SketchCircle circle))
+                continue;
+            foreach (SurfaceBody body in bodies)
+            {
+                if (Reaches(body))
+                    body.Drill(sketch.ToModel(circle.CenterX, circle.CenterY), direction, circle.Radius, from, to, Definition.Extent == ExtrudeExtent.ToNext);
+            }
+        }
         List<List<List<Seg>>> pockets = Definition.Profile.Regions.FindAll(r => !(r[0].Count == 1 && r[0][0].IsCircle));
         foreach (SurfaceBody body in bodies)
         {
-            if (Definition.TerminatingBody != null && !ReferenceEquals(body, Definition.TerminatingBody) && !ReferenceEquals(body, (Definition.TerminatingBody as SurfaceBodyProxy)?.Native))
-                continue;
-            foreach (SketchEntity curve in Definition.Profile.Curves)
-            {
-                if (curve is SketchCircle circle)
-                    body.Drill(sketch.ToModel(circle.CenterX, circle.CenterY), direction, circle.Radius, from, to, Definition.Extent == ExtrudeExtent.ToNext);
-            }
-            double near = double.MaxValue, far = double.MinValue;
-            foreach (Xyz corner in body.Extent.Corners())
-            {
-                near = Math.Min(near, Xyz.Dot(corner - sketch.Origin, direction) - 1);
-                far = Math.Max(far, Xyz.Dot(corner - sketch.Origin, direction) + 1);
-            }
-            if (pockets.Count > 0 && Math.Min(to, far) > Math.Max(from, near))
-                body.Cut(Along(Math.Max(from, near), Math.Min(to, far), pockets));
+            double start = from, stop = to;
+            if (pockets.Count > 0 && Reaches(body) && body.Clamp(sketch.Origin, direction, ref start, ref stop))
+                body.Cut(Along(start, stop, pockets));
         }
     }
 
