@@ -111,11 +111,11 @@ public class CutTests
         host.PickRows("Occurrence", b[0].Name, b[1].Name);
         Assert.Equal(new[] { "Miter cut: These two beams run parallel, so their axes never meet." }, Frames.Press(form, "+"));
 
-        // Both lengthened past the corner by 1 cm across the plane, and cut on the bisecting plane
-        // through the corner; each keeps its own side and names the other.
+        // Both lengthened until the outer flange, 95 mm off the axis, is 1 cm across the plane, and
+        // cut on the bisecting plane through the corner; each keeps its own side and names the other.
         double s = Math.Sqrt(0.5);
-        Assert.Equal(3000 + 10 / s, Read(b[0]).LengthCm * 10, 2);
-        Assert.Equal(-10 / s, Read(b[2]).MaterialStart.X * 10, 2);
+        Assert.Equal(3000 + 95 + 10 / s, Read(b[0]).LengthCm * 10, 2);
+        Assert.Equal(-95 - 10 / s, Read(b[2]).MaterialStart.X * 10, 2);
         foreach (var (beam, other, normal) in new[] { (b[0], b[2], new V3(-s, 0, -s)), (b[2], b[0], new V3(s, 0, s)) })
         {
             var cut = Assert.Single(Cuts(beam));
@@ -123,6 +123,11 @@ public class CutTests
             var plane = PlaneOf(beam, cut.Feature);
             Near(normal, plane.Normal);
             Assert.Equal(0, V3.Dot(plane.Point - new V3(0, 0, 3000), normal), 3);
+            // Every corner of the lengthened end, the outer edge too, lies past the plane.
+            var r = Read(beam);
+            var end = (V3.Dot(r.MaterialStart - r.MaterialEnd, normal) < 0 ? r.MaterialStart : r.MaterialEnd) * 10;
+            foreach (var (w, h) in new[] { (-1, -1), (-1, 1), (1, -1), (1, 1) })
+                Assert.True(V3.Dot(end + r.Width * (w * r.SectionWidthCm * 5) + r.Height * (h * r.SectionHeightCm * 5) - plane.Point, normal) < 0);
         }
     }
 

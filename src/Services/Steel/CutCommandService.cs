@@ -654,9 +654,12 @@ namespace GalnoNia.Services.Steel
 
             if (lengthen)
             {
-                // Lengthen the beam so it reaches just past the mitre plane before it is cut.
+                // Lengthen the beam so its whole section, not only its centre line, reaches just
+                // past the mitre plane before it is cut: half the section's extent along the normal.
                 Plane worldPlane = PlaneAt(joint, normal);
-                MemberLengthService.FitToPlane(beam, worldPlane, -(gapCm + 1.0), fromStart: true, trim: false);
+                double halfExtent = Math.Abs(V3.Dot(normal, beam.Width)) * (beam.SectionWidthCm / 2.0)
+                    + Math.Abs(V3.Dot(normal, beam.Height)) * (beam.SectionHeightCm / 2.0);
+                MemberLengthService.FitToPlane(beam, worldPlane, -(gapCm + 1.0 + halfExtent), fromStart: true, trim: false);
                 // If the beam cannot be read after lengthening, this side is left uncut.
                 if (!PlacedBeam.TryRead(occurrence, _profileLibrary, out beam)) return;
             }
