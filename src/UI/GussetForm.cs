@@ -355,6 +355,7 @@ namespace GalnoNia.UI
                 ColumnToBeamCutEdgeMm = (double)_columnToCutEdge.Value,
                 ColumnToPlateEdgeMm = (double)_columnToPlateEdge.Value,
                 HoleDiameterMm = (double)_holes.Diameter.Value,
+                DrillMember = _holes.Propagate.Checked,
                 PlaceBolts = _bolts.PlaceBolts.Checked,
                 FlipBolts = _bolts.FlipDirection.Checked,
                 BoltSelection = _boltSelection.Clone(),
@@ -404,6 +405,7 @@ namespace GalnoNia.UI
             _columnToPlateEdge.Value = Clamp(_columnToPlateEdge, (decimal)saved.ColumnToPlateEdgeMm);
 
             _holes.Diameter.Value = Clamp(_holes.Diameter, (decimal)saved.HoleDiameterMm);
+            _holes.Propagate.Checked = saved.DrillMember;
             _bolts.PlaceBolts.Checked = saved.PlaceBolts;
             // Both bolt options are written, so exactly one reflects the saved choice.
             _bolts.HolesOnly.Checked = !saved.PlaceBolts;

@@ -52,6 +52,11 @@ public class PlateTests
     private static List<double> Holes(ComponentOccurrence o) => Ui.Run(() => o.SurfaceBodies.Cast<SurfaceBody>().SelectMany(b => b.Faces.Cast<Face>())
         .Where(f => f.SurfaceType == SurfaceTypeEnum.kCylinderSurface).Select(f => Math.Round(((Cylinder)f.Geometry).Radius * 20, 3)).ToList());
 
+    // Where the part's hole axes cross the plane square to them through the origin (mm).
+    private static List<string> Axes(ComponentOccurrence o) => Ui.Run(() => o.SurfaceBodies.Cast<SurfaceBody>().SelectMany(b => b.Faces.Cast<Face>())
+        .Select(f => f.Geometry).OfType<Cylinder>().Select(c => (p: V3.From(c.BasePoint), a: V3.From(c.AxisVector))).Select(h => h.p - h.a * V3.Dot(h.p, h.a))
+        .Select(p => $"{Math.Round(p.X * 10, 2) + 0d} {Math.Round(p.Y * 10, 2) + 0d} {Math.Round(p.Z * 10, 2) + 0d}").Distinct().OrderBy(p => p).ToList());
+
     private static string Description(ComponentOccurrence o) => Ui.Run(() => (string)((PartDocument)o.ReferencedDocumentDescriptor.ReferencedDocument)
         .PropertySets["Design Tracking Properties"]["Description"].Value);
 
@@ -68,11 +73,13 @@ public class PlateTests
     private static void Set(Control form, string label, params decimal[] values) =>
         Ui.Run(() => { for (int i = 0; i < values.Length; i++) Fields(form, label)[i].Value = values[i]; });
 
-    private static void Tick(Control form, string text) => Ui.Run(() =>
+    private static bool Tick(Control form, string text, bool on = true) => Ui.Run(() =>
     {
         var box = Ui.Controls(form).OfType<Label>().FirstOrDefault(l => l.Text == text)?.Tag as ButtonBase
             ?? Ui.Controls(form).OfType<ButtonBase>().First(c => c.Text == text || Equals(c.Tag, text));
-        if (box is CheckBox check) check.Checked = true; else ((RadioButton)box).Checked = true;
+        bool was = (box as CheckBox)?.Checked ?? ((RadioButton)box).Checked;
+        if (box is CheckBox check) check.Checked = on; else ((RadioButton)box).Checked = true;
+        return was;
     });
 
     private static string Note(Control form, string start) => Ui.Run(() => Ui.Controls(form).OfType<Label>().Select(l => l.Text).First(t => t.StartsWith(start)));
@@ -248,17 +255,29 @@ public class PlateTests
         Forget("Gusset");
         using var host = new Host(Frames.Portal);
         host.Activate();
-        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(0, 0, 3000) –");
+        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(4000, 0, 0)", "(0, 0, 3000) –");
         var form = host.Open<GussetForm>("Gusset");
-        host.PickRows("Face 1 of", beams[1].Name);
+        host.PickRows("Face 1 of", beams[2].Name);
         host.PickRows("Face 1 of", beams[0].Name);
         Tick(form, "Cut beam back");
+        Tick(form, "Propagate holes");
         Assert.Empty(Frames.Press(form, "Execute"));
         var plate = Named(host, "GP-").Single();
         Assert.Equal(Ui.Run(() => plate.ParentOccurrence), Ui.Run(() => Named(host, beams[0].Name).Single().ParentOccurrence));
         Assert.NotEmpty(Holes(plate));
         Assert.Equal(Holes(plate).Count, Named(host, "M16 x").Count);
-        Assert.True(LengthMm(host, beams[1].Name) < 4000);
+        // Cut back at its start, the beam is drilled on the plate's hole axes.
+        Assert.Equal(4000 - 95 - 10, LengthMm(host, beams[2].Name), 3);
+        Assert.Equal(Axes(plate), Axes(beams[2]));
+
+        // The switch is remembered; off, the beam is not drilled at its other end.
+        form = host.Open<GussetForm>("Gusset");
+        Assert.True(Tick(form, "Propagate holes", false));
+        host.PickRows("Face 1 of", beams[2].Name);
+        host.PickRows("Face 7 of", beams[1].Name);
+        Assert.Empty(Frames.Press(form, "Execute"));
+        Assert.Equal(2, Named(host, "GP-").Count);
+        Assert.Equal(Axes(plate), Axes(beams[2]));
     }
 
     [Fact]

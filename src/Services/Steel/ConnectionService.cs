@@ -467,17 +467,18 @@ public sealed class ConnectionService
 
         EndplatePlacement placement = GussetGeometry.Compute(sourceFace, targetFace, options, source);
 
-        // Drilled before the bolted beam is cut back.
-        if (options.DrillMember && !options.ExtractHoles && placement.HoleCentres.Count > 0)
-        {
-            _holePropagation.Propagate(sourceFace, placement, options.HoleDiameterMm);
-        }
-
-        // The beam is cut back last, because writing the trim moves the plane.
+        // The beam is cut back first: cutting back its start moves the occurrence, and holes
+        // drilled before would move with it.
         if (options.CutBeam && source != null && targetFace.Geometry is Plane weldedPlane)
         {
             // The gap is converted from mm to cm. For example, 10 mm becomes 1 cm.
             CutMemberBackFrom(source, weldedPlane, options.BeamGapMm / 10d);
+        }
+
+        // Drilled after the bolted beam is cut back, where the plate's holes now lie on it.
+        if (options.DrillMember && !options.ExtractHoles && placement.HoleCentres.Count > 0)
+        {
+            _holePropagation.Propagate(sourceFace, placement, options.HoleDiameterMm);
         }
 
         var assemblyDocument = GetActiveAssemblyDocument();
