@@ -112,7 +112,10 @@ public class PlateTests
         var plate = Named(host, "EP-").Single();
         Assert.Equal(new[] { 22.0, 22, 22, 22 }, Holes(plate));
         // 4 bolts, each a screw, two washers and a nut, from the Content Center.
-        Assert.Equal(4, Named(host, "M20 x").Count);
+        Assert.Equal(4, Named(host, "M20 x 55").Count);
+        // Each clamps the 15 mm plate (x 95 to 110) and the 10 mm flange behind the face: the head's
+        // 4 mm washer on the plate's beam side, the nut's behind the flange.
+        Assert.Equal(new[] { 85.0, 114 }, Named(host, "20:").Select(w => Math.Round(At(w).X, 3)).Distinct().OrderBy(x => x));
         Assert.Equal((8, 4), (Named(host, "20:").Count, Named(host, "M20:").Count));
         // The beam is in a weldment with the plate and trimmed back to the column flange and plate.
         Assert.StartsWith("Weldment", Ui.Run(() => Named(host, beams[2].Name).Single().ParentOccurrence.Name));
@@ -320,9 +323,11 @@ public class PlateTests
         Assert.Equal(new[] { (-5.5, 6.0), (5.5, 6.0), (-5.5, -6.0), (5.5, -6.0) }, p.HoleCentres.Select(c => (Math.Round(c.X, 6), Math.Round(c.Y, 6))));
 
         // Even spacing: 3 columns 120 apart close up to keep 27.5 mm edge distance on a 260 wide plate.
-        var spaced = new EndplateOptions { ThicknessMm = 10, HoleDiameterMm = 22, RowCount = 1, FirstRowOffsetMm = 50, ColumnCount = 3, ColumnSpacingMm = 120 };
+        // Double plates 2 mm apart: the bolts grip both, the gap and the 10 mm flange, heads on the beam side.
+        var spaced = new EndplateOptions { ThicknessMm = 10, HoleDiameterMm = 22, RowCount = 1, FirstRowOffsetMm = 50, ColumnCount = 3, ColumnSpacingMm = 120, DoublePlate = true, GapMm = 2 };
         p = Ui.Run(() => EndplateGeometry.Compute(beam, face, spaced));
         Assert.True(p.SpacingWasReduced);
+        Assert.Equal((3.2, 2.2), (Math.Round(p.GripCm, 6), Math.Round(p.BoltHeadAtCm, 6)));
         Assert.Equal(new[] { (-10.25, 7.5), (0, 7.5), (10.25, 7.5) }, p.HoleCentres.Select(c => (Math.Round(c.X, 6), Math.Round(c.Y, 6))));
     }
 

@@ -234,6 +234,11 @@ namespace GalnoNia.Services.Steel
                 MaxYCm = (halfHeightCm + options.UpperDistanceMm / 10.0),
                 HoleRadiusCm = options.HoleDiameterMm / 20.0,
                 PrimaryTransform = BuildTransform(AxisPointOnPlane(start, along, planeRoot, outwardNormal, exteriorCm, axisDotNormal), plateXAxis, plateYAxis, boltDirection),
+                // The bolts grip the plate(s), the gap to the face and the wall behind it, their
+                // heads on the beam side of the plates and their nuts beyond the wall.
+                ExtraGripCm = GussetGeometry.ThicknessBehind(face, outwardNormal, planeRoot) + (options.DoublePlate ? 0.0 : gapCm),
+                BoltHeadAtCm = options.DoublePlate ? exteriorCm + thicknessCm : thicknessCm,
+                BoltsRunInward = true,
             };
 
             if (options.DoublePlate)
