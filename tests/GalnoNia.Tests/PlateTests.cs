@@ -117,6 +117,9 @@ public class PlateTests
         // 4 mm washer on the plate's beam side, the nut's behind the flange.
         Assert.Equal(new[] { 85.0, 114 }, Named(host, "20:").Select(w => Math.Round(At(w).X, 3)).Distinct().OrderBy(x => x));
         Assert.Equal((8, 4), (Named(host, "20:").Count, Named(host, "M20:").Count));
+        // Though they run back towards the beam, every part is placed by a right-handed frame, not a mirror.
+        Assert.All(Named(host, "M20").Concat(Named(host, "20:")), o => Assert.True(Ui.Run(() =>
+        { o.Transformation.GetCoordinateSystem(out _, out var x, out var y, out var z); return V3.Dot(V3.Cross(V3.From(x), V3.From(y)), V3.From(z)) > 0; })));
         // The beam is in a weldment with the plate and trimmed back to the column flange and plate.
         Assert.StartsWith("Weldment", Ui.Run(() => Named(host, beams[2].Name).Single().ParentOccurrence.Name));
         Assert.Equal(4000 - 95 - 15, LengthMm(host, beams[2].Name), 3);

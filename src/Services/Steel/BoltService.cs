@@ -85,6 +85,9 @@ public sealed class BoltService
         // The negated vector is built afresh, so plateZ keeps its direction for the head offset
         // below.
         var axis = alongSign > 0 ? plateZ : geometry.CreateVector(-plateZ.X, -plateZ.Y, -plateZ.Z);
+        // A reversed axis reverses the third axis of the stack too, so axis, plateX and side stay
+        // a right-handed frame rather than a mirror.
+        var side = alongSign > 0 ? plateY : geometry.CreateVector(-plateY.X, -plateY.Y, -plateY.Z);
         foreach (Inventor.Point2d center in placement.HoleCentres)
         {
             var holeOrigin = Offset(plateOrigin, plateX, center.X, plateY, center.Y);
@@ -98,7 +101,7 @@ public sealed class BoltService
                     holeOrigin.Z + plateZ.Z * headAtCm);
             }
 
-            count += PlaceStack(owner, stack, holeOrigin, axis, plateX, plateY, placement.GripCm, tagPart);
+            count += PlaceStack(owner, stack, holeOrigin, axis, plateX, side, placement.GripCm, tagPart);
         }
 
         return count;
