@@ -313,7 +313,7 @@ public class PlateTests
     [Fact]
     public void EndplateHolesFollowTheTableOrTheSpacingWithinTheEdgeDistance()
     {
-        using var host = new Host(Frames.Portal);
+        using var host = new Host(Frames.Portal.Append("0 -3.25 2500 0 -2000 2500").ToArray());
         host.Activate();
         var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(0, 0, 3000) –");
         var beam = Read(beams[1]);
@@ -332,6 +332,12 @@ public class PlateTests
         Assert.True(p.SpacingWasReduced);
         Assert.Equal((3.2, 2.2), (Math.Round(p.GripCm, 6), Math.Round(p.BoltHeadAtCm, 6)));
         Assert.Equal(new[] { (-10.25, 7.5), (0, 7.5), (10.25, 7.5) }, p.HoleCentres.Select(c => (Math.Round(c.X, 6), Math.Round(c.Y, 6))));
+
+        // An IPE 200 into the column's web: the plate spans the web between the flanges (170 mm), not the whole column
+        // (190 mm), and the beam's 200 mm height, each with 30 mm more on either side.
+        var ipe = Read(host.CreateBeams("EN 10365 IPE", "IPE 200", "(0, -3.25, 2500)").Single());
+        p = Ui.Run(() => EndplateGeometry.Compute(ipe, FaceOf(beams[0], 4), new EndplateOptions { ThicknessMm = 10 }));
+        Assert.Equal((23.0, 26.0), (Math.Round(p.WidthCm, 6), Math.Round(p.HeightCm, 6)));
     }
 
     [Fact]

@@ -95,9 +95,9 @@ namespace GalnoNia.Services.Steel
             halfYCm = 0;
             try
             {
-                // The body's range box is used, not the face's own, so the span covers the whole
-                // body the face belongs to.
-                Inventor.Box box = face.SurfaceBody.RangeBox;
+                // The face's own range box is used, not its body's, so the span covers only the
+                // picked face.
+                Inventor.Box box = face.Evaluator.RangeBox;
                 V3 min = V3.From(box.MinPoint);
                 V3 max = V3.From(box.MaxPoint);
                 double minX = double.MaxValue, maxX = double.MinValue;
