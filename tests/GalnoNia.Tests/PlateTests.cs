@@ -376,7 +376,7 @@ public class PlateTests
     [Fact]
     public void MiterPlatesSitOnTheBisectorAndBasePlatesUnderTheLowerEnd()
     {
-        using var host = new Host(YUpPortal);
+        using var host = new Host(YUpPortal.Append("3000 -400 0 5000 -200 0").ToArray());
         host.Activate();
         var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(4000, 0, 0)", "(0, 3000, 0) –");
         var miter = new MiterplateOptions { Plate = new EndplateOptions { ThicknessMm = 10 } };
@@ -394,6 +394,11 @@ public class PlateTests
         Assert.Equal((1.0, 1.0), (Math.Round(at.Item1, 9), Math.Round(at.Item2, 9)));
         Assert.Equal(297, b.NewBeamLengthCm, 6);
         Assert.StartsWith("This member is horizontal", Error(() => BaseplateGeometry.Compute(Read(beams[2]), null, baseplate)));
+        // A manual angle of zero keeps the plate square to the column, though it stands on a face sloping 1 in 10.
+        baseplate.UseManualAngle = true;
+        var slope = host.CreateBeams("EN 10365 HEA", "HEA 200", "(3000, -400, 0)").Single();
+        b = Ui.Run(() => BaseplateGeometry.Compute(Read(beams[1]), FaceOf(slope, 2), baseplate));
+        Assert.Equal(1.0, Ui.Run(() => { b.PrimaryTransform.GetCoordinateSystem(out _, out _, out _, out var z); return Math.Round(z.Y, 9); }));
     }
 
     [Fact]

@@ -73,8 +73,9 @@ public static class BaseplateGeometry
             height = V3.Rotate(height, inward, r).Normalized();
         }
 
-        // Then: the manual angle turns the plate about its width axis.
-        if (options.UseManualAngle && Math.Abs(options.ManualAngleDeg) > 1e-6)
+        // Then: the manual angle turns the plate about its width axis; an angle of zero keeps it
+        // square to the member, whatever face is picked.
+        if (options.UseManualAngle)
         {
             var a = options.ManualAngleDeg * Math.PI / 180d;
             inward = V3.Rotate(inward, width, a).Normalized();
