@@ -272,10 +272,12 @@ public static class AngularConnectionGeometry
             PrimaryTransform = Frame(origin, patternX, patternY, boltAxis),
             HoleRadiusCm = holeRadius,
             ThicknessCm = gripCm,
-            MinXCm = 0,
-            MaxXCm = lengthCm,
-            MinYCm = -acrossHalfCm,
-            MaxYCm = acrossHalfCm
+            // The extents follow the hole coordinates below: across the leg on X when the rows
+            // lie across the first axis, along the length otherwise.
+            MinXCm = rowsAcrossFirst ? -acrossHalfCm : 0,
+            MaxXCm = rowsAcrossFirst ? acrossHalfCm : lengthCm,
+            MinYCm = rowsAcrossFirst ? 0 : -acrossHalfCm,
+            MaxYCm = rowsAcrossFirst ? lengthCm : acrossHalfCm
         };
 
         double gaugeFromHeelCm = side.GaugeFromHeelMm / 10.0;
