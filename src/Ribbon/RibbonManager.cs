@@ -246,8 +246,8 @@ namespace GalnoNia.Ribbon
             {
                 try
                 {
-                    // If Delete throws, the old definition is kept, with its old caption and
-                    // without this call's handler attached.
+                    // If Delete throws, the old definition is kept, with its old caption; this
+                    // call's handler is attached to it below.
                     button.Delete();
                     button = null!;
                 }
