@@ -645,9 +645,10 @@ namespace GalnoNia.UI
                 _columnCount.Value = Clamp(_columnCount, side.ColumnCount);
                 _columnDistance.Value = Clamp(_columnDistance, side.ColumnDistanceMm);
                 _toEdge.Value = Clamp(_toEdge, side.ToEdgeMm);
-                // The stored diameter goes into the side's own field; the holes-only diameter
-                // field keeps its value.
-                _diameter.Value = Clamp(_diameter, side.HoleDiameterMm);
+                // The stored diameter goes into the field Read takes it from: the holes-only
+                // diameter for a holes-only side, else the side's own field.
+                NumericUpDown diameter = side.PlaceBolts ? _diameter : _bolts.HolesOnlyDiameter;
+                diameter.Value = Clamp(diameter, side.HoleDiameterMm);
                 _bolts.PlaceBolts.Checked = side.PlaceBolts;
                 // Holes only is set as the opposite of Place bolts, so a stored side always
                 // restores exactly one of the two.
@@ -656,6 +657,7 @@ namespace GalnoNia.UI
                 // A missing bolt selection becomes an empty one rather than null, so Read and the
                 // fastener list can always use it.
                 _selection = side.BoltSelection?.Clone() ?? new BoltSelection();
+                DescribeFasteners();
                 SyncWelded();
             }
 
