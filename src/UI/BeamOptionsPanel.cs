@@ -410,19 +410,26 @@ namespace GalnoNia.UI
         private void LoadStandards()
         {
             _suspendEvents = true;
-            _typeCombo.Items.Clear();
-            _typeCombo.Items.Add(TypeItem.All);
-            // Distinct comes before ordering. Section types with no SortKey entry sort last with
-            // key 9.
-            foreach (var type in _profileLibrary.GetFamilies().Select(family => family.SectionType).Distinct().OrderBy(TypeItem.SortKey))
+            try
             {
-                _typeCombo.Items.Add(new TypeItem(type));
-            }
+                _typeCombo.Items.Clear();
+                _typeCombo.Items.Add(TypeItem.All);
+                // Distinct comes before ordering. Section types with no SortKey entry sort last
+                // with key 9.
+                foreach (var type in _profileLibrary.GetFamilies().Select(family => family.SectionType).Distinct().OrderBy(TypeItem.SortKey))
+                {
+                    _typeCombo.Items.Add(new TypeItem(type));
+                }
 
-            // Start on the I-beams category.
-            var iType = IndexOf(_typeCombo, item => item is TypeItem type && !type.IsAll && type.SectionType == SteelProfileSectionType.I);
-            _typeCombo.SelectedIndex = iType >= 0 ? iType : 0;
-            _suspendEvents = false;
+                // Start on the I-beams category.
+                var iType = IndexOf(_typeCombo, item => item is TypeItem type && !type.IsAll && type.SectionType == SteelProfileSectionType.I);
+                _typeCombo.SelectedIndex = iType >= 0 ? iType : 0;
+            }
+            finally
+            {
+                // Cleared even when reading the families throws, so later changes are reported.
+                _suspendEvents = false;
+            }
 
             CascadeFromCategory();
         }
