@@ -673,6 +673,15 @@ public static class DialogControls
             parent.Controls.Add(buttons[index]);
         }
 
+        // As with the tile rows, the buttons clear one another rather than every radio button of
+        // the container, so rows that share a group box keep their own choice.
+        foreach (var button in buttons)
+        {
+            button.AutoCheck = false;
+            button.Click += (_, _) => button.Checked = true;
+            button.CheckedChanged += (_, _) => { if (button.Checked) foreach (var other in buttons) if (other != button) other.Checked = false; };
+        }
+
         // As with the tile rows, only the first button is linked to the label for SetRowEnabled.
         label.Tag = buttons[0];
         return buttons;
