@@ -344,18 +344,23 @@ namespace GalnoNia.UI
             // A picked list entry wins over whatever is typed in the name box.
             string name = _presets.Names.SelectedItem as string ?? _presets.TypedName;
 
-            // A standard fills in the plate and the hole pattern but not the angle setting, which
-            // is about this particular joint rather than about the bolting standard.
+            // A standard fills in the plate and the hole pattern but not the angle, double plate
+            // and gap settings, which are about this particular joint rather than about the
+            // bolting standard.
             var standard = ConnectionStandards.LoadEndplate(name, true);
             // A standard is tried first, so a user preset with the same name as a standard cannot
             // be loaded.
             if (standard != null)
             {
                 var current = ReadOptions();
-                // Material and bolt choice are kept from the dialog because a standard only
+                // Material and bolt choices are kept from the dialog because a standard only
                 // describes the plate and its holes.
                 standard.MaterialName = current.Plate.MaterialName;
                 standard.BoltSelection = current.Plate.BoltSelection;
+                standard.PlaceBolts = current.Plate.PlaceBolts;
+                standard.FlipBolts = current.Plate.FlipBolts;
+                standard.DoublePlate = current.Plate.DoublePlate;
+                standard.GapMm = current.Plate.GapMm;
 
                 Apply(new MiterplateOptions
                 {
