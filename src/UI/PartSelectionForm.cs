@@ -520,7 +520,7 @@ namespace GalnoNia.UI
                         continue;
                     }
 
-                    // Blank organisations map to "Other" here, in Load and in RebuildStandards.
+                    // Blank organisations map to "Other" here, twice in Load and in RebuildStandards.
                     // All three must stay the same or the publisher lookups fail.
                     var org = string.IsNullOrWhiteSpace(family.StandardOrganization) ? "Other" : family.StandardOrganization;
                     var orgIndex = _organization.Items.IndexOf(org);
@@ -576,8 +576,10 @@ namespace GalnoNia.UI
 
                 // The preselected family's publisher comes first, then "DIN", then the first
                 // entry. The index stays -1 when no families were found.
-                var wanted = _families.FirstOrDefault(
-                    f => string.Equals(f.DisplayName, _wantedFamily, StringComparison.OrdinalIgnoreCase))?.StandardOrganization;
+                var wanted = _families.Where(
+                    f => string.Equals(f.DisplayName, _wantedFamily, StringComparison.OrdinalIgnoreCase))
+                    .Select(f => string.IsNullOrWhiteSpace(f.StandardOrganization) ? "Other" : f.StandardOrganization)
+                    .FirstOrDefault();
                 var index = wanted != null ? _organization.Items.IndexOf(wanted) : -1;
                 if (index < 0)
                 {
