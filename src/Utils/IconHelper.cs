@@ -20,7 +20,8 @@ namespace GalnoNia.Utils
 
             try
             {
-                using Bitmap bitmap = ToOpaqueBitmap(LoadBitmap(resourceName, size));
+                using Bitmap resized = LoadBitmap(resourceName, size);
+                using Bitmap bitmap = ToOpaqueBitmap(resized);
                 return PictureConverter.FromBitmap(bitmap);
             }
             catch
@@ -46,18 +47,28 @@ namespace GalnoNia.Utils
                 return null;
             }
 
-            return new Bitmap(stream);
+            // Copied, because a bitmap read from a stream needs that stream for as long as it lives.
+            using var image = new Bitmap(stream);
+            return new Bitmap(image);
         }
 
         private static Bitmap ResizeBitmap(Bitmap source, int size)
         {
             // Stretches to a square, so non-square sources are distorted rather than padded.
             var bitmap = new Bitmap(size, size, PixelFormat.Format32bppArgb);
-            using Graphics graphics = Graphics.FromImage(bitmap);
-            graphics.Clear(Color.Transparent);
-            graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
-            graphics.DrawImage(source, 0, 0, size, size);
-            return bitmap;
+            try
+            {
+                using Graphics graphics = Graphics.FromImage(bitmap);
+                graphics.Clear(Color.Transparent);
+                graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                graphics.DrawImage(source, 0, 0, size, size);
+                return bitmap;
+            }
+            catch
+            {
+                bitmap.Dispose();
+                throw;
+            }
         }
 
         private static Bitmap ToOpaqueBitmap(Bitmap source)
