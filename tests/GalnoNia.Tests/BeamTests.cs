@@ -90,6 +90,20 @@ public class BeamTests
             Ui.Run(() => tabs.SelectedIndex = 0);
             host.PickRows("3D sketch line", "(0, 0, 0)");
             Assert.Equal(new[] { "Beam: Profile family not found: MYBOX" }, Frames.Press(form, "+"));
+
+            // A library that cannot be read is reported, and the options still report later changes.
+            var options = Ui.Run(() => Ui.Controls(form).OfType<BeamOptionsPanel>().First());
+            int changed = 0;
+            Ui.Run(() => options.OptionsChanged += (_, _) => changed++);
+            File.WriteAllText(library, "{\"families\":[null]}");
+            Assert.StartsWith("Custom library: ", Follow(form, "Custom library...", d =>
+            {
+                Ui.Controls(d).OfType<ComboBox>().ElementAt(1).Text = library;
+                Ui.Find<Button>(d, "Open").PerformClick();
+                return true;
+            }).Last());
+            Frames.Choose(form, "(none)");
+            Assert.Equal(1, changed);
         }
         finally
         {

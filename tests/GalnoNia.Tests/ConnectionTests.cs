@@ -110,6 +110,15 @@ public class ConnectionTests : IDisposable
         host.PickRows("Face", "of " + beam[0].Name + ": planar, normal (0, 1, 0), centre (2000, 2.8,", "of " + column[0].Name + ": planar, normal (-1, 0, 0), centre (3850,");
         Assert.Equal(new[] { "Angle connection: 26 parts were placed." }, Frames.Press(form, "Execute"));
         Assert.Equal(new[] { "M16 x 45", "M16 x 45", "M16 x 45", "M16 x 45", "M16 x 50", "M16 x 50" }, Parts(host).Where(o => o.Name.StartsWith("M16 x")).Select(o => o.Name.Split(':')[0]).OrderBy(n => n));
+
+        // The bolt picker reopens on the chosen screw family also when no organisation publishes it, under "Other".
+        Ui.Run(() => host.App.ContentCenter.FindNode(ContentCenterService.HexBolts).AddFamily("Plain bolts", "Plain bolts", ""));
+        Services.DialogMemory.Save("AngularConnection", new Models.Steel.AngularConnectionOptions
+            { First = new Models.Steel.AngularSideOptions { BoltSelection = new Models.Steel.BoltSelection { ScrewFamily = "Plain bolts" } } });
+        form = host.Open<AngularConnectionForm>("Angular connection");
+        string picker = null;
+        Frames.Press(form, "Assemble...", d => { picker = string.Join(" / ", Ui.Controls(d).OfType<ComboBox>().Take(2).Select(c => c.Text)); return true; });
+        Assert.Equal("Other / Plain bolts", picker);
     }
 
     [Fact]
@@ -136,6 +145,16 @@ public class ConnectionTests : IDisposable
         // Sized from the grip: M16 (hole less 2 mm) long enough for 22.5 mm, two washers and a nut each.
         Assert.Equal(new[] { "16", "16", "16", "16", "M16", "M16", "M16 x 50", "M16 x 50" }, bolts.Select(b => b.Name.Split(':')[0]).OrderBy(n => n));
         Assert.Single(bolts.Select(o => Tag(o, "Id")).Distinct());
+
+        // Opened again, a holes-only side shows the diameter it was last placed with.
+        NumericUpDown HolesOnlyDiameter() => Ui.Controls(angles).OfType<GroupBox>().First(g => g.Text.Trim() == "Bolts").Controls.OfType<NumericUpDown>().Single();
+        angles = host.Open<AngularConnectionForm>("Angular connection");
+        Ui.Run(() => HolesOnlyDiameter().Value = 20);
+        host.PickRows("Face 4 of", beams[1].Name + ":");
+        host.PickRows("Face 1 of", "/" + beams[0].Name + ":");
+        Assert.Equal(new[] { "Angle connection: 2 parts were placed." }, Frames.Press(angles, "Execute"));
+        angles = host.Open<AngularConnectionForm>("Angular connection");
+        Assert.Equal(20m, Ui.Run(() => HolesOnlyDiameter().Value));
     }
 
     [Fact]

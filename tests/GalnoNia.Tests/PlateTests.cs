@@ -196,6 +196,15 @@ public class PlateTests
         // second plate's outer face and the first's, measured from the joint across the mitre.
         var washers = Named(host, "16:").Select(w => Math.Round((At(w).X + At(w).Z - 3000) / Math.Sqrt(2), 3));
         Assert.Equal(new[] { -12.0, 14.0 }, washers.Distinct().OrderBy(d => d));
+
+        // A standard loaded keeps the joint's and the bolts' choices: one plate, the 2 mm gap, holes only, flipped.
+        form = host.Open<MiterplateForm>("Miterplate");
+        Tick(form, "Doubleplate", false);
+        Tick(form, "Create holes only");
+        Tick(form, "Flip direction");
+        Frames.Choose(form, "HEA 200 - flush - 4 x M20");
+        Assert.Empty(Frames.Press(form, "Load"));
+        Assert.Equal((false, 2m, true, true), (Tick(form, "Doubleplate", false), Value(form, "Gap [mm]"), Tick(form, "Create holes only"), Tick(form, "Flip direction")));
     }
 
     [Fact]
