@@ -344,9 +344,9 @@ namespace GalnoNia.UI
             // A picked list entry wins over whatever is typed in the name box.
             string name = _presets.Names.SelectedItem as string ?? _presets.TypedName;
 
-            // A standard fills in the plate and the hole pattern but not the angle, double plate
-            // and gap settings, which are about this particular joint rather than about the
-            // bolting standard.
+            // A standard fills in the plate, the hole pattern, the double plates and the bolts but
+            // not the angle, gap and bolt direction, which are about this particular joint rather
+            // than about the bolting standard.
             var standard = ConnectionStandards.LoadEndplate(name, true);
             // A standard is tried first, so a user preset with the same name as a standard cannot
             // be loaded.
@@ -357,9 +357,7 @@ namespace GalnoNia.UI
                 // describes the plate and its holes.
                 standard.MaterialName = current.Plate.MaterialName;
                 standard.BoltSelection = current.Plate.BoltSelection;
-                standard.PlaceBolts = current.Plate.PlaceBolts;
                 standard.FlipBolts = current.Plate.FlipBolts;
-                standard.DoublePlate = current.Plate.DoublePlate;
                 standard.GapMm = current.Plate.GapMm;
 
                 Apply(new MiterplateOptions

@@ -200,14 +200,14 @@ public class PlateTests
         var washers = Named(host, "16:").Select(w => Math.Round((At(w).X + At(w).Z - 3000) / Math.Sqrt(2), 3));
         Assert.Equal(new[] { -12.0, 14.0 }, washers.Distinct().OrderBy(d => d));
 
-        // A standard loaded keeps the joint's and the bolts' choices: one plate, the 2 mm gap, holes only, flipped.
+        // A standard loaded brings its bolted double plates and keeps the joint's 2 mm gap and the flipped bolts.
         form = host.Open<MiterplateForm>("Miterplate");
         Tick(form, "Doubleplate", false);
         Tick(form, "Create holes only");
         Tick(form, "Flip direction");
         Frames.Choose(form, "HEA 200 - flush - 4 x M20");
         Assert.Empty(Frames.Press(form, "Load"));
-        Assert.Equal((false, 2m, true, true), (Tick(form, "Doubleplate", false), Value(form, "Gap [mm]"), Tick(form, "Create holes only"), Tick(form, "Flip direction")));
+        Assert.Equal((true, 2m, false, true), (Tick(form, "Doubleplate", false), Value(form, "Gap [mm]"), Tick(form, "Create holes only"), Tick(form, "Flip direction")));
     }
 
     [Fact]
