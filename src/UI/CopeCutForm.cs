@@ -92,10 +92,11 @@ public sealed class CopeCutForm : ConnectionDialogBase
     /// <inheritdoc />
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
-        // The session and the preview are let go here so no picker or preview graphics outlive the
-        // dialog.
+        // The session, the preview and the tooltips are let go here so no picker, preview graphics
+        // or tooltip window outlive the dialog.
         _beamSession.Dispose();
         _preview.Dispose();
+        _tips.Dispose();
         base.OnFormClosed(e);
     }
 
@@ -143,6 +144,8 @@ public sealed class CopeCutForm : ConnectionDialogBase
         catch (Exception ex)
         {
             ShowWarning(ex.Message);
+            // Picking stopped for the cut starts again, so the pair can be changed and run again.
+            _beamBinding.Start();
             return false;
         }
     }
@@ -435,7 +438,10 @@ public sealed class CopeCutForm : ConnectionDialogBase
 
         try
         {
-            _fit = TryMeasure();
+            // Measured directly, not through TryMeasure, so a failed measurement reaches the catch
+            // below instead of reading as beams that do not touch.
+            _fit = _cuts.CalculateDefaults(_beamSession.SelectedMembers[0],
+                _beamSession.SelectedMembers[1], (double)_gap.Value);
             if (!Fill(_fit))
             {
                 ShowWarning("Those two do not touch, so there is nothing to measure. "
