@@ -85,6 +85,8 @@ public sealed class DeleteBeamForm : ConnectionDialogBase
         catch (Exception exception)
         {
             ShowWarning(exception.Message);
+            // Selection stopped for the delete starts again, so the picks can be changed.
+            _beamBinding.Start(reportModally: false);
             return false;
         }
     }
