@@ -68,6 +68,8 @@ public sealed class MiterCutForm : ConnectionDialogBase
         catch (Exception exception)
         {
             ShowWarning(exception.Message);
+            // Picking stopped for the cut starts again, so the pair can be changed.
+            _beamBinding.Start(reportModally: false);
             return false;
         }
     }
