@@ -68,10 +68,10 @@ public static class DialogTheme
                     link.BackColor = Color.Transparent;
                     break;
 
-                // A label counts as muted when it is DimGray or already MutedText, so a muted
-                // label stays muted across repeated Apply calls in either theme.
+                // A label counts as muted when it is DimGray or the dark theme's muted grey, so a
+                // muted label stays muted across repeated Apply calls in either theme.
                 case Label label:
-                    label.ForeColor = label.ForeColor == Color.DimGray || label.ForeColor == MutedText
+                    label.ForeColor = label.ForeColor == Color.DimGray || label.ForeColor == Color.FromArgb(155, 155, 155)
                         ? MutedText
                         : Text;
                     label.BackColor = Color.Transparent;
