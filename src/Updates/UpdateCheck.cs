@@ -78,8 +78,9 @@ public static class UpdateCheck
         try
         {
             _ticks++;
-            // The first tick runs the just-updated notice, independently of the check's result.
-            if (_ticks == 1) NotifyIfJustUpdated();
+            // The first tick runs the just-updated notice, independently of the check's result; the
+            // timer waits while the notice is open so no later tick opens the offer over it.
+            if (_ticks == 1) { _timer.Stop(); NotifyIfJustUpdated(); _timer?.Start(); }
 
             // Nothing is shown until the check has completed, or the sixth tick has passed.
             if (!_checkDone && _ticks < 6) return; // check still in flight; try next tick
