@@ -224,16 +224,17 @@ namespace GalnoNia.UI
 
         private void OnPickChanged()
         {
-            ReloadConnections();
-            UpdateStatus();
+            // A failed lookup keeps its error on the status note.
+            if (ReloadConnections()) UpdateStatus();
         }
 
-        private void ReloadConnections()
+        private bool ReloadConnections()
         {
             _connections.Clear();
             _list.Items.Clear();
 
             Inventor.ComponentOccurrence picked = _session.SelectedOccurrence;
+            bool found = true;
 
             if (picked != null)
             {
@@ -245,6 +246,7 @@ namespace GalnoNia.UI
                 }
                 catch (Exception ex)
                 {
+                    found = false;
                     UpdateStatus(ex.Message);
                 }
             }
@@ -261,6 +263,7 @@ namespace GalnoNia.UI
             // once when highlight is on.
             if (_list.Items.Count > 0) _list.Items[0].Selected = true;
             UpdateButtons();
+            return found;
         }
 
         private void OnListSelectionChanged()
