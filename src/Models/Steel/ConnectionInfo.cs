@@ -18,8 +18,8 @@ public sealed class ConnectionInfo
     public List<ComponentOccurrence> Weldments { get; } = new();
 
     /// <summary>
-    /// Keeps the length and the end of the main beam's trim, so that trim can be undone if the
-    /// connection is removed.
+    /// Keeps the length and the end of the main beam's trim, as the first part found records it;
+    /// removing the connection undoes each part's own trim.
     /// </summary>
     public double BeamTrimMm { get; set; }            // how much the main beam was shortened on this connection's behalf
     public bool ShortenedAtStart { get; set; }

@@ -79,7 +79,7 @@ public sealed class ConnectionService
         var description = $"End plate {placement.WidthCm * 10d:0.#}x{placement.HeightCm * 10d:0.#}x{options.ThicknessMm:0.#} mm";
 
         PartDocument partDocument = _plateBuilder.CreatePlatePart(placement, description, options.MaterialName, fileName, folder);
-        string referencedFile = Path.Combine(folder, fileName + ".ipt");
+        string referencedFile = System.IO.Path.Combine(folder, fileName + ".ipt");
         var connectionId = Guid.NewGuid().ToString("N");
         var instances = 0;
 
@@ -190,6 +190,13 @@ public sealed class ConnectionService
         {
             throw new InvalidOperationException("Select a column created with GalnoNia.");
         }
+        // Checked before the plate is placed and tagged with its trim, so a stub without a profile
+        // or length leaves nothing behind.
+        if (options.PlaceShearStub && (string.IsNullOrWhiteSpace(options.ShearStubFamilyId) || string.IsNullOrWhiteSpace(options.ShearStubDesignation)
+            || options.ShearStubLengthMm <= 0d))
+        {
+            throw new InvalidOperationException("Pick a profile and a length for the shear stub, or turn it off.");
+        }
 
         EndplateOptions plate = options.Plate;
         var placement = BaseplateGeometry.Compute(beam, face, options);
@@ -199,7 +206,7 @@ public sealed class ConnectionService
         var description = $"Base plate {placement.WidthCm * 10d:0.#}x{placement.HeightCm * 10d:0.#}x{plate.ThicknessMm:0.#} mm";
 
         PartDocument partDocument = _plateBuilder.CreatePlatePart(placement, description, plate.MaterialName, fileName, folder);
-        string referencedFile = Path.Combine(folder, fileName + ".ipt");
+        string referencedFile = System.IO.Path.Combine(folder, fileName + ".ipt");
         var connectionId = Guid.NewGuid().ToString("N");
         var instances = 0;
 
@@ -267,14 +274,7 @@ public sealed class ConnectionService
         string connectionId,
         string beamFile)
     {
-        // This check runs after the plate and bolts are already placed, so turning the stub on
-        // without a profile or length fails part-way through placement.
-        if (string.IsNullOrWhiteSpace(options.ShearStubFamilyId) || string.IsNullOrWhiteSpace(options.ShearStubDesignation)
-            || options.ShearStubLengthMm <= 0d)
-        {
-            throw new InvalidOperationException("Pick a profile and a length for the shear stub, or turn it off.");
-        }
-
+        // PlaceBaseplate has checked the profile and length before placing anything.
         SteelProfileFamily family = _profileLibrary.GetFamily(options.ShearStubFamilyId);
         SteelProfileSize size = _profileLibrary.GetSize(options.ShearStubFamilyId, options.ShearStubDesignation);
 
@@ -328,7 +328,7 @@ public sealed class ConnectionService
             Matrix transform = geometry.CreateMatrix();
             transform.SetCoordinateSystem(at, stubAlong, stubTransverse, down);
 
-            string referencedFile = Path.Combine(folder, fileName + ".ipt");
+            string referencedFile = System.IO.Path.Combine(folder, fileName + ".ipt");
             ComponentOccurrence instance = scope.Definition.Occurrences.Add(referencedFile, transform);
             instance.Grounded = true;
             WriteConnectionAttributes(instance, connectionId, beamFile, 0d, placement.ShortenAtStart, options.Plate);
@@ -410,7 +410,7 @@ public sealed class ConnectionService
                     delegate(ComponentOccurrence bolt)
                     {
                         // Nuts and bolts follow the group, and a Remove pulls them out once.
-                        WriteConnectionAttributes(bolt, connectionId, OccurrenceScope.ReferencedFile(first.Occurrence), 0d,
+                        WriteConnectionAttributes(bolt, connectionId, OccurrenceScope.ReferencedFile(firstScope.Beam), 0d,
                             geometry.First.ShortenAtStart, plate);
                     });
             }
@@ -466,6 +466,9 @@ public sealed class ConnectionService
         }
 
         EndplatePlacement placement = GussetGeometry.Compute(sourceFace, targetFace, options, source);
+        // An unsaved assembly stops the command here, before the beam is cut or drilled.
+        var assemblyDocument = GetActiveAssemblyDocument();
+        var folder = GetConnectionsFolder(assemblyDocument);
 
         // The beam is cut back first: cutting back its start moves the occurrence, and holes
         // drilled before would move with it.
@@ -481,8 +484,6 @@ public sealed class ConnectionService
             _holePropagation.Propagate(sourceFace, placement, options.HoleDiameterMm);
         }
 
-        var assemblyDocument = GetActiveAssemblyDocument();
-        var folder = GetConnectionsFolder(assemblyDocument);
         var fileName = PartFileNaming.Reserve(folder, "GP-" + targetBeam.Size.Designation, ".ipt");
         var connectionId = Guid.NewGuid().ToString("N");
         string beamFile = OccurrenceScope.ReferencedFile(targetBeam.Occurrence);
@@ -498,7 +499,7 @@ public sealed class ConnectionService
         {
             scope = _weldmentService.EnsureFor(target, assemblyDocument, folder);
 
-            string referencedFile = Path.Combine(folder, fileName + ".ipt");
+            string referencedFile = System.IO.Path.Combine(folder, fileName + ".ipt");
             ComponentOccurrence plate = scope.Definition.Occurrences.Add(referencedFile, placement.PrimaryTransform);
             plate.Grounded = true;
 
@@ -702,7 +703,7 @@ public sealed class ConnectionService
             cleat.Update2(true);
             TrySave(cleat);
 
-            string referencedFile = Path.Combine(folder, fileName + ".ipt");
+            string referencedFile = System.IO.Path.Combine(folder, fileName + ".ipt");
             ComponentOccurrence instance = owner.Occurrences.Add(referencedFile, placement.Transform);
             instance.Grounded = true;
             AttributeSet set = OccurrenceAttributes.TryGetSet(instance, AttributeSetName, true);
@@ -810,7 +811,7 @@ public sealed class ConnectionService
                 PartDocument partDocument = _plateBuilder.CreatePlatePart(placement, description, options.MaterialName, fileName, folder);
                 try
                 {
-                    string referencedFile = Path.Combine(folder, fileName + ".ipt");
+                    string referencedFile = System.IO.Path.Combine(folder, fileName + ".ipt");
                     ComponentOccurrence rib = scope.Definition.Occurrences.Add(referencedFile, placement.PrimaryTransform);
                     rib.Grounded = true;
 
@@ -889,11 +890,12 @@ public sealed class ConnectionService
         PartDocument partDocument = _plateBuilder.CreatePlatePart(placement, description, plate.MaterialName, fileName, folder);
         try
         {
-            string referencedFile = Path.Combine(folder, fileName + ".ipt");
+            string referencedFile = System.IO.Path.Combine(folder, fileName + ".ipt");
             ComponentOccurrence instance = scope.Definition.Occurrences.Add(referencedFile, placement.PrimaryTransform);
             instance.Grounded = true;
-            // Each side trims its own beam end by the distance that one end was shortened by
-            WriteConnectionAttributes(instance, connectionId, OccurrenceScope.ReferencedFile(beam.Occurrence),
+            // Each side trims its own beam end by the distance that one end was shortened by. The
+            // beam is read as its weldment holds it, since welding replaced the picked occurrence.
+            WriteConnectionAttributes(instance, connectionId, OccurrenceScope.ReferencedFile(scope.Beam),
                 (beam.LengthCm - placement.NewBeamLengthCm) * 10d, placement.ShortenAtStart, plate);
 
             OccurrenceAttributes.Set(OccurrenceAttributes.TryGetSet(instance, AttributeSetName, true), "Type", MiterplateType);
@@ -968,8 +970,9 @@ public sealed class ConnectionService
                 continue;
             }
 
-            // The first part met for an Id fixes the type, beam, trim and end used by
-            // DeleteConnection. Later parts only add themselves and their weldment.
+            // The first part met for an Id fixes the type, beam, trim and end shown and learnt;
+            // DeleteConnection reads each part's own trim. Later parts only add themselves and
+            // their weldment.
             if (!byId.TryGetValue(id, out ConnectionInfo info))
             {
                 info = new ConnectionInfo
@@ -1073,21 +1076,30 @@ public sealed class ConnectionService
     /// </summary>
     private void RestoreBeam(AssemblyDocument assemblyDocument, ConnectionInfo connection)
     {
-        // Connections with no stored trim, such as ribs, gussets and cleats, leave the beam
-        // untouched.
-        if (Math.Abs(connection.BeamTrimMm) < 1e-6)
+        // Each part carries the trim of its own beam: the two plates of a miter connection trim
+        // two beams, while double end plates repeat one beam's trim, which is added back once.
+        var restored = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (ComponentOccurrence part in connection.Parts)
         {
-            return;
-        }
+            AttributeSet set = OccurrenceAttributes.TryGetSet(OccurrenceScope.Native(part), AttributeSetName, create: false);
+            double trimMm = OccurrenceAttributes.GetDouble(set, "BeamTrimMm");
+            string beamFile = OccurrenceAttributes.GetString(set, "Beam");
+            // Parts with no stored trim, such as bolts, ribs, gussets and cleats, leave the beam
+            // untouched.
+            if (Math.Abs(trimMm) < 1e-6 || !restored.Add(beamFile))
+            {
+                continue;
+            }
 
-        ComponentOccurrence beamOccurrence = FindByFile(assemblyDocument, connection.BeamFile);
-        if (beamOccurrence == null || !PlacedBeam.TryRead(beamOccurrence, _profileLibrary, out PlacedBeam beam))
-        {
-            return;
+            ComponentOccurrence beamOccurrence = FindByFile(assemblyDocument, beamFile);
+            if (beamOccurrence == null || !PlacedBeam.TryRead(beamOccurrence, _profileLibrary, out PlacedBeam beam))
+            {
+                continue;
+            }
+            // The stored mm are added back in cm at the same end. For example, 298.5 cm + 15/10 =
+            // 300 cm.
+            SetBeamLength(beam, beam.LengthCm + (trimMm / 10d), OccurrenceAttributes.GetFlag(set, "ShortenAtStart"));
         }
-        // The stored mm are added back in cm at the same end. For example, 298.5 cm + 15/10 = 300
-        // cm.
-        SetBeamLength(beam, beam.LengthCm + (connection.BeamTrimMm / 10d), connection.ShortenedAtStart);
     }
 
     /// <summary>
@@ -1252,7 +1264,7 @@ public sealed class ConnectionService
             {
                 // File errors are ignored, so the part is still removed from the assembly even if
                 // the file could not be deleted.
-                File.Delete(path);
+                System.IO.File.Delete(path);
             }
             catch
             {
@@ -1281,7 +1293,7 @@ public sealed class ConnectionService
         }
 
         // All connection parts go in one Connections folder beside the assembly file.
-        return Path.Combine(Path.GetDirectoryName(assemblyPath) ?? string.Empty, ConnectionsFolderName);
+        return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(assemblyPath) ?? string.Empty, ConnectionsFolderName);
     }
 
     private static void TrySave(PartDocument document)
