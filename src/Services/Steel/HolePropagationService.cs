@@ -42,8 +42,9 @@ public sealed class HolePropagationService
             return 0;
         }
 
-        // Native is called a second time here, and the result is passed as the member occurrence.
-        return Cut(definition, OccurrenceScope.Native(member), placement, holeDiameterMm);
+        // The member itself is passed, not its native occurrence: seen through its weldment, its
+        // transformation reaches the top assembly, where the plate's frame is.
+        return Cut(definition, member, placement, holeDiameterMm);
     }
 
     /// <summary>
@@ -116,13 +117,15 @@ public sealed class HolePropagationService
             localOrigin.Y - localZ.Y * ClearanceCm,
             localOrigin.Z - localZ.Z * ClearanceCm);
 
+        Inventor.WorkPlane? workPlane = null;
+        Inventor.PlanarSketch? sketch = null;
         try
         {
             // The work plane is fixed rather than associative, so it does not follow later edits
             // to the member.
-            var workPlane = definition.WorkPlanes.AddFixed(planeOrigin, localX.AsUnitVector(), localY.AsUnitVector(), true);
+            workPlane = definition.WorkPlanes.AddFixed(planeOrigin, localX.AsUnitVector(), localY.AsUnitVector(), true);
             workPlane.Visible = false;
-            var sketch = definition.Sketches.Add(workPlane, false);
+            sketch = definition.Sketches.Add(workPlane, false);
 
             // Example: a 22 mm hole gives a radius of 1.1 cm.
             var radius = holeDiameterMm / 20d; // diameter in mm to radius in cm
@@ -155,8 +158,8 @@ public sealed class HolePropagationService
         }
         catch
         {
-            // Any failure reports 0 holes. The work plane or sketch may already have been created
-            // by then.
+            // Any failure reports 0 holes, and the sketch and work plane made for them are removed.
+            try { sketch?.Delete(); workPlane?.Delete(); } catch { }
             return 0;
         }
     }
