@@ -29,9 +29,10 @@ public static class EndplatePresetCsv
             "IH1B 240x27;HEB 240;0;0;20;20;27;0;0;26;2;70;230;2;45;EN 14399-4 M24 x 90 - 10.9",
             "IH1A 180x20;IPE 180;0;0;20;20;20;0;0;22;2;60;120;2;40;EN 14399-4 M20 x 70 - 10.9",
         };
-        // A bare file name has no directory part, so the empty fallback makes CreateDirectory
-        // receive an empty string.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? string.Empty);
+        // A bare file name has no directory part, and goes into the current one.
+        string directory = Path.GetDirectoryName(path);
+        if (!string.IsNullOrEmpty(directory))
+            Directory.CreateDirectory(directory);
         File.WriteAllLines(path, lines);
     }
 

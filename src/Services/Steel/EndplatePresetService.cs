@@ -24,6 +24,9 @@ namespace GalnoNia.Services.Steel
         /// </summary>
         private List<EndplatePreset> _presets;
 
+        /// <summary>Why the file could not be read, if it could not; the file is then not overwritten.</summary>
+        private Exception _loadError;
+
         /// <summary>Every saved plate.</summary>
         public IReadOnlyList<EndplatePreset> GetAll()
         {
@@ -122,17 +125,22 @@ namespace GalnoNia.Services.Steel
                 // Nameless entries are dropped because Find, Save and Delete all key on the name.
                 if (stored != null) _presets.AddRange(stored.Where(preset => !string.IsNullOrWhiteSpace(preset.Name)));
             }
-            catch
+            catch (Exception ex)
             {
-                // An unreadable file is treated as empty rather than stopping the panel.
+                // An unreadable file is treated as empty rather than stopping the panel, and is
+                // kept as it is: Persist refuses to write over it.
+                _loadError = ex;
             }
         }
 
         private void Persist()
         {
             string path = GetFilePath();
+            if (_loadError != null)
+                throw new InvalidOperationException("The saved plates in " + path + " could not be read (" + _loadError.Message
+                    + "). Mend or move that file and try again; it was left as it is.");
             Directory.CreateDirectory(Path.GetDirectoryName(path) ?? string.Empty);
-            // A whole-file rewrite; a plate that failed to load is lost on the next save.
+            // A whole-file rewrite of what was read and changed.
             File.WriteAllText(path, JsonSerializer.Serialize(_presets, SerializerOptions));
         }
 
