@@ -463,7 +463,7 @@ namespace GalnoNia.Services.Steel
             {
                 throw new InvalidOperationException("Open an assembly to place a connection.");
             }
-            string folder = Path.Combine(Path.GetDirectoryName(assembly.FullFileName) ?? string.Empty, "Connections");
+            string folder = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(assembly.FullFileName) ?? string.Empty, "Connections");
             Directory.CreateDirectory(folder);
             string connectionId = Guid.NewGuid().ToString("N");
             string endFile = OccurrenceScope.ReferencedFile(end.Occurrence) ?? string.Empty;
@@ -552,7 +552,7 @@ namespace GalnoNia.Services.Steel
                 : BuildProfile(part, partNumber, folder);
             try
             {
-                string partPath = Path.Combine(folder, partNumber + ".ipt");
+                string partPath = System.IO.Path.Combine(folder, partNumber + ".ipt");
                 ComponentOccurrence added = owner.Occurrences.Add(partPath, transform);
                 added.Grounded = true;
                 Tag(added, connectionId, endFile, trimMm, trimAtStart);
