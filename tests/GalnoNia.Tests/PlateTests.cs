@@ -123,6 +123,20 @@ public class PlateTests
         Assert.Contains("Type = Endplate", host.Window.ModelText);
         // The holes are carried into the column behind the face: the lower row (the upper one passes over its top).
         Assert.Equal(new[] { 22.0, 22 }, Holes(host.Occurrences().Single(o => o.Name == beams[0].Name)));
+
+        // The other column welded (a rib) and its weldment then moved 200 mm up: its holes still line up with the plate's.
+        var rib = host.Open<RibForm>("Rib");
+        host.PickRows("Occurrence", beams[1].Name);
+        Assert.Empty(Frames.Press(rib, "Execute"));
+        Ui.Run(() => { var w = Named(host, beams[1].Name).Single().ParentOccurrence; var m = w.Transformation; m.SetTranslation(host.App.TransientGeometry.CreateVector(0, 0, 20), false); w.Transformation = m; });
+        form = host.Open<EndplateForm>("Endplate");
+        host.PickRows("Occurrence", beams[2].Name);
+        host.PickRows("Face", beams[1].Name + ": planar, normal (-1, 0, 0), centre (3905,");
+        Frames.Choose(form, "HEA 200 - flush - 4 x M20");
+        Assert.Empty(Frames.Press(form, "Load"));
+        Tick(form, "Propagate holes");
+        Assert.Empty(Frames.Press(form, "Execute"));
+        Assert.Equal(Axes(Named(host, "EP-").Single(p => At(p).X > 2000)), Axes(Named(host, beams[1].Name).Single()));
     }
 
     [Fact]
@@ -155,6 +169,19 @@ public class PlateTests
         Frames.Choose(form, name + " csv");
         Assert.Empty(Frames.Press(form, "Load"));
         Assert.Equal(30m, Value(form, "Thickness [mm]"));
+
+        // A plates file that cannot be read is not written over: saving says so and leaves it as it was.
+        Ui.Run(() => form.Close());
+        string file = EndplatePresetService.GetFilePath(), kept = System.IO.File.ReadAllText(file), bad = "[{ \"Name\": \"Old\", \"Options\": { \"ThicknessMm\": \"thick\" } }]";
+        System.IO.File.WriteAllText(file, bad);
+        try
+        {
+            form = host.Open<EndplateForm>("Endplate");
+            Ui.Run(() => Ui.Controls(form).OfType<ComboBox>().First().Text = name + " new");
+            Assert.StartsWith("End plate: The saved plates in " + file + " could not be read", Assert.Single(Frames.Press(form, "Save")));
+            Assert.Equal(bad, System.IO.File.ReadAllText(file));
+        }
+        finally { System.IO.File.WriteAllText(file, kept); }
     }
 
     [Fact]
@@ -196,6 +223,12 @@ public class PlateTests
         // second plate's outer face and the first's, measured from the joint across the mitre.
         var washers = Named(host, "16:").Select(w => Math.Round((At(w).X + At(w).Z - 3000) / Math.Sqrt(2), 3));
         Assert.Equal(new[] { -12.0, 14.0 }, washers.Distinct().OrderBy(d => d));
+
+        // Deleting the connection through one plate gives both beams their length back.
+        var delete = host.Open<DeleteConnectionForm>("Delete connection");
+        host.PickRows("Occurrence", plates[0].Name);
+        Assert.Empty(Frames.Press(delete, "Remove selected"));
+        Assert.Equal((3000.0, 4000.0), (Math.Round(LengthMm(host, beams[0].Name), 3), Math.Round(LengthMm(host, beams[1].Name), 3)));
     }
 
     [Fact]
@@ -205,6 +238,9 @@ public class PlateTests
         using var host = new Host(YUpPortal);
         host.Activate();
         var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)");
+        // A stub with no profile is refused before any plate is placed.
+        Assert.StartsWith("Pick a profile", Error(() => new ConnectionService().PlaceBaseplate(beams[0], null, new BaseplateOptions { Plate = new EndplateOptions(), PlaceShearStub = true })));
+        Assert.Empty(Named(host, "BP-"));
         var form = host.Open<BaseplateForm>("Baseplate");
         host.PickRows("Occurrence", beams[0].Name);
         Tick(form, "Create holes only");
@@ -272,6 +308,16 @@ public class PlateTests
         // Cut back at its start, the beam is drilled on the plate's hole axes.
         Assert.Equal(4000 - 95 - 10, LengthMm(host, beams[2].Name), 3);
         Assert.Equal(Axes(plate), Axes(beams[2]));
+
+        // In an assembly not yet saved the command stops before the beam is cut back at its other end.
+        string saved = Ui.Run(() => host.Assembly().FullFileName);
+        Ui.Run(() => host.Assembly().FullFileName = "");
+        form = host.Open<GussetForm>("Gusset");
+        host.PickRows("Face 1 of", beams[2].Name);
+        host.PickRows("Face 7 of", beams[1].Name);
+        Assert.Equal(new[] { "Gusset plate: Save the assembly before creating connections." }, Frames.Press(form, "Execute"));
+        Assert.Equal(4000 - 95 - 10, LengthMm(host, beams[2].Name), 3);
+        Ui.Run(() => { host.Assembly().FullFileName = saved; form.Close(); });
 
         // The switch is remembered; off, the beam is not drilled at its other end.
         form = host.Open<GussetForm>("Gusset");
