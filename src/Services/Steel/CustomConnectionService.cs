@@ -430,6 +430,15 @@ namespace GalnoNia.Services.Steel
                 throw new InvalidOperationException("Both picks have to be beams created with GalnoNia.");
             }
 
+            // The assembly and its folder are had first, so a failure here leaves the end beam
+            // neither trimmed nor cut.
+            if (!(AddInContext.App.ActiveDocument is AssemblyDocument assembly))
+            {
+                throw new InvalidOperationException("Open an assembly to place a connection.");
+            }
+            string folder = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(assembly.FullFileName) ?? string.Empty, "Connections");
+            Directory.CreateDirectory(folder);
+
             double trimmedMm = 0;
             if (options.ApplyTrim && definition.EndTrimMm > 0.01)
             {
@@ -459,12 +468,6 @@ namespace GalnoNia.Services.Steel
                 ApplyCuts(definition, end, OccurrenceScope.ReferencedFile(cross.Occurrence) ?? string.Empty);
             }
 
-            if (!(AddInContext.App.ActiveDocument is AssemblyDocument assembly))
-            {
-                throw new InvalidOperationException("Open an assembly to place a connection.");
-            }
-            string folder = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(assembly.FullFileName) ?? string.Empty, "Connections");
-            Directory.CreateDirectory(folder);
             string connectionId = Guid.NewGuid().ToString("N");
             string endFile = OccurrenceScope.ReferencedFile(end.Occurrence) ?? string.Empty;
             int itemsMade = 0;
