@@ -8,6 +8,8 @@ using GalnoNia.Licensing;
 using GalnoNia.Ribbon;
 using GalnoNia.Updates;
 using Environment = System.Environment;
+using File = System.IO.File;
+using Path = System.IO.Path;
 
 namespace GalnoNia
 {

@@ -7,6 +7,7 @@ using GalnoNia.Core;
 using Inventor;
 using GalnoNia.Services;
 using GalnoNia.Services.Steel;
+using Path = System.IO.Path;
 
 namespace GalnoNia.UI;
 

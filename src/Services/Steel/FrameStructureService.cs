@@ -4,6 +4,8 @@ using System.IO;
 using GalnoNia.Core;
 using GalnoNia.Models.Steel;
 using Inventor;
+using File = System.IO.File;
+using Path = System.IO.Path;
 
 namespace GalnoNia.Services.Steel;
 

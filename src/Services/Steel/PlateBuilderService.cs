@@ -1,6 +1,7 @@
 using System.IO;
 using Inventor;
 using GalnoNia.Core;
+using Path = System.IO.Path;
 
 namespace GalnoNia.Services.Steel
 {
