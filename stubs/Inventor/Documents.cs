@@ -455,10 +455,8 @@ public partial class PropertySet
     public int Count => Items.Count;
 
     // A name that is not in the set throws, as in the host; Add makes a new one.
-    // The user-defined set takes a new name as the add-in sets it (by name, then Value); other sets throw.
     public Property this[string Name] =>
-        Find(Name) ?? (this.Name == "Inventor User Defined Properties" ? Add(null, Name)
-            : throw new ArgumentException($"No property named \"{Name}\" in \"{this.Name}\".", nameof(Name)));
+        Find(Name) ?? throw new ArgumentException($"No property named \"{Name}\" in \"{this.Name}\".", nameof(Name));
 
     public Property Add(object PropValue, string Name)
     {

@@ -47,6 +47,10 @@ public class BeamTests
             var part = (PartDocument)occurrence.ReferencedDocumentDescriptor.ReferencedDocument;
             Assert.Equal("Steel, Mild", part.ActiveMaterial.DisplayName);
             Assert.Equal("HEA 200", part.PropertySets["Inventor User Defined Properties"]["GalnoNia.Designation"].Value);
+            Assert.Equal(3000.0, part.PropertySets["Inventor User Defined Properties"]["GalnoNia.LengthMm"].Value);
+            // The profile rounds the four root corners (r = 18 mm): 53.83 cm2 of section, 300 cm long.
+            Assert.Equal(new[] { 1.8, 1.8, 1.8, 1.8 }, ((PlanarSketch)part.ComponentDefinition.Sketches[1]).SketchArcs.Items.Select(a => Math.Round(a.Radius, 6)));
+            Assert.Equal(16149.4, part.ComponentDefinition.SurfaceBodies[1].get_Volume(0.001), 1);
             Assert.Contains("Designation = HEA 200", host.Window.ModelText);
         }
         Assert.Equal(0, Read(beams[1]).MaterialStart.X - 400, 3);

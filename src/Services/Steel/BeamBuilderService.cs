@@ -253,10 +253,18 @@ namespace GalnoNia.Services.Steel
                 // Any failure abandons the rest of this property set; the values already written
                 // stay.
                 var userProperties = partDocument.PropertySets["Inventor User Defined Properties"];
-                userProperties["GalnoNia.Family"].Value = family.Id;
-                userProperties["GalnoNia.Designation"].Value = size.Designation;
-                userProperties["GalnoNia.Standard"].Value = family.Standard;
-                userProperties["GalnoNia.LengthMm"].Value = lengthMm;
+                // A new part has none of these properties, and looking up a missing one throws, so
+                // it is added instead.
+                void Set(string name, object value)
+                {
+                    try { userProperties[name].Value = value; }
+                    catch { userProperties.Add(value, name); }
+                }
+
+                Set("GalnoNia.Family", family.Id);
+                Set("GalnoNia.Designation", size.Designation);
+                Set("GalnoNia.Standard", family.Standard);
+                Set("GalnoNia.LengthMm", lengthMm);
             }
             catch
             {

@@ -136,9 +136,9 @@ namespace GalnoNia.Services.Steel
         /// Closes a section out of straight lines joined at shared sketch points.
         /// </summary>
         /// <remarks>
-        /// Corners arrive as (x, y, radius) with Y up. Every corner is drawn as a plain
-        /// vertex; an arc is only drawn for a corner that has a fillet radius and centre
-        /// recorded, and the outline then carries on from the arc's end.
+        /// Corners arrive as (x, y, radius) with Y up. A corner without a radius is drawn as a
+        /// plain vertex; one with a radius is rounded by an arc tangent to both its edges, and
+        /// the outline then carries on from the arc's end.
         /// </remarks>
         private static void DrawOutline(PlanarSketch sketch, IList<(double x, double y, double r)> corners)
         {
@@ -190,7 +190,18 @@ namespace GalnoNia.Services.Steel
                 vx /= vlen; vy /= vlen;
 
                 double cosHalf = Math.Max(-1.0, Math.Min(1.0, ux * vx + uy * vy));
-                double halfAngle = Math.Acos(cosHalf);
+                double halfAngle = Math.Acos(cosHalf) / 2.0;
+
+                // The fillet touches both edges a tangent length from the corner; its centre lies on
+                // the bisector, r / sin(halfAngle) from the corner. It turns counter-clockwise where
+                // the outline turns left.
+                double tangent = cur.r / Math.Tan(halfAngle);
+                double reach = cur.r / Math.Sin(halfAngle) / Math.Sqrt((ux + vx) * (ux + vx) + (uy + vy) * (uy + vy));
+                start[i] = P(cur.x + ux * tangent, cur.y + uy * tangent);
+                end[i] = P(cur.x + vx * tangent, cur.y + vy * tangent);
+                centre[i] = P(cur.x + (ux + vx) * reach, cur.y + (uy + vy) * reach);
+                radius[i] = cur.r;
+                counterClockwise[i] = uy * vx - ux * vy > 0;
             }
 
             SketchPoint firstJoin = null, lastJoin = null;
