@@ -121,7 +121,7 @@ public class ConnectionTests : IDisposable
         var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(100, 0, 2500)");
         var angles = host.Open<AngularConnectionForm>("Angular connection");
         Ui.Run(() => Ui.Find<RadioButton>(angles, "Create holes only").Checked = true);
-        host.PickRows("Face", "Face 4 of " + beams[1].Name + ":", "Face 1 of " + beams[0].Name + ":");
+        host.PickRows("Face", "Face 5 of " + beams[1].Name + ":", "Face 1 of " + beams[0].Name + ":");
         Assert.Equal(new[] { "Angle connection: 2 parts were placed." }, Frames.Press(angles, "Execute"));
         var form = host.Open<BoltingForm>("Bolting");
         Assert.Equal(new[] { "Manual Bolting: Select at least one hole to bolt." }, Frames.Press(form, "+"));

@@ -143,20 +143,21 @@ public class CutTests
         var second = Group(form, "Second side - the opposite face");
         decimal[] Sizes(Control side) => Ui.Run(() => new[] { Field<NumericUpDown>(side, "Height [mm]").Value, Field<NumericUpDown>(side, "Width [mm]").Value });
         Assert.True(Ui.Run(() => Field<CheckBox>(second, "Side is active").Checked));
-        // The top beam's flange reaches 10 mm down into the secondary beam, which runs to the middle of its web.
-        Assert.Equal(new[] { 10m, 96.8m }, Sizes(first));
+        // The top beam's flange and root fillet (10 + 18 mm) reach down into the secondary beam, which runs to the
+        // middle of its web; the stand-in samples the fillet's arc, so 20.9 mm of that is measured.
+        Assert.Equal(new[] { 20.9m, 96.8m }, Sizes(first));
         Assert.Equal(Sizes(first), Sizes(second));
-        // Both flanges 200 x 100 x 10 and the web 6.5 x 170 x 3.25 are shared.
-        Assert.Contains("Two beams picked; the first is the one cut. They share 403591 mm3, on both faces.", Ui.Run(() => Ui.Controls(form).OfType<Label>().Select(l => l.Text).ToList()));
+        // Both flanges 200 x 100 x 10 and the web 6.5 x 170 x 3.25 are shared, and where the root fillets meet.
+        Assert.Contains("Two beams picked; the first is the one cut. They share 407614 mm3, on both faces.", Ui.Run(() => Ui.Controls(form).OfType<Label>().Select(l => l.Text).ToList()));
 
-        // Square notches 5 mm high (7 with the gap) leave 3 mm of each flange inside, 200 x 96.75 mm each.
+        // Square notches 5 mm high (7 with the gap) leave 3 mm of each flange inside, 200 x 96.75 mm each, and the fillets.
         Ui.Run(() => Ui.Controls(first).OfType<RadioButton>().First().Checked = true);
         Set(first, "Height [mm]", 5);
         Set(second, "Height [mm]", 5);
-        Assert.Equal(new[] { "Cope cut: The notch was cut, but 116100 mm3 of this beam is still inside the other one. Press Calculate default values to size it against the joint, and switch the second side on if both faces are in the way." }, Frames.Press(form, "+"));
+        Assert.Equal(new[] { "Cope cut: The notch was cut, but 119070 mm3 of this beam is still inside the other one. Press Calculate default values to size it against the joint, and switch the second side on if both faces are in the way." }, Frames.Press(form, "+"));
         host.PickRows("Occurrence", b[1].Name, b[0].Name);
         Assert.Empty(Frames.Press(form, "Calculate default values"));
-        Assert.Equal(new[] { 10m, 96.8m }, Sizes(first));
+        Assert.Equal(new[] { 20.9m, 96.8m }, Sizes(first));
         Ui.Run(() => Ui.Controls(first).OfType<RadioButton>().ElementAt(2).Checked = true);
         Assert.Empty(Frames.Press(form, "Execute"));
 
@@ -169,7 +170,7 @@ public class CutTests
         Assert.All(cuts, c => Assert.Equal(("Cope cut", File(b[0])), (c.CutType, c.RelatedBeam)));
         var arcs = Arcs(b[1]);
         Assert.Empty(arcs[3]);
-        Near(new V3(2000, -(3.25 + 96.8 + 2), 3095 - 10 - 2), Centre(b[1], Assert.Single(arcs[2])), 1);
+        Near(new V3(2000, -(3.25 + 96.8 + 2), 3095 - 20.9 - 2), Centre(b[1], Assert.Single(arcs[2])), 1);
     }
 
     [Fact]

@@ -121,8 +121,9 @@ public class PlateTests
         Assert.StartsWith("Weldment", Ui.Run(() => Named(host, beams[2].Name).Single().ParentOccurrence.Name));
         Assert.Equal(4000 - 95 - 15, LengthMm(host, beams[2].Name), 3);
         Assert.Contains("Type = Endplate", host.Window.ModelText);
-        // The holes are carried into the column behind the face: the lower row (the upper one passes over its top).
-        Assert.Equal(new[] { 22.0, 22 }, Holes(host.Occurrences().Single(o => o.Name == beams[0].Name)));
+        // The holes are carried into the column behind the face: the lower row (the upper one passes over its top),
+        // besides the column's four root fillets (r 18 mm).
+        Assert.Equal(new[] { 36.0, 36, 36, 36, 22, 22 }, Holes(host.Occurrences().Single(o => o.Name == beams[0].Name)));
     }
 
     [Fact]
@@ -269,18 +270,19 @@ public class PlateTests
         Assert.Equal(Ui.Run(() => plate.ParentOccurrence), Ui.Run(() => Named(host, beams[0].Name).Single().ParentOccurrence));
         Assert.NotEmpty(Holes(plate));
         Assert.Equal(Holes(plate).Count, Named(host, "M16 x").Count);
-        // Cut back at its start, the beam is drilled on the plate's hole axes.
+        // Cut back at its start, the beam is drilled on the plate's hole axes (besides the axes of its root fillets).
         Assert.Equal(4000 - 95 - 10, LengthMm(host, beams[2].Name), 3);
-        Assert.Equal(Axes(plate), Axes(beams[2]));
+        var fillets = new[] { "0 21.25 2933", "0 -21.25 2933", "0 21.25 3067", "0 -21.25 3067" };
+        Assert.Equal(fillets.Concat(Axes(plate)), Axes(beams[2]));
 
         // The switch is remembered; off, the beam is not drilled at its other end.
         form = host.Open<GussetForm>("Gusset");
         Assert.True(Tick(form, "Propagate holes", false));
         host.PickRows("Face 1 of", beams[2].Name);
-        host.PickRows("Face 7 of", beams[1].Name);
+        host.PickRows("Face 9 of", beams[1].Name);
         Assert.Empty(Frames.Press(form, "Execute"));
         Assert.Equal(2, Named(host, "GP-").Count);
-        Assert.Equal(Axes(plate), Axes(beams[2]));
+        Assert.Equal(fillets.Concat(Axes(plate)), Axes(beams[2]));
     }
 
     [Fact]
