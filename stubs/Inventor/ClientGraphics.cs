@@ -311,8 +311,11 @@ public partial class RenderStyle
 
 public partial class HighlightSet
 {
-    internal HighlightSet()
+    private readonly List<HighlightSet> _owner;
+
+    internal HighlightSet(List<HighlightSet> owner = null)
     {
+        _owner = owner;
     }
 
     internal List<ComponentOccurrence> Items { get; } = new List<ComponentOccurrence>();
@@ -333,4 +336,7 @@ public partial class HighlightSet
         Items.Clear();
         ClearCount++;
     }
+
+    // Removes the set from its document.
+    public void Delete() => _owner?.Remove(this);
 }

@@ -374,7 +374,7 @@ public partial class AssemblyDocument : _Document
 
     public HighlightSet CreateHighlightSet()
     {
-        var set = new HighlightSet();
+        var set = new HighlightSet(HighlightSets);
         HighlightSets.Add(set);
         return set;
     }

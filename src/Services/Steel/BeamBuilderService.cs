@@ -45,7 +45,7 @@ namespace GalnoNia.Services.Steel
             var app = AddInContext.App;
             var templatePath = app.FileManager.GetTemplateFile(
                 DocumentTypeEnum.kPartDocumentObject,
-                SystemOfMeasureEnum.kEnglishSystemOfMeasure,
+                SystemOfMeasureEnum.kMetricSystemOfMeasure,
                 DraftingStandardEnum.kDefault_DraftingStandard);
 
             var activeDocument = app.ActiveDocument;

@@ -106,9 +106,10 @@ namespace GalnoNia.Services.Steel
 
         private int IndexOf(Inventor.ComponentOccurrence occurrence)
         {
-            // Members are matched by occurrence name, not by COM reference, because different
-            // picks of one member can come back as different wrapper objects. An unnamed
-            // occurrence never matches, so it can be added more than once.
+            // Members are matched by occurrence name, with the names of the occurrences it sits in,
+            // not by COM reference, because different picks of one member can come back as
+            // different wrapper objects. An unnamed occurrence never matches, so it can be added
+            // more than once.
             string name = TryGetName(occurrence);
             if (string.IsNullOrEmpty(name))
                 return -1;
@@ -126,7 +127,9 @@ namespace GalnoNia.Services.Steel
         {
             try
             {
-                return occurrence?.Name;
+                // Members of the same name in different subassemblies are told apart by their path.
+                string name = occurrence?.Name;
+                return string.IsNullOrEmpty(name) ? name : TryGetName(OccurrenceScope.Containing(occurrence)) + "/" + name;
             }
             catch
             {

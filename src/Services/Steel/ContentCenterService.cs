@@ -143,6 +143,8 @@ public sealed class ContentCenterService
         }
         catch
         {
+            // A table that fails partway gives no rows, not a part of them taken as the whole.
+            rows.Clear();
         }
 
         return rows;

@@ -520,6 +520,7 @@ namespace GalnoNia.Services.Steel
             // The part files of the deleted members, read before each one is removed.
             var deletedFiles = new List<string>();
             int deleted = 0;
+            Exception failure = null;
 
             // Gathered before anything is removed, while the members can still be told apart.
             var neighbours = options.RemoveCutsOnNeighbours ? AllMembersExcept(beams) : new List<ComponentOccurrence>();
@@ -544,8 +545,9 @@ namespace GalnoNia.Services.Steel
                 // Read before Delete, since the occurrence cannot be queried afterwards.
                 string file = OccurrenceScope.ReferencedFile(occurrence);
 
-                // Any failure - a locked file, for instance - is surfaced as its own message
-                // rather than let out as a bare COM exception.
+                // Any failure - a locked file, for instance - stops the deleting and is surfaced as
+                // its own message rather than let out as a bare COM exception, once the beams
+                // already deleted have been cleaned up after.
                 try
                 {
                     occurrence.Delete();
@@ -553,7 +555,8 @@ namespace GalnoNia.Services.Steel
                 }
                 catch (Exception ex)
                 {
-                    throw new InvalidOperationException("That beam could not be deleted: " + ex.Message, ex);
+                    failure = new InvalidOperationException("That beam could not be deleted: " + ex.Message, ex);
+                    break;
                 }
 
                 // Only files of members that were actually deleted are collected, so the later
@@ -562,13 +565,15 @@ namespace GalnoNia.Services.Steel
             }
 
             if (deleted == 0)
-                throw new InvalidOperationException("None of those are beams created with GalnoNia.");
+                throw failure ?? new InvalidOperationException("None of those are beams created with GalnoNia.");
 
             if (options.RemoveCutsOnNeighbours)
                 RemoveCutsReferring(neighbours, deletedFiles);
 
             if (options.DeletePartFiles)
                 DeleteOrphanedFiles(deletedFiles);
+
+            if (failure != null) throw failure;
 
             return deleted;
         }

@@ -49,6 +49,7 @@ public sealed class OccurrenceHighlighter : IDisposable
         try
         {
             _highlightSet.Clear();
+            _highlightSet.Delete();
         }
         catch
         {

@@ -103,11 +103,12 @@ public sealed class ProfileLibraryService
                 return;
             }
 
+            // The path is read before the build, so a settings change during the build leaves the
+            // catalog tagged with the older path, and the next instance rebuilds.
+            var customLibraryPath = _settings.GetCustomLibraryPath();
             _families = BuildCatalog();
             _sharedFamilies = _families;
-            // The path is read again after the build, so a settings change during the build tags
-            // the catalog with the newer path.
-            _sharedCustomLibraryPath = _settings.GetCustomLibraryPath();
+            _sharedCustomLibraryPath = customLibraryPath;
         }
     }
 

@@ -39,8 +39,8 @@ namespace GalnoNia.Services.Steel
         {
             "Green",
             "Green (Flat)",
-            "Yellow",
             "Smooth Green",
+            "Yellow",
         };
 
         public static readonly string[] BlackStyleNames =

@@ -79,8 +79,9 @@ namespace GalnoNia.Services.Steel
 
             string iamFile = OccurrenceScope.ReferencedFile(weldmentOccurrence);
 
+            // A weldment that stays takes the restored copy back out, and the caller is told.
             try { weldmentOccurrence.Delete(); }
-            catch { return; }
+            catch { restored.Delete(); throw; }
 
             TryDeleteFile(iamFile);
         }
@@ -103,7 +104,7 @@ namespace GalnoNia.Services.Steel
 
             Inventor.Application app = AddInContext.App;
 
-            string template = app.FileManager.GetTemplateFile(DocumentTypeEnum.kAssemblyDocumentObject, SystemOfMeasureEnum.kEnglishSystemOfMeasure, DraftingStandardEnum.kDefault_DraftingStandard);
+            string template = app.FileManager.GetTemplateFile(DocumentTypeEnum.kAssemblyDocumentObject, SystemOfMeasureEnum.kMetricSystemOfMeasure, DraftingStandardEnum.kDefault_DraftingStandard);
             _Document previous = app.ActiveDocument;
             // Opening the new document visible makes it active; the previous one is reactivated so
             // the edit continues there.
@@ -130,9 +131,10 @@ namespace GalnoNia.Services.Steel
                 throw;
             }
 
-            // Only after the weldment is saved and holds the member.
+            // Only after the weldment is saved and holds the member. A member that cannot be removed
+            // stays where it was, and the weldment made for it is dropped.
             try { beam.Delete(); }
-            catch { }
+            catch { TryClose(weldment); TryDeleteFile(iam); throw; }
 
             // Identity placement keeps the member where it was, since inside the weldment it
             // carries its old location.
