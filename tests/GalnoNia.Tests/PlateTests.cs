@@ -124,10 +124,12 @@ public class PlateTests
         Assert.StartsWith("Weldment", Ui.Run(() => Named(host, beams[2].Name).Single().ParentOccurrence.Name));
         Assert.Equal(4000 - 95 - 15, LengthMm(host, beams[2].Name), 3);
         Assert.Contains("Type = Endplate", host.Window.ModelText);
-        // The holes are carried into the column behind the face: the lower row (the upper one passes over its top).
-        Assert.Equal(new[] { 22.0, 22 }, Holes(host.Occurrences().Single(o => o.Name == beams[0].Name)));
+        // The holes are carried into the column behind the face: the lower row (the upper one passes over its top),
+        // besides the column's four root fillets (r 18 mm).
+        Assert.Equal(new[] { 36.0, 36, 36, 36, 22, 22 }, Holes(host.Occurrences().Single(o => o.Name == beams[0].Name)));
 
-        // The other column welded (a rib) and its weldment then moved 200 mm up: its holes still line up with the plate's.
+        // The other column welded (a rib) and its weldment then moved 200 mm up: its holes still line up with the plate's,
+        // besides the axes of its root fillets.
         var rib = host.Open<RibForm>("Rib");
         host.PickRows("Occurrence", beams[1].Name);
         Assert.Empty(Frames.Press(rib, "Execute"));
@@ -139,7 +141,8 @@ public class PlateTests
         Assert.Empty(Frames.Press(form, "Load"));
         Tick(form, "Propagate holes");
         Assert.Empty(Frames.Press(form, "Execute"));
-        Assert.Equal(Axes(Named(host, "EP-").Single(p => At(p).X > 2000)), Axes(Named(host, beams[1].Name).Single()));
+        Assert.Equal(Axes(Named(host, "EP-").Single(p => At(p).X > 2000)).Concat(new[] { "3933 21.25 0", "3933 -21.25 0", "4067 21.25 0", "4067 -21.25 0" }),
+            Axes(Named(host, beams[1].Name).Single()));
     }
 
     [Fact]
@@ -317,16 +320,17 @@ public class PlateTests
         Assert.Equal(Ui.Run(() => plate.ParentOccurrence), Ui.Run(() => Named(host, beams[0].Name).Single().ParentOccurrence));
         Assert.NotEmpty(Holes(plate));
         Assert.Equal(Holes(plate).Count, Named(host, "M16 x").Count);
-        // Cut back at its start, the beam is drilled on the plate's hole axes.
+        // Cut back at its start, the beam is drilled on the plate's hole axes (besides the axes of its root fillets).
         Assert.Equal(4000 - 95 - 10, LengthMm(host, beams[2].Name), 3);
-        Assert.Equal(Axes(plate), Axes(beams[2]));
+        var fillets = new[] { "0 21.25 2933", "0 -21.25 2933", "0 21.25 3067", "0 -21.25 3067" };
+        Assert.Equal(fillets.Concat(Axes(plate)), Axes(beams[2]));
 
         // In an assembly not yet saved the command stops before the beam is cut back at its other end.
         string saved = Ui.Run(() => host.Assembly().FullFileName);
         Ui.Run(() => host.Assembly().FullFileName = "");
         form = host.Open<GussetForm>("Gusset");
         host.PickRows("Face 1 of", beams[2].Name);
-        host.PickRows("Face 7 of", beams[1].Name);
+        host.PickRows("Face 9 of", beams[1].Name);
         Assert.Equal(new[] { "Gusset plate: Save the assembly before creating connections." }, Frames.Press(form, "Execute"));
         Assert.Equal(4000 - 95 - 10, LengthMm(host, beams[2].Name), 3);
         Ui.Run(() => { host.Assembly().FullFileName = saved; form.Close(); });
@@ -335,10 +339,10 @@ public class PlateTests
         form = host.Open<GussetForm>("Gusset");
         Assert.True(Tick(form, "Propagate holes", false));
         host.PickRows("Face 1 of", beams[2].Name);
-        host.PickRows("Face 7 of", beams[1].Name);
+        host.PickRows("Face 9 of", beams[1].Name);
         Assert.Empty(Frames.Press(form, "Execute"));
         Assert.Equal(2, Named(host, "GP-").Count);
-        Assert.Equal(Axes(plate), Axes(beams[2]));
+        Assert.Equal(fillets.Concat(Axes(plate)), Axes(beams[2]));
     }
 
     [Fact]
@@ -388,11 +392,11 @@ public class PlateTests
         Assert.Equal((3.2, 2.2), (Math.Round(p.GripCm, 6), Math.Round(p.BoltHeadAtCm, 6)));
         Assert.Equal(new[] { (-10.25, 7.5), (0, 7.5), (10.25, 7.5) }, p.HoleCentres.Select(c => (Math.Round(c.X, 6), Math.Round(c.Y, 6))));
 
-        // An IPE 200 into the column's web: the plate spans the web between the flanges (170 mm), not the whole column
-        // (190 mm), and the beam's 200 mm height, each with 30 mm more on either side.
+        // An IPE 200 into the column's web: the plate spans the web's flat between the root fillets (134 mm), not the whole
+        // column (190 mm), and the beam's 200 mm height, each with 30 mm more on either side.
         var ipe = Read(host.CreateBeams("EN 10365 IPE", "IPE 200", "(0, -3.25, 2500)").Single());
-        p = Ui.Run(() => EndplateGeometry.Compute(ipe, FaceOf(beams[0], 4), new EndplateOptions { ThicknessMm = 10 }));
-        Assert.Equal((23.0, 26.0), (Math.Round(p.WidthCm, 6), Math.Round(p.HeightCm, 6)));
+        p = Ui.Run(() => EndplateGeometry.Compute(ipe, FaceOf(beams[0], 5), new EndplateOptions { ThicknessMm = 10 }));
+        Assert.Equal((19.4, 26.0), (Math.Round(p.WidthCm, 6), Math.Round(p.HeightCm, 6)));
     }
 
     [Fact]
