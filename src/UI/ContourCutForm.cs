@@ -103,6 +103,8 @@ public sealed class ContourCutForm : ConnectionDialogBase
         catch (Exception ex)
         {
             ShowWarning(ex.Message);
+            // Beam picking stopped for the cut starts again, so the picks can be changed.
+            _beamBinding.Start();
             return false;
         }
     }

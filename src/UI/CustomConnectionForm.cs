@@ -88,8 +88,8 @@ public sealed class CustomConnectionForm : ConnectionDialogBase
 
         try
         {
-            // Picking is stopped before the service places parts. In this method it is restarted
-            // only on success; the catch leaves it stopped.
+            // Picking is stopped before the service places parts, and the cross beam is armed again
+            // afterwards, whether placing succeeded or not.
             _crossBinding.Stop();
             _endBinding.Stop();
 
@@ -113,6 +113,7 @@ public sealed class CustomConnectionForm : ConnectionDialogBase
         catch (Exception ex)
         {
             ShowWarning(ex.Message);
+            _crossBinding.Start(false);
             return false;
         }
     }

@@ -82,6 +82,8 @@ public sealed class FaceCutForm : ConnectionDialogBase
         catch (Exception exception)
         {
             ShowWarning(exception.Message);
+            // Selection stopped for the cut starts again on the face, so the picks can be changed.
+            _faceBinding.Start(reportModally: false);
             return false;
         }
     }
