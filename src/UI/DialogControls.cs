@@ -342,12 +342,7 @@ public static class DialogControls
 
         // Each row is a choice of its own: rows can share a group box, so the tiles clear one
         // another rather than every radio button of the container.
-        foreach (var button in buttons)
-        {
-            button.AutoCheck = false;
-            button.Click += (_, _) => button.Checked = true;
-            button.CheckedChanged += (_, _) => { if (button.Checked) foreach (var other in buttons) if (other != button) other.Checked = false; };
-        }
+        CheckOneOf(buttons);
 
         // The label is tied to the first tile only. Passing buttons[0] to SetRowEnabled dims the
         // label, but the other tiles must be enabled or disabled separately.
@@ -675,16 +670,22 @@ public static class DialogControls
 
         // As with the tile rows, the buttons clear one another rather than every radio button of
         // the container, so rows that share a group box keep their own choice.
+        CheckOneOf(buttons);
+
+        // As with the tile rows, only the first button is linked to the label for SetRowEnabled.
+        label.Tag = buttons[0];
+        return buttons;
+    }
+
+    // A checked button clears the others of its own row only.
+    private static void CheckOneOf(System.Windows.Forms.RadioButton[] buttons)
+    {
         foreach (var button in buttons)
         {
             button.AutoCheck = false;
             button.Click += (_, _) => button.Checked = true;
             button.CheckedChanged += (_, _) => { if (button.Checked) foreach (var other in buttons) if (other != button) other.Checked = false; };
         }
-
-        // As with the tile rows, only the first button is linked to the label for SetRowEnabled.
-        label.Tag = buttons[0];
-        return buttons;
     }
 
     public static System.Windows.Forms.Label AddNote(System.Windows.Forms.Control parent, string text, int top, int height = 32)
