@@ -65,7 +65,7 @@ namespace GalnoNia.Services
             MaterialAsset local = FindLocalMaterial(partDocument, materialDisplayName)
                 ?? (MaterialAsset)source.CopyTo(partDocument, true);
 
-            partDocument.ActiveMaterial = (Asset)local;
+            partDocument.ActiveMaterial = local;
             // The returned and stored name is the material's own, which may differ in case from
             // the name passed in.
             SyncDesignTrackingMaterial(partDocument, local.DisplayName);
@@ -132,8 +132,8 @@ namespace GalnoNia.Services
             try
             {
                 // Any failure here is ignored, because the material was already assigned above.
-                PropertySet set = (PropertySet)partDocument.PropertySets["Design Tracking Properties"];
-                Property material = (Property)set["Material"];
+                PropertySet set = partDocument.PropertySets["Design Tracking Properties"];
+                Property material = set["Material"];
                 material.Value = materialDisplayName;
             }
             catch
