@@ -45,16 +45,16 @@ namespace GalnoNia.Services.Steel
                 if (axis.Length < 0.5) return false;   // not a valid unit direction
 
                 // Measure how far the face reaches along its own axis.
-                if (!TryGetAxialExtent(face, basePoint, axis, out double a, out double b)) return false;
+                if (!TryGetAxialExtent(face, basePoint, axis, out double min, out double max)) return false;
 
-                // Entry is the nearer end along the axis because a is the minimum and b the
+                // Entry is the nearer end along the axis because min is the minimum and max the
                 // maximum projection.
-                V3 end = basePoint + axis * a;
-                V3 exit = basePoint + axis * b;
+                V3 entry = basePoint + axis * min;
+                V3 exit = basePoint + axis * max;
 
                 hole = new BoltHole
                 {
-                    Entry = end,
+                    Entry = entry,
                     Exit = exit,
                     Axis = axis,
                     DiameterMm = cylinder.Radius * 2.0 * 10.0
