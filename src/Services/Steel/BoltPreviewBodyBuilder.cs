@@ -44,12 +44,12 @@ namespace GalnoNia.Services.Steel
             double shankRadius = placement.HoleRadiusCm - HoleClearanceCm;
             if (shankRadius <= 0) return bodies;
 
-            double acrossCorners = shankRadius * 2.0;
+            double shankDiameter = shankRadius * 2.0;
             // Passed as AddHex's across-corners radius: a 1.4cm shank gives 1.4 * 1.6 / 2 =
             // 1.12cm.
-            double acrossFlats = acrossCorners * HeadDiameterFactor / 2.0;
-            double headThickness = acrossCorners * HeadThicknessFactor;
-            double nutThickness = acrossCorners * NutThicknessFactor;
+            double acrossCornersRadius = shankDiameter * HeadDiameterFactor / 2.0;
+            double headThickness = shankDiameter * HeadThicknessFactor;
+            double nutThickness = shankDiameter * NutThicknessFactor;
 
             double grip = placement.GripCm;
             // Unflipped, the head spans -headThickness..0 and the nut grip..grip+nut; flipped,
@@ -61,19 +61,19 @@ namespace GalnoNia.Services.Steel
 
             // The shank always spans the whole grip plus the nut side, so it reaches through the
             // nut.
-            double featureFrom = Math.Min(0, bottomFrom);
-            double featureTo   = Math.Max(grip, bottomTo);
+            double shankFrom = Math.Min(0, bottomFrom);
+            double shankTo   = Math.Max(grip, bottomTo);
 
             foreach (Point2d c in placement.HoleCentres)
             {
                 // Head: hexagonal prism.
-                AddHex(bodies, tb, tg, frame, c, acrossFlats, topFrom, topTo);
+                AddHex(bodies, tb, tg, frame, c, acrossCornersRadius, topFrom, topTo);
 
                 // Shank through the grip.
-                Add(bodies, tb, tg, frame, c, shankRadius, featureFrom, featureTo);
+                Add(bodies, tb, tg, frame, c, shankRadius, shankFrom, shankTo);
 
                 // Nut: hexagonal prism.
-                AddHex(bodies, tb, tg, frame, c, acrossFlats, bottomFrom, bottomTo);
+                AddHex(bodies, tb, tg, frame, c, acrossCornersRadius, bottomFrom, bottomTo);
             }
 
             return bodies;
@@ -140,9 +140,9 @@ namespace GalnoNia.Services.Steel
 
             try
             {
-                var a = tg.CreatePoint(centre.X, centre.Y, fromCm);
-                var b = tg.CreatePoint(centre.X, centre.Y, toCm);
-                SurfaceBody body = brep.CreateSolidCylinderCone(a, b, radius, radius, radius);
+                var bottom = tg.CreatePoint(centre.X, centre.Y, fromCm);
+                var top = tg.CreatePoint(centre.X, centre.Y, toCm);
+                SurfaceBody body = brep.CreateSolidCylinderCone(bottom, top, radius, radius, radius);
                 brep.Transform(body, frame);
                 bodies.Add(body);
             }
