@@ -110,7 +110,7 @@ public static class BaseplateGeometry
         // beyond that, and the thickness, so the plate extruded back along Z lies outside the member.
         var planeOrigin = end + outward * (offsetCm + gapCm + thicknessCm);
 
-        var scope = new EndplatePlacement
+        var placement = new EndplatePlacement
         {
             ThicknessCm = thicknessCm,
             GapCm = gapCm,
@@ -126,19 +126,19 @@ public static class BaseplateGeometry
         if (plate.DoublePlate)
         {
             // The second plate sits one thickness further outward.
-            scope.SecondaryTransform = BuildTransform(planeOrigin + outward * thicknessCm, width, height, inward);
+            placement.SecondaryTransform = BuildTransform(planeOrigin + outward * thicknessCm, width, height, inward);
         }
 
-        EndplateGeometry.FillHoles(scope, plate);
+        EndplateGeometry.FillHoles(placement, plate);
         // The gap is not added to the member length, so it stays empty between member and plate.
-        scope.NewBeamLengthCm = beam.LengthCm + offsetCm;
+        placement.NewBeamLengthCm = beam.LengthCm + offsetCm;
         // At 0.1 cm or less nothing of the member would remain.
-        if (scope.NewBeamLengthCm <= 0.1)
+        if (placement.NewBeamLengthCm <= 0.1)
         {
             throw new InvalidOperationException("That offset would consume the whole column. Use a smaller value.");
         }
 
-        return scope;
+        return placement;
     }
 
     private static Inventor.Matrix BuildTransform(V3 origin, V3 xAxis, V3 yAxis, V3 zAxis)
