@@ -89,7 +89,7 @@ public sealed class ConnectionService
             // This is the amount the beam is shortened, converted from cm to mm. For example,
             // going from 300 cm to 298.5 cm stores 15 mm. RestoreBeam adds this figure back when
             // the connection is removed.
-            var selectedTrim = (beam.LengthCm - placement.NewBeamLengthCm) * 10d;
+            var trim = (beam.LengthCm - placement.NewBeamLengthCm) * 10d;
             string beamFile = OccurrenceScope.ReferencedFile(beam.Occurrence);
 
             scope = _weldmentService.EnsureFor(beamOccurrence, assemblyDocument, folder);
@@ -108,7 +108,7 @@ public sealed class ConnectionService
                                .Occurrences.Add(referencedFile, transform);
                 instance.Grounded = true;
                 // Double plates share one Id, so they are recognised as one connection.
-                WriteConnectionAttributes(instance, connectionId, beamFile, selectedTrim, placement.ShortenAtStart, options);
+                WriteConnectionAttributes(instance, connectionId, beamFile, trim, placement.ShortenAtStart, options);
                 first = false;
                 instances++;
             }
