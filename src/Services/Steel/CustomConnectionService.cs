@@ -64,7 +64,7 @@ namespace GalnoNia.Services.Steel
                     if (!found.Exists(known => known.Id == more.Id)) found.Add(more);
                 }
             }
-            found.RemoveAll(found2 => !selection.Wants(found2.Id));
+            found.RemoveAll(connection => !selection.Wants(connection.Id));
             // External parts alone are enough to teach from, even with no connection found on the
             // end beam.
             if (found.Count == 0 && selection.ExternalParts.Count == 0)
