@@ -185,14 +185,14 @@ namespace GalnoNia.Services.Steel
             V3 boltDirection = -outward;
 
             // The section axis that lies flatter in the face becomes the plate's X axis.
-            double widthDotBolt = System.Math.Abs(V3.Dot(beam.Width, planeNormal));
-            double heightDotBolt = System.Math.Abs(V3.Dot(beam.Height, planeNormal));
+            double widthDotNormal = System.Math.Abs(V3.Dot(beam.Width, planeNormal));
+            double heightDotNormal = System.Math.Abs(V3.Dot(beam.Height, planeNormal));
 
             // The section axis with the smaller component along the face normal lies more nearly
             // in the plate and becomes its X axis.
-            bool widthAxisIsolated = widthDotBolt <= heightDotBolt;
-            V3 primaryAxis = widthAxisIsolated ? beam.Width : beam.Height;
-            V3 secondaryAxis = widthAxisIsolated ? beam.Height : beam.Width;
+            bool widthIsPlateX = widthDotNormal <= heightDotNormal;
+            V3 primaryAxis = widthIsPlateX ? beam.Width : beam.Height;
+            V3 secondaryAxis = widthIsPlateX ? beam.Height : beam.Width;
 
             V3 plateXAxis = BuildPlateAxis(primaryAxis, boltDirection, secondaryAxis);
             // Cross of normal and X keeps the plate frame right-handed with Z along the bolt
@@ -211,8 +211,8 @@ namespace GalnoNia.Services.Steel
 
             // The section's half-extents, widened to the picked face's own span when no hole
             // table sizes the plate.
-            double halfWidthCm = widthAxisIsolated ? beam.SectionWidthCm / 2.0 : beam.SectionHeightCm / 2.0;
-            double halfHeightCm = widthAxisIsolated ? beam.SectionHeightCm / 2.0 : beam.SectionWidthCm / 2.0;
+            double halfWidthCm = widthIsPlateX ? beam.SectionWidthCm / 2.0 : beam.SectionHeightCm / 2.0;
+            double halfHeightCm = widthIsPlateX ? beam.SectionHeightCm / 2.0 : beam.SectionWidthCm / 2.0;
 
             // With a hole table the plate is sized from the section alone, so the table distances
             // keep their meaning.
