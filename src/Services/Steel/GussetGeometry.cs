@@ -93,14 +93,14 @@ public static class GussetGeometry
         (double acrossMin, double acrossMax)? memberEdges = MemberEdgesAcross(sourceFace, acrossPlate, faceWeld);
         double flushLow;
         double flushHigh;
-        double minXCm;
-        double maxXCm;
+        double minYCm;
+        double maxYCm;
         if (memberEdges is { } widths)
         {
             flushLow = widths.acrossMin;
             flushHigh = widths.acrossMax;
-            minXCm = flushLow - options.OffsetBottomMm / 10d;
-            maxXCm = flushHigh + options.OffsetTopMm / 10d;
+            minYCm = flushLow - options.OffsetBottomMm / 10d;
+            maxYCm = flushHigh + options.OffsetTopMm / 10d;
         }
         else
         {
@@ -110,8 +110,8 @@ public static class GussetGeometry
             double half = sectionHalf ?? HalfFromRowPattern(options);
             flushLow = -half;
             flushHigh = half;
-            minXCm = flushLow - options.OffsetBottomMm / 10d;
-            maxXCm = flushHigh + options.OffsetTopMm / 10d;
+            minYCm = flushLow - options.OffsetBottomMm / 10d;
+            maxYCm = flushHigh + options.OffsetTopMm / 10d;
         }
 
         int columnCount = Math.Max(1, options.ColumnCount);
@@ -134,8 +134,8 @@ public static class GussetGeometry
         {
             double tanAngle = cosAngle / sinAngle;
             // For example a weld at 45° gives tan = 1, so at Y = -5 cm the weld sits at X = -5 cm.
-            weldAtMinY = minXCm * tanAngle;
-            weldAtMaxY = maxXCm * tanAngle;
+            weldAtMinY = minYCm * tanAngle;
+            weldAtMaxY = maxYCm * tanAngle;
         }
 
         double weldFurthest = Math.Max(weldAtMinY, weldAtMaxY);
@@ -149,8 +149,8 @@ public static class GussetGeometry
                 options,
                 weldFurthest,
                 flushHigh,
-                minXCm,
-                maxXCm,
+                minYCm,
+                maxYCm,
                 weldAtMinY,
                 weldAtMaxY,
                 weldFurthest + mlengthCm);
@@ -201,15 +201,15 @@ public static class GussetGeometry
 
             flushLow = lowest;
             flushHigh = highest;
-            minXCm = lowest;
-            maxXCm = highest;
+            minYCm = lowest;
+            maxYCm = highest;
 
             // In the square frame the weld is the Y axis itself, so the cut end is straight at X =
             // 0.
             weldAtMinY = 0d;
             weldAtMaxY = 0d;
-            minXCm -= options.OffsetBottomMm / 10d;
-            maxXCm = maxXCm + options.OffsetTopMm / 10d;
+            minYCm -= options.OffsetBottomMm / 10d;
+            maxYCm = maxYCm + options.OffsetTopMm / 10d;
 
             weldFurthest = 0d;
             mlengthCm = Math.Max(0.1, farthest);
@@ -223,8 +223,8 @@ public static class GussetGeometry
             ShortenAtStart = false,
             MinXCm = weldNearest,
             MaxXCm = weldFurthest + mlengthCm,
-            MinYCm = minXCm,
-            MaxYCm = maxXCm,
+            MinYCm = minYCm,
+            MaxYCm = maxYCm,
             HoleRadiusCm = options.HoleDiameterMm / 20d,
             PrimaryTransform = BuildTransform(faceWeld, usedAlong, usedAcross, sourceOutward),
             ExtraGripCm = ThicknessBehind(sourceFace, sourceOutward, sourceRoot),
