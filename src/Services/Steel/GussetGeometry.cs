@@ -117,10 +117,10 @@ public static class GussetGeometry
         int columnCount = Math.Max(1, options.ColumnCount);
         // Plate length past the weld: cut-edge distance, plus the column pitch times (columns -
         // 1), plus the plate-edge distance. For example 40 + 2×70 + 40 mm gives 22 cm.
-        double mlengthCm = options.ColumnToBeamCutEdgeMm / 10d
+        double lengthCm = options.ColumnToBeamCutEdgeMm / 10d
             + (columnCount - 1) * (options.ColumnDistanceMm / 10d)
             + options.ColumnToPlateEdgeMm / 10d;
-        if (mlengthCm <= 0.1)
+        if (lengthCm <= 0.1)
             throw new InvalidOperationException("The column distances leave the plate with no length. Increase them.");
 
         double cosAngle = V3.Dot(weldDirection, alongPlate);
@@ -153,7 +153,7 @@ public static class GussetGeometry
                 maxYCm,
                 weldAtMinY,
                 weldAtMaxY,
-                weldFurthest + mlengthCm);
+                weldFurthest + lengthCm);
 
         // Except for a compact plate, a plate on a member is laid out square to the weld and the
         // outward direction, and the holes are carried over into that frame.
@@ -182,8 +182,8 @@ public static class GussetGeometry
 
             Cover(weldNearest, flushLow);
             Cover(weldNearest, flushHigh);
-            Cover(weldFurthest + mlengthCm, flushLow);
-            Cover(weldFurthest + mlengthCm, flushHigh);
+            Cover(weldFurthest + lengthCm, flushLow);
+            Cover(weldFurthest + lengthCm, flushHigh);
 
             // A hole can be the only thing that reaches past an edge.
             double holeLimit = Math.Max(0.5, options.HoleDiameterMm / 10d);
@@ -212,7 +212,7 @@ public static class GussetGeometry
             maxYCm = maxYCm + options.OffsetTopMm / 10d;
 
             weldFurthest = 0d;
-            mlengthCm = Math.Max(0.1, farthest);
+            lengthCm = Math.Max(0.1, farthest);
             weldNearest = 0d;
         }
 
@@ -222,7 +222,7 @@ public static class GussetGeometry
             GapCm = 0d,
             ShortenAtStart = false,
             MinXCm = weldNearest,
-            MaxXCm = weldFurthest + mlengthCm,
+            MaxXCm = weldFurthest + lengthCm,
             MinYCm = minYCm,
             MaxYCm = maxYCm,
             HoleRadiusCm = options.HoleDiameterMm / 20d,
@@ -430,7 +430,7 @@ public static class GussetGeometry
         double stepOut = options.ColumnDistanceMm / 10d;
         double topRow = flushHighCm - options.RowToBeamEdgeMm / 10d;
         double stepDown = options.RowDistanceMm / 10d;
-        double mlength = maxYCm - minYCm;
+        double span = maxYCm - minYCm;
 
         for (int column = 0; column < options.ColumnCount; column++)
         {
@@ -440,7 +440,7 @@ public static class GussetGeometry
                 double alongPlate = topRow - row * stepDown;
                 // The weld's X at this row, interpolated linearly across the plate width. A hole
                 // on the weld side of it would sit in the member, so it is dropped.
-                double weldX = mlength <= 1e-9 ? weldAtMinY : weldAtMinY + (weldAtMaxY - weldAtMinY) * ((alongPlate - minYCm) / mlength);
+                double weldX = span <= 1e-9 ? weldAtMinY : weldAtMinY + (weldAtMaxY - weldAtMinY) * ((alongPlate - minYCm) / span);
                 if (along < weldX || along > maxXCm || alongPlate < minYCm || alongPlate > maxYCm)
                     continue;
 
