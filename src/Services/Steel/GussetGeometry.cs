@@ -267,16 +267,16 @@ public static class GussetGeometry
         double flushLowCm,
         double flushHighCm)
     {
-        double bolt = BoltLineCut(placement);
+        double boltLine = BoltLineCut(placement);
         // Stepping only happens when cutting back to the bolt line actually removes more than 0.05
         // cm of the plate.
-        bool stepped = options.Shape == GussetShape.Standard && bolt > placement.MinYCm + MinimumCrossLength;
+        bool stepped = options.Shape == GussetShape.Standard && boltLine > placement.MinYCm + MinimumCrossLength;
 
-        if (options.Shape == GussetShape.Compact && bolt > placement.MinYCm + MinimumCrossLength)
+        if (options.Shape == GussetShape.Compact && boltLine > placement.MinYCm + MinimumCrossLength)
         {
             // Stop at the bolt line instead of running to the member's edge.
-            weldAtMinY = WeldXAt(bolt, placement, weldAtMinY, weldAtMaxY);
-            placement.MinYCm = bolt;
+            weldAtMinY = WeldXAt(boltLine, placement, weldAtMinY, weldAtMaxY);
+            placement.MinYCm = boltLine;
         }
 
         double freeChamferCm = Math.Max(0d, options.FreeEndChamferMm / 10d);
@@ -311,7 +311,7 @@ public static class GussetGeometry
             Corner(weldAtMaxY, placement.MaxYCm, 0d);
             Corner(placement.MaxXCm, flushHigh, freeChamferCm);
             // The step corner sits at the bolt cut, kept within [MinY, flushHigh].
-            Corner(placement.MaxXCm, Math.Max(Math.Min(bolt, flushHigh), placement.MinYCm), freeChamferCm);
+            Corner(placement.MaxXCm, Math.Max(Math.Min(boltLine, flushHigh), placement.MinYCm), freeChamferCm);
             Corner(weldAtMinY, placement.MinYCm, cutChamferCm);
         }
         else
@@ -437,14 +437,14 @@ public static class GussetGeometry
             double along = firstOut + column * stepOut;
             for (int row = 0; row < options.RowCount; row++)
             {
-                double alongPlate = topRow - row * stepDown;
+                double across = topRow - row * stepDown;
                 // The weld's X at this row, interpolated linearly across the plate width. A hole
                 // on the weld side of it would sit in the member, so it is dropped.
-                double weldX = span <= 1e-9 ? weldAtMinY : weldAtMinY + (weldAtMaxY - weldAtMinY) * ((alongPlate - minYCm) / span);
-                if (along < weldX || along > maxXCm || alongPlate < minYCm || alongPlate > maxYCm)
+                double weldX = span <= 1e-9 ? weldAtMinY : weldAtMinY + (weldAtMaxY - weldAtMinY) * ((across - minYCm) / span);
+                if (along < weldX || along > maxXCm || across < minYCm || across > maxYCm)
                     continue;
 
-                holes.Add(new Spot(along, alongPlate));
+                holes.Add(new Spot(along, across));
             }
         }
         return holes;
@@ -504,10 +504,10 @@ public static class GussetGeometry
         // The cross of unit vectors gives sin of the angle between member and weld. Dividing by
         // its square widens the footprint as the member slants. For example sin 0.5 quadruples it.
         // Below 0.2 the section half is kept as it is.
-        double cosine = V3.Cross(alongMember, weld).Length;
-        if (cosine < 0.2) return half;
+        double sine = V3.Cross(alongMember, weld).Length;
+        if (sine < 0.2) return half;
 
-        return half.Value / (cosine * cosine);
+        return half.Value / (sine * sine);
     }
 
     /// <summary>
@@ -610,10 +610,10 @@ public static class GussetGeometry
         if (member is null) return anchor;
 
         // Where the member's own axis meets the target plane.
-        double alongSource = V3.Dot(member.Along, targetNormal);
-        if (Math.Abs(alongSource) < MinimumCrossLength) return anchor;
+        double alongTarget = V3.Dot(member.Along, targetNormal);
+        if (Math.Abs(alongTarget) < MinimumCrossLength) return anchor;
 
-        double atMaterialStart = V3.Dot(targetRoot - member.MaterialStart, targetNormal) / alongSource;
+        double atMaterialStart = V3.Dot(targetRoot - member.MaterialStart, targetNormal) / alongTarget;
         // The axis hit is accepted up to three section sizes past either end of the member. Beyond
         // that the face centre is used.
         double slack = Math.Max(member.SectionHeightCm, member.SectionWidthCm) * 3d;
