@@ -125,7 +125,7 @@ public static class MiterplateGeometry
 
         // The plate's inner face starts at the joint, pushed out along the plate normal by the gap;
         // the second plate takes the gap back and lies against the joint.
-        var spineFoot = joint + plateNormal * (gapCm + acrossCm);
+        var plateOrigin = joint + plateNormal * (gapCm + acrossCm);
 
         var placement = new EndplatePlacement
         {
@@ -137,20 +137,20 @@ public static class MiterplateGeometry
             MinYCm = -halfYCm - endplate.LowerDistanceMm / 10.0,
             MaxYCm = halfYCm + endplate.UpperDistanceMm / 10.0,
             HoleRadiusCm = endplate.HoleDiameterMm / 20.0,
-            PrimaryTransform = BuildTransform(spineFoot, planeX, planeY, plateNormal),
+            PrimaryTransform = BuildTransform(plateOrigin, planeX, planeY, plateNormal),
         };
         EndplateGeometry.FillHoles(placement, endplate);
 
         // The length from the member's far end to the plate's outer face,
         // measured along the member.
-        var materialCorner = atStart ? beam.MaterialEnd : beam.MaterialStart;
-        var plateFace = spineFoot + plateNormal * thicknessCm;
+        var farEnd = atStart ? beam.MaterialEnd : beam.MaterialStart;
+        var plateFace = plateOrigin + plateNormal * thicknessCm;
         // The cosine between the member and the plate normal. Dividing by it turns the distance
         // from the far end to the plate face into a length along the member.
-        var alongsideCm = V3.Dot(arriving, plateNormal);
-        placement.NewBeamLengthCm = Math.Abs(alongsideCm) < 1e-9
+        var axisDotNormal = V3.Dot(arriving, plateNormal);
+        placement.NewBeamLengthCm = Math.Abs(axisDotNormal) < 1e-9
             ? beam.LengthCm
-            : V3.Dot(plateFace - materialCorner, plateNormal) / alongsideCm;
+            : V3.Dot(plateFace - farEnd, plateNormal) / axisDotNormal;
 
         if (placement.NewBeamLengthCm <= 0.1)
             throw new InvalidOperationException(
