@@ -157,9 +157,9 @@ namespace GalnoNia.Services.Steel
 
                     // Centre of the arc: along the bisector, reach / sin(half)
                     // from the corner.
-                    double sum = ax + bx;
-                    double sum2 = ay + by;
-                    double sumLen = Math.Sqrt(sum * sum + sum2 * sum2);
+                    double sumX = ax + bx;
+                    double sumY = ay + by;
+                    double sumLen = Math.Sqrt(sumX * sumX + sumY * sumY);
                     // The unit edge vectors sum to zero only when the edges point opposite ways,
                     // so there is no bisector to put the centre on.
                     if (sumLen < 1e-9)
@@ -171,8 +171,8 @@ namespace GalnoNia.Services.Steel
                     double arcReach = reach / Math.Sin(half);
 
                     var centre = tg.CreatePoint2d(
-                        corner.X + sum / sumLen * arcReach,
-                        corner.Y + sum2 / sumLen * arcReach);
+                        corner.X + sumX / sumLen * arcReach,
+                        corner.Y + sumY / sumLen * arcReach);
 
                     var from = tg.CreatePoint2d(
                         corner.X + ax * back,
@@ -250,15 +250,15 @@ namespace GalnoNia.Services.Steel
                 ? placement.Outline[placement.Outline.Count - 1]
                 : to;
 
-            double from0 = Math.Atan2(from.Y - centre.Y, from.X - centre.X);
-            double to0 = Math.Atan2(to.Y - centre.Y, to.X - centre.X);
+            double fromAngle = Math.Atan2(from.Y - centre.Y, from.X - centre.X);
+            double toAngle = Math.Atan2(to.Y - centre.Y, to.X - centre.X);
 
             // The radius is measured at the start point. The end point is only used for its angle.
             double radius = Math.Sqrt(
                 (from.X - centre.X) * (from.X - centre.X) +
                 (from.Y - centre.Y) * (from.Y - centre.Y));
 
-            double sweep = to0 - from0;
+            double sweep = toAngle - fromAngle;
             // This forces the sweep to be strictly positive for counter-clockwise and strictly
             // negative for clockwise, so its length stays below one full turn. A start equal to
             // the end gives a whole turn.
@@ -271,7 +271,7 @@ namespace GalnoNia.Services.Steel
             // facet lands on the end point.
             for (int i = 1; i <= FacetsPerArc; i++)
             {
-                double t = from0 + sweep * i / FacetsPerArc;
+                double t = fromAngle + sweep * i / FacetsPerArc;
                 placement.Outline.Add(tg.CreatePoint2d(
                     centre.X + radius * Math.Cos(t),
                     centre.Y + radius * Math.Sin(t)));
