@@ -161,7 +161,7 @@ namespace GalnoNia.Services.Steel
                 // A box on the edge's line, spun so its face lies along the
                 // edge and pushed far enough the way of the outside that
                 // subtracting it leaves nothing but inside.
-                var keep = brep.CreateSolidBlock(BoxFor(tg, reach, placement.ThicknessCm));
+                var outside = brep.CreateSolidBlock(BoxFor(tg, reach, placement.ThicknessCm));
 
                 var matrix = tg.CreateMatrix();
                 // The local frame puts x along the edge and y outward, so BoxFor's y ≥ 0 half
@@ -171,9 +171,9 @@ namespace GalnoNia.Services.Steel
                     tg.CreateVector(dx, dy, 0),
                     tg.CreateVector(nx, ny, 0),
                     tg.CreateVector(0, 0, 1));
-                brep.Transform(keep, matrix);
+                brep.Transform(outside, matrix);
 
-                brep.DoBoolean(block, keep, BooleanTypeEnum.kBooleanTypeDifference);
+                brep.DoBoolean(block, outside, BooleanTypeEnum.kBooleanTypeDifference);
             }
 
             // Fillet arcs are already covered by their facet edges. Only arcs turning against the
