@@ -63,23 +63,23 @@ public static class RibGeometry
         // the way across the pocket.
         if (options.Type != RibType.Full)
         {
-            // The value is a height across the pocket despite its name. When no manual height is
-            // given it defaults to half the pocket.
-            var thicknessWanted = options.ManualHeight && options.HeightMm > 0
+            // A height across the pocket. When no manual height is given it defaults to half the
+            // pocket.
+            var heightWanted = options.ManualHeight && options.HeightMm > 0
                 ? options.HeightMm / 10.0
                 : pocketCm / 2.0;
 
-            if (thicknessWanted <= 0.05)
+            if (heightWanted <= 0.05)
                 throw new InvalidOperationException("The rib height leaves nothing to place.");
             // A height that leaves less than 0.1 mm of pocket uncovered is refused.
-            if (thicknessWanted >= pocketCm - 0.01)
+            if (heightWanted >= pocketCm - 0.01)
                 throw new InvalidOperationException(
-                    $"A height of {Math.Round(thicknessWanted * 10.0, 1)} mm fills the whole pocket " +
+                    $"A height of {Math.Round(heightWanted * 10.0, 1)} mm fills the whole pocket " +
                     $"({Math.Round(pocketCm * 10.0, 1)} mm). Use a full rib instead.");
 
             // Only one face is moved, so the rib stays against the chosen flange.
-            if (options.HalfAtTop) bottomFaceCm = topFaceCm - thicknessWanted;
-            else topFaceCm = bottomFaceCm + thicknessWanted;
+            if (options.HalfAtTop) bottomFaceCm = topFaceCm - heightWanted;
+            else topFaceCm = bottomFaceCm + heightWanted;
         }
 
         var widthCm = options.ManualWidth
@@ -303,11 +303,11 @@ public static class RibGeometry
         if (beam == null || edge == null) return null;
         try
         {
-            var a = edge.StartVertex;
-            var b = edge.StopVertex;
-            if (a == null || b == null) return null;
+            var startVertex = edge.StartVertex;
+            var stopVertex = edge.StopVertex;
+            if (startVertex == null || stopVertex == null) return null;
 
-            var direction = V3.From(b.Point) - V3.From(a.Point);
+            var direction = V3.From(stopVertex.Point) - V3.From(startVertex.Point);
             // A closed edge has coincident end vertices and gives no direction.
             return direction.Length < 1e-9 ? (V3?)null : direction.Normalized();
         }
