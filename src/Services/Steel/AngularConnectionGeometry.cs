@@ -97,7 +97,6 @@ public static class AngularConnectionGeometry
         V3 corner = PlanesCross(reference, firstRoot, firstNormal, secondRoot, secondNormal);
 
         double throughFirst = ThicknessThrough(firstFace, firstRoot, firstNormal, firstMember);
-        double throughSecond = ThicknessThrough(secondFace, secondRoot, secondNormal, secondMember);
         // The bolts grip only the wall behind each face: for a flange face that is the flange, not
         // the whole section.
         double wallFirst = GussetGeometry.ThicknessBehind(firstFace, firstNormal, firstRoot);
