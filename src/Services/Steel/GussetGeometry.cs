@@ -93,14 +93,14 @@ public static class GussetGeometry
         (double acrossMin, double acrossMax)? memberEdges = MemberEdgesAcross(sourceFace, acrossPlate, faceWeld);
         double flushLow;
         double flushHigh;
-        double minXCm;
-        double maxXCm;
+        double minYCm;
+        double maxYCm;
         if (memberEdges is { } widths)
         {
             flushLow = widths.acrossMin;
             flushHigh = widths.acrossMax;
-            minXCm = flushLow - options.OffsetBottomMm / 10d;
-            maxXCm = flushHigh + options.OffsetTopMm / 10d;
+            minYCm = flushLow - options.OffsetBottomMm / 10d;
+            maxYCm = flushHigh + options.OffsetTopMm / 10d;
         }
         else
         {
@@ -110,17 +110,17 @@ public static class GussetGeometry
             double half = sectionHalf ?? HalfFromRowPattern(options);
             flushLow = -half;
             flushHigh = half;
-            minXCm = flushLow - options.OffsetBottomMm / 10d;
-            maxXCm = flushHigh + options.OffsetTopMm / 10d;
+            minYCm = flushLow - options.OffsetBottomMm / 10d;
+            maxYCm = flushHigh + options.OffsetTopMm / 10d;
         }
 
         int columnCount = Math.Max(1, options.ColumnCount);
         // Plate length past the weld: cut-edge distance, plus the column pitch times (columns -
         // 1), plus the plate-edge distance. For example 40 + 2×70 + 40 mm gives 22 cm.
-        double mlengthCm = options.ColumnToBeamCutEdgeMm / 10d
+        double lengthCm = options.ColumnToBeamCutEdgeMm / 10d
             + (columnCount - 1) * (options.ColumnDistanceMm / 10d)
             + options.ColumnToPlateEdgeMm / 10d;
-        if (mlengthCm <= 0.1)
+        if (lengthCm <= 0.1)
             throw new InvalidOperationException("The column distances leave the plate with no length. Increase them.");
 
         double cosAngle = V3.Dot(weldDirection, alongPlate);
@@ -134,8 +134,8 @@ public static class GussetGeometry
         {
             double tanAngle = cosAngle / sinAngle;
             // For example a weld at 45° gives tan = 1, so at Y = -5 cm the weld sits at X = -5 cm.
-            weldAtMinY = minXCm * tanAngle;
-            weldAtMaxY = maxXCm * tanAngle;
+            weldAtMinY = minYCm * tanAngle;
+            weldAtMaxY = maxYCm * tanAngle;
         }
 
         double weldFurthest = Math.Max(weldAtMinY, weldAtMaxY);
@@ -149,11 +149,11 @@ public static class GussetGeometry
                 options,
                 weldFurthest,
                 flushHigh,
-                minXCm,
-                maxXCm,
+                minYCm,
+                maxYCm,
                 weldAtMinY,
                 weldAtMaxY,
-                weldFurthest + mlengthCm);
+                weldFurthest + lengthCm);
 
         // Except for a compact plate, a plate on a member is laid out square to the weld and the
         // outward direction, and the holes are carried over into that frame.
@@ -182,8 +182,8 @@ public static class GussetGeometry
 
             Cover(weldNearest, flushLow);
             Cover(weldNearest, flushHigh);
-            Cover(weldFurthest + mlengthCm, flushLow);
-            Cover(weldFurthest + mlengthCm, flushHigh);
+            Cover(weldFurthest + lengthCm, flushLow);
+            Cover(weldFurthest + lengthCm, flushHigh);
 
             // A hole can be the only thing that reaches past an edge.
             double holeLimit = Math.Max(0.5, options.HoleDiameterMm / 10d);
@@ -201,18 +201,18 @@ public static class GussetGeometry
 
             flushLow = lowest;
             flushHigh = highest;
-            minXCm = lowest;
-            maxXCm = highest;
+            minYCm = lowest;
+            maxYCm = highest;
 
             // In the square frame the weld is the Y axis itself, so the cut end is straight at X =
             // 0.
             weldAtMinY = 0d;
             weldAtMaxY = 0d;
-            minXCm -= options.OffsetBottomMm / 10d;
-            maxXCm = maxXCm + options.OffsetTopMm / 10d;
+            minYCm -= options.OffsetBottomMm / 10d;
+            maxYCm = maxYCm + options.OffsetTopMm / 10d;
 
             weldFurthest = 0d;
-            mlengthCm = Math.Max(0.1, farthest);
+            lengthCm = Math.Max(0.1, farthest);
             weldNearest = 0d;
         }
 
@@ -222,9 +222,9 @@ public static class GussetGeometry
             GapCm = 0d,
             ShortenAtStart = false,
             MinXCm = weldNearest,
-            MaxXCm = weldFurthest + mlengthCm,
-            MinYCm = minXCm,
-            MaxYCm = maxXCm,
+            MaxXCm = weldFurthest + lengthCm,
+            MinYCm = minYCm,
+            MaxYCm = maxYCm,
             HoleRadiusCm = options.HoleDiameterMm / 20d,
             PrimaryTransform = BuildTransform(faceWeld, usedAlong, usedAcross, sourceOutward),
             ExtraGripCm = ThicknessBehind(sourceFace, sourceOutward, sourceRoot),
@@ -267,16 +267,16 @@ public static class GussetGeometry
         double flushLowCm,
         double flushHighCm)
     {
-        double bolt = BoltLineCut(placement);
+        double boltLine = BoltLineCut(placement);
         // Stepping only happens when cutting back to the bolt line actually removes more than 0.05
         // cm of the plate.
-        bool stepped = options.Shape == GussetShape.Standard && bolt > placement.MinYCm + MinimumCrossLength;
+        bool stepped = options.Shape == GussetShape.Standard && boltLine > placement.MinYCm + MinimumCrossLength;
 
-        if (options.Shape == GussetShape.Compact && bolt > placement.MinYCm + MinimumCrossLength)
+        if (options.Shape == GussetShape.Compact && boltLine > placement.MinYCm + MinimumCrossLength)
         {
             // Stop at the bolt line instead of running to the member's edge.
-            weldAtMinY = WeldXAt(bolt, placement, weldAtMinY, weldAtMaxY);
-            placement.MinYCm = bolt;
+            weldAtMinY = WeldXAt(boltLine, placement, weldAtMinY, weldAtMaxY);
+            placement.MinYCm = boltLine;
         }
 
         double freeChamferCm = Math.Max(0d, options.FreeEndChamferMm / 10d);
@@ -311,7 +311,7 @@ public static class GussetGeometry
             Corner(weldAtMaxY, placement.MaxYCm, 0d);
             Corner(placement.MaxXCm, flushHigh, freeChamferCm);
             // The step corner sits at the bolt cut, kept within [MinY, flushHigh].
-            Corner(placement.MaxXCm, Math.Max(Math.Min(bolt, flushHigh), placement.MinYCm), freeChamferCm);
+            Corner(placement.MaxXCm, Math.Max(Math.Min(boltLine, flushHigh), placement.MinYCm), freeChamferCm);
             Corner(weldAtMinY, placement.MinYCm, cutChamferCm);
         }
         else
@@ -430,21 +430,21 @@ public static class GussetGeometry
         double stepOut = options.ColumnDistanceMm / 10d;
         double topRow = flushHighCm - options.RowToBeamEdgeMm / 10d;
         double stepDown = options.RowDistanceMm / 10d;
-        double mlength = maxYCm - minYCm;
+        double span = maxYCm - minYCm;
 
         for (int column = 0; column < options.ColumnCount; column++)
         {
             double along = firstOut + column * stepOut;
             for (int row = 0; row < options.RowCount; row++)
             {
-                double alongPlate = topRow - row * stepDown;
+                double across = topRow - row * stepDown;
                 // The weld's X at this row, interpolated linearly across the plate width. A hole
                 // on the weld side of it would sit in the member, so it is dropped.
-                double weldX = mlength <= 1e-9 ? weldAtMinY : weldAtMinY + (weldAtMaxY - weldAtMinY) * ((alongPlate - minYCm) / mlength);
-                if (along < weldX || along > maxXCm || alongPlate < minYCm || alongPlate > maxYCm)
+                double weldX = span <= 1e-9 ? weldAtMinY : weldAtMinY + (weldAtMaxY - weldAtMinY) * ((across - minYCm) / span);
+                if (along < weldX || along > maxXCm || across < minYCm || across > maxYCm)
                     continue;
 
-                holes.Add(new Spot(along, alongPlate));
+                holes.Add(new Spot(along, across));
             }
         }
         return holes;
@@ -504,10 +504,10 @@ public static class GussetGeometry
         // The cross of unit vectors gives sin of the angle between member and weld. Dividing by
         // its square widens the footprint as the member slants. For example sin 0.5 quadruples it.
         // Below 0.2 the section half is kept as it is.
-        double cosine = V3.Cross(alongMember, weld).Length;
-        if (cosine < 0.2) return half;
+        double sine = V3.Cross(alongMember, weld).Length;
+        if (sine < 0.2) return half;
 
-        return half.Value / (cosine * cosine);
+        return half.Value / (sine * sine);
     }
 
     /// <summary>
@@ -610,10 +610,10 @@ public static class GussetGeometry
         if (member is null) return anchor;
 
         // Where the member's own axis meets the target plane.
-        double alongSource = V3.Dot(member.Along, targetNormal);
-        if (Math.Abs(alongSource) < MinimumCrossLength) return anchor;
+        double alongTarget = V3.Dot(member.Along, targetNormal);
+        if (Math.Abs(alongTarget) < MinimumCrossLength) return anchor;
 
-        double atMaterialStart = V3.Dot(targetRoot - member.MaterialStart, targetNormal) / alongSource;
+        double atMaterialStart = V3.Dot(targetRoot - member.MaterialStart, targetNormal) / alongTarget;
         // The axis hit is accepted up to three section sizes past either end of the member. Beyond
         // that the face centre is used.
         double slack = Math.Max(member.SectionHeightCm, member.SectionWidthCm) * 3d;
