@@ -386,8 +386,8 @@ namespace GalnoNia.Services.Steel
             ("Angles", ContentCenterService.Angles, SteelProfileSectionType.L),
             ("Round Tubes", ContentCenterService.RoundTubes, SteelProfileSectionType.Chs),
             ("Round Bars", ContentCenterService.RoundBars, SteelProfileSectionType.Round),
-            ("Square Tubes", ContentCenterService.SquareTubes, SteelProfileSectionType.Shs),
-            ("Rectangular Tubes", ContentCenterService.SquareTubes, SteelProfileSectionType.Rhs)
+            ("Square Tubes", ContentCenterService.SquareRectangularTubes, SteelProfileSectionType.Shs),
+            ("Rectangular Tubes", ContentCenterService.SquareRectangularTubes, SteelProfileSectionType.Rhs)
         };
 
         // Organisation codes the Content Center tags the imperial shapes with.

@@ -15,7 +15,7 @@ public sealed class ContentCenterService
     public static readonly string[] Angles = ["Structural Shapes", "Angles"];
     public static readonly string[] Channels = ["Structural Shapes", "Channels"];
     public static readonly string[] Tees = ["Structural Shapes", "Tees"];
-    public static readonly string[] SquareTubes = ["Structural Shapes", "Square/Rectangular Tubes"];
+    public static readonly string[] SquareRectangularTubes = ["Structural Shapes", "Square/Rectangular Tubes"];
     public static readonly string[] RoundTubes = ["Structural Shapes", "Round Tubes"];
     public static readonly string[] RoundBars = ["Structural Shapes", "Round Bars"];
     public static readonly string[] HexBolts = ["Fasteners", "Bolts", "Hex Head"];
