@@ -149,9 +149,9 @@ namespace GalnoNia.Services.Steel
                     BeamGeometryHelper.AngleLegs(size, out var L1, out var L2);
                     var c1 = L1 / 2;
                     var c2 = L2 / 2;
-                    var tt = size.T;
-                    r1Positions = new[] { (-c1 + tt, -c2 + tt) };
-                    r2Positions = new[] { (-c1, c2), (-c1 + tt, c2), (c1, -c2), (c1, -c2 + tt) };
+                    var thickness = size.T;
+                    r1Positions = new[] { (-c1 + thickness, -c2 + thickness) };
+                    r2Positions = new[] { (-c1, c2), (-c1 + thickness, c2), (c1, -c2), (c1, -c2 + thickness) };
                     break;
 
                 default:
