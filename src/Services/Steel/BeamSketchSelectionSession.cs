@@ -88,7 +88,7 @@ namespace GalnoNia.Services.Steel
             // Two nulls count as equal and null versus non-null does not, so hover changes to and
             // from "nothing" are detected.
             if (left == null || right == null)
-                return (object)left == right;
+                return left == right;
 
             // The tolerance applies to each coordinate separately, and the endpoints must match in
             // order, so a reversed line is a different line.
