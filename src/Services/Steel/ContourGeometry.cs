@@ -107,13 +107,13 @@ public static class ContourGeometry
 
         // The profile origin is the mean of all stroke points, so it lies near the contour itself
         // rather than on the beam.
-        var first = Centroid(segments);
+        var centroid = Centroid(segments);
         var u = PerpendicularTo(direction);
         var v = V3.Cross(direction, u).Normalized();
 
         var profile = new ContourProfile
         {
-            Origin = first,
+            Origin = centroid,
             Normal = direction,
             AxisU = u,
             AxisV = v,
@@ -711,8 +711,8 @@ public static class ContourGeometry
         dv /= along;
 
         // The middle of the beam, in the cut plane.
-        var lengthmid = beam.MaterialStart + beam.Along * (beam.LengthCm / 2.0);
-        var midpoint = profile.Project(lengthmid);
+        var beamMiddle = beam.MaterialStart + beam.Along * (beam.LengthCm / 2.0);
+        var midpoint = profile.Project(beamMiddle);
 
         // Sideways, away from the middle of the beam.
         var cutU = dv;
