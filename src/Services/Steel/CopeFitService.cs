@@ -153,11 +153,11 @@ public static class CopeFitService
     /// How far back from the beam's end the shared material reaches at the middle of the section;
     /// nothing when that material starts away from the end.
     /// </summary>
-    private static double Trim(TransientBRep brep, IReadOnlyList<SurfaceBody> shared, PlacedBeam beam, bool fromStart, double reachCm, double span)
+    private static double Trim(TransientBRep brep, IReadOnlyList<SurfaceBody> shared, PlacedBeam beam, bool fromStart, double halfHeightCm, double span)
     {
         // A thin slab around the section's mid-height, at least 0.2 mm thick, scaled by 1% of the
         // half height.
-        double contact = Math.Max(0.02, reachCm * ToleranceCm);
+        double contact = Math.Max(0.02, halfHeightCm * ToleranceCm);
         Reach touching = Extent(Half(brep, shared, -contact, contact, span));
 
         if (!touching.Any)
