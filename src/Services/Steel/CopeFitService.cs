@@ -195,11 +195,11 @@ public static class CopeFitService
         {
             try
             {
-                Box removed = geom.CreateBox();
-                removed.Extend(geom.CreatePoint(-span, -span, cutsFrom));
-                removed.Extend(geom.CreatePoint(span, span, cutsTo));
+                Box kept = geom.CreateBox();
+                kept.Extend(geom.CreatePoint(-span, -span, cutsFrom));
+                kept.Extend(geom.CreatePoint(span, span, cutsTo));
                 SurfaceBody cut = brep.Copy(body);
-                brep.DoBoolean(cut, brep.CreateSolidBlock(removed), BooleanTypeEnum.kBooleanTypeIntersect);
+                brep.DoBoolean(cut, brep.CreateSolidBlock(kept), BooleanTypeEnum.kBooleanTypeIntersect);
                 if (cut is not null && Volume(cut) > 0.0001) beyond.Add(cut);
             }
             catch
