@@ -91,15 +91,15 @@ namespace GalnoNia.Services.Steel
             // The cross product is perpendicular to both beams, so it is the axis of the corner.
             // Its length is the sine of the angle between them, so near zero means the beams are
             // parallel or run along one line.
-            V3 bisector = V3.Cross(aAway, bAway);
-            if (bisector.Length < 0.01)
+            V3 cornerAxis = V3.Cross(aAway, bAway);
+            if (cornerAxis.Length < 0.01)
                 throw new InvalidOperationException("These two beams run along the same line, so there is no corner to miter.");
 
             V3 normal;
             if (options.ForceAngle)
             {
                 // Swing the first beam's outward direction about the corner's axis by the requested angle.
-                normal = Rotate(aAway, bisector.Normalized(), -options.AngleDeg * Math.PI / 180.0);
+                normal = Rotate(aAway, cornerAxis.Normalized(), -options.AngleDeg * Math.PI / 180.0);
             }
             else
             {
