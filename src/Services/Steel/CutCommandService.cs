@@ -492,19 +492,19 @@ namespace GalnoNia.Services.Steel
             double acrossCm = side.WidthMm / 10.0 + gapCm;
             if (depthCm <= 0.01 || acrossCm <= 0.01) return 0;
 
-            double flangeSnapCm = Math.Abs(V3.Dot(outward, beam.Width)) * (beam.SectionWidthCm / 2.0)
+            double flangeCm = Math.Abs(V3.Dot(outward, beam.Width)) * (beam.SectionWidthCm / 2.0)
                 + Math.Abs(V3.Dot(outward, beam.Height)) * (beam.SectionHeightCm / 2.0);
             // A depth of at least twice the distance from the axis to the flange face would reach
             // the opposite face, which means cutting the whole section through.
-            if (depthCm >= flangeSnapCm * 2.0)
+            if (depthCm >= flangeCm * 2.0)
                 throw new InvalidOperationException(
                     "A notch " + (side.HeightMm + gapCm * 10).ToString("0.#")
                     + " mm deep would cut right through this profile. Reduce the height.");
 
             // The rectangle runs from 1 cm outside the end and 1 cm beyond the flange face to the
             // inner corner, so the cut opens cleanly past the steel.
-            V3 mouth = end + inward * -1.0 + outward * (flangeSnapCm + 1.0);
-            V3 inner = end + inward * acrossCm + outward * (flangeSnapCm - depthCm);
+            V3 mouth = end + inward * -1.0 + outward * (flangeCm + 1.0);
+            V3 inner = end + inward * acrossCm + outward * (flangeCm - depthCm);
             V3 depth = V3.Cross(inward, outward).Normalized();
 
             _cuts.CutRectangle(beam, mouth, inner, depth, "Cope cut", relatedFile,
