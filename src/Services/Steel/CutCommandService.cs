@@ -527,11 +527,11 @@ namespace GalnoNia.Services.Steel
 
             // Checked for the whole selection before anything is deleted, so no member goes
             // while another one still carries connections.
-            var connectedService = new ConnectionService();
+            var connectionService = new ConnectionService();
             foreach (ComponentOccurrence occurrence in beams)
             {
                 if (!FrameStructureService.IsMember(occurrence)) continue;
-                if (connectedService.FindConnections(occurrence).Count > 0)
+                if (connectionService.FindConnections(occurrence).Count > 0)
                     throw new InvalidOperationException(
                         "That beam still carries connections. Remove them with Delete connection "
                         + "first, which also puts back the length they trimmed - deleting the beam "
