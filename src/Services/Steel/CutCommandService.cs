@@ -348,7 +348,7 @@ namespace GalnoNia.Services.Steel
                 + Math.Abs(V3.Dot(localZ, beam.Height)) * (beam.SectionHeightCm / 2.0) + 0.2;
 
             double bottom = flangeCm - reachCm;
-            // The notch runs 1 cm past the outer face, and on line 319 starts 1 cm before the end,
+            // The notch runs 1 cm past the outer face, and below starts 1 cm before the end,
             // so its edges never lie flush with the steel.
             double top = flangeCm + 1.0;
 
@@ -401,7 +401,7 @@ namespace GalnoNia.Services.Steel
             SurfaceBody square = LocalBlock(cornerX - radiusCm, cornerY, cornerX, cornerY + radiusCm, halfThroughCm);
             SurfaceBody rounded = LocalCylinder(cornerX - radiusCm, cornerY + radiusCm, radiusCm, halfThroughCm);
             // Intersecting the cylinder with the square keeps only the quarter that lies inside
-            // the corner. A copy is used because the square is needed again on line 364.
+            // the corner. A copy is used because the square is needed again below.
             brep.DoBoolean(rounded, brep.Copy(square), BooleanTypeEnum.kBooleanTypeIntersect);
 
             // Order matters: the square is removed before the quarter cylinder is added back, so
