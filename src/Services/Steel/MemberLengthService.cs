@@ -72,12 +72,12 @@ public static class MemberLengthService
         var startOffset = V3.Dot(beam.MaterialStart - origin, normal);
         var endOffset = V3.Dot(beam.MaterialEnd - origin, normal);
         var atStart = startOffset < endOffset;
-        var material = atStart ? startOffset : endOffset;
+        var nearerOffset = atStart ? startOffset : endOffset;
 
         // A positive value means the end has to retreat from the plane, which shortens the beam; a
         // negative value lengthens it. For example, a gap of 1 with the end at 4 gives -3, which
         // lengthens.
-        var adjustCm = offsetCm - material;
+        var adjustCm = offsetCm - nearerOffset;
         if (Math.Abs(adjustCm) < MinimumLean) return 0;
         if (adjustCm < 0 && !fromStart) return 0;
         if (adjustCm > 0 && !trim) return 0;
