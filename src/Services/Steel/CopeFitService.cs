@@ -153,11 +153,11 @@ public static class CopeFitService
     /// How far back from the beam's end the shared material reaches at the middle of the section;
     /// nothing when that material starts away from the end.
     /// </summary>
-    private static double Trim(TransientBRep brep, IReadOnlyList<SurfaceBody> shared, PlacedBeam beam, bool fromStart, double reachCm, double span)
+    private static double Trim(TransientBRep brep, IReadOnlyList<SurfaceBody> shared, PlacedBeam beam, bool fromStart, double halfHeightCm, double span)
     {
         // A thin slab around the section's mid-height, at least 0.2 mm thick, scaled by 1% of the
         // half height.
-        double contact = Math.Max(0.02, reachCm * ToleranceCm);
+        double contact = Math.Max(0.02, halfHeightCm * ToleranceCm);
         Reach touching = Extent(Half(brep, shared, -contact, contact, span));
 
         if (!touching.Any)
@@ -195,11 +195,11 @@ public static class CopeFitService
         {
             try
             {
-                Box removed = geom.CreateBox();
-                removed.Extend(geom.CreatePoint(-span, -span, cutsFrom));
-                removed.Extend(geom.CreatePoint(span, span, cutsTo));
+                Box kept = geom.CreateBox();
+                kept.Extend(geom.CreatePoint(-span, -span, cutsFrom));
+                kept.Extend(geom.CreatePoint(span, span, cutsTo));
                 SurfaceBody cut = brep.Copy(body);
-                brep.DoBoolean(cut, brep.CreateSolidBlock(removed), BooleanTypeEnum.kBooleanTypeIntersect);
+                brep.DoBoolean(cut, brep.CreateSolidBlock(kept), BooleanTypeEnum.kBooleanTypeIntersect);
                 if (cut is not null && Volume(cut) > 0.0001) beyond.Add(cut);
             }
             catch

@@ -91,15 +91,15 @@ namespace GalnoNia.Services.Steel
             // The cross product is perpendicular to both beams, so it is the axis of the corner.
             // Its length is the sine of the angle between them, so near zero means the beams are
             // parallel or run along one line.
-            V3 bisector = V3.Cross(aAway, bAway);
-            if (bisector.Length < 0.01)
+            V3 cornerAxis = V3.Cross(aAway, bAway);
+            if (cornerAxis.Length < 0.01)
                 throw new InvalidOperationException("These two beams run along the same line, so there is no corner to miter.");
 
             V3 normal;
             if (options.ForceAngle)
             {
                 // Swing the first beam's outward direction about the corner's axis by the requested angle.
-                normal = Rotate(aAway, bisector.Normalized(), -options.AngleDeg * Math.PI / 180.0);
+                normal = Rotate(aAway, cornerAxis.Normalized(), -options.AngleDeg * Math.PI / 180.0);
             }
             else
             {
@@ -348,7 +348,7 @@ namespace GalnoNia.Services.Steel
                 + Math.Abs(V3.Dot(localZ, beam.Height)) * (beam.SectionHeightCm / 2.0) + 0.2;
 
             double bottom = flangeCm - reachCm;
-            // The notch runs 1 cm past the outer face, and on line 319 starts 1 cm before the end,
+            // The notch runs 1 cm past the outer face, and below starts 1 cm before the end,
             // so its edges never lie flush with the steel.
             double top = flangeCm + 1.0;
 
@@ -401,7 +401,7 @@ namespace GalnoNia.Services.Steel
             SurfaceBody square = LocalBlock(cornerX - radiusCm, cornerY, cornerX, cornerY + radiusCm, halfThroughCm);
             SurfaceBody rounded = LocalCylinder(cornerX - radiusCm, cornerY + radiusCm, radiusCm, halfThroughCm);
             // Intersecting the cylinder with the square keeps only the quarter that lies inside
-            // the corner. A copy is used because the square is needed again on line 364.
+            // the corner. A copy is used because the square is needed again below.
             brep.DoBoolean(rounded, brep.Copy(square), BooleanTypeEnum.kBooleanTypeIntersect);
 
             // Order matters: the square is removed before the quarter cylinder is added back, so
@@ -492,19 +492,19 @@ namespace GalnoNia.Services.Steel
             double acrossCm = side.WidthMm / 10.0 + gapCm;
             if (depthCm <= 0.01 || acrossCm <= 0.01) return 0;
 
-            double flangeSnapCm = Math.Abs(V3.Dot(outward, beam.Width)) * (beam.SectionWidthCm / 2.0)
+            double flangeCm = Math.Abs(V3.Dot(outward, beam.Width)) * (beam.SectionWidthCm / 2.0)
                 + Math.Abs(V3.Dot(outward, beam.Height)) * (beam.SectionHeightCm / 2.0);
             // A depth of at least twice the distance from the axis to the flange face would reach
             // the opposite face, which means cutting the whole section through.
-            if (depthCm >= flangeSnapCm * 2.0)
+            if (depthCm >= flangeCm * 2.0)
                 throw new InvalidOperationException(
                     "A notch " + (side.HeightMm + gapCm * 10).ToString("0.#")
                     + " mm deep would cut right through this profile. Reduce the height.");
 
             // The rectangle runs from 1 cm outside the end and 1 cm beyond the flange face to the
             // inner corner, so the cut opens cleanly past the steel.
-            V3 mouth = end + inward * -1.0 + outward * (flangeSnapCm + 1.0);
-            V3 inner = end + inward * acrossCm + outward * (flangeSnapCm - depthCm);
+            V3 mouth = end + inward * -1.0 + outward * (flangeCm + 1.0);
+            V3 inner = end + inward * acrossCm + outward * (flangeCm - depthCm);
             V3 depth = V3.Cross(inward, outward).Normalized();
 
             _cuts.CutRectangle(beam, mouth, inner, depth, "Cope cut", relatedFile,
@@ -527,11 +527,11 @@ namespace GalnoNia.Services.Steel
 
             // Checked for the whole selection before anything is deleted, so no member goes
             // while another one still carries connections.
-            var connectedService = new ConnectionService();
+            var connectionService = new ConnectionService();
             foreach (ComponentOccurrence occurrence in beams)
             {
                 if (!FrameStructureService.IsMember(occurrence)) continue;
-                if (connectedService.FindConnections(occurrence).Count > 0)
+                if (connectionService.FindConnections(occurrence).Count > 0)
                     throw new InvalidOperationException(
                         "That beam still carries connections. Remove them with Delete connection "
                         + "first, which also puts back the length they trimmed - deleting the beam "
