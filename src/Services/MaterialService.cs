@@ -65,7 +65,7 @@ namespace GalnoNia.Services
             MaterialAsset local = FindLocalMaterial(partDocument, materialDisplayName)
                 ?? (MaterialAsset)source.CopyTo(partDocument, true);
 
-            partDocument.ActiveMaterial = local;
+            partDocument.ActiveMaterial = (Asset)local;
             // The returned and stored name is the material's own, which may differ in case from
             // the name passed in.
             SyncDesignTrackingMaterial(partDocument, local.DisplayName);
