@@ -13,7 +13,7 @@ namespace GalnoNia.Services.Steel
         public Edge SelectedEdge { get; private set; }
 
         /// <summary>
-        /// Null after ClearSelection or a remove, so callers check this before reading
+        /// False after ClearSelection or a remove, so callers check this before reading
         /// SelectedEdge.
         /// </summary>
         public bool HasSelection => SelectedEdge != null;
