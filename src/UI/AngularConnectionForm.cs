@@ -271,9 +271,9 @@ namespace GalnoNia.UI
 
         private string Describe()
         {
-            string a = _firstSession.HasSelection ? "first face picked" : "no first face";
-            string b = _secondSession.HasSelection ? "second face picked" : "no second face";
-            string faces = a + ", " + b;
+            string firstText = _firstSession.HasSelection ? "first face picked" : "no first face";
+            string secondText = _secondSession.HasSelection ? "second face picked" : "no second face";
+            string faces = firstText + ", " + secondText;
             // The preview error, when present, follows the face summary, as in "first face picked,
             // no second face. <message>".
             return string.IsNullOrEmpty(_trouble) ? faces : faces + ". " + _trouble;
