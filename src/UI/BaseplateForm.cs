@@ -385,7 +385,7 @@ public sealed class BaseplateForm : ConnectionDialogBase
 
         try
         {
-            // A member that PlacedBaseplate's profile library cannot read gets no preview, and the
+            // A member that PlacedBeam cannot read from the profile library gets no preview, and the
             // reason is shown in the status note.
             if (!PlacedBeam.TryRead(member, _connectionService.ProfileLibrary, out var beam))
             {
