@@ -143,7 +143,7 @@ namespace GalnoNia.UI
                 CascadeFromStandard();
                 SelectItem(_seriesCombo, item => (item as FamilyItem)?.Family.Id == family.Id);
                 CascadeFromSeries();
-                SelectItem(_sizeCombo, item => (item as SizeItem) is SizeItem size
+                SelectItem(_sizeCombo, item => item is SizeItem size
                     && string.Equals(size.Size.Designation, options.Designation, StringComparison.OrdinalIgnoreCase));
 
                 // Offset text depends on the size's extents, so it can only be matched once a size
