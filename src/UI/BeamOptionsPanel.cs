@@ -569,8 +569,8 @@ namespace GalnoNia.UI
 
             // "Steel, Mild" is preselected when the service lists it; otherwise "(none)" at index
             // 0 is selected.
-            var fallback = _materialCombo.Items.IndexOf("Steel, Mild");
-            _materialCombo.SelectedIndex = fallback >= 0 ? fallback : 0;
+            var mildSteel = _materialCombo.Items.IndexOf("Steel, Mild");
+            _materialCombo.SelectedIndex = mildSteel >= 0 ? mildSteel : 0;
             _suspendEvents = false;
         }
         #endregion
