@@ -298,7 +298,6 @@ public static partial class ConnectionGroups
         {
             // Column x positions: the left column spans 8..118 px and the right column starts at
             // 140, leaving a 22 px gap.
-            const int right = RightColumnX;
             int row = 0;
 
             if (withPropagate)
@@ -315,13 +314,13 @@ public static partial class ConnectionGroups
             Track(Diameter);
 
             AddColumnHeader("Rows", LeftColumnX, row);
-            AddColumnHeader("Columns", right, row);
+            AddColumnHeader("Columns", RightColumnX, row);
             row++;
 
             // The counts allow 0 and have no decimals, so a grid with zero rows or columns can be
             // entered.
             RowCount = AddGridValue(LeftColumnX, row, 0m, 50m, decimals: 0);
-            ColumnCount = AddGridValue(right, row, 0m, 50m, decimals: 0);
+            ColumnCount = AddGridValue(RightColumnX, row, 0m, 50m, decimals: 0);
             row++;
 
             if (withEdgeDistance)
@@ -329,7 +328,7 @@ public static partial class ConnectionGroups
                 // With the edge-distance row, the row spacing moves to its own third line and
                 // defaults to 230 mm, while the 70 mm default goes to the first-row offset.
                 FirstRowOffset = AddGridValue(LeftColumnX, row, 70m, 5000m);
-                ColumnSpacing = AddGridValue(right, row, 45m, 5000m);
+                ColumnSpacing = AddGridValue(RightColumnX, row, 45m, 5000m);
                 row++;
                 RowSpacing = AddGridValue(LeftColumnX, row, 230m, 5000m);
             }
@@ -337,7 +336,7 @@ public static partial class ConnectionGroups
             {
                 // Without the edge-distance row, the row spacing takes the 70 mm default.
                 RowSpacing = AddGridValue(LeftColumnX, row, 70m, 5000m);
-                ColumnSpacing = AddGridValue(right, row, 45m, 5000m);
+                ColumnSpacing = AddGridValue(RightColumnX, row, 45m, 5000m);
             }
         }
 
