@@ -5,7 +5,6 @@ using System.Runtime.Versioning;
 using System.Windows.Forms;
 using GalnoNia.Models.Steel;
 using GalnoNia.Services;
-using WF = System.Windows.Forms;
 
 namespace GalnoNia.UI;
 
