@@ -558,7 +558,7 @@ public static class DialogControls
             // The dashed line at x = 13 marks the stringer reference. An 8 px panel starting at 9
             // straddles it (9 to 17), one starting at 5 ends on it, and one starting at 13 begins
             // on it.
-            float stringerLeft = glyph switch
+            float panelLeft = glyph switch
             {
                 RibOffsetGlyph.FlushBefore => 5f,
                 RibOffsetGlyph.FlushAfter => 13f,
@@ -567,8 +567,8 @@ public static class DialogControls
             using (var fill = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(214, 216, 219)))
             using (var outline = new System.Drawing.Pen(Accent, 1.3f))
             {
-                graphics.FillRectangle(fill, stringerLeft, 3f, 8f, 12f);
-                graphics.DrawRectangle(outline, stringerLeft, 3f, 8f, 12f);
+                graphics.FillRectangle(fill, panelLeft, 3f, 8f, 12f);
+                graphics.DrawRectangle(outline, panelLeft, 3f, 8f, 12f);
             }
             using (var dashed = new System.Drawing.Pen(System.Drawing.Color.FromArgb(196, 72, 72), 1.2f))
             {
@@ -606,17 +606,17 @@ public static class DialogControls
             }
             // Half-height ribs start at y = 9, roughly mid-way between the bars. The full rib
             // starts at y = 4, right under the top bar.
-            float barBottom = 9f;
+            float halfRibTop = 9f;
             switch (glyph)
             {
                 case RibTypeGlyph.Half:
-                    path.AddLine(6f, barBottom, 20f, barBottom);
-                    path.AddLine(20f, barBottom, 20f, 14f);
+                    path.AddLine(6f, halfRibTop, 20f, halfRibTop);
+                    path.AddLine(20f, halfRibTop, 20f, 14f);
                     path.AddLine(20f, 14f, 6f, 14f);
                     break;
                 case RibTypeGlyph.HalfSlanted:
                     // Only the top edge changes: it slopes from (6,9) down to (20,12).
-                    path.AddLine(6f, barBottom, 20f, 12f);
+                    path.AddLine(6f, halfRibTop, 20f, 12f);
                     path.AddLine(20f, 12f, 20f, 14f);
                     path.AddLine(20f, 14f, 6f, 14f);
                     break;
