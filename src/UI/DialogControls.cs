@@ -318,11 +318,11 @@ public static class DialogControls
         int gap = 3;
         // Total width is n tiles plus n - 1 gaps. Three options give 3*40 + 2*3 = 126, so startX =
         // max(136, 292 - 126) = 166.
-        int groupWidth = (options.Length * tileWidth) + ((options.Length - 1) * gap);
+        int totalWidth = (options.Length * tileWidth) + ((options.Length - 1) * gap);
         // Right-aligned at FieldColumnRight, to match every other widget on the dialog;
         // clamped at the field column's left edge for a set of options wider than
         // the field itself, rather than letting the first tile start off-screen.
-        int startX = Math.Max(FieldColumnLeft, FieldColumnRight - groupWidth);
+        int startX = Math.Max(FieldColumnLeft, FieldColumnRight - totalWidth);
 
         for (int index = 0; index < options.Length; index++)
         {
