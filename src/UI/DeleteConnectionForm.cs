@@ -234,7 +234,7 @@ namespace GalnoNia.UI
             _list.Items.Clear();
 
             Inventor.ComponentOccurrence picked = _session.SelectedOccurrence;
-            bool found = true;
+            bool succeeded = true;
 
             if (picked != null)
             {
@@ -246,7 +246,7 @@ namespace GalnoNia.UI
                 }
                 catch (Exception ex)
                 {
-                    found = false;
+                    succeeded = false;
                     UpdateStatus(ex.Message);
                 }
             }
@@ -263,7 +263,7 @@ namespace GalnoNia.UI
             // once when highlight is on.
             if (_list.Items.Count > 0) _list.Items[0].Selected = true;
             UpdateButtons();
-            return found;
+            return succeeded;
         }
 
         private void OnListSelectionChanged()
