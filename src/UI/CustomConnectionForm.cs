@@ -49,7 +49,7 @@ public sealed class CustomConnectionForm : ConnectionDialogBase
         _crossBinding.Changed += delegate { OnPickChanged(handOver: true); };
         _endBinding.Changed += delegate { OnPickChanged(handOver: false); };
 
-        // The cast picks the ToolStripStatusLabel overload, since a bare null would be ambiguous.
+        // The cast picks the ToolStripStatusLabel overload; a bare null would pick the message one.
         // Both bindings share one readout, so updating one shows the initial text for both.
         _crossBinding.UpdateStatus((ToolStripStatusLabel)null);
         RefreshMatches();
