@@ -143,7 +143,7 @@ namespace GalnoNia.UI
                 CascadeFromStandard();
                 SelectItem(_seriesCombo, item => (item as FamilyItem)?.Family.Id == family.Id);
                 CascadeFromSeries();
-                SelectItem(_sizeCombo, item => (item as SizeItem) is SizeItem size
+                SelectItem(_sizeCombo, item => item is SizeItem size
                     && string.Equals(size.Size.Designation, options.Designation, StringComparison.OrdinalIgnoreCase));
 
                 // Offset text depends on the size's extents, so it can only be matched once a size
@@ -569,8 +569,8 @@ namespace GalnoNia.UI
 
             // "Steel, Mild" is preselected when the service lists it; otherwise "(none)" at index
             // 0 is selected.
-            var fallback = _materialCombo.Items.IndexOf("Steel, Mild");
-            _materialCombo.SelectedIndex = fallback >= 0 ? fallback : 0;
+            var mildSteel = _materialCombo.Items.IndexOf("Steel, Mild");
+            _materialCombo.SelectedIndex = mildSteel >= 0 ? mildSteel : 0;
             _suspendEvents = false;
         }
         #endregion
