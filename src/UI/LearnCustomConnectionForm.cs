@@ -242,8 +242,8 @@ public sealed class LearnCustomConnectionForm : ConnectionDialogBase
         // Ticks are stored as row text. For connections the unticked rows are kept, so a newly
         // found connection starts ticked. For cuts the ticked rows are kept, so a newly found cut
         // starts unticked.
-        var wantedConnections = Ticked(_connectionList, wanted: false);
-        var wantedCuts = Ticked(_cutList, wanted: true);
+        var untickedConnections = Ticked(_connectionList, wanted: false);
+        var tickedCuts = Ticked(_cutList, wanted: true);
 
         _connectionList.BeginUpdate();
         _cutList.BeginUpdate();
@@ -265,7 +265,7 @@ public sealed class LearnCustomConnectionForm : ConnectionDialogBase
                 var row = new ConnectionRow(connection);
                 // Items are added with their tick state directly, so the stored keys decide it and
                 // no ItemCheck-driven logic runs.
-                _connectionList.Items.Add(row, !wantedConnections.Contains(row.ToString()));
+                _connectionList.Items.Add(row, !untickedConnections.Contains(row.ToString()));
             }
 
             // Cuts are listed only when the end beam can be read as a placed beam with a known
@@ -275,7 +275,7 @@ public sealed class LearnCustomConnectionForm : ConnectionDialogBase
                 foreach (var cut in _cuts.ListCuts(beam))
                 {
                     var row = new CutRow(cut);
-                    _cutList.Items.Add(row, wantedCuts.Contains(row.ToString()));
+                    _cutList.Items.Add(row, tickedCuts.Contains(row.ToString()));
                 }
             }
         }
