@@ -203,20 +203,19 @@ public sealed class LearnCustomConnectionForm : ConnectionDialogBase
     {
         foreach (var toggle in toggles)
         {
-            // The closure needs its own toggle so each handler knows which box raised it. Setting
+            // Each handler captures its own toggle, so it knows which box raised it. Setting
             // the others to false re-enters those handlers, but they return at once because they
             // are unchecked.
-            var armed = toggle;
-            armed.CheckedChanged += delegate
+            toggle.CheckedChanged += delegate
             {
-                if (!armed.Checked)
+                if (!toggle.Checked)
                 {
                     return;
                 }
 
                 foreach (var other in toggles)
                 {
-                    if (!ReferenceEquals(other, armed))
+                    if (!ReferenceEquals(other, toggle))
                     {
                         other.Checked = false;
                     }
