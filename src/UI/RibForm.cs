@@ -294,14 +294,14 @@ namespace GalnoNia.UI
 
         private void SyncFields()
         {
-            // isRib is true for both half types. Height rows apply only to them, and slant drop
+            // isHalfRib is true for both half types. Height rows apply only to them, and slant drop
             // applies only to the half slanted rib.
-            bool isRib = Chosen<RibType>(_ribType) != RibType.Full;
+            bool isHalfRib = Chosen<RibType>(_ribType) != RibType.Full;
             // "Use other side" is only enabled when a single rib is being placed.
             DialogControls.SetRowEnabled(_useOtherSide, _singleRib.Checked);
-            DialogControls.SetRowEnabled(_halfAtTop, isRib);
-            DialogControls.SetRowEnabled(_manualHeight, isRib);
-            DialogControls.SetRowEnabled(_height, isRib && _manualHeight.Checked);
+            DialogControls.SetRowEnabled(_halfAtTop, isHalfRib);
+            DialogControls.SetRowEnabled(_manualHeight, isHalfRib);
+            DialogControls.SetRowEnabled(_height, isHalfRib && _manualHeight.Checked);
             DialogControls.SetRowEnabled(_slantDrop, Chosen<RibType>(_ribType) == RibType.HalfSlanted);
             DialogControls.SetRowEnabled(_width, _manualWidth.Checked);
             DialogControls.SetRowEnabled(_radius, _manualRadius.Checked);
