@@ -424,8 +424,8 @@ namespace GalnoNia.UI
                 pattern.Add("columns " + Figures(plate.ColumnDistancesMm) + " either side of the axis");
             }
 
-            string key = ConnectionStandards.EndplateProfile(name);
-            string profileSuffix = string.IsNullOrWhiteSpace(key) ? string.Empty : " on " + key;
+            string designation = ConnectionStandards.EndplateProfile(name);
+            string profileSuffix = string.IsNullOrWhiteSpace(designation) ? string.Empty : " on " + designation;
 
             _presets.Say(pattern.Count == 0
                 ? "Loaded " + name + "."
