@@ -372,8 +372,8 @@ namespace GalnoNia.UI
             // The stored enum is mapped back to a radio index and clamped to the available
             // buttons. For example, shape 3 gives index 2, and an out-of-range value of 7 also
             // gives 2, while 0 gives 0.
-            int shape = Math.Min(_shape.Length - 1, Math.Max(0, (int)saved.Shape - 1));
-            _shape[shape].Checked = true;
+            int shapeIndex = Math.Min(_shape.Length - 1, Math.Max(0, (int)saved.Shape - 1));
+            _shape[shapeIndex].Checked = true;
 
             // Saved values may lie outside the current field ranges, and a NumericUpDown throws
             // when Value is outside Minimum..Maximum. For example, a saved top offset of 2500
