@@ -220,7 +220,7 @@ namespace GalnoNia.UI
         {
             using (var font = new Font("Segoe UI", 8.25f))
             using (var muted = new SolidBrush(Color.DimGray))
-            using (var firm = new SolidBrush(Short))
+            using (var warning = new SolidBrush(Short))
             {
                 string summary = "M" + Round(stack.ScrewDiameterMm) + " x " + Round(stack.ScrewLengthMm) +
                     "   grip " + Round(stack.GripMm) + " mm";
@@ -240,7 +240,7 @@ namespace GalnoNia.UI
                 // the stack.
                 if (!stack.LongEnough)
                 {
-                    g.DrawString("Too short: the stack is " + Round(stack.NeededMm) + " mm and the screw reaches " + Round(stack.ScrewLengthMm) + ".", font, firm, area.Left + 14, y);
+                    g.DrawString("Too short: the stack is " + Round(stack.NeededMm) + " mm and the screw reaches " + Round(stack.ScrewLengthMm) + ".", font, warning, area.Left + 14, y);
                 }
                 else if (stack.OvershootMm > 0d && stack.SpareMm < stack.OvershootMm)
                 {
