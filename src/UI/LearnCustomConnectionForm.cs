@@ -203,20 +203,19 @@ public sealed class LearnCustomConnectionForm : ConnectionDialogBase
     {
         foreach (var toggle in toggles)
         {
-            // The closure needs its own toggle so each handler knows which box raised it. Setting
+            // Each handler captures its own toggle, so it knows which box raised it. Setting
             // the others to false re-enters those handlers, but they return at once because they
             // are unchecked.
-            var armed = toggle;
-            armed.CheckedChanged += delegate
+            toggle.CheckedChanged += delegate
             {
-                if (!armed.Checked)
+                if (!toggle.Checked)
                 {
                     return;
                 }
 
                 foreach (var other in toggles)
                 {
-                    if (!ReferenceEquals(other, armed))
+                    if (!ReferenceEquals(other, toggle))
                     {
                         other.Checked = false;
                     }
@@ -242,8 +241,8 @@ public sealed class LearnCustomConnectionForm : ConnectionDialogBase
         // Ticks are stored as row text. For connections the unticked rows are kept, so a newly
         // found connection starts ticked. For cuts the ticked rows are kept, so a newly found cut
         // starts unticked.
-        var wantedConnections = Ticked(_connectionList, wanted: false);
-        var wantedCuts = Ticked(_cutList, wanted: true);
+        var untickedConnections = Ticked(_connectionList, wanted: false);
+        var tickedCuts = Ticked(_cutList, wanted: true);
 
         _connectionList.BeginUpdate();
         _cutList.BeginUpdate();
@@ -265,7 +264,7 @@ public sealed class LearnCustomConnectionForm : ConnectionDialogBase
                 var row = new ConnectionRow(connection);
                 // Items are added with their tick state directly, so the stored keys decide it and
                 // no ItemCheck-driven logic runs.
-                _connectionList.Items.Add(row, !wantedConnections.Contains(row.ToString()));
+                _connectionList.Items.Add(row, !untickedConnections.Contains(row.ToString()));
             }
 
             // Cuts are listed only when the end beam can be read as a placed beam with a known
@@ -275,7 +274,7 @@ public sealed class LearnCustomConnectionForm : ConnectionDialogBase
                 foreach (var cut in _cuts.ListCuts(beam))
                 {
                     var row = new CutRow(cut);
-                    _cutList.Items.Add(row, wantedCuts.Contains(row.ToString()));
+                    _cutList.Items.Add(row, tickedCuts.Contains(row.ToString()));
                 }
             }
         }
