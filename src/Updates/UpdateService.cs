@@ -101,10 +101,10 @@ public static class UpdateService
     // "2.4" and "2.4.0.0" are the same release: pad with zeros rather than comparing segment counts.
     public static bool IsNewer(string candidate, string current)
     {
-        int[] a = ParseVersion(candidate);
-        int[] b = ParseVersion(current);
+        int[] candidateParts = ParseVersion(candidate);
+        int[] currentParts = ParseVersion(current);
         for (int i = 0; i < 4; i++)
-            if (a[i] != b[i]) return a[i] > b[i];
+            if (candidateParts[i] != currentParts[i]) return candidateParts[i] > currentParts[i];
         // Equal versions are not newer, so the installed release is never offered again.
         return false;
     }
