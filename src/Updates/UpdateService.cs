@@ -119,14 +119,14 @@ public static class UpdateService
             http.DefaultRequestHeaders.Add("User-Agent", "ValneRoFrames/" + current);
 
             string body = await http.GetStringAsync(url).ConfigureAwait(false);
-            var plan = JsonNode.Parse(body);
+            var latest = JsonNode.Parse(body);
             // A missing or false "available" field means there is no update.
-            if (plan is null || plan["available"]?.GetValue<bool>() != true) return null;
+            if (latest is null || latest["available"]?.GetValue<bool>() != true) return null;
 
-            string version = (string)plan["version"];
+            string version = (string)latest["version"];
             if (string.IsNullOrWhiteSpace(version) || !UpdateService.IsNewer(version, current)) return null;
 
-            string hash = (string)plan["sha256"];
+            string hash = (string)latest["sha256"];
             // A SHA-256 digest in hex is exactly 64 characters. Any other length is rejected
             // before a download is ever offered.
             if (string.IsNullOrWhiteSpace(hash) || hash.Length != 64) return null;
@@ -134,10 +134,10 @@ public static class UpdateService
             return new UpdateInfo
             {
                 Version = version,
-                FileName = (string)plan["file"],
-                DownloadUrl = ForceHttps((string)plan["download_url"]),
+                FileName = (string)latest["file"],
+                DownloadUrl = ForceHttps((string)latest["download_url"]),
                 Sha256 = hash.ToLowerInvariant(),
-                Notes = (string)plan["notes"]
+                Notes = (string)latest["notes"]
             };
         }
         catch { return null; } // No network, no answer, nothing to offer: never an error
