@@ -44,11 +44,11 @@ public static class UpdateService
     // The installed version is read from the uninstall entry whose DisplayName matches the product.
     public static string CurrentVersion()
     {
-        foreach (string hive in UninstallKeys)
+        foreach (string keyPath in UninstallKeys)
         {
             try
             {
-                using var uninstall = Registry.LocalMachine.OpenSubKey(hive);
+                using var uninstall = Registry.LocalMachine.OpenSubKey(keyPath);
                 if (uninstall is null) continue;
                 foreach (var child in uninstall.GetSubKeyNames())
                 {
