@@ -348,7 +348,7 @@ namespace GalnoNia.Services.Steel
                 + Math.Abs(V3.Dot(localZ, beam.Height)) * (beam.SectionHeightCm / 2.0) + 0.2;
 
             double bottom = flangeCm - reachCm;
-            // The notch runs 1 cm past the outer face, and below starts 1 cm before the end,
+            // The notch runs 1 cm past the outer face, and the block below starts 1 cm before the end,
             // so its edges never lie flush with the steel.
             double top = flangeCm + 1.0;
 
