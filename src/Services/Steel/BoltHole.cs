@@ -47,8 +47,8 @@ namespace GalnoNia.Services.Steel
                 // Measure how far the face reaches along its own axis.
                 if (!TryGetAxialExtent(face, basePoint, axis, out double min, out double max)) return false;
 
-                // Entry is the nearer end along the axis because min is the minimum and max the
-                // maximum projection.
+                // Entry is the nearer end along the axis, at the minimum projection; exit is at the
+                // maximum.
                 V3 entry = basePoint + axis * min;
                 V3 exit = basePoint + axis * max;
 
