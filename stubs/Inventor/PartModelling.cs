@@ -94,6 +94,16 @@ public partial class WorkPlanes
     // square to the X axis, as a plane needs).
     public WorkPlane AddFixed(Point Point, UnitVector XAxis, UnitVector YAxis, bool Construction = false)
     {
+        Frame(Point, XAxis, YAxis, out Xyz x, out Xyz y);
+        _addedCount++;
+        var plane = new WorkPlane(this, "Work Plane" + _addedCount.ToString(CultureInfo.InvariantCulture),
+            new Xyz(Point.X, Point.Y, Point.Z), x, y, false, Construction);
+        Items.Add(plane);
+        return plane;
+    }
+
+    internal static void Frame(Point Point, UnitVector XAxis, UnitVector YAxis, out Xyz x, out Xyz y)
+    {
         if (Point == null)
             throw new ArgumentNullException(nameof(Point));
         if (XAxis == null)
@@ -101,17 +111,11 @@ public partial class WorkPlanes
         if (YAxis == null)
             throw new ArgumentNullException(nameof(YAxis));
 
-        Xyz x = new Xyz(XAxis.X, XAxis.Y, XAxis.Z).Normalized();
-        Xyz y = new Xyz(YAxis.X, YAxis.Y, YAxis.Z);
+        x = new Xyz(XAxis.X, XAxis.Y, XAxis.Z).Normalized();
+        y = new Xyz(YAxis.X, YAxis.Y, YAxis.Z);
         y = (y - x * Xyz.Dot(x, y)).Normalized();
         if (x.Length < 0.5 || y.Length < 0.5)
             throw new ArgumentException("The two axes of a work plane must be distinct directions.");
-
-        _addedCount++;
-        var plane = new WorkPlane(this, "Work Plane" + _addedCount.ToString(CultureInfo.InvariantCulture),
-            new Xyz(Point.X, Point.Y, Point.Z), x, y, false, Construction);
-        Items.Add(plane);
-        return plane;
     }
 }
 
@@ -133,11 +137,11 @@ public partial class WorkPlane
 
     internal string Name { get; }
 
-    internal Xyz Origin { get; }
+    internal Xyz Origin { get; private set; }
 
-    internal Xyz XAxis { get; }
+    internal Xyz XAxis { get; private set; }
 
-    internal Xyz YAxis { get; }
+    internal Xyz YAxis { get; private set; }
 
     internal Xyz Normal => Xyz.Cross(XAxis, YAxis);
 
@@ -148,6 +152,26 @@ public partial class WorkPlane
     internal bool IsDeleted { get; private set; }
 
     public bool Visible { get; set; }
+
+    public void GetPosition(out Point Origin, out UnitVector XAxis, out UnitVector YAxis)
+    {
+        Origin = new Point(this.Origin.X, this.Origin.Y, this.Origin.Z);
+        XAxis = new UnitVector(this.XAxis.X, this.XAxis.Y, this.XAxis.Z);
+        YAxis = new UnitVector(this.YAxis.X, this.YAxis.Y, this.YAxis.Z);
+    }
+
+    // Moves the plane to a new fixed position; the sketches drawn on it, and the features built
+    // from them or split by it, follow when the part rebuilds.
+    public void SetFixed(Point Point, UnitVector XAxis, UnitVector YAxis)
+    {
+        if (IsOriginPlane)
+            throw new InvalidOperationException($"The origin plane \"{Name}\" cannot be moved.");
+        WorkPlanes.Frame(Point, XAxis, YAxis, out Xyz x, out Xyz y);
+        Origin = new Xyz(Point.X, Point.Y, Point.Z);
+        this.XAxis = x;
+        this.YAxis = y;
+        Owner.Parent.Rebuild();
+    }
 
     // The origin planes cannot be deleted. Without RetainDependents, sketches drawn on the
     // plane go with it.
@@ -227,20 +251,17 @@ public partial class PlanarSketch : Sketch
     {
         Owner = owner;
         Plane = plane;
-        Origin = plane.Origin;
-        XAxis = plane.XAxis;
-        YAxis = plane.YAxis;
     }
 
     internal PlanarSketches Owner { get; }
 
     internal WorkPlane Plane { get; }
 
-    internal Xyz Origin { get; }
+    internal Xyz Origin => Plane.Origin;
 
-    internal Xyz XAxis { get; }
+    internal Xyz XAxis => Plane.XAxis;
 
-    internal Xyz YAxis { get; }
+    internal Xyz YAxis => Plane.YAxis;
 
     internal Xyz Normal => Xyz.Cross(XAxis, YAxis);
 

@@ -100,6 +100,27 @@ public class CutTests
     }
 
     [Fact]
+    public void FaceCutAtTheStartEndLeavesTheCutAtTheFarEndInPlace()
+    {
+        using var host = new Host(Frames.Portal.Append("500 0 1000 3500 0 1000").ToArray());
+        var b = Build(host, "(0, 0, 0)", "(4000, 0, 0)", "(500, 0, 1000)");
+        var form = host.Open<FaceCutForm>("Face cut");
+        Tick(form, "Extend beam to face");
+        foreach (var (column, face, gap) in new[] { (b[1], "normal (-1, 0, 0), centre (3905,", 3), (b[0], "normal (1, 0, 0), centre (95,", 4) })
+        {
+            host.PickRows("Face", "of " + column.Name + ": planar, " + face);
+            Tick(form, "Beams to cut");
+            host.PickRows("Occurrence", b[2].Name);
+            Set(form, "Gap [mm]", gap);
+            Assert.Equal(new[] { "Face cut: One beam was cut." }, Frames.Press(form, "+"));
+        }
+
+        // Grown at both ends; the split made at the far end first stays at the right column's face.
+        Assert.Equal((81.0, 3837.0), (Math.Round(Read(b[2]).MaterialStart.X * 10, 3), Math.Round(Read(b[2]).LengthCm * 10, 3)));
+        Assert.Equal(new[] { 3902.0, 99.0 }, Cuts(b[2]).Select(c => Math.Round(PlaneOf(b[2], c.Feature).Point.X, 3)));
+    }
+
+    [Fact]
     public void MiterCutCutsBothBeamsOfACornerOnTheSharedPlane()
     {
         using var host = new Host(Frame);

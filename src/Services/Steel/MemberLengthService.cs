@@ -1,4 +1,5 @@
 using Inventor;
+using GalnoNia.Core;
 using GalnoNia.Models.Steel;
 
 namespace GalnoNia.Services.Steel;
@@ -19,7 +20,8 @@ public static class MemberLengthService
     /// <summary>
     /// Lengthens or shortens a beam by resizing its own extrusion. When the
     /// start end is the one that moves, the occurrence is shifted along the
-    /// beam so the far end stays where it was.
+    /// beam so the far end stays where it was, and the part's work planes are
+    /// shifted back so what the beam already has stays where it was too.
     /// </summary>
     public static void SetLength(PlacedBeam beam, double newLengthCm, bool atStart)
     {
@@ -38,8 +40,10 @@ public static class MemberLengthService
             throw new InvalidOperationException("The beam part has no extrusion to trim.");
 
         // The extrusion grows from its sketch in the positive direction, so editing it alone
-        // always moves the far end. Moving the start end therefore also needs the shift below.
+        // always moves the far end. Moving the start end therefore also needs the shifts below.
         extrude.SetDistanceExtent(newLengthCm, PartFeatureExtentDirectionEnum.kPositiveExtentDirection);
+        if (atStart)
+            ShiftWorkPlanes(partDocument, newLengthCm - previous);
         // The part is rebuilt before the occurrence is moved, so the assembly sees the new length
         // when it updates.
         partDocument.Update2(true);
@@ -112,6 +116,23 @@ public static class MemberLengthService
             return extrudes.Count > 0 ? extrudes[1] : null;
         }
         catch { return null; }
+    }
+
+    /// <summary>
+    /// Moves every work plane of the part but the three origin planes, which Inventor lists
+    /// first, along the part's Z axis, the beam's length. The sketches, cuts, splits and holes
+    /// on them move with them, so they stay put in the assembly when the occurrence is shifted
+    /// the other way.
+    /// </summary>
+    private static void ShiftWorkPlanes(PartDocument partDocument, double distanceCm)
+    {
+        var planes = partDocument.ComponentDefinition.WorkPlanes;
+        for (var i = 4; i <= planes.Count; i++)
+        {
+            planes[i].GetPosition(out var origin, out var xAxis, out var yAxis);
+            var moved = AddInContext.App.TransientGeometry.CreatePoint(origin.X, origin.Y, origin.Z + distanceCm);
+            planes[i].SetFixed(moved, xAxis, yAxis);
+        }
     }
 
     /// <summary>
