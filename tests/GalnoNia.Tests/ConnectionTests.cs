@@ -247,9 +247,9 @@ public class ConnectionTests : IDisposable
     /// <summary>Two portals' corners, 6 m apart (mm); an end plate is built through its dialog on the first.</summary>
     private static readonly string[] Corners = { "0 0 0 0 0 3000", "0 0 2500 4000 0 2500", "6000 0 0 6000 0 3000", "6000 0 2500 10000 0 2500" };
 
-    private static List<ComponentOccurrence> Endplate(Host host)
+    private static List<ComponentOccurrence> Endplate(Host host, params string[] lines)
     {
-        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(0, 0, 2500) –", "(6000, 0, 0)", "(6000, 0, 2500) –");
+        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", lines.Length > 0 ? lines : new[] { "(0, 0, 0)", "(0, 0, 2500) –", "(6000, 0, 0)", "(6000, 0, 2500) –" });
         var plate = host.Open<EndplateForm>("Endplate");
         host.PickRows("Occurrence", beams[1].Name);
         host.PickRows("Face 1 of", beams[0].Name);
@@ -294,6 +294,26 @@ public class ConnectionTests : IDisposable
         Assert.Single(Frames.Press(form, "Forget this connection", Frames.Yes));
         Assert.DoesNotContain(new CustomConnectionLibrary().Load(), d => d.Name == "Test joint B");
         Assert.Empty(Ui.Run(() => list.Items.Cast<object>().ToList()));
+    }
+
+    [Fact]
+    public void CustomConnectionPlacesAJointLearntAtAFarEndAtTheCornerOfABeamOfAnotherLength()
+    {
+        // Beams of 4000 and 3500 mm, each running into its column at its far end.
+        using var host = new Host("4000 0 0 4000 0 3000", "0 0 2500 4000 0 2500", "9500 0 0 9500 0 3000", "6000 0 2500 9500 0 2500");
+        host.Activate();
+        var beams = Endplate(host, "(4000, 0, 0)", "(0, 0, 2500) –", "(9500, 0, 0)", "(6000, 0, 2500) –");
+        Assert.Single(Learn(host, beams, "Test joint E", "Endplate (double)"));
+
+        var form = host.Open<CustomConnectionForm>("Custom Connection");
+        host.PickRows("Occurrence", beams[2].Name, beams[3].Name);
+        Assert.Matches(@"^Build custom connection: \d+ parts were placed\.$", Assert.Single(Frames.Press(form, "+")));
+        // Trimmed at its far end, the plate on the column's face there, only that flange drilled and bolted.
+        Assert.Contains("LengthMm = 3390", host.Window.ModelText);
+        var plate = Parts(host, "Custom").Single(o => o.Name.StartsWith("CU-Test-joint-E"));
+        Assert.Equal((9390.0, 9405.0), Ui.Run(() => { var b = plate.SurfaceBodies[1].RangeBox; return (Math.Round(b.MinPoint.X * 10, 3), Math.Round(b.MaxPoint.X * 10, 3)); }));
+        Assert.Equal(4, host.Window.PickRows.Count(r => r.Contains("of " + beams[2].Name + ": cylindrical, Ø 22 mm")));
+        Assert.Equal(4, Parts(host, "Custom").Count(o => o.Name.StartsWith("M20 x")));
     }
 
     [Fact]

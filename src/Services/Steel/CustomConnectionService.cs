@@ -83,6 +83,7 @@ namespace GalnoNia.Services.Steel
                 AngleDeg = AngleBetween(cross, end)
             };
             string endFile = OccurrenceScope.ReferencedFile(endOccurrence) ?? string.Empty;
+            double cornerCm = CornerCm(end, cross);
 
             foreach (var connection in found)
             {
@@ -95,7 +96,7 @@ namespace GalnoNia.Services.Steel
                 }
                 foreach (ComponentOccurrence part in connection.Parts)
                 {
-                    if (TryCapture(part, connection, end, endFile, out var captured))
+                    if (TryCapture(part, connection, end, cornerCm, endFile, out var captured))
                     {
                         definition.Parts.Add(captured);
                     }
@@ -109,7 +110,7 @@ namespace GalnoNia.Services.Steel
             }
             foreach (ComponentOccurrence extra in selection.ExternalParts)
             {
-                if (TryCapture(extra, null, end, endFile, out var captured))
+                if (TryCapture(extra, null, end, cornerCm, endFile, out var captured))
                 {
                     definition.Parts.Add(captured);
                 }
@@ -122,13 +123,13 @@ namespace GalnoNia.Services.Steel
 
             // Cuts are read last, after the parts are known to be present, so a joint with no
             // parts is never saved just for its cuts.
-            CaptureCuts(end, selection, definition);
+            CaptureCuts(end, cornerCm, selection, definition);
 
             _library.Save(definition);
             return definition;
         }
 
-        private static void CaptureCuts(PlacedBeam end, CustomConnectionSelection selection, CustomConnectionDefinition definition)
+        private static void CaptureCuts(PlacedBeam end, double cornerCm, CustomConnectionSelection selection, CustomConnectionDefinition definition)
         {
             if (selection.CutNames.Count == 0)
             {
@@ -137,14 +138,14 @@ namespace GalnoNia.Services.Steel
             var cutService = new BeamCutService();
             foreach (BeamCutService.CutRecord record in cutService.ListCuts(end))
             {
-                if (selection.WantsCut(record.Name) && TryCaptureCut(record, end, out var cut))
+                if (selection.WantsCut(record.Name) && TryCaptureCut(record, end, cornerCm, out var cut))
                 {
                     definition.Cuts.Add(cut);
                 }
             }
         }
 
-        private static bool TryCaptureCut(BeamCutService.CutRecord record, PlacedBeam end, out CustomConnectionCut cut)
+        private static bool TryCaptureCut(BeamCutService.CutRecord record, PlacedBeam end, double cornerCm, out CustomConnectionCut cut)
         {
             cut = null;
             try
@@ -172,7 +173,9 @@ namespace GalnoNia.Services.Steel
                 {
                     CutType = record.CutType,
                     RelatedBeam = record.RelatedBeam,
-                    Origin = Millimetres(origin),
+                    // Part space runs along the beam from the start of its material; the origin is
+                    // kept from the joint's corner instead.
+                    Origin = Millimetres(origin - new V3(0, 0, cornerCm)),
                     AxisU = Components(axisU),
                     AxisV = Components(axisV),
                     Normal = Components(normal)
@@ -293,11 +296,18 @@ namespace GalnoNia.Services.Steel
         private static double[] Components(V3 direction) =>
             new[] { direction.X, direction.Y, direction.Z };
 
-        private static V3 FromBeamPoint(double[] point, PlacedBeam beam) =>
+        private static V3 FromBeamPoint(double[] point, PlacedBeam beam, double cornerCm) =>
             beam.MaterialStart + beam.Width * (point[0] / 10.0) +
-            beam.Height * (point[1] / 10.0) + beam.Along * (point[2] / 10.0);
+            beam.Height * (point[1] / 10.0) + beam.Along * (cornerCm + point[2] / 10.0);
 
-        private int ApplyCuts(CustomConnectionDefinition definition, PlacedBeam end, string relatedBeam)
+        /// <summary>
+        /// How far along the end beam, from the start of its material, the joint's corner lies:
+        /// where its axis meets the cross beam's.
+        /// </summary>
+        private static double CornerCm(PlacedBeam end, PlacedBeam cross) =>
+            V3.Dot(CutCommandService.MeetingPoint(end, cross) - end.MaterialStart, end.Along);
+
+        private int ApplyCuts(CustomConnectionDefinition definition, PlacedBeam end, double cornerCm, string relatedBeam)
         {
             int applied = 0;
             var cutService = new BeamCutService();
@@ -305,7 +315,7 @@ namespace GalnoNia.Services.Steel
             {
                 var contour = new ContourProfile
                 {
-                    Origin = FromBeamPoint(cut.Origin, end),
+                    Origin = FromBeamPoint(cut.Origin, end, cornerCm),
                     AxisU = FromBeam(cut.AxisU, end),
                     AxisV = FromBeam(cut.AxisV, end),
                     Normal = FromBeam(cut.Normal, end)
@@ -461,11 +471,12 @@ namespace GalnoNia.Services.Steel
                 }
             }
 
-            // Cuts come after the trim because their positions are kept relative to the start of
-            // the beam's material, which the trim can move.
+            // Cuts come after the trim because their positions are kept relative to the joint's
+            // corner, measured along the beam from the start of its material, which the trim can
+            // move.
             if (definition.Cuts.Count > 0)
             {
-                ApplyCuts(definition, end, OccurrenceScope.ReferencedFile(cross.Occurrence) ?? string.Empty);
+                ApplyCuts(definition, end, CornerCm(end, cross), OccurrenceScope.ReferencedFile(cross.Occurrence) ?? string.Empty);
             }
 
             string connectionId = Guid.NewGuid().ToString("N");
@@ -545,7 +556,7 @@ namespace GalnoNia.Services.Steel
             bool trimAtStart,
             List<ComponentOccurrence> sections)
         {
-            Matrix transform = RebuildTransform(part, end);
+            Matrix transform = RebuildTransform(part, end, CornerCm(end, cross));
             bool isPlate = string.Equals(part.Kind, "Plate", StringComparison.Ordinal);
             // The file name uses a prefix for plate or section and at most twelve characters of
             // the joint name, and Reserve keeps it from clashing in the folder.
@@ -808,7 +819,7 @@ namespace GalnoNia.Services.Steel
         /// Read one occurrence of the picked joint back as a part: a rolled
         /// section when it carries a profile family, a plate otherwise.
         /// </summary>
-        private bool TryCapture(ComponentOccurrence occurrence, ConnectionInfo connection, PlacedBeam end, string endFile, out CustomConnectionPart part)
+        private bool TryCapture(ComponentOccurrence occurrence, ConnectionInfo connection, PlacedBeam end, double cornerCm, string endFile, out CustomConnectionPart part)
         {
             part = null;
             try
@@ -837,7 +848,7 @@ namespace GalnoNia.Services.Steel
                     part = null;
                     return false;
                 }
-                WriteFrame(occurrence, end, part);
+                WriteFrame(occurrence, end, cornerCm, part);
                 return true;
             }
             catch
@@ -1066,13 +1077,13 @@ namespace GalnoNia.Services.Steel
             }
         }
 
-        private static void WriteFrame(ComponentOccurrence occurrence, PlacedBeam end, CustomConnectionPart part)
+        private static void WriteFrame(ComponentOccurrence occurrence, PlacedBeam end, double cornerCm, CustomConnectionPart part)
         {
             occurrence.Transformation.GetCoordinateSystem(out Point origin, out Vector x, out Vector y, out Vector z);
-            V3 offset = V3.From(origin) - end.MaterialStart;
+            V3 offset = V3.From(origin) - end.MaterialStart - end.Along * cornerCm;
             // The part's position is kept as millimetre offsets along the end beam's width, height
-            // and length from the start of its material, so it follows that beam wherever it is
-            // placed.
+            // and length from the joint's corner, where the beam's axis meets the cross beam's, so
+            // it follows that corner on a beam of any length.
             part.Origin = new[] { V3.Dot(offset, end.Width) * 10, V3.Dot(offset, end.Height) * 10, V3.Dot(offset, end.Along) * 10 };
             part.AxisX = InBeam(V3.From(x), end);
             part.AxisY = InBeam(V3.From(y), end);
@@ -1082,10 +1093,9 @@ namespace GalnoNia.Services.Steel
         private static double[] InBeam(V3 direction, PlacedBeam beam) =>
             new[] { V3.Dot(direction, beam.Width), V3.Dot(direction, beam.Height), V3.Dot(direction, beam.Along) };
 
-        private static Matrix RebuildTransform(CustomConnectionPart part, PlacedBeam end)
+        private static Matrix RebuildTransform(CustomConnectionPart part, PlacedBeam end, double cornerCm)
         {
-            V3 origin = end.MaterialStart + end.Width * (part.Origin[0] / 10.0) +
-                        end.Height * (part.Origin[1] / 10.0) + end.Along * (part.Origin[2] / 10.0);
+            V3 origin = FromBeamPoint(part.Origin, end, cornerCm);
             return Frame(origin,
                 FromBeam(part.AxisX, end), FromBeam(part.AxisY, end), FromBeam(part.AxisZ, end));
         }

@@ -432,7 +432,7 @@ namespace GalnoNia.Services.Steel
         /// <summary>
         /// Where two beams' axes cross, or the reference's start when their axes never meet.
         /// </summary>
-        private static V3 MeetingPoint(PlacedBeam beam, PlacedBeam reference)
+        internal static V3 MeetingPoint(PlacedBeam beam, PlacedBeam reference)
         {
             try { return AxisCrossing(beam, reference); }
             catch { return reference.MaterialStart; }
