@@ -140,9 +140,12 @@ public class PlateTests
         Frames.Choose(form, "HEA 200 - flush - 4 x M20");
         Assert.Empty(Frames.Press(form, "Load"));
         Tick(form, "Propagate holes");
+        // At the beam's far end too, Top lengthens the plate upwards and the rows are measured down from its top edge.
+        Set(form, "Top offset [mm]", 40);
         Assert.Empty(Frames.Press(form, "Execute"));
-        Assert.Equal(Axes(Named(host, "EP-").Single(p => At(p).X > 2000)).Concat(new[] { "3933 21.25 0", "3933 -21.25 0", "4067 21.25 0", "4067 -21.25 0" }),
-            Axes(Named(host, beams[1].Name).Single()));
+        var far = Axes(Named(host, "EP-").Single(p => At(p).X > 2000));
+        Assert.Equal(new[] { "0 55 2970", "0 -55 2970", "0 55 3090", "0 -55 3090" }, far);
+        Assert.Equal(far.Concat(new[] { "3933 21.25 0", "3933 -21.25 0", "4067 21.25 0", "4067 -21.25 0" }), Axes(Named(host, beams[1].Name).Single()));
     }
 
     [Fact]

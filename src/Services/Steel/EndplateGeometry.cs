@@ -195,9 +195,12 @@ namespace GalnoNia.Services.Steel
             V3 secondaryAxis = widthIsPlateX ? beam.Height : beam.Width;
 
             V3 plateXAxis = BuildPlateAxis(primaryAxis, boltDirection, secondaryAxis);
-            // Cross of normal and X keeps the plate frame right-handed with Z along the bolt
-            // direction.
-            V3 plateYAxis = V3.Cross(boltDirection, plateXAxis).Normalized();
+            // Y is the cross of the beam's direction and X, so it points the same way at either
+            // end. At the far end the bolts run against the beam, so X turns round there to keep
+            // the plate frame right-handed with Z along the bolt direction.
+            V3 plateYAxis = V3.Cross(along, plateXAxis).Normalized();
+            if (!shortenAtStart)
+                plateXAxis = -plateXAxis;
 
             // Rotation turns the plate's own X and Y axes about its normal.
             if (System.Math.Abs(options.RotationDeg) > 1e-06)
