@@ -71,23 +71,25 @@ public class CutTests
     [Fact]
     public void FaceCutTrimsAndLengthensThePickedBeamsAtAFace()
     {
-        using var host = new Host(Frame);
-        var b = Build(host, "(0, 0, 0)", "(4000, 0, 0)", "(0, 0, 3000) –", "(0, 0, 1500)");
+        using var host = new Host(Frame.Append("500 0 2000 3500 0 3000").ToArray());
+        var b = Build(host, "(0, 0, 0)", "(4000, 0, 0)", "(0, 0, 3000) –", "(0, 0, 1500)", "(500, 0, 2000)");
         var form = host.Open<FaceCutForm>("Face cut");
         Assert.Equal(new[] { "Face cut: Pick the face to cut against." }, Frames.Press(form, "+"));
         // The right column's face towards the frame.
         host.PickRows("Face", "of " + b[1].Name + ": planar, normal (-1, 0, 0), centre (3905,");
         Assert.Equal(new[] { "Face cut: Pick at least one beam to cut." }, Frames.Press(form, "+"));
         Tick(form, "Beams to cut");
-        host.PickRows("Occurrence", b[2].Name, b[3].Name);
+        host.PickRows("Occurrence", b[2].Name, b[3].Name, b[4].Name);
         Tick(form, "Extend beam to face");
         Set(form, "Gap [mm]", 5);
-        Assert.Equal(new[] { "Face cut: 2 beams were cut." }, Frames.Press(form, "+"));
+        Assert.Equal(new[] { "Face cut: 3 beams were cut." }, Frames.Press(form, "+"));
 
-        // The short beam now reaches 1 cm plus the gap past the face; the long one is not shortened.
+        // The short beam now reaches 1 cm plus the gap past the face, and so does the top edge of the
+        // 1:3 sloped one, 95 mm off its axis; the long one is not shortened.
         Assert.Equal(3920, Read(b[3]).MaterialEnd.X * 10, 3);
+        Assert.Equal(3920 + 95 / Math.Sqrt(10), Read(b[4]).MaterialEnd.X * 10, 3);
         Assert.Equal(4000, Read(b[2]).LengthCm * 10, 3);
-        foreach (var beam in new[] { b[2], b[3] })
+        foreach (var beam in new[] { b[2], b[3], b[4] })
         {
             var cut = Assert.Single(Cuts(beam));
             Assert.Equal("Face cut", cut.CutType);

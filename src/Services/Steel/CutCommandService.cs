@@ -49,8 +49,9 @@ namespace GalnoNia.Services.Steel
 
                 if (options.ExtendToFace)
                 {
-                    // Lengthen the beam so it reaches just past the face before it is cut there.
-                    double reachPastPlane = gapCm + 1.0;
+                    // Lengthen the beam so its whole section, not only its centre line, reaches just
+                    // past the face before it is cut there.
+                    double reachPastPlane = gapCm + 1.0 + HalfExtent(beam, normal);
                     // The offset is negative so the new end lies beyond the plane rather than
                     // short of it. trim: false means this only lengthens and never shortens.
                     MemberLengthService.FitToPlane(beam, geometry, offsetCm: -reachPastPlane, fromStart: true, trim: false);
@@ -660,11 +661,9 @@ namespace GalnoNia.Services.Steel
             if (lengthen)
             {
                 // Lengthen the beam so its whole section, not only its centre line, reaches just
-                // past the mitre plane before it is cut: half the section's extent along the normal.
+                // past the mitre plane before it is cut.
                 Plane worldPlane = PlaneAt(joint, normal);
-                double halfExtent = Math.Abs(V3.Dot(normal, beam.Width)) * (beam.SectionWidthCm / 2.0)
-                    + Math.Abs(V3.Dot(normal, beam.Height)) * (beam.SectionHeightCm / 2.0);
-                MemberLengthService.FitToPlane(beam, worldPlane, -(gapCm + 1.0 + halfExtent), fromStart: true, trim: false);
+                MemberLengthService.FitToPlane(beam, worldPlane, -(gapCm + 1.0 + HalfExtent(beam, normal)), fromStart: true, trim: false);
                 // If the beam cannot be read after lengthening, this side is left uncut.
                 if (!PlacedBeam.TryRead(occurrence, _profileLibrary, out beam)) return;
             }
@@ -675,6 +674,11 @@ namespace GalnoNia.Services.Steel
             // is why the second beam gets the negated normal.
             _cuts.CutWithPlane(beam, joint, normal, gapCm, removeFarSide: false, operation: "Miter cut", relatedBeam: relatedFile);
         }
+
+        // Half the section's extent along the normal: how far its farthest edge lies from the axis.
+        private static double HalfExtent(PlacedBeam beam, V3 normal) =>
+            Math.Abs(V3.Dot(normal, beam.Width)) * (beam.SectionWidthCm / 2.0)
+            + Math.Abs(V3.Dot(normal, beam.Height)) * (beam.SectionHeightCm / 2.0);
 
         private static V3 AxisCrossing(PlacedBeam first, PlacedBeam second)
         {
