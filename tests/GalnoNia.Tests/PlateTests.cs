@@ -15,8 +15,6 @@ namespace GalnoNia.Tests;
 
 public class PlateTests
 {
-    private static readonly string[] YUpPortal = { "0 0 0 0 3000 0", "4000 0 0 4000 3000 0", "0 3000 0 4000 3000 0" };
-
     // The parts placed whose names start so: top-level ones and those inside weldments.
     private static List<ComponentOccurrence> Named(Host host, string prefix) => Ui.Run(() => host.Occurrences()
         .SelectMany(o => o.SubOccurrences.Count > 0 ? o.SubOccurrences.Cast<ComponentOccurrence>() : new[] { o })
@@ -39,9 +37,9 @@ public class PlateTests
     // Where the part's origin is placed, in assembly space (mm).
     private static V3 At(ComponentOccurrence o) => Ui.Run(() => V3.From(o.Transformation.Translation) * 10);
 
-    // From how low to how high (Y, mm) the part reaches.
-    private static (double, double) SpanY(ComponentOccurrence o) =>
-        Ui.Run(() => { var b = o.SurfaceBodies[1].RangeBox; return (Math.Round(b.MinPoint.Y * 10, 3), Math.Round(b.MaxPoint.Y * 10, 3)); });
+    // From how low to how high (Z, mm) the part reaches.
+    private static (double, double) SpanZ(ComponentOccurrence o) =>
+        Ui.Run(() => { var b = o.SurfaceBodies[1].RangeBox; return (Math.Round(b.MinPoint.Z * 10, 3), Math.Round(b.MaxPoint.Z * 10, 3)); });
 
     // The n-th face of the member (numbered as the pick rows are), in assembly space.
     private static Face FaceOf(ComponentOccurrence o, int n) => Ui.Run(() => o.SurfaceBodies[1].Faces[n]);
@@ -253,7 +251,7 @@ public class PlateTests
     public void BaseplateSitsUnderTheColumnWithAShearStub()
     {
         Forget("Baseplate");
-        using var host = new Host(YUpPortal);
+        using var host = new Host(Frames.Portal);
         host.Activate();
         var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)");
         // A stub with no profile is refused before any plate is placed.
@@ -276,9 +274,9 @@ public class PlateTests
         // The offset lengthens the column at its lower end; the plates move down with it, outside
         // the column: the first against its end, the second below, the stub from the underside.
         Assert.Equal(3000 + 50, LengthMm(host, beams[0].Name), 3);
-        Assert.Equal((-50.0, 3000.0), SpanY(Named(host, beams[0].Name).Single()));
-        Assert.Equal(new[] { (-90.0, -70.0), (-70.0, -50.0) }, plates.Select(SpanY).OrderBy(y => y));
-        Assert.Equal((-190.0, -90.0), SpanY(Named(host, "").Single(o => Description(o).Contains("HEA 100"))));
+        Assert.Equal((-50.0, 3000.0), SpanZ(Named(host, beams[0].Name).Single()));
+        Assert.Equal(new[] { (-90.0, -70.0), (-70.0, -50.0) }, plates.Select(SpanZ).OrderBy(z => z));
+        Assert.Equal((-190.0, -90.0), SpanZ(Named(host, "").Single(o => Description(o).Contains("HEA 100"))));
     }
 
     [Fact]
@@ -438,29 +436,29 @@ public class PlateTests
     [Fact]
     public void MiterPlatesSitOnTheBisectorAndBasePlatesUnderTheLowerEnd()
     {
-        using var host = new Host(YUpPortal.Append("3000 -400 0 5000 -200 0").ToArray());
+        using var host = new Host(Frames.Portal.Append("3000 0 -400 5000 0 -200").ToArray());
         host.Activate();
-        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(4000, 0, 0)", "(0, 3000, 0) –");
+        var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 0)", "(4000, 0, 0)", "(0, 0, 3000) –");
         var miter = new MiterplateOptions { Plate = new EndplateOptions { ThicknessMm = 10 } };
         var r = Ui.Run(() => MiterplateGeometry.Compute(Read(beams[0]), Read(beams[2]), miter));
         Assert.Null(r.Second);
         // The plate faces back down the column on the plane bisecting the corner.
         var n = Ui.Run(() => { r.First.PrimaryTransform.GetCoordinateSystem(out _, out _, out _, out var z); return (z.X, z.Y, z.Z); });
-        Assert.Equal((-0.707107, -0.707107, 0.0), (Math.Round(n.X, 6), Math.Round(n.Y, 6), Math.Round(n.Z, 6)));
+        Assert.Equal((-0.707107, 0.0, -0.707107), (Math.Round(n.X, 6), Math.Round(n.Y, 6), Math.Round(n.Z, 6)));
         Assert.Equal(300 - Math.Sqrt(2), r.First.NewBeamLengthCm, 6);
 
         var baseplate = new BaseplateOptions { Plate = new EndplateOptions { ThicknessMm = 20 }, OffsetMm = 30, SwitchOffsetDirection = true };
         var b = Ui.Run(() => BaseplateGeometry.Compute(Read(beams[1]), null, baseplate));
-        var at = Ui.Run(() => { b.PrimaryTransform.GetCoordinateSystem(out var o, out _, out _, out var z); return (o.Y, z.Y); });
+        var at = Ui.Run(() => { b.PrimaryTransform.GetCoordinateSystem(out var o, out _, out _, out var z); return (o.Z, z.Z); });
         // The plate is drawn on its underside, 2 cm below the column's end, and extruded up to it.
         Assert.Equal((1.0, 1.0), (Math.Round(at.Item1, 9), Math.Round(at.Item2, 9)));
         Assert.Equal(297, b.NewBeamLengthCm, 6);
         Assert.StartsWith("This member is horizontal", Error(() => BaseplateGeometry.Compute(Read(beams[2]), null, baseplate)));
         // A manual angle of zero keeps the plate square to the column, though it stands on a face sloping 1 in 10.
         baseplate.UseManualAngle = true;
-        var slope = host.CreateBeams("EN 10365 HEA", "HEA 200", "(3000, -400, 0)").Single();
-        b = Ui.Run(() => BaseplateGeometry.Compute(Read(beams[1]), FaceOf(slope, 2), baseplate));
-        Assert.Equal(1.0, Ui.Run(() => { b.PrimaryTransform.GetCoordinateSystem(out _, out _, out _, out var z); return Math.Round(z.Y, 9); }));
+        var slope = host.CreateBeams("EN 10365 HEA", "HEA 200", "(3000, 0, -400)").Single();
+        b = Ui.Run(() => BaseplateGeometry.Compute(Read(beams[1]), FaceOf(slope, 3), baseplate));
+        Assert.Equal(1.0, Ui.Run(() => { b.PrimaryTransform.GetCoordinateSystem(out _, out _, out _, out var z); return Math.Round(z.Z, 9); }));
     }
 
     [Fact]

@@ -9,9 +9,10 @@ namespace GalnoNia.Services.Steel;
 public static class BaseplateGeometry
 {
     /// <summary>
-    /// The global Y axis is treated as vertical when choosing the lower end.
+    /// The global Z axis is treated as vertical when choosing the lower end, as Create Beam
+    /// sets a section's height along it.
     /// </summary>
-    public static readonly V3 GlobalUp = new(0, 1, 0);
+    public static readonly V3 GlobalUp = new(0, 0, 1);
 
     /// <summary>
     /// Where the baseplate sits at the lower material end of the member, aligned with the face it stands on, with
