@@ -471,12 +471,14 @@ namespace GalnoNia.Services.Steel
                 }
             }
 
-            // Cuts come after the trim because their positions are kept relative to the joint's
-            // corner, measured along the beam from the start of its material, which the trim can
-            // move.
+            // Cuts and parts come after the trim because their positions are kept relative to the
+            // joint's corner, measured along the beam from the start of its material, which the
+            // trim can move. The distance is taken once here, while both beams are read in the
+            // assembly, and holds in the weldment the end beam may be read through below.
+            double cornerCm = CornerCm(end, cross);
             if (definition.Cuts.Count > 0)
             {
-                ApplyCuts(definition, end, CornerCm(end, cross), OccurrenceScope.ReferencedFile(cross.Occurrence) ?? string.Empty);
+                ApplyCuts(definition, end, cornerCm, OccurrenceScope.ReferencedFile(cross.Occurrence) ?? string.Empty);
             }
 
             string connectionId = Guid.NewGuid().ToString("N");
@@ -518,7 +520,7 @@ namespace GalnoNia.Services.Steel
                     {
                         owner = assembly.ComponentDefinition;
                     }
-                    itemsMade += Rebuild(part, end, cross, owner, folder, connectionId, endFile, definition, options, pendingTrim, definition.TrimAtStart, sections);
+                    itemsMade += Rebuild(part, end, cross, cornerCm, owner, folder, connectionId, endFile, definition, options, pendingTrim, definition.TrimAtStart, sections);
                     pendingTrim = 0;
                 }
             }
@@ -546,6 +548,7 @@ namespace GalnoNia.Services.Steel
             CustomConnectionPart part,
             PlacedBeam end,
             PlacedBeam cross,
+            double cornerCm,
             AssemblyComponentDefinition owner,
             string folder,
             string connectionId,
@@ -556,7 +559,7 @@ namespace GalnoNia.Services.Steel
             bool trimAtStart,
             List<ComponentOccurrence> sections)
         {
-            Matrix transform = RebuildTransform(part, end, CornerCm(end, cross));
+            Matrix transform = RebuildTransform(part, end, cornerCm);
             bool isPlate = string.Equals(part.Kind, "Plate", StringComparison.Ordinal);
             // The file name uses a prefix for plate or section and at most twelve characters of
             // the joint name, and Reserve keeps it from clashing in the folder.
