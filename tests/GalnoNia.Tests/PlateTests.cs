@@ -220,6 +220,8 @@ public class PlateTests
         Assert.Equal(2, plates.Count);
         Assert.All(plates, p => Assert.Equal(4, Holes(p).Count));
         Assert.Equal(2, plates.Select(p => Ui.Run(() => p.ParentOccurrence.Name)).Distinct().Count()); // each in its beam's weldment
+        // The beam keeps the weldment the first joint gave it, so no weldment is left without its member.
+        Assert.All(host.Occurrences().Where(o => o.Name.StartsWith("Weldment")), w => Assert.NotNull(Ui.Run(() => WeldmentService.TryGetMember(w))));
         Assert.Equal(4, Named(host, "M16 x").Count);
         // The plates meet at the joint with just the gap between them: the column ends 2 + 10 mm
         // from the joint, the beam 10 mm.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Inventor;
 using GalnoNia.Core;
 using GalnoNia.Models.Steel;
@@ -843,7 +844,8 @@ public sealed class ConnectionService
     }
 
     /// <summary>
-    /// The occurrence of a member with the given file, in the current scope.
+    /// The occurrence of a member with the given file, as reached from the top assembly:
+    /// through its weldment where it has one, so that weldment is found again.
     /// Miterplate welding replaces the picked member with a weldment occurrence that
     /// references the same file, so the second member has to be found that way.
     /// </summary>
@@ -856,7 +858,7 @@ public sealed class ConnectionService
             return null;
         }
 
-        foreach ((ComponentOccurrence occurrence, _) in WalkOccurrences(assemblyDocument.ComponentDefinition))
+        foreach ((ComponentOccurrence occurrence, ComponentOccurrence container) in WalkOccurrences(assemblyDocument.ComponentDefinition))
         {
             // Only frame members are matched. Other occurrences that reference the same file are
             // skipped, and the first match in walk order wins.
@@ -866,7 +868,7 @@ public sealed class ConnectionService
                     filePath,
                     StringComparison.OrdinalIgnoreCase))
             {
-                return occurrence;
+                return container?.SubOccurrences.Cast<ComponentOccurrence>().FirstOrDefault(sub => OccurrenceScope.Native(sub) == occurrence) ?? occurrence;
             }
         }
         return null;
