@@ -317,6 +317,29 @@ public class ConnectionTests : IDisposable
     }
 
     [Fact]
+    public void CustomConnectionBoltsACleatJointLearntOnAColumnFlangeThroughTheNearFlangeOnly()
+    {
+        // Two IPE 200 beams, each running into an IPE 300 column's flange at its far end.
+        using var host = new Host("4000 0 0 4000 0 3000", "0 0 2500 4000 0 2500", "10000 0 0 10000 0 3000", "6000 0 2500 10000 0 2500");
+        host.Activate();
+        var columns = host.CreateBeams("EN 10365 IPE", "IPE 300", "(4000, 0, 0)", "(10000, 0, 0)");
+        var beams = host.CreateBeams("EN 10365 IPE", "IPE 200", "(0, 0, 2500)", "(6000, 0, 2500)");
+        // A pair of L 80x8 welded to the beam's web and bolted to the column's flange, two M16 through each.
+        var form = host.Open<AngularConnectionForm>("Angular connection");
+        Ui.Run(() => ((CheckBox)Ui.Controls(form).OfType<Label>().First(c => c.Text == "Welded to this side").Tag).Checked = true);
+        Check(form, "Welded to this side", false);
+        host.PickRows("Face", "of " + beams[0].Name + ": planar, normal (0, 1, 0), centre (2000, 2.8,", "of " + columns[0].Name + ": planar, normal (-1, 0, 0), centre (3850,");
+        Assert.Equal(new[] { "Angle connection: 18 parts were placed." }, Frames.Press(form, "Execute"));
+        Assert.Single(Learn(host, new List<ComponentOccurrence> { columns[0], beams[0] }, "Test joint F"));
+
+        // Each bolt grips its cleat's leg and the near flange, 8 + 10.7 mm, not the column's far flange across the gap.
+        var custom = host.Open<CustomConnectionForm>("Custom Connection");
+        host.PickRows("Occurrence", columns[1].Name, beams[1].Name);
+        Assert.Equal(new[] { "Build custom connection: 18 parts were placed." }, Frames.Press(custom, "Execute"));
+        Assert.Equal(new[] { "M16 x 45", "M16 x 45", "M16 x 45", "M16 x 45" }, Parts(host, "Custom").Where(o => o.Name.StartsWith("M16 x")).Select(o => o.Name.Split(':')[0]));
+    }
+
+    [Fact]
     public void TheLibraryReadsWhatItWritesAndSkipsBadFiles()
     {
         var library = new CustomConnectionLibrary();

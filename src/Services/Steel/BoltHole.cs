@@ -83,6 +83,14 @@ namespace GalnoNia.Services.Steel
             return lateral.Length <= CoaxialToleranceCm;
         }
 
+        /// <summary>True when the two are one bore and touch or overlap along it, with no open space between them.</summary>
+        public bool Meets(BoltHole other)
+        {
+            if (!IsCoaxialWith(other)) return false;
+            double from = V3.Dot(other.Entry - Entry, Axis), to = V3.Dot(other.Exit - Entry, Axis);
+            return Math.Max(from, to) >= -CoaxialToleranceCm && Math.Min(from, to) <= DepthCm + CoaxialToleranceCm;
+        }
+
         /// <summary>
         /// Collapses holes that are the same physical hole, e.g. a cylinder picked
         /// again from the other side. Keyed on bore, not on entry point.

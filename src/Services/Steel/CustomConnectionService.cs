@@ -696,8 +696,10 @@ namespace GalnoNia.Services.Steel
                 }
                 List<BoltHole> inSections = HolesIn(sections);
                 inBeam = HolesIn(new[] { bolted.Occurrence });
-                var through = BoltHole.Merge(inBeam.FindAll(h => inSections.Exists(h.IsCoaxialWith))
-                    .Concat(inSections.FindAll(h => inBeam.Exists(h.IsCoaxialWith))));
+                // A bolt clamps the holes that stack on a section's bore, and not one on its axis
+                // beyond open space, such as a column's far flange.
+                var through = BoltHole.Merge(inBeam.FindAll(h => inSections.Exists(h.Meets))
+                    .Concat(inSections.FindAll(h => inBeam.Exists(h.Meets))));
                 return through.Count == 0 ? 0 : _boltService.PlaceBoltsInHoles(owner, through, part.Bores[0][6] * 2 - HoleClearanceMm,
                     through.Max(h => h.DepthCm) * 10, false, bolt => Tag(bolt, connectionId, endFile, 0, false));
             }
