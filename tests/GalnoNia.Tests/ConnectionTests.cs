@@ -232,13 +232,15 @@ public class ConnectionTests : IDisposable
             }
         }
 
-        // Placed on the other secondary beam: the cuts are made again and the cleats rebuilt, its web drilled where they
-        // were bolted to the first one's, and two bolts through the pair and the web: 2 + 2 x 4 parts.
+        // Placed on the other secondary beam: the cuts are made again and the cleats rebuilt, its web and the top beam's
+        // drilled where they were bolted to the first one's and the top beam, two bolts through the pair and the web and
+        // two through each cleat and the top beam's web: 2 + 6 x 4 parts.
         var custom = host.Open<CustomConnectionForm>("Custom Connection");
         host.PickRows("Occurrence", beams[0].Name, beams[2].Name);
-        Assert.Equal(new[] { "Build custom connection: 10 parts were placed." }, Frames.Press(custom, "Execute"));
+        Assert.Equal(new[] { "Build custom connection: 26 parts were placed." }, Frames.Press(custom, "Execute"));
         Assert.Equal(2, host.Window.PickRows.Count(r => r.Contains("of " + beams[2].Name + ": cylindrical, Ø 18 mm")));
-        Assert.Equal(new[] { "M16 x 50", "M16 x 50" }, Parts(host, "Custom").Where(o => o.Name.StartsWith("M16 x")).Select(o => o.Name.Split(':')[0]));
+        Assert.Equal(8, host.Window.PickRows.Count(r => r.Contains("of " + beams[0].Name + ": cylindrical, Ø 18 mm")));
+        Assert.Equal(6, Parts(host, "Custom").Count(o => o.Name.StartsWith("M16 x 50")));
         var cuts = Ui.Run(() => PlacedBeam.TryRead(beams[2], new ProfileLibraryService(), out var beam) ? new BeamCutService().ListCuts(beam).ToList() : null);
         Assert.Equal(new[] { "Cope cut", "Cope cut" }, cuts.Select(c => c.CutType));
         Assert.Equal(2, Parts(host).Count(o => o.Name.StartsWith("CA-Test-joint-A")));

@@ -573,11 +573,12 @@ namespace GalnoNia.Services.Steel
                 ComponentOccurrence added = owner.Occurrences.Add(partPath, transform);
                 added.Grounded = true;
                 Tag(added, connectionId, endFile, trimMm, trimAtStart);
-                // A part welded to the end beam bolts to the cross beam; any other part bolts to
-                // the end beam.
+                // A part welded to the end beam bolts to the cross beam, one welded to the cross
+                // beam to the end beam, and one welded to neither to both.
                 PlacedBeam boltedBeam = string.Equals(part.WeldedTo, "End", StringComparison.Ordinal) ? cross : end;
+                PlacedBeam alongBeam = string.Equals(part.WeldedTo, "None", StringComparison.Ordinal) ? cross : boltedBeam;
                 if (!isPlate) sections.Add(added);
-                return 1 + DrillAndBolt(part, transform, boltedBeam, owner, connectionId, endFile, definition, options, sections);
+                return 1 + DrillAndBolt(part, transform, boltedBeam, alongBeam, owner, connectionId, endFile, definition, options, sections);
             }
             finally
             {
@@ -660,6 +661,7 @@ namespace GalnoNia.Services.Steel
             CustomConnectionPart part,
             Matrix transform,
             PlacedBeam bolted,
+            PlacedBeam alongBolted,
             AssemblyComponentDefinition owner,
             string connectionId,
             string endFile,
@@ -669,12 +671,12 @@ namespace GalnoNia.Services.Steel
         {
             var tg = AddInContext.App.TransientGeometry;
             // A section keeps its holes as bores in its own part's space: each is drilled into the
-            // bolted beam, and the joint's last section bolts them all, each bolt through the beam
-            // and every section on its bore.
+            // beam it bolts to, and the joint's last section bolts them all, each bolt through the
+            // beam and every section on its bore.
             if (part.Bores.Count > 0 && bolted != null)
             {
-                PartDocument beamDocument = bolted.TryGetPartDocument();
-                List<BoltHole> inBeam = HolesIn(new[] { bolted.Occurrence });
+                var beams = new[] { bolted, alongBolted }.Distinct().ToList();
+                List<BoltHole> inBeam = HolesIn(beams.Select(b => b.Occurrence));
                 foreach (double[] bore in part.Bores)
                 {
                     Point origin = tg.CreatePoint(bore[0] / 10, bore[1] / 10, bore[2] / 10);
@@ -682,20 +684,23 @@ namespace GalnoNia.Services.Steel
                     origin.TransformBy(transform);
                     along.TransformBy(transform);
                     V3 at = V3.From(origin), z = V3.From(along).Normalized(), u = V3.AnyPerpendicular(z);
+                    // Where the part bolts to both beams, bolted is the end beam: a bore running more
+                    // along it than across lies on the cross beam's face that it meets, and goes there.
+                    PlacedBeam into = Math.Abs(V3.Dot(z, bolted.Along)) > Math.Sqrt(0.5) ? alongBolted : bolted;
                     // A bore the beam already has, such as the one a pair's first cleat drilled, is
                     // not drilled again.
                     if (inBeam.Exists(h => Math.Abs(V3.Dot(h.Axis, z)) > 0.999 &&
                         (h.Entry - at - z * V3.Dot(h.Entry - at, z)).Length <= CoaxialToleranceCm)) continue;
-                    _holePropagation.Drill(beamDocument?.ComponentDefinition, IntoPartSpace(bolted.Occurrence,
+                    _holePropagation.Drill(into.TryGetPartDocument()?.ComponentDefinition, IntoPartSpace(into.Occurrence,
                         Frame(at, u, V3.Cross(z, u).Normalized(), z)), new[] { tg.CreatePoint2d(0, 0) }, bore[6] * 2);
                 }
-                beamDocument?.Update2(true);
+                beams.ForEach(b => b.TryGetPartDocument()?.Update2(true));
                 if (!definition.HasBolts || !options.PlaceBolts || part != definition.Parts.FindLast(p => p.Bores.Count > 0))
                 {
                     return 0;
                 }
                 List<BoltHole> inSections = HolesIn(sections);
-                inBeam = HolesIn(new[] { bolted.Occurrence });
+                inBeam = HolesIn(beams.Select(b => b.Occurrence));
                 // A bolt clamps the holes that stack on a section's bore, and not one on its axis
                 // beyond open space, such as a column's far flange.
                 var through = BoltHole.Merge(inBeam.FindAll(h => inSections.Exists(h.Meets))
