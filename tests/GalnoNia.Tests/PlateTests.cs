@@ -233,10 +233,12 @@ public class PlateTests
         var washers = Named(host, "16:").Select(w => Math.Round((At(w).X + At(w).Z - 3000) / Math.Sqrt(2), 3));
         Assert.Equal(new[] { -12.0, 14.0 }, washers.Distinct().OrderBy(d => d));
 
-        // Deleting the connection through one plate gives both beams their length back.
+        // Deleting the connection through the beam picked second takes both plates and the bolts
+        // and gives both beams their length back.
         var delete = host.Open<DeleteConnectionForm>("Delete connection");
-        host.PickRows("Occurrence", plates[0].Name);
+        host.PickRows("Occurrence", beams[1].Name);
         Assert.Empty(Frames.Press(delete, "Remove selected"));
+        Assert.Equal((1, 0), (Named(host, "MP-").Count, Named(host, "M16 x").Count));
         Assert.Equal((3000.0, 4000.0), (Math.Round(LengthMm(host, beams[0].Name), 3), Math.Round(LengthMm(host, beams[1].Name), 3)));
 
         // A standard loaded brings its bolted double plates and keeps the joint's 2 mm gap and the flipped bolts.

@@ -937,6 +937,7 @@ public sealed class ConnectionService
         // Connection Ids are matched exactly, because they are GUID strings written with format
         // "N".
         var byId = new Dictionary<string, ConnectionInfo>(StringComparer.Ordinal);
+        var wanted = new HashSet<string>(StringComparer.Ordinal);
         if (picked == null)
         {
             return new List<ConnectionInfo>();
@@ -962,14 +963,15 @@ public sealed class ConnectionService
             }
             string beamFile = OccurrenceAttributes.GetString(set, "Beam");
 
-            // A part belongs when its beam is the picked file, or when it shares the Id of the
-            // picked part.
+            // A connection belongs when one of its parts has the picked file as its beam, or when
+            // it is the picked part's; it then holds every part that shares its Id, so the other
+            // plate of a miter, tagged with its own beam, comes with it.
             bool belongs = (!string.IsNullOrEmpty(pickedFile)
                 && string.Equals(beamFile, pickedFile, StringComparison.OrdinalIgnoreCase))
                            || (!string.IsNullOrEmpty(pickedId) && string.Equals(id, pickedId, StringComparison.Ordinal));
-            if (!belongs)
+            if (belongs)
             {
-                continue;
+                wanted.Add(id);
             }
 
             // The first part met for an Id fixes the type, beam, trim and end shown and learnt;
@@ -995,7 +997,7 @@ public sealed class ConnectionService
                 info.Weldments.Add(container);
             }
         }
-        return new List<ConnectionInfo>(byId.Values);
+        return byId.Values.Where(info => wanted.Contains(info.Id)).ToList();
     }
 
     /// <summary>
