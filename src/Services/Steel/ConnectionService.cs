@@ -868,7 +868,7 @@ public sealed class ConnectionService
                     filePath,
                     StringComparison.OrdinalIgnoreCase))
             {
-                return container?.SubOccurrences.Cast<ComponentOccurrence>().FirstOrDefault(sub => OccurrenceScope.Native(sub) == occurrence) ?? occurrence;
+                return WeldmentService.TryGetMember(container) ?? occurrence;
             }
         }
         return null;
