@@ -252,23 +252,30 @@ public class ConnectionTests : IDisposable
     private static List<ComponentOccurrence> Endplate(Host host, params string[] lines)
     {
         var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", lines.Length > 0 ? lines : new[] { "(0, 0, 0)", "(0, 0, 2500) –", "(6000, 0, 0)", "(6000, 0, 2500) –" });
+        Endplate(host, beams[1], beams[0]);
+        return beams;
+    }
+
+    private static void Endplate(Host host, ComponentOccurrence beam, ComponentOccurrence column)
+    {
         var plate = host.Open<EndplateForm>("Endplate");
-        host.PickRows("Occurrence", beams[1].Name);
-        host.PickRows("Face 1 of", beams[0].Name);
+        host.PickRows("Occurrence", beam.Name);
+        host.PickRows("Face 1 of", column.Name);
         Frames.Choose(plate, "HEA 200 - flush - 4 x M20");
         Assert.Empty(Frames.Press(plate, "Load"));
         Check(plate, "Propagate holes", true);
         Assert.Empty(Frames.Press(plate, "Execute"));
-        return beams;
     }
 
     [Fact]
     public void CustomConnectionPlacesATaughtEndplateJointOnAnotherPair()
     {
-        using var host = new Host(Corners);
+        using var host = new Host(Corners.Append("10000 0 0 10000 0 3000").ToArray());
         host.Activate();
         var beams = Endplate(host);
         Assert.Single(Learn(host, beams, "Test joint B", "Endplate (double)"));
+        // The other pair's beam already sits in a weldment, with an end plate at its far end against a third column.
+        Endplate(host, beams[3], host.CreateBeams("EN 10365 HEA", "HEA 200", "(10000, 0, 0)")[0]);
 
         var form = host.Open<CustomConnectionForm>("Custom Connection");
         Assert.Equal(new[] { "Build custom connection: Pick the cross beam and then the end beam." }, Frames.Press(form, "+"));
@@ -276,9 +283,11 @@ public class ConnectionTests : IDisposable
         var list = Ui.Run(() => Ui.Controls(form).OfType<ListBox>().First());
         Assert.StartsWith("Test joint B", Ui.Run(() => list.SelectedItem.ToString()));
         Assert.Matches(@"^Build custom connection: \d+ parts were placed\.$", Assert.Single(Frames.Press(form, "+")));
-        // The end beam trimmed as the taught one was, in a weldment with its plate; holes drilled in the column, bolts through them.
+        // The end beam trimmed as the taught one was, kept in its weldment with the new plate, no other weldment made; holes
+        // drilled in the column, bolts through them.
         Assert.Contains("HEA-200-004:1 — ", host.Window.ModelText.Split(new[] { "Weldment-002:1" }, StringSplitOptions.None)[1]);
-        Assert.Equal(2, host.Window.ModelText.Split('\n').Count(l => l.Trim() == "LengthMm = 3890"));
+        Assert.DoesNotContain("Weldment-003", host.Window.ModelText);
+        Assert.Contains("LengthMm = 3780", host.Window.ModelText);
         Assert.Equal(4, host.Window.PickRows.Count(r => r.Contains("of " + beams[2].Name + ": cylindrical, Ø 22 mm")));
         var placed = Parts(host, "Custom");
         Assert.Contains(placed, o => o.Name.StartsWith("CU-Test-joint-B"));

@@ -499,10 +499,11 @@ namespace GalnoNia.Services.Steel
                     {
                         if (endScope == null)
                         {
-                            // A weldment is made at most once per beam for the whole placement;
+                            // A weldment is made at most once per beam for the whole placement, and
+                            // the beam is handed on as picked so one already in a weldment joins it;
                             // the beam inside it is read again because the weldment changes how it
                             // is reached in the assembly.
-                            endScope = _weldmentService.EnsureFor(end.Occurrence, assembly, folder);
+                            endScope = _weldmentService.EnsureFor(endOccurrence, assembly, folder);
                             end = Refresh(endScope, end);
                         }
                         owner = endScope.Definition;
@@ -511,7 +512,7 @@ namespace GalnoNia.Services.Steel
                     {
                         if (crossScope == null)
                         {
-                            crossScope = _weldmentService.EnsureFor(cross.Occurrence, assembly, folder);
+                            crossScope = _weldmentService.EnsureFor(crossOccurrence, assembly, folder);
                             cross = Refresh(crossScope, cross);
                         }
                         owner = crossScope.Definition;
