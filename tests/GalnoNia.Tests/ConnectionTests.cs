@@ -29,7 +29,7 @@ public class ConnectionTests : IDisposable
     }
 
     private static IEnumerable<string> UserFiles() =>
-        new[] { "AngularConnection", "ManualBolting", "DeleteConnection", "CustomConnection", "Endplate", "CopeCutSides" }.Select(k => Path.Combine(Config, "LastUsed." + k + ".json"));
+        new[] { "AngularConnection", "ManualBolting", "DeleteConnection", "CustomConnection", "Endplate", "CopeCutSides", "Miterplate" }.Select(k => Path.Combine(Config, "LastUsed." + k + ".json"));
 
     public void Dispose()
     {
@@ -201,7 +201,7 @@ public class ConnectionTests : IDisposable
     public void LearnCustomConnectionSavesTheTickedPartsAndCutsOfAJoint()
     {
         // The first secondary beam coped, then cleated web to web.
-        using var host = new Host(Floor);
+        using var host = new Host(Floor.Concat(new[] { "10000 0 0 10000 0 3000", "10000 0 3000 14000 0 3000" }).ToArray());
         host.Activate();
         var beams = host.CreateBeams("EN 10365 HEA", "HEA 200", "(0, 0, 3000) –", "(2000, -2000, 3000)", "(1000, -2000, 3000)");
         var cope = host.Open<CopeCutForm>("Cope cut");
@@ -244,6 +244,17 @@ public class ConnectionTests : IDisposable
         var cuts = Ui.Run(() => PlacedBeam.TryRead(beams[2], new ProfileLibraryService(), out var beam) ? new BeamCutService().ListCuts(beam).ToList() : null);
         Assert.Equal(new[] { "Cope cut", "Cope cut" }, cuts.Select(c => c.CutType));
         Assert.Equal(2, Parts(host).Count(o => o.Name.StartsWith("CA-Test-joint-A")));
+
+        // A double miter taught from its end beam learns that beam's own trim, at its start by the joint, though the
+        // column's plate is met first.
+        var knee = host.CreateBeams("EN 10365 HEA", "HEA 200", "(10000, 0, 0)", "(10000, 0, 3000) –");
+        var miter = host.Open<MiterplateForm>("Miterplate");
+        host.PickRows("Occurrence", knee[0].Name, knee[1].Name);
+        Check(miter, "Doubleplate", true);
+        Assert.Empty(Frames.Press(miter, "Execute"));
+        Assert.Single(Learn(host, knee, "Test joint M", "Miterplate (double)"));
+        definition = new CustomConnectionLibrary().Load().Single(d => d.Name == "Test joint M");
+        Assert.Equal((14.14, true), (Math.Round(definition.EndTrimMm, 2), definition.TrimAtStart));
     }
 
     /// <summary>Two portals' corners, 6 m apart (mm); an end plate is built through its dialog on the first.</summary>

@@ -18,8 +18,9 @@ public sealed class ConnectionInfo
     public List<ComponentOccurrence> Weldments { get; } = new();
 
     /// <summary>
-    /// Keeps the length and the end of the main beam's trim, as the first part found records it;
-    /// removing the connection undoes each part's own trim.
+    /// Keeps the length and the end of the main beam's trim, as the first part found records it, or
+    /// the first tagged with the beam it was found through; removing the connection undoes each
+    /// part's own trim.
     /// </summary>
     public double BeamTrimMm { get; set; }            // how much the main beam was shortened on this connection's behalf
     public bool ShortenedAtStart { get; set; }

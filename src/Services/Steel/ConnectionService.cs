@@ -966,29 +966,31 @@ public sealed class ConnectionService
             // A connection belongs when one of its parts has the picked file as its beam, or when
             // it is the picked part's; it then holds every part that shares its Id, so the other
             // plate of a miter, tagged with its own beam, comes with it.
-            bool belongs = (!string.IsNullOrEmpty(pickedFile)
-                && string.Equals(beamFile, pickedFile, StringComparison.OrdinalIgnoreCase))
+            bool byBeam = !string.IsNullOrEmpty(pickedFile)
+                && string.Equals(beamFile, pickedFile, StringComparison.OrdinalIgnoreCase);
+            bool belongs = byBeam
                            || (!string.IsNullOrEmpty(pickedId) && string.Equals(id, pickedId, StringComparison.Ordinal));
             if (belongs)
             {
                 wanted.Add(id);
             }
 
-            // The first part met for an Id fixes the type, beam, trim and end shown and learnt;
-            // DeleteConnection reads each part's own trim. Later parts only add themselves and
-            // their weldment.
+            // The first part met for an Id fixes the type, beam, trim and end shown and learnt; when
+            // it is not tagged with the picked beam, the first part that is fixes the beam, trim and
+            // end instead, so a connection reached through a beam reports that beam's own.
+            // DeleteConnection reads each part's own trim. Other parts only add themselves and their
+            // weldment.
             if (!byId.TryGetValue(id, out ConnectionInfo info))
             {
-                info = new ConnectionInfo
-                {
-                    Id = id,
-                    ConnectionType = OccurrenceAttributes.GetString(set, "Type"),
-                    BeamFile = beamFile,
-                    BeamTrimMm = OccurrenceAttributes.GetDouble(set, "BeamTrimMm"),
-                    // Read back off a placed connection, so removal knows which end was trimmed.
-                    ShortenedAtStart = OccurrenceAttributes.GetFlag(set, "ShortenAtStart")
-                };
+                info = new ConnectionInfo { Id = id, ConnectionType = OccurrenceAttributes.GetString(set, "Type") };
                 byId[id] = info;
+            }
+            if (info.Parts.Count == 0 || (byBeam && !string.Equals(info.BeamFile, pickedFile, StringComparison.OrdinalIgnoreCase)))
+            {
+                info.BeamFile = beamFile;
+                info.BeamTrimMm = OccurrenceAttributes.GetDouble(set, "BeamTrimMm");
+                // Read back off a placed connection, so removal knows which end was trimmed.
+                info.ShortenedAtStart = OccurrenceAttributes.GetFlag(set, "ShortenAtStart");
             }
             info.Parts.Add(current);
             // The weldments the connection's parts sit in are collected with it.
